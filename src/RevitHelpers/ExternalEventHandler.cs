@@ -1,0 +1,122 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using System;
+using System.Diagnostics;
+
+using PnIDModeler.ClientApp;
+using PnIDModeler.Models;
+using PnIDModeler.Utils;
+using RevitModelingHost.RevitHelpers;
+using RevitModelingHost.Resources;
+
+
+namespace RevitModelingHost.RevitHelpers
+{
+    /// <summary>
+    /// One pooled handler. It holds a worker from RaiseEvent until Execute finishes, and InUsing is
+    /// true for exactly that span.
+    /// </summary>
+    public class ExternalEventHandler : Autodesk.Revit.UI.IExternalEventHandler
+    {
+
+        private Autodesk.Revit.UI.ExternalEvent m_event;
+        private static int s_iPendingExternalEventCount = 0;
+        public IExternalEventWorker Worker
+        {
+            get;
+            set;
+        }
+        public bool InUsing
+        {
+            get
+            {
+                return Worker != null;
+            }
+        }
+
+        public ExternalEventHandler()
+        {
+            m_event = Autodesk.Revit.UI.ExternalEvent.CreateJournalable(this);
+            Worker = null;
+        }
+
+        public void Destroy()
+        {
+            m_event.Dispose();
+        }
+
+        public bool RaiseEvent(IExternalEventWorker theWorker)
+        {
+            if (InUsing)
+            {
+                return false;
+            }
+
+            if (theWorker == null)
+            {
+                return false;
+            }
+
+            Worker = theWorker;
+            
+            // Incremented before Raise so the count covers the pending request. It is undone if
+            // the host does not accept the request.
+            s_iPendingExternalEventCount++;
+            
+            if (m_event.Raise() != ExternalEventRequest.Accepted)
+            {
+                --s_iPendingExternalEventCount;
+                Worker = null;
+                return false;
+            }
+
+            return true;
+        }
+
+        /// <summary>
+        /// Shared across all handlers. Once a SaveMappingDataEventHandler has run, later ones are
+        /// skipped until no raised event is pending.
+        /// </summary>
+        private static bool s_alreadySaveMappingData;
+        public void Execute(UIApplication app)
+        {
+            try
+            {
+                // Decremented before the worker runs, so a worker that raises new events sees a
+                // count that excludes its own.
+                --s_iPendingExternalEventCount;
+
+                if (Worker is SaveMappingDataEventHandler)
+                {
+                    // Only one SaveMappingDataEventHandler is allowed to be executed until
+                    // no event handler is pending/in use
+                    if (!s_alreadySaveMappingData)
+                    {
+                        Worker.Execute(app);
+
+                        s_alreadySaveMappingData = true;
+                    }
+                }
+                else
+                {
+                    Worker.Execute(app);
+                }
+
+                if (s_iPendingExternalEventCount == 0)
+                {
+                    // reset the flag if no external event is pending/in use
+                    s_alreadySaveMappingData = false;
+                }
+            }
+            catch(Exception eX)
+            {
+                Debug.WriteLine("PnIdManualMappingException: " + eX.ToString());
+            }
+            // Cleared even after an exception so the slot becomes usable again.
+            Worker = null;
+        }
+
+        public string GetName() { return "ExternalEventHandler"; }
+
+    }
+}
