@@ -5,8 +5,6 @@ using System.Linq;
 using System.Diagnostics.Contracts;
 using System.Data;
 
-using SSONETUI;
-using SSONET;
 using System.Xml.Serialization;
 using System.Xml.XPath;
 
@@ -17,47 +15,28 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using Autodesk.Revit.DB.Plumbing;
-using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.DB.Events;
 
-using Autodesk.ProcessPower.CommonUI;
-using Autodesk.ProcessPower.PnPModeler;
-using Autodesk.ProcessPower.LMUtils.Icons;
-using Autodesk.ProcessPower.LMDataContracts;
 using Autodesk.ProcessPower.P360.Data;
 using Autodesk.ProcessPower.ProjectManagerUI;
-using Autodesk.ProcessPower.UIUtils;
-using PnIDInterop;
-using Autodesk.ProcessPower.TOLEditor;
-using Autodesk.ProcessPower.AECIOnlineLib;
-using Autodesk.ProcessPower.PnIDLogger;
+using static RevitModelingHost.PnIDInterop;
 
 using RevitModelingHost;
 
-using PnpConstants = Autodesk.ProcessPower.PnP3dObjects.PnPConstants;
-using P3DOConst = Autodesk.ProcessPower.PlantInstance.PlantInstanceObject;
 using ProjectInfo = Autodesk.ProcessPower.P360.Data.ProjectInfo;
 
 using RevitModelingHost.ViewModels;
 using RevitModelingHost.Resources;
-using RevitModelingHost.WindowsForm;
 
-using Autodesk.ProcessPower.LogUtils;
-using Autodesk.ProcessPower.RevitUtils;
 using RevitModelingHost.RevitHelpers;
 
 using PnIDModeler;
-using PnIDModeler.Cache;
 using PnIDModeler.Models;
 using PnIDModeler.ViewModels;
 
-using PidScannerCtrl.ViewModels;
-using Autodesk.ProcessPower.RenderLicenseControl;
 
-using P3dQueries = Autodesk.ProcessPower.Queries.Queries;
 using System.Runtime.ExceptionServices;
-using Autodesk.Revit.AdWebServices;
 using Autodesk.Revit;
 
 
@@ -584,7 +563,7 @@ namespace RevitModelingHost
 
             // Undo/redo branch: mapping data is rebuilt from the added and deleted ids before
             // statuses are cleared.
-            if (undoOP != UndoOperation.TransactionCommitted && undoOP != UndoOperation.TransactionUndone)
+            if (undoOP != UndoOperation.TransactionCommitted)
             {
                 if (deletedElemIds.Count == 0 && addedElemIds.Count == 0 && affectMappingStorageIds.Count >0) // when redo delete, need clear status cause the one time undo has been using to clear status
                 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Collections.ObjectModel;
 
 namespace RevitModelingHost
 {
@@ -154,5 +155,12 @@ namespace RevitModelingHost
 
             return rowColl;
         }
+    }
+
+    /// <summary>
+    /// The grid's rows.
+    /// </summary>
+    public class PlaceholderPnIDRowCollection : ObservableCollection<PlaceholderPnIDRow>
+    {
     }
 }

@@ -60,6 +60,8 @@ namespace RevitModelingHost
 
         public void initialize()
         {
+            if (m_doc == null)
+                return;
             // A cached table is shared with every other instance for the same document, so changes
             // made through one are seen by all.
             if (m_tableCache.ContainsKey(m_doc.GetHashCode()) && m_tableCache[m_doc.GetHashCode()] !=null)

@@ -70,8 +70,8 @@ namespace RevitModelingHost
       bool intersected = false;
       mappingHelper.getPreAndNextPart(PartInfo, Index, out preRow, out nextRow,out intersected);
 
-      List<ElementId> preEndIds = mappingHelper.getMappedElements(preRow);
-      List<ElementId> nextEndIds = mappingHelper.getMappedElements(nextRow);
+      List<ElementId> preEndIds = mappingHelper.getMappedElements(preRow, 0);
+      List<ElementId> nextEndIds = mappingHelper.getMappedElements(nextRow, 0);
       // Next-part ids are placed ahead of previous-part ids in the shown selection.
       preEndIds.InsertRange(0, nextEndIds);
       if (preEndIds.Count > 0)

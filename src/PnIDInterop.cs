@@ -4,7 +4,6 @@ using System.IO;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Interop;
-using ACET.ProcessPower.InAppViewer;
 using Autodesk.Revit;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.Attributes;
@@ -12,23 +11,11 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using Autodesk.ProcessPower.ProjectManagerUI;
-using Autodesk.ProcessPower.DoubleClickEmbiddedResource;
-using Autodesk.ProcessPower.DoubleClickHistory;
-using Autodesk.ProcessPower.InAppViewer;
-using Autodesk.ProcessPower.P360Client;
-using Autodesk.ProcessPower.SslChecker;
-using Autodesk.ProcessPower.WindowsUtils;
 using Autodesk.ProcessPower.P360.Data;
-using PnIDModeler.Properties;
 using PnIDModeler;
 using PnIDModeler.Models;
 using RevitModelingHost.ViewModels;
 using RevitModelingHost.RevitHelpers;
-using Autodesk.ProcessPower.PnIDAdp;
-using ACET.PnID.CMdServices;
-using ACET.DataStorage.DataStorageUtil;
-using ACET.DataStorage.FieldSpecUtil;
-using RevitModelingHost.RevitModels;
 
 namespace RevitModelingHost
 {

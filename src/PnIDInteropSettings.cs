@@ -11,27 +11,13 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using Autodesk.ProcessPower.P360.Data;
-using Autodesk.ProcessPower.P360Client;
-using Autodesk.ProcessPower.DoubleClickEmbiddedResource;
-using Autodesk.ProcessPower.InAppViewer;
 using Autodesk.ProcessPower.ProjectManagerUI;
-using Autodesk.ProcessPower.SslChecker;
-using Autodesk.ProcessPower.PnIDAdp;
-using Autodesk.ProcessPower.WindowsUtils;
-using ACET.DataStorage.DataStorageUtil;
-using ACET.DataStorage.FieldSpecUtil;
-using ACET.DataStorage.ItemGenDataUtil;
-using ACET.PnID.CMdServices;
-using ACET.ProcessPower.InAppViewer;
-using ACET.PnID.CDataServices;
 using MC3DotNetWrapper;
-using PnIDModeler.Properties;
 using PnIDModeler;
 using PnIDModeler.Models;
 using RevitModelingHost;
 using RevitModelingHost.ViewModels;
 using RevitModelingHost.RevitHelpers;
-using RevitModelingHost.RevitModels;
 using RevitModelingHost.Views;
 
 namespace RevitModelingHost

@@ -6,7 +6,6 @@ using System.Collections.ObjectModel;
 
 
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.Attributes;
 
@@ -20,7 +19,6 @@ using RevitModelingHost.Resources;
 using RevitModelingHost.Utilities;
 using RevitModelingHost.RevitHelpers;
 using RevitModelingHost.ViewModels;
-using RevitModelingHost.ModelBuilders;
 
 
 using Newtonsoft.Json;
@@ -908,7 +906,7 @@ namespace RevitModelingHost
 
 
 
-                 List<PropertyMapping> propMappingList = SettingsDialogViewModel.getPropertyMappingData(doc);
+                 var propMappingList = SettingsDialogViewModel.getPropertyMappingData(doc);
                 foreach (var propMap in propMappingList)
                 {
                     if (propMap.MappingType == eMappingType)

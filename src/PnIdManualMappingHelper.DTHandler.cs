@@ -10,16 +10,13 @@ namespace RevitModelingHost
   using PnIDModeler;
   using PnIDModeler.ViewModels;
   using ViewModels;
-  using Window = Autodesk.Revit.DB.Window;
   using Autodesk.ProcessPower.P360.Data;
   using Autodesk.Revit.UI.Selection;
   using System.Collections;
   using RevitHelpers;
   using Resources;
   using PnIDModeler.Models;
-  using Autodesk.Revit.DB.Mechanical;
   using Parameter = Autodesk.Revit.DB.Parameter;
-  using Autodesk.ProcessPower.UserInterfaceUtility;
   /// <summary>
   /// Duplicate type name handler that gives the same fixed action for every conflict it is told
   /// about.

@@ -239,11 +239,11 @@ namespace RevitModelingHost
                     if (rvDoc.IsWorkshared)
                     {
                         var entMap = PnIDDataStorageUtils.getAllIntanceMappingDataStorages(rvDoc);
-                        // A start-end part is keyed by its line id, and any other end type by its
+                        // A part that is no line end is keyed by its line id, and a line end by its
                         // part id; this must match how the instance mapping storages were keyed
                         // when they were saved.
                         PnIDKey mapKey = PnIDKey.NewLineIdKey(PartViewModel.LineId);
-                        if (PartViewModel.EndType != PartInfoViewModel.PartEndType.Start)
+                        if (PartViewModel.EndType != PartInfoViewModel.PartEndType.None)
                             mapKey = PnIDKey.NewPartIdKey(PartViewModel.PartId);
 
                         // A missing storage throws, and the catch below only clears the part row

@@ -7,7 +7,6 @@ using Autodesk.Revit.DB;
 using Autodesk.ProcessPower.P360.Data;
 using MC3DotNetWrapper;
 using PnIDModeler;
-using PnIDModeler.CloudFileOperation;
 using PnIDModeler.Models;
 using PnIDModeler.ViewModels;
 using RevitModelingHost.RevitHelpers;

@@ -5,7 +5,6 @@ using Autodesk.ProcessPower.P360.Data;
 using MC3DotNetWrapper;
 using Newtonsoft.Json;
 using PnIDModeler;
-using PnIDModeler.CloudFileOperation;
 using PnIDModeler.Models;
 using PnIDModeler.ViewModels;
 using PnIDModeler.Web;

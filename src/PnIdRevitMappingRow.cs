@@ -1,5 +1,3 @@
-using Autodesk.ProcessPower.PnPModeler;
-using Autodesk.ProcessPower.RevitUtils;
 using PnIDModeler.Models;
 using PnIDModeler.ViewModels;
 using System;

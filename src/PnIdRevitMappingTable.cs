@@ -5,7 +5,6 @@ using System.Linq;
 
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Autodesk.Revit.DB.Architecture;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -291,9 +291,9 @@ namespace RevitModelingHost
                 confirmationDialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, ResourceMain.SwitchPnIDProjectMain2, ResourceMain.SwitchPnIDProjectSupporting2);
                 TaskDialogResult tResult = confirmationDialog.Show();
 
-                // Only the first command link confirms the switch; the second link, Cancel and
+                // Only the second command link confirms the switch; the first link, Cancel and
                 // closing the dialog all return false.
-                if (tResult == TaskDialogResult.CommandLink1)
+                if (tResult == TaskDialogResult.CommandLink2)
                 {
                     return true;
                 }

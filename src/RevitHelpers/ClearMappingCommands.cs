@@ -1,7 +1,5 @@
-using Autodesk.ProcessPower.PluginBase;
 using Autodesk.Revit.UI;
 using PnIDModeler.Models;
-using PnIDModeler.UI;
 using PnIDModeler.ViewModels;
 using RevitModelingHost.Resources;
 using RevitModelingHost.RevitHelpers;
@@ -9,7 +7,7 @@ using MC3DotNetWrapper;
 using Autodesk.Revit.DB;
 
 using Autodesk.ProcessPower.P360.Data;
-using PnIDModeler.ClientApp;
+using PnIDModeler;
 
 namespace RevitModelingHost.RevitHelpers
 {

@@ -3,9 +3,7 @@ using Autodesk.Revit.UI;
 using System;
 using System.Diagnostics;
 
-using PnIDModeler.ClientApp;
 using PnIDModeler.Models;
-using PnIDModeler.Utils;
 using RevitModelingHost.RevitHelpers;
 using RevitModelingHost.Resources;
 

@@ -1,7 +1,5 @@
-using Autodesk.ProcessPower.PluginBase;
 using Autodesk.Revit.UI;
 using PnIDModeler.Models;
-using PnIDModeler.UI;
 using PnIDModeler.ViewModels;
 using RevitModelingHost.Resources;
 using RevitModelingHost.RevitHelpers;

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using PnIDModeler.UI;
 using PnIDModeler.ViewModels;
 using RevitModelingHost.RevitHelpers;
 using System;

@@ -1,4 +1,3 @@
-using Autodesk.ProcessPower.PluginBase;
 using PnIDModeler.ViewModels;
 using System;
 

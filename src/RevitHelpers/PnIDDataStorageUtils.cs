@@ -1,16 +1,12 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.DB.Plumbing;
-using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json;
 using PnIDModeler;
-using PnIDModeler.Commands;
 using PnIDModeler.Models;
 using RevitModelingHost;
-using RevitModelingHost.Common;
 using RevitModelingHost.Resources;
 using RevitModelingHost.ViewModels;
 using System;

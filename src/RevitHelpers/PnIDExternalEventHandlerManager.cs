@@ -2,9 +2,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using System.Collections.Generic;
 
-using Autodesk.Revit.DB.Mechanical;
 using RevitModelingHost.RevitHelpers;
-using PnIDModeler.ClientApp;
 using RevitModelingHost.Resources;
 using PnIDModeler.ViewModels;
 

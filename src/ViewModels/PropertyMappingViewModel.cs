@@ -248,9 +248,7 @@ namespace RevitModelingHost.ViewModels
 		}
 
 		/// <summary>
-		/// Each deserialised entry overwrites every existing row of the matching type, so all those
-		/// rows end up holding the last entry. Rows are updated, never added, so a type with no
-		/// existing row loads nothing.
+		/// The rows of the matching type are replaced by one row per deserialised entry.
 		/// </summary>
 		internal void InitializeFromPropertyMappingData(int nMappingType, string propertyData)
 		{
@@ -260,16 +258,13 @@ namespace RevitModelingHost.ViewModels
 			// 2 is mechanism
 			// 1 is pipe accessory
 			var recVM = JsonConvert.DeserializeObject<List<PropertyMappingForJson>>(propertyData);
+			foreach (var mapping in CurrentPropertyMapping.Where(m => (int)m.MappingType == nMappingType).ToList())
+			{
+				CurrentPropertyMapping.Remove(mapping);
+			}
 			foreach (var mappingEquip in recVM)
 			{
-				foreach (var mapping in CurrentPropertyMapping)
-				{
-					if ((int)mapping.MappingType == nMappingType)
-					{
-						mapping.RevitPropertyID = mappingEquip.SharedParamGUID;
-						mapping.PnIDPropertyName = mappingEquip.PnIDPropertyName;
-					}
-				}
+				CurrentPropertyMapping.Add(new PropertyMapping((TabbedObjectMappingViewModel.MappingType)nMappingType, mappingEquip.PnIDPropertyName, mappingEquip.SharedParamGUID));
 			}
 
 		}

@@ -1,7 +1,7 @@
 using Autodesk.Revit.DB;
 using MC3DotNetWrapper;
 using Newtonsoft.Json;
-using PnIDModeler.ClientApp;
+using static PnIDModeler.ClientApp;
 using PnIDModeler.Models;
 using RevitModelingHost.Resources;
 using RevitModelingHost.RevitHelpers;

@@ -1,5 +1,3 @@
-using PnIDModeler.ClientApp;
-using PnIDModeler.CommadHandlers;
 using PnIDModeler.Models;
 using RevitModelingHost.Resources;
 using RevitModelingHost.RevitHelpers;

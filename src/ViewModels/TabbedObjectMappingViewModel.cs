@@ -71,9 +71,7 @@ namespace RevitModelingHost.ViewModels
 			set
 			{
 				this._CurrentPartFamilyPath = value;
-				// This raises "FamilyPath" rather than the name of this property, so bindings to
-				// CurrentPartFamilyPath are not refreshed by it.
-				this.RaisePropertyChanged("FamilyPath");
+				this.RaisePropertyChanged("CurrentPartFamilyPath");
 			}
 		}
 
@@ -141,7 +139,7 @@ namespace RevitModelingHost.ViewModels
 						// duplicate rows are stored once.
 						var recVM = JsonConvert.DeserializeObject<List<ObjectMappingPnIdInfo>>(dataToSave[mapping.RevitFamilyID]);
 						var mapInfo = new ObjectMappingPnIdInfo(mapping.PnIDClassName, mapping.PnIDDisplayName, mapping.PnIDClassImage);
-						if (!recVM.Contains(mapInfo))
+						if (!recVM.Any(info => info.PnIDTableId == mapInfo.PnIDTableId))
 						{
 							recVM.Add(mapInfo);
 							dataToSave[mapping.RevitFamilyID] = JsonConvert.SerializeObject(recVM);

@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Autodesk.ProcessPower.ProjectManagerUI;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using PnIDModeler;
+using PnIDModeler.Models;
+using PnIDModeler.ViewModels;
+using PnIDModeler.Web;
+using RevitModelingHost;
+using RevitModelingHost.RevitHelpers;
+using Xunit;
+
+// The add-in and the stand-ins keep process-wide state, as in the host: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RevitModelingHost.Tests
+{
+    /// <summary>
+    /// Plays the host: one session with an active project document, and the add-in's own start-up
+    /// steps that run without the WPF pane. The document is linked to the sample project as the
+    /// add-in does after a granted entitlement check.
+    /// </summary>
+    internal sealed class TestHost
+    {
+        public const string ProjectId = "proj-1";
+        static bool s_started;
+
+        public UIApplication UIApp { get; private set; }
+        public Document Doc { get; private set; }
+        public PnIdModelerContext Context { get; private set; }
+
+        public TestHost(bool linkProject = true)
+        {
+            ProjectServer.Root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TestData");
+            UIApp = new UIApplication();
+            if (!s_started)
+            {
+                // What OnStartup does before and after the pane. PipePropertyUpdater is left out:
+                // its Execute reaches DockableWindowUtils, which holds the WPF pane and does not
+                // load under Mono.
+                ClientApp.HostApp = new RevitHostApp();
+                PnIDExternalEventHandlerManager.Instance.RegisterHandlers();
+                AccessoryAndEquipmentPropertyUpdater.RegisterAccessoryAndEquipmentPropertyUpdater(UIApp.UIControlledApplication);
+                s_started = true;
+            }
+            ClientApp.ActiveDocHash = () => ((RevitHostApp)ClientApp.HostApp).getCurrentRevitDocHashCode();
+            GlobalInfo.s_UIApplication = UIApp;
+            PnIdPlacingEventHandler.s_eHandler = null;
+            TaskDialog.ResetRecord();
+
+            Doc = UIApp.Application.CreateDocument("Plant.rvt", "/models/Plant.rvt");
+            UIApp.SetActiveDocument(Doc);
+            if (linkProject)
+                LinkProject();
+        }
+
+        /// <summary>
+        /// The storages and context that linking and syncing the project leave behind.
+        /// </summary>
+        public void LinkProject()
+        {
+            using (Transaction t = new Transaction(Doc, "Link"))
+            {
+                t.Start();
+                PnIDDataStorageUtils.SetupDataStoragesOnDocumentOpened(Doc);
+                PnIDDataStorageUtils.SetAssociatedProjectInfoData(Doc, ProjectId, "Sample Plant", "");
+                t.Commit();
+            }
+            Context = PnIdModelerContext.createPnIDModelerContext(Doc.GetHashCode());
+            Context.SelectedProject = P360OpenProjectDialogViewModel.OpenPnIdProject(ProjectId, false);
+
+            PnIDKey projectKey = PnIDKey.NewProjectIdKey(ProjectId);
+            HashSet<string> lines = new HashSet<string>();
+            HashSet<string> lineEnds = new HashSet<string>();
+            foreach (DrawingInfoViewModel drawing in Context.createDrawingInfoListCache(projectKey))
+            {
+                PnIDKey drawingKey = new PnIDKey(ProjectId, drawing.DrawingId, null, null, null);
+                foreach (LineInfoViewModel line in Context.createLineInfoListCache(drawingKey))
+                {
+                    PnIDKey lineKey = new PnIDKey(ProjectId, drawing.DrawingId, line.LineId, null, null);
+                    Context.createPartListCache(lineKey);
+                    lines.Add(line.LineId);
+                    foreach (PartInfoViewModel end in new[] { Context.getStartPart(lineKey), Context.getEndPart(lineKey) })
+                        if (end != null)
+                            lineEnds.Add(end.PartId);
+                }
+            }
+            PnIDDataStorageUtils.SetupDataStorages4InstanceMapping(Doc, lines, lineEnds);
+        }
+
+        /// <summary>
+        /// A part of the sample project by its id (and segment index for a pipe run).
+        /// </summary>
+        public PartInfoViewModel Part(string partId, int index = 0)
+        {
+            return Context.getAllPartsByProject(PnIDKey.NewProjectIdKey(ProjectId)).First(p => p.PartId == partId && p.Index == index);
+        }
+    }
+}
