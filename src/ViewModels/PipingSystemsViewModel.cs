@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Windows.Input;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using PnIDModeler.Models;
@@ -23,6 +24,29 @@ namespace RevitModelingHost.ViewModels
 		static List<string> s_PnIDServices = new List<string>();
 
 		ObservableCollection<SystemMapping> _CurrentSystemMapping = new ObservableCollection<SystemMapping>();
+		int _BrowseToIndex;
+
+		public PipingSystemsViewModel()
+		{
+			AddRowCommand = new RelayCommand(new Action<object>(this.AddSystemMapping));
+			RemoveRowCommand = new RelayCommand(new Action<object>(this.RemoveSystemMapping));
+		}
+
+		public ICommand AddRowCommand { get; private set; }
+		public ICommand RemoveRowCommand { get; private set; }
+
+		/// <summary>
+		/// The row the view scrolls to.
+		/// </summary>
+		public int BrowseToIndex
+		{
+			get { return this._BrowseToIndex; }
+			set
+			{
+				this._BrowseToIndex = value;
+				this.RaisePropertyChanged("BrowseToIndex");
+			}
+		}
 
 		public static IDictionary<ElementId, string> PipingSystemTypes
 		{
@@ -59,6 +83,30 @@ namespace RevitModelingHost.ViewModels
 		}
 
 		/// <summary>
+		/// Rows are one per service, so adding lists again, unmapped, the services whose rows were
+		/// removed; the view then scrolls to the last row.
+		/// </summary>
+		void AddSystemMapping(object obj)
+		{
+			foreach (string service in s_PnIDServices)
+			{
+				if (!this._CurrentSystemMapping.Any(m => m.PnIDServiceName == service))
+					this._CurrentSystemMapping.Add(new SystemMapping(service, ElementId.InvalidElementId, false));
+			}
+			this.BrowseToIndex = this._CurrentSystemMapping.Count - 1;
+		}
+
+		/// <summary>
+		/// The command parameter is the row index; a removed row is not saved.
+		/// </summary>
+		void RemoveSystemMapping(object obj)
+		{
+			int index = (int)obj;
+			if (index >= 0 && index < this._CurrentSystemMapping.Count)
+				this._CurrentSystemMapping.RemoveAt(index);
+		}
+
+		/// <summary>
 		/// Rows without a piping system type or a service are left out.
 		/// </summary>
 		public IDictionary<ElementId, string> getSystemMappingData()
@@ -74,8 +122,8 @@ namespace RevitModelingHost.ViewModels
 
 		/// <summary>
 		/// Transfer piping system settings to other model: each mapped piping system type is
-		/// copied into toDoc, where a type of the same name is kept, and the row is rebuilt with
-		/// the copy's id. Rows without a type are carried over as they are.
+		/// copied into toDoc, unless toDoc has a type of the same name, which is kept, and the row
+		/// is rebuilt with the id in toDoc. Rows without a type are carried over as they are.
 		/// </summary>
 		public void Transfer(Document fromDoc, Document toDoc, ref SettingsDialogViewModel toSettingsVM)
 		{
@@ -91,9 +139,12 @@ namespace RevitModelingHost.ViewModels
 					continue;
 				}
 
+				string typeName = fromDoc.GetElement(mapping.RevitSystemTypeID).Name;
+				Element existing = new FilteredElementCollector(toDoc).OfClass(typeof(PipingSystemType)).ToElements().FirstOrDefault(e => e.Name == typeName);
 				CopyPasteOptions options = new CopyPasteOptions();
 				options.SetDuplicateTypeNamesHandler(new DTHandler(DuplicateTypeAction.UseDestinationTypes));
-				ICollection<ElementId> copiedIds = ElementTransformUtils.CopyElements(fromDoc, new List<ElementId> { mapping.RevitSystemTypeID }, toDoc, Transform.Identity, options);
+				ICollection<ElementId> copiedIds = existing != null ? new List<ElementId> { existing.Id }
+					: ElementTransformUtils.CopyElements(fromDoc, new List<ElementId> { mapping.RevitSystemTypeID }, toDoc, Transform.Identity, options);
 				foreach (ElementId id in copiedIds)
 				{
 					if (toDoc.GetElement(id) is PipingSystemType)

@@ -35,6 +35,19 @@ namespace RevitModelingHost.ViewModels
 			{
 				this._RevitSystemTypeID = value;
 				this.RaisePropertyChanged("RevitSystemTypeID");
+				this.RaisePropertyChanged("RevitSystemTypeName");
+			}
+		}
+
+		/// <summary>
+		/// Name of the mapped type among those offered; empty when it is not offered.
+		/// </summary>
+		public string RevitSystemTypeName
+		{
+			get
+			{
+				string name;
+				return _RevitSystemTypeID != null && RevitSystemTypes.TryGetValue(_RevitSystemTypeID, out name) ? name : string.Empty;
 			}
 		}
 

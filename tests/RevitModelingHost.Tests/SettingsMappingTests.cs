@@ -1,0 +1,179 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Plumbing;
+using Newtonsoft.Json;
+using RevitModelingHost.RevitHelpers;
+using RevitModelingHost.ViewModels;
+using Xunit;
+using MappingType = RevitModelingHost.ViewModels.TabbedObjectMappingViewModel.MappingType;
+
+namespace RevitModelingHost.Tests
+{
+    /// <summary>
+    /// The settings dialog's pages without the dialog (WPF): what its constructor, its save on OK
+    /// and the transfer worker call, each against the document's settings storage.
+    /// </summary>
+    public class SettingsMappingTests
+    {
+        static readonly MappingType[] s_types = { MappingType.ePipe, MappingType.ePipeAccessory, MappingType.eMechanical };
+
+        static void InTransaction(Document doc, Action work)
+        {
+            using (Transaction t = new Transaction(doc, "Save Settings"))
+            {
+                t.Start();
+                work();
+                t.Commit();
+            }
+        }
+
+        [Fact]
+        public void PipingSystemMappingRoundTripsThroughTheSettingsStorage()
+        {
+            TestHost host = new TestHost();
+            PipingSystemType water = host.Doc.AddPipingSystemType("Domestic Water");
+            host.Doc.AddPipingSystemType("Hydronic Supply");
+
+            // As the dialog's constructor: lists, then the stored (empty) settings.
+            PipingSystemsViewModel.UpdateSystemMappingList(host.Doc);
+            PipingSystemsViewModel vm = new PipingSystemsViewModel();
+            vm.InitializeFromSystemMappingData(PnIDDataStorageUtils.GetSystemMappingData(host.Doc));
+            Assert.Equal(new[] { "Process Water", "Steam" }, vm.CurrentSystemMapping.Select(m => m.PnIDServiceName));
+            Assert.Equal(new[] { "Domestic Water", "Hydronic Supply" }, vm.CurrentSystemMapping[0].RevitSystemTypes.Values);
+
+            vm.CurrentSystemMapping[0].RevitSystemTypeID = water.Id;
+            InTransaction(host.Doc, () => PnIDDataStorageUtils.SetSystemMappingData(host.Doc, vm.getSystemMappingData()));
+
+            // The placement reads the rows back; the unmapped service is not stored.
+            SystemMapping stored = Assert.Single(SettingsDialogViewModel.getSystemMappingData(host.Doc));
+            Assert.Equal("Process Water", stored.PnIDServiceName);
+            Assert.Equal(water.Id, stored.RevitSystemTypeID);
+
+            PipingSystemsViewModel reopened = new PipingSystemsViewModel();
+            reopened.InitializeFromSystemMappingData(PnIDDataStorageUtils.GetSystemMappingData(host.Doc));
+            Assert.Equal(new[] { "Domestic Water", "" }, reopened.CurrentSystemMapping.Select(m => m.RevitSystemTypeName));
+        }
+
+        [Fact]
+        public void ObjectMappingRoundTripsPerMappingTypeWithDisplayNamesFromTheProject()
+        {
+            TestHost host = new TestHost();
+            PipeType pipeType = host.Doc.AddPipeType("Standard");
+            Family valves = host.Doc.AddFamily("Valve Family", BuiltInCategory.OST_PipeAccessory);
+            Family pumps = host.Doc.AddFamily("Pump Family", BuiltInCategory.OST_MechanicalEquipment);
+            foreach (MappingType type in s_types)
+                ObjectMappingViewModel.UpdateObjectMappingList(host.Doc, type);
+            Assert.Equal(new[] { pipeType.Id }, ObjectMappingViewModel.getRevitFamilies(MappingType.ePipe).Keys);
+            Assert.Equal(new[] { valves.Id }, ObjectMappingViewModel.getRevitFamilies(MappingType.ePipeAccessory).Keys);
+            Assert.Equal(new[] { pumps.Id }, ObjectMappingViewModel.getRevitFamilies(MappingType.eMechanical).Keys);
+
+            ObjectMappingViewModel vm = new ObjectMappingViewModel();
+            vm.PipeOMVM.CurrentObjectMapping.Add(new ObjectMapping(pipeType.Id, "Pipe", "old name", "", MappingType.ePipe, false));
+            // One family for two classes, and one of them twice: both kept, the repeat stored once.
+            vm.PipeAccessoryOMVM.CurrentObjectMapping.Add(new ObjectMapping(valves.Id, "GateValve", "Gate Valve", "", MappingType.ePipeAccessory, false));
+            vm.PipeAccessoryOMVM.CurrentObjectMapping.Add(new ObjectMapping(valves.Id, "BallValve", "Ball Valve", "", MappingType.ePipeAccessory, false));
+            vm.PipeAccessoryOMVM.CurrentObjectMapping.Add(new ObjectMapping(valves.Id, "GateValve", "Gate Valve", "", MappingType.ePipeAccessory, false));
+            vm.EquipmentOMVM.CurrentObjectMapping.Add(new ObjectMapping(pumps.Id, "CentrifugalPump", "", "", MappingType.eMechanical, false));
+            InTransaction(host.Doc, () =>
+            {
+                foreach (MappingType type in s_types)
+                    PnIDDataStorageUtils.SetObjectMappingData(host.Doc, type, vm.getObjectMappingData(type));
+            });
+
+            ObjectMappingViewModel reopened = new ObjectMappingViewModel();
+            foreach (MappingType type in s_types)
+                reopened.InitializeFromObjectMappingData(type, PnIDDataStorageUtils.GetObjectMappingData(host.Doc, type));
+            Assert.Equal(new[] { "Pipe|Pipe|Standard" }, reopened.PipeOMVM.CurrentObjectMapping.Select(Row));
+            Assert.Equal(new[] { "BallValve|Ball Valve|Valve Family", "GateValve|Gate Valve|Valve Family" },
+                reopened.PipeAccessoryOMVM.CurrentObjectMapping.Select(Row));
+            Assert.Equal(new[] { "CentrifugalPump|Centrifugal Pump|Pump Family" }, reopened.EquipmentOMVM.CurrentObjectMapping.Select(Row));
+            Assert.Equal(2, SettingsDialogViewModel.getObjectMappingData(host.Doc, MappingType.ePipeAccessory).Count);
+        }
+
+        static string Row(ObjectMapping m)
+        {
+            return m.PnIDClassName + "|" + m.PnIDDisplayName + "|" + m.RevitFamilyName;
+        }
+
+        [Fact]
+        public void RowsWithoutClassNameOrFamilyAreNotStored()
+        {
+            TestHost host = new TestHost();
+            Family pumps = host.Doc.AddFamily("Pump Family", BuiltInCategory.OST_MechanicalEquipment);
+            TabbedObjectMappingViewModel tab = new ObjectMappingViewModel().EquipmentOMVM;
+            tab.AddRowCommand.Execute(null);
+            tab.CurrentObjectMapping.Add(new ObjectMapping(pumps.Id, "", "", "", MappingType.eMechanical, false));
+
+            Assert.Equal(2, tab.CurrentObjectMapping.Count);
+            Assert.Empty(tab.getMappingData());
+        }
+
+        [Fact]
+        public void PropertyMappingReadsBackAsSavedWithTheSharedTextParametersOfItsCategory()
+        {
+            TestHost host = new TestHost();
+            SharedParameterElement valveTag = host.Doc.AddSharedParameter(Guid.NewGuid(), "Valve Tag", ParameterType.Text, true, BuiltInCategory.OST_PipeAccessory);
+            SharedParameterElement service = host.Doc.AddSharedParameter(Guid.NewGuid(), "Service", ParameterType.Text, true, BuiltInCategory.OST_PipeAccessory, BuiltInCategory.OST_MechanicalEquipment);
+            SharedParameterElement equipmentTag = host.Doc.AddSharedParameter(Guid.NewGuid(), "Equipment Tag", ParameterType.Text, true, BuiltInCategory.OST_MechanicalEquipment);
+            IDictionary<int, string> stored = new Dictionary<int, string>
+            {
+                { (int)MappingType.eMechanical, JsonConvert.SerializeObject(new[] { new PropertyMappingForJson(equipmentTag.GuidValue, "Tag"), new PropertyMappingForJson(service.GuidValue, "Service") }) },
+                { (int)MappingType.ePipeAccessory, JsonConvert.SerializeObject(new[] { new PropertyMappingForJson(valveTag.GuidValue, "Tag") }) },
+            };
+            InTransaction(host.Doc, () => PnIDDataStorageUtils.SetPropertyMappingData(host.Doc, stored));
+
+            List<PropertyMapping> rows = SettingsDialogViewModel.getPropertyMappingData(host.Doc).ToList();
+            Assert.Equal(new[] { "eMechanical Tag Equipment Tag", "eMechanical Service Service", "ePipeAccessory Tag Valve Tag" },
+                rows.Select(r => r.MappingType + " " + r.PnIDPropertyName + " " + r.RevitPropertyName));
+            Assert.Equal(new[] { "Equipment Tag", "Service" }, rows[0].RevitPropertyNames.Values);
+            Assert.Equal(new[] { "Service", "Valve Tag" }, rows[2].RevitPropertyNames.Values);
+        }
+
+        [Fact]
+        public void OnlyInstanceBoundTextParametersAreOffered()
+        {
+            TestHost host = new TestHost();
+            host.Doc.AddSharedParameter(Guid.NewGuid(), "Valve Tag", ParameterType.Text, true, BuiltInCategory.OST_PipeAccessory);
+            host.Doc.AddSharedParameter(Guid.NewGuid(), "Valve Weight", ParameterType.Number, true, BuiltInCategory.OST_PipeAccessory);
+            host.Doc.AddSharedParameter(Guid.NewGuid(), "Valve Type Mark", ParameterType.Text, false, BuiltInCategory.OST_PipeAccessory);
+
+            PropertyMapping row = new PropertyMapping(MappingType.ePipeAccessory, "Tag", Guid.Empty);
+            Assert.Equal(new[] { "Valve Tag" }, row.RevitPropertyNames.Values);
+            Assert.Null(new PropertyMapping(MappingType.ePipe, "Tag", Guid.Empty).RevitPropertyNames);
+        }
+
+        [Fact]
+        public void TransferCopiesMappedFamiliesAndPipeTypesIntoTheTargetAndMapsThem()
+        {
+            TestHost host = new TestHost();
+            PipeType pipeType = host.Doc.AddPipeType("Standard");
+            Family valves = host.Doc.AddFamily("Valve Family", BuiltInCategory.OST_PipeAccessory);
+            host.Doc.AddFamilySymbol(valves, "DN50");
+            host.Doc.AddFamilySymbol(valves, "DN80");
+            ObjectMappingViewModel source = new ObjectMappingViewModel();
+            source.PipeOMVM.CurrentObjectMapping.Add(new ObjectMapping(pipeType.Id, "Pipe", "Pipe", "", MappingType.ePipe, false));
+            source.PipeAccessoryOMVM.CurrentObjectMapping.Add(new ObjectMapping(valves.Id, "GateValve", "Gate Valve", "", MappingType.ePipeAccessory, false));
+            source.PipeAccessoryOMVM.CurrentObjectMapping.Add(new ObjectMapping(valves.Id, "BallValve", "Ball Valve", "", MappingType.ePipeAccessory, false));
+            Document target = host.UIApp.Application.CreateDocument("Target.rvt", "/models/Target.rvt", false);
+
+            // As the transfer worker: storages, copy, save, in one transaction of the target.
+            InTransaction(target, () =>
+            {
+                PnIDDataStorageUtils.SetupDataStoragesOnDocumentOpened(target);
+                PnIDDataStorageUtils.SetObjectMappingData(target, MappingType.ePipe, source.PipeOMVM.Transfer(host.Doc, target).getMappingData());
+                PnIDDataStorageUtils.SetObjectMappingData(target, MappingType.ePipeAccessory, source.PipeAccessoryOMVM.Transfer(host.Doc, target).getMappingData());
+            });
+
+            Family copiedFamily = new FilteredElementCollector(target).OfClass(typeof(Family)).Cast<Family>().Single();
+            Assert.Equal("Valve Family", copiedFamily.Name);
+            Assert.Equal(2, copiedFamily.GetFamilySymbolIds().Count);
+            Assert.Equal(new[] { copiedFamily.Id, copiedFamily.Id },
+                SettingsDialogViewModel.getObjectMappingData(target, MappingType.ePipeAccessory).Select(m => m.RevitFamilyID));
+            ObjectMapping pipe = Assert.Single(SettingsDialogViewModel.getObjectMappingData(target, MappingType.ePipe));
+            Assert.Equal("Standard", target.GetElement(pipe.RevitFamilyID).Name);
+            Assert.IsType<PipeType>(target.GetElement(pipe.RevitFamilyID));
+        }
+    }
+}
