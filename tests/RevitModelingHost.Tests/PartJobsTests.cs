@@ -1,0 +1,354 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Plumbing;
+using Autodesk.Revit.UI;
+using Newtonsoft.Json;
+using PnIDModeler;
+using PnIDModeler.ViewModels;
+using RevitModelingHost.RevitHelpers;
+using RevitModelingHost.ViewModels;
+using Xunit;
+using MappingType = RevitModelingHost.ViewModels.TabbedObjectMappingViewModel.MappingType;
+
+namespace RevitModelingHost.Tests
+{
+    /// <summary>
+    /// The browser's jobs on one part (place, map to picked elements, clear, ignore, show), called
+    /// on RevitHostApp as the browser calls them; the host runs the queued events when it idles.
+    /// </summary>
+    public class PartJobsTests
+    {
+        static readonly Guid TagParam = new Guid("6A1D1A7C-3D0B-4E55-9E0C-0C5B4F0B7A11");
+
+        // What the browser calls (the session's host app).
+        static RevitHostApp Browser { get { return (RevitHostApp)ClientApp.HostApp; } }
+
+        [Fact]
+        public void PlacingAPipePreparesItsMappedTypeSystemAndSizeAndMapsThePipeTheUserDraws()
+        {
+            TestHost host = new TestHost();
+            Document doc = host.Doc;
+            doc.AddPipeType("Standard");
+            PipeType copper = doc.AddPipeType("Copper");
+            doc.AddPipingSystemType("Hydronic Supply");
+            PipingSystemType water = doc.AddPipingSystemType("Domestic Cold Water");
+            Save(doc, () =>
+            {
+                MapClass(doc, MappingType.ePipe, copper, "Pipe");
+                PnIDDataStorageUtils.SetSystemMappingData(doc, new Dictionary<ElementId, string> { { water.Id, "Process Water" } });
+            });
+            PartInfoViewModel pipePart = host.Part("1002");
+
+            Browser.PlacePart(pipePart, 0);
+            host.UIApp.RaiseIdling();
+
+            Assert.Same(copper, host.UIApp.PlacementRequests.Single());
+            Assert.Equal(water.Id, UIPlumbingUtils.PreparedSystemTypeId);
+            Assert.Equal(2.0 / 12, UIPlumbingUtils.PreparedDiameter, 6);
+            Assert.Same(pipePart, PnIdPlacingEventHandler.s_eHandler.PartViewModel);
+
+            // The user draws the pipe. PipePropertyUpdater, which maps it in the program, reaches
+            // the WPF pane, so what it runs for the new pipe is run here.
+            Pipe drawn = null;
+            Save(doc, () =>
+            {
+                drawn = doc.AddPipe(copper, 2.0 / 12);
+                DocumentInstancemappingData data = new DocumentInstancemappingData(doc);
+                Assert.True(data.updateMappingDataFromAddIds(new[] { drawn.Id }));
+                data.saveData();
+            });
+            host.UIApp.RaiseIdling();
+
+            Assert.Equal(new[] { drawn.Id }, Stored(host, pipePart).ElementIds);
+            Assert.Null(PnIdPlacingEventHandler.s_eHandler.PartViewModel);
+        }
+
+        [Fact]
+        public void PlacingAValveInAWorksharedModelPostsItsMappedTypeAndTheDrawnValveIsMappedAndTagged()
+        {
+            TestHost host = new TestHost();
+            Document doc = host.Doc;
+            doc.IsWorkshared = true;
+            Family gate = doc.AddFamily("Gate Valve", BuiltInCategory.OST_PipeAccessory);
+            doc.AddFamilySymbol(gate, "1\" Gate");
+            FamilySymbol gate2 = doc.AddFamilySymbol(gate, "2\" Gate");
+            doc.AddFamilySymbol(doc.AddFamily("Ball Valve", BuiltInCategory.OST_PipeAccessory), "2\" Ball");
+            // GateValve itself is not mapped: its base class Valve is.
+            Save(doc, () => { MapClass(doc, MappingType.ePipeAccessory, gate, "Valve"); MapTag(doc); });
+            PartInfoViewModel valve = host.Part("1003");
+
+            Browser.PlacePart(valve);
+            host.UIApp.RaiseIdling();
+            Assert.Same(gate2, host.UIApp.PlacementRequests.Single());
+
+            FamilyInstance drawn = null;
+            Save(doc, () => drawn = doc.AddFamilyInstance(gate2));
+            host.UIApp.RaiseIdling();
+
+            Assert.Equal(new[] { drawn.Id }, Stored(host, valve).ElementIds);
+            Assert.Equal("V-101", drawn.get_Parameter(TagParam).AsString());
+            Assert.Null(PnIdPlacingEventHandler.s_eHandler.PartViewModel);
+        }
+
+        [Fact]
+        public void AnInstrumentIsPlacedAsTheFirstTeeFitting()
+        {
+            TestHost host = new TestHost();
+            Document doc = host.Doc;
+            Family gauge = doc.AddFamily("Gauge", BuiltInCategory.OST_PipeAccessory);
+            doc.AddFamilySymbol(gauge, "1/2\" Gauge");
+            doc.AddFamilySymbol(doc.AddFamily("Elbow", BuiltInCategory.OST_PipeFitting, (int)PartType.Elbow), "Elbow");
+            FamilySymbol tee = doc.AddFamilySymbol(doc.AddFamily("Tee", BuiltInCategory.OST_PipeFitting, (int)PartType.Tee), "Tee");
+            Save(doc, () => MapClass(doc, MappingType.ePipeAccessory, gauge, "Instrument"));
+
+            Browser.PlacePart(host.Part("1010"));
+            host.UIApp.RaiseIdling();
+
+            Assert.Same(tee, host.UIApp.PlacementRequests.Single());
+        }
+
+        [Fact]
+        public void WithoutAnObjectMappingTheUserIsWarnedAndTheHostsOwnPlacingCommandIsPosted()
+        {
+            TestHost host = new TestHost();
+            host.Doc.AddPipeType("Standard");
+
+            Browser.PlacePart(host.Part("1002"), 0);
+            host.UIApp.RaiseIdling();
+
+            Assert.Equal(Resources.ResourceMain.InstanceMappingWarningTitle, TaskDialog.ShownDialogs.Single().Title);
+            Assert.Same(RevitCommandId.LookupPostableCommandId(PostableCommand.Pipe), host.UIApp.PostedCommands.Single());
+            Assert.Empty(host.UIApp.PlacementRequests);
+        }
+
+        [Fact]
+        public void APlacedPartIsShownAndSelectedInsteadOfPlacedAgain()
+        {
+            TestHost host = new TestHost();
+            Element[] run = DrawLine101(host);
+            UIDocument uidoc = host.UIApp.ActiveUIDocument;
+
+            // A mapped equipment part, then a pipe part whose ends are connected.
+            Browser.PlacePart(host.Part("1001"));
+            host.UIApp.RaiseIdling();
+            Assert.Equal(new[] { run[0].Id }, uidoc.ShownElements.Last());
+            Assert.Equal(new[] { run[0].Id }, uidoc.Selection.GetElementIds());
+
+            Browser.PlacePart(host.Part("1002"), 0);
+            host.UIApp.RaiseIdling();
+            ElementId[] path = { run[1].Id, run[2].Id, run[3].Id };
+            Assert.Equal(path, uidoc.ShownElements.Last());
+            Assert.Equal(path, uidoc.Selection.GetElementIds());
+
+            Assert.Empty(host.UIApp.PlacementRequests);
+            Assert.Empty(host.UIApp.PostedCommands);
+        }
+
+        [Fact]
+        public void MappingByPickMapsTheAllowedPickAndWritesTheTagIntoIt()
+        {
+            TestHost host = new TestHost();
+            Document doc = host.Doc;
+            Pipe pipe = doc.AddPipe(doc.AddPipeType("Standard"), 2.0 / 12);
+            FamilyInstance gate = AddInstance(doc, "Gate Valve", BuiltInCategory.OST_PipeAccessory);
+            Save(doc, () => MapTag(doc));
+            PartInfoViewModel valve = host.Part("1003");
+
+            // The pipe does not pass the valve row's filter; the user's click on it is not taken.
+            host.UIApp.ActiveUIDocument.Selection.QueuePick(pipe.Id);
+            host.UIApp.ActiveUIDocument.Selection.QueuePick(gate.Id);
+            Browser.MapPart(valve);
+            host.UIApp.RaiseIdling();
+
+            Assert.Equal(new[] { gate.Id }, Stored(host, valve).ElementIds);
+            Assert.Equal("V-101", gate.get_Parameter(TagParam).AsString());
+        }
+
+        [Fact]
+        public void MappingByPickAsksBeforeReplacingAMappingAndBeforeTakingAnElementFromAnotherPart()
+        {
+            TestHost host = new TestHost();
+            Document doc = host.Doc;
+            FamilyInstance first = AddInstance(doc, "Gate Valve", BuiltInCategory.OST_PipeAccessory);
+            FamilyInstance other = AddInstance(doc, "Ball Valve", BuiltInCategory.OST_PipeAccessory);
+            Save(doc, () => MapTag(doc));
+            PartInfoViewModel valve = host.Part("1003"), otherValve = host.Part("1009");
+            Map(host, valve, first);
+            Map(host, otherValve, other);
+            first.SetParameterValue(TagParam, "V-101");
+
+            TaskDialog.QueueAnswer(TaskDialogResult.CommandLink1);
+            TaskDialog.QueueAnswer(TaskDialogResult.CommandLink1);
+            host.UIApp.ActiveUIDocument.Selection.QueuePick(other.Id);
+            Browser.MapPart(valve);
+            host.UIApp.RaiseIdling();
+
+            Assert.Equal(2, TaskDialog.ShownDialogs.Count);
+            Assert.Equal(new[] { other.Id }, Stored(host, valve).ElementIds);
+            Assert.Null(Stored(host, otherValve));
+            Assert.Equal("", first.get_Parameter(TagParam).AsString());
+            Assert.Equal("V-101", other.get_Parameter(TagParam).AsString());
+        }
+
+        [Fact]
+        public void ClearingAMappedPartRemovesItsStoredRowAndTagAndAnUnmappedPartOnlyHasItsStatusReset()
+        {
+            TestHost host = new TestHost();
+            Document doc = host.Doc;
+            FamilyInstance gate = AddInstance(doc, "Gate Valve", BuiltInCategory.OST_PipeAccessory);
+            Save(doc, () => MapTag(doc));
+            PartInfoViewModel valve = host.Part("1003"), unmapped = host.Part("1009");
+            Map(host, valve, gate);
+            gate.SetParameterValue(TagParam, "V-101");
+
+            // The worker finds the row through GetRow(part id), completed by compositPartListKey.
+            Browser.ClearMap(valve);
+            Browser.ClearMap(unmapped);
+            host.UIApp.RaiseIdling();
+
+            Assert.Null(Stored(host, valve));
+            Assert.Equal("", gate.get_Parameter(TagParam).AsString());
+            Assert.Equal(1, unmapped.StatusClearCount);
+        }
+
+        [Fact]
+        public void AnIgnoredPartLosesItsMappingAndIsNotPlacedUntilItIsUnignored()
+        {
+            TestHost host = new TestHost();
+            Document doc = host.Doc;
+            FamilyInstance gate = AddInstance(doc, "Gate Valve", BuiltInCategory.OST_PipeAccessory);
+            Save(doc, () => MapTag(doc));
+            PartInfoViewModel valve = host.Part("1003");
+            Map(host, valve, gate);
+            gate.SetParameterValue(TagParam, "V-101");
+
+            Browser.IgnorePart(valve, true);
+            host.UIApp.RaiseIdling();
+            Assert.True(Stored(host, valve).IsIgnored);
+            Assert.Empty(Stored(host, valve).ElementIds);
+            Assert.Equal("", gate.get_Parameter(TagParam).AsString());
+
+            Browser.PlacePart(valve);
+            host.UIApp.RaiseIdling();
+            Assert.Empty(TaskDialog.ShownDialogs);
+            Assert.Empty(host.UIApp.PostedCommands);
+
+            Browser.IgnorePart(valve, false);
+            host.UIApp.RaiseIdling();
+            Assert.False(new PnIdMappingHelper(doc, new DocumentInstancemappingData(doc)).isIgnored(valve));
+        }
+
+        [Fact]
+        public void ShowingSelectsTheAdditionalPartsOfAPipeAndTheEndsAroundIt()
+        {
+            TestHost host = new TestHost();
+            Element[] run = DrawLine101(host);
+            UIDocument uidoc = host.UIApp.ActiveUIDocument;
+
+            // The strainer on the pipe run is no part of the P&ID line.
+            Browser.ShowAdditionalPartsOfPipePart(host.Part("1002"), 0);
+            host.UIApp.RaiseIdling();
+            Assert.Equal(new[] { run[2].Id }, uidoc.ShownElements.Last());
+            Assert.Equal(new[] { run[2].Id }, uidoc.Selection.GetElementIds());
+            Assert.False(ShowAdditionalPartsEventHandler.s_showAdditional);
+
+            Browser.ShowEndsOfDisconnectedPart(host.Part("1002"), 0);
+            host.UIApp.RaiseIdling();
+            ElementId[] ends = { run[4].Id, run[0].Id };
+            Assert.Equal(ends, uidoc.ShownElements.Last());
+            Assert.Equal(ends, uidoc.Selection.GetElementIds());
+        }
+
+        [Fact]
+        public void PlacingWithNoActiveDocumentDoesNothing()
+        {
+            TestHost host = new TestHost();
+            host.UIApp.SetActiveDocument(null);
+
+            Browser.PlacePart(host.Part("1003"));
+            host.UIApp.SetActiveDocument(host.Doc);
+            host.UIApp.RaiseIdling();
+
+            Assert.Null(PnIdPlacingEventHandler.s_eHandler);
+            Assert.Empty(TaskDialog.ShownDialogs);
+            Assert.Empty(host.UIApp.PostedCommands);
+        }
+
+        // ---- set-up: what the user did before, in the settings dialog and the model ----
+
+        static void Save(Document doc, Action change)
+        {
+            using (Transaction t = new Transaction(doc, "Test"))
+            {
+                t.Start();
+                change();
+                t.Commit();
+            }
+        }
+
+        static void MapClass(Document doc, MappingType type, Element revit, string pnidClass)
+        {
+            string json = JsonConvert.SerializeObject(new[] { new ObjectMappingPnIdInfo(pnidClass, pnidClass) });
+            PnIDDataStorageUtils.SetObjectMappingData(doc, type, new Dictionary<ElementId, string> { { revit.Id, json } });
+        }
+
+        // The Tag property mapped to a shared text parameter of pipe accessories.
+        static void MapTag(Document doc)
+        {
+            doc.AddSharedParameter(TagParam, "P&ID Tag", ParameterType.Text, true, BuiltInCategory.OST_PipeAccessory);
+            string json = JsonConvert.SerializeObject(new[] { new PropertyMappingForJson(TagParam, "Tag") });
+            PnIDDataStorageUtils.SetPropertyMappingData(doc, new Dictionary<int, string> { { (int)MappingType.ePipeAccessory, json } });
+        }
+
+        static FamilyInstance AddInstance(Document doc, string family, BuiltInCategory category)
+        {
+            return doc.AddFamilyInstance(doc.AddFamilySymbol(doc.AddFamily(family, category), family));
+        }
+
+        static void Map(TestHost host, PartInfoViewModel part, params Element[] elements)
+        {
+            Save(host.Doc, () =>
+            {
+                DocumentInstancemappingData data = new DocumentInstancemappingData(host.Doc);
+                foreach (Element e in elements)
+                    data.getOrCreateSelectedMappingRow(part).addElementId(e.Id);
+                data.saveData();
+            });
+        }
+
+        // The part's row as stored in the document.
+        static PnIdRevitMappingRow Stored(TestHost host, PartInfoViewModel part)
+        {
+            DocumentInstancemappingData.inValidateCache(host.Doc);
+            return new DocumentInstancemappingData(host.Doc).getMappingRowByPartInfo(part);
+        }
+
+        // Line 101 in the model, each joined to the next: pump P-101, pipe, strainer, pipe, valve
+        // V-101; the pump, the two pipes (pipe part 1002) and the valve are mapped.
+        static Element[] DrawLine101(TestHost host)
+        {
+            Document doc = host.Doc;
+            PipeType type = doc.AddPipeType("Standard");
+            Element[] run =
+            {
+                AddInstance(doc, "Pump", BuiltInCategory.OST_MechanicalEquipment), doc.AddPipe(type, 2.0 / 12),
+                AddInstance(doc, "Strainer", BuiltInCategory.OST_PipeAccessory), doc.AddPipe(type, 2.0 / 12),
+                AddInstance(doc, "Gate Valve", BuiltInCategory.OST_PipeAccessory),
+            };
+            for (int i = 0; i + 1 < run.Length; i++)
+                Connectors(run[i])[1].ConnectTo(Connectors(run[i + 1])[0]);
+            Map(host, host.Part("1001"), run[0]);
+            Map(host, host.Part("1002"), run[1], run[3]);
+            Map(host, host.Part("1003"), run[4]);
+            return run;
+        }
+
+        static List<Connector> Connectors(Element e)
+        {
+            ConnectorManager cm = e is FamilyInstance ? ((FamilyInstance)e).MEPModel.ConnectorManager : ((MEPCurve)e).ConnectorManager;
+            return cm.Connectors.Cast<Connector>().ToList();
+        }
+    }
+}
