@@ -62,8 +62,8 @@ namespace RevitModelingHost.RevitHelpers
     }
 
     /// <summary>
-    /// Stores the document's instance mapping data in a Revit API context; called from the
-    /// fetcher's background thread, so it only queues the work.
+    /// Queues storing the document's instance mapping data, which runs in a Revit API context;
+    /// called from the fetcher's background thread.
     /// </summary>
     class UpdateInstanceMappingCommand : BrowserCommand
     {

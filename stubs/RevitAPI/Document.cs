@@ -337,7 +337,6 @@ namespace Autodesk.Revit.DB
 
         internal string Name { get; private set; }
 
-        public TransactionStatus GetStatus() { return m_status; }
 
         public TransactionStatus Start()
         {
@@ -377,7 +376,7 @@ namespace Autodesk.Revit.DB
             return m_status;
         }
 
-        public TransactionStatus RollBack()
+        internal TransactionStatus RollBack()
         {
             if (m_status != TransactionStatus.Started)
                 throw new InvalidOperationException("The transaction has not been started.");
@@ -488,7 +487,7 @@ namespace Autodesk.Revit.DB
             s_entries.Add(new Entry { Updater = updater });
         }
 
-        public static bool IsUpdaterRegistered(UpdaterId id) { return s_entries.Any(e => e.Updater.GetUpdaterId().Equals(id)); }
+        internal static bool IsUpdaterRegistered(UpdaterId id) { return s_entries.Any(e => e.Updater.GetUpdaterId().Equals(id)); }
 
         public static void UnregisterUpdater(UpdaterId id)
         {

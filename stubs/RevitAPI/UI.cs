@@ -375,7 +375,7 @@ namespace Autodesk.Revit.UI
 
         private ExternalEvent(IExternalEventHandler handler) { m_handler = handler; }
 
-        public static ExternalEvent Create(IExternalEventHandler handler)
+        internal static ExternalEvent Create(IExternalEventHandler handler)
         {
             if (handler == null) throw new ArgumentNullException("handler");
             return new ExternalEvent(handler);

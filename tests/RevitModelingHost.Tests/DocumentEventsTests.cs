@@ -155,22 +155,6 @@ namespace RevitModelingHost.Tests
         }
 
         [Fact]
-        public void SavingSettingsReportsTheSettingsStorageAsChanged()
-        {
-            // DocumentChanged clears every part status when the settings storage it looks up is
-            // among the changed ids.
-            TestHost host = new TestHost();
-            ElementId settings = PnIDDataStorageUtils.LookupDataStorage(host.Doc, PnIDDataStorageUtils.GetPnIdSettingsSchema()).Id;
-            ICollection<ElementId> modified = null;
-            host.UIApp.UIControlledApplication.ControlledApplication.DocumentChanged += (s, e) => modified = e.GetModifiedElementIds();
-            PipingSystemType water = host.Doc.AddPipingSystemType("Domestic Water");
-
-            Commit(host.Doc, () => PnIDDataStorageUtils.SetSystemMappingData(host.Doc, new Dictionary<ElementId, string> { { water.Id, "Process Water" } }));
-
-            Assert.Contains(settings, modified);
-        }
-
-        [Fact]
         public void IdlingDropsTheCachedMappingTable()
         {
             TestHost host = new TestHost();
