@@ -37,22 +37,12 @@ namespace RevitModelingHost.Tests
             public void Dispose() { SetSynchronizationContext(m_previous); }
         }
 
-        static void Commit(Document doc, Action change)
-        {
-            using (Transaction t = new Transaction(doc, "Change"))
-            {
-                t.Start();
-                change();
-                t.Commit();
-            }
-        }
-
         // A pipe accessory family mapped to the gate valve class, as the settings dialog stores it.
         static Family MapGateValveFamily(Document doc, out string storedClass)
         {
             Family family = doc.AddFamily("Gate Valve", BuiltInCategory.OST_PipeAccessory);
             string json = storedClass = JsonConvert.SerializeObject(new[] { new ObjectMappingPnIdInfo("GateValve", "Gate Valve") });
-            Commit(doc, () => PnIDDataStorageUtils.SetObjectMappingData(doc, MappingType.ePipeAccessory, new Dictionary<ElementId, string> { { family.Id, json } }));
+            TestHost.Commit(doc, () => PnIDDataStorageUtils.SetObjectMappingData(doc, MappingType.ePipeAccessory, new Dictionary<ElementId, string> { { family.Id, json } }));
             return family;
         }
 
@@ -136,7 +126,7 @@ namespace RevitModelingHost.Tests
             PipeType pipeType = host.Doc.AddPipeType("Standard");
             Pipe mapped = host.Doc.AddPipe(pipeType, 2.0 / 12);
             Pipe unmapped = host.Doc.AddPipe(pipeType, 1.0 / 12);
-            Commit(host.Doc, () =>
+            TestHost.Commit(host.Doc, () =>
             {
                 DocumentInstancemappingData data = new DocumentInstancemappingData(host.Doc);
                 data.getOrCreateSelectedMappingRow(host.Part("1002")).ElementIds.Add(mapped.Id);
@@ -217,13 +207,13 @@ namespace RevitModelingHost.Tests
             host.Doc.AddSharedParameter(tagParameter, "Valve Tag", ParameterType.Text, true, BuiltInCategory.OST_PipeAccessory);
             FamilySymbol symbol = host.Doc.AddFamilySymbol(host.Doc.AddFamily("Gate Valve", BuiltInCategory.OST_PipeAccessory), "50 mm");
             string tagMapping = JsonConvert.SerializeObject(new[] { new PropertyMappingForJson(tagParameter, Resources.ResourceMain.Tag) });
-            Commit(host.Doc, () => PnIDDataStorageUtils.SetPropertyMappingData(host.Doc,
+            TestHost.Commit(host.Doc, () => PnIDDataStorageUtils.SetPropertyMappingData(host.Doc,
                 new Dictionary<int, string> { { (int)MappingType.ePipeAccessory, tagMapping } }));
             PnIdPlacingEventHandler.raiseNewEvent(valve, true, 0);
             host.UIApp.RaiseIdling();
 
             FamilyInstance placed = null;
-            Commit(host.Doc, () => placed = host.Doc.AddFamilyInstance(symbol));
+            TestHost.Commit(host.Doc, () => placed = host.Doc.AddFamilyInstance(symbol));
             host.UIApp.RaiseIdling();
 
             Assert.Empty(host.UIApp.Application.ReportedExceptions);

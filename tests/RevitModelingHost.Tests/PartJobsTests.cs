@@ -34,7 +34,7 @@ namespace RevitModelingHost.Tests
             PipeType copper = doc.AddPipeType("Copper");
             doc.AddPipingSystemType("Hydronic Supply");
             PipingSystemType water = doc.AddPipingSystemType("Domestic Cold Water");
-            Save(doc, () =>
+            TestHost.Commit(doc, () =>
             {
                 MapClass(doc, MappingType.ePipe, copper, "Pipe");
                 PnIDDataStorageUtils.SetSystemMappingData(doc, new Dictionary<ElementId, string> { { water.Id, "Process Water" } });
@@ -52,7 +52,7 @@ namespace RevitModelingHost.Tests
             // The user draws the pipe. PipePropertyUpdater, which maps it in the program, reaches
             // the WPF pane, so what it runs for the new pipe is run here.
             Pipe drawn = null;
-            Save(doc, () =>
+            TestHost.Commit(doc, () =>
             {
                 drawn = doc.AddPipe(copper, 2.0 / 12);
                 DocumentInstancemappingData data = new DocumentInstancemappingData(doc);
@@ -76,7 +76,7 @@ namespace RevitModelingHost.Tests
             FamilySymbol gate2 = doc.AddFamilySymbol(gate, "2\" Gate");
             doc.AddFamilySymbol(doc.AddFamily("Ball Valve", BuiltInCategory.OST_PipeAccessory), "2\" Ball");
             // GateValve itself is not mapped: its base class Valve is.
-            Save(doc, () => { MapClass(doc, MappingType.ePipeAccessory, gate, "Valve"); MapTag(doc); });
+            TestHost.Commit(doc, () => { MapClass(doc, MappingType.ePipeAccessory, gate, "Valve"); MapTag(doc); });
             PartInfoViewModel valve = host.Part("1003");
 
             Browser.PlacePart(valve);
@@ -84,7 +84,7 @@ namespace RevitModelingHost.Tests
             Assert.Same(gate2, host.UIApp.PlacementRequests.Single());
 
             FamilyInstance drawn = null;
-            Save(doc, () => drawn = doc.AddFamilyInstance(gate2));
+            TestHost.Commit(doc, () => drawn = doc.AddFamilyInstance(gate2));
             host.UIApp.RaiseIdling();
 
             Assert.Equal(new[] { drawn.Id }, Stored(host, valve).ElementIds);
@@ -101,7 +101,7 @@ namespace RevitModelingHost.Tests
             doc.AddFamilySymbol(gauge, "1/2\" Gauge");
             doc.AddFamilySymbol(doc.AddFamily("Elbow", BuiltInCategory.OST_PipeFitting, (int)PartType.Elbow), "Elbow");
             FamilySymbol tee = doc.AddFamilySymbol(doc.AddFamily("Tee", BuiltInCategory.OST_PipeFitting, (int)PartType.Tee), "Tee");
-            Save(doc, () => MapClass(doc, MappingType.ePipeAccessory, gauge, "Instrument"));
+            TestHost.Commit(doc, () => MapClass(doc, MappingType.ePipeAccessory, gauge, "Instrument"));
 
             Browser.PlacePart(host.Part("1010"));
             host.UIApp.RaiseIdling();
@@ -153,7 +153,7 @@ namespace RevitModelingHost.Tests
             Document doc = host.Doc;
             Pipe pipe = doc.AddPipe(doc.AddPipeType("Standard"), 2.0 / 12);
             FamilyInstance gate = AddInstance(doc, "Gate Valve", BuiltInCategory.OST_PipeAccessory);
-            Save(doc, () => MapTag(doc));
+            TestHost.Commit(doc, () => MapTag(doc));
             PartInfoViewModel valve = host.Part("1003");
 
             // The pipe does not pass the valve row's filter; the user's click on it is not taken.
@@ -173,10 +173,10 @@ namespace RevitModelingHost.Tests
             Document doc = host.Doc;
             FamilyInstance first = AddInstance(doc, "Gate Valve", BuiltInCategory.OST_PipeAccessory);
             FamilyInstance other = AddInstance(doc, "Ball Valve", BuiltInCategory.OST_PipeAccessory);
-            Save(doc, () => MapTag(doc));
+            TestHost.Commit(doc, () => MapTag(doc));
             PartInfoViewModel valve = host.Part("1003"), otherValve = host.Part("1009");
-            Map(host, valve, first);
-            Map(host, otherValve, other);
+            host.Map(valve, first);
+            host.Map(otherValve, other);
             first.SetParameterValue(TagParam, "V-101");
 
             TaskDialog.QueueAnswer(TaskDialogResult.CommandLink1);
@@ -198,9 +198,9 @@ namespace RevitModelingHost.Tests
             TestHost host = new TestHost();
             Document doc = host.Doc;
             FamilyInstance gate = AddInstance(doc, "Gate Valve", BuiltInCategory.OST_PipeAccessory);
-            Save(doc, () => MapTag(doc));
+            TestHost.Commit(doc, () => MapTag(doc));
             PartInfoViewModel valve = host.Part("1003"), unmapped = host.Part("1009");
-            Map(host, valve, gate);
+            host.Map(valve, gate);
             gate.SetParameterValue(TagParam, "V-101");
 
             // The worker finds the row through GetRow(part id), completed by compositPartListKey.
@@ -219,9 +219,9 @@ namespace RevitModelingHost.Tests
             TestHost host = new TestHost();
             Document doc = host.Doc;
             FamilyInstance gate = AddInstance(doc, "Gate Valve", BuiltInCategory.OST_PipeAccessory);
-            Save(doc, () => MapTag(doc));
+            TestHost.Commit(doc, () => MapTag(doc));
             PartInfoViewModel valve = host.Part("1003");
-            Map(host, valve, gate);
+            host.Map(valve, gate);
             gate.SetParameterValue(TagParam, "V-101");
 
             Browser.IgnorePart(valve, true);
@@ -278,20 +278,9 @@ namespace RevitModelingHost.Tests
 
         // ---- set-up: what the user did before, in the settings dialog and the model ----
 
-        static void Save(Document doc, Action change)
-        {
-            using (Transaction t = new Transaction(doc, "Test"))
-            {
-                t.Start();
-                change();
-                t.Commit();
-            }
-        }
-
         static void MapClass(Document doc, MappingType type, Element revit, string pnidClass)
         {
-            string json = JsonConvert.SerializeObject(new[] { new ObjectMappingPnIdInfo(pnidClass, pnidClass) });
-            PnIDDataStorageUtils.SetObjectMappingData(doc, type, new Dictionary<ElementId, string> { { revit.Id, json } });
+            PnIDDataStorageUtils.SetObjectMappingData(doc, type, new Dictionary<ElementId, string> { { revit.Id, TestHost.ClassJson(pnidClass) } });
         }
 
         // The Tag property mapped to a shared text parameter of pipe accessories.
@@ -305,17 +294,6 @@ namespace RevitModelingHost.Tests
         static FamilyInstance AddInstance(Document doc, string family, BuiltInCategory category)
         {
             return doc.AddFamilyInstance(doc.AddFamilySymbol(doc.AddFamily(family, category), family));
-        }
-
-        static void Map(TestHost host, PartInfoViewModel part, params Element[] elements)
-        {
-            Save(host.Doc, () =>
-            {
-                DocumentInstancemappingData data = new DocumentInstancemappingData(host.Doc);
-                foreach (Element e in elements)
-                    data.getOrCreateSelectedMappingRow(part).addElementId(e.Id);
-                data.saveData();
-            });
         }
 
         // The part's row as stored in the document.
@@ -338,17 +316,12 @@ namespace RevitModelingHost.Tests
                 AddInstance(doc, "Gate Valve", BuiltInCategory.OST_PipeAccessory),
             };
             for (int i = 0; i + 1 < run.Length; i++)
-                Connectors(run[i])[1].ConnectTo(Connectors(run[i + 1])[0]);
-            Map(host, host.Part("1001"), run[0]);
-            Map(host, host.Part("1002"), run[1], run[3]);
-            Map(host, host.Part("1003"), run[4]);
+                TestHost.Connectors(run[i])[1].ConnectTo(TestHost.Connectors(run[i + 1])[0]);
+            host.Map(host.Part("1001"), run[0]);
+            host.Map(host.Part("1002"), run[1], run[3]);
+            host.Map(host.Part("1003"), run[4]);
             return run;
         }
 
-        static List<Connector> Connectors(Element e)
-        {
-            ConnectorManager cm = e is FamilyInstance ? ((FamilyInstance)e).MEPModel.ConnectorManager : ((MEPCurve)e).ConnectorManager;
-            return cm.Connectors.Cast<Connector>().ToList();
-        }
     }
 }

@@ -42,68 +42,34 @@ namespace RevitModelingHost.Tests
             doc.AddSharedParameter(TagParam, "PnID Tag", ParameterType.Text, true, BuiltInCategory.OST_PipeAccessory);
             valve.SetParameterValue(TagParam, "V-101");
             // The settings the dialog stores: classes to family and pipe type, Tag to a parameter.
-            InTransaction(() =>
+            TestHost.Commit(host.Doc, () =>
             {
-                PnIDDataStorageUtils.SetObjectMappingData(doc, MappingType.ePipeAccessory, new Dictionary<ElementId, string> { { gate.Id, ClassJson("GateValve") } });
-                PnIDDataStorageUtils.SetObjectMappingData(doc, MappingType.ePipe, new Dictionary<ElementId, string> { { steel.Id, ClassJson("Pipe") } });
+                PnIDDataStorageUtils.SetObjectMappingData(doc, MappingType.ePipeAccessory, new Dictionary<ElementId, string> { { gate.Id, TestHost.ClassJson("GateValve") } });
+                PnIDDataStorageUtils.SetObjectMappingData(doc, MappingType.ePipe, new Dictionary<ElementId, string> { { steel.Id, TestHost.ClassJson("Pipe") } });
                 PnIDDataStorageUtils.SetPropertyMappingData(doc, new Dictionary<int, string> {
                     { (int)MappingType.ePipeAccessory, JsonConvert.SerializeObject(new[] { new PropertyMappingForJson(TagParam, "Tag") }) } });
             });
-        }
-
-        static string ClassJson(string pnidClass)
-        {
-            return JsonConvert.SerializeObject(new[] { new ObjectMappingPnIdInfo(pnidClass, pnidClass) });
-        }
-
-        void InTransaction(Action action)
-        {
-            using (Transaction t = new Transaction(host.Doc, "Test"))
-            {
-                t.Start();
-                action();
-                t.Commit();
-            }
-        }
-
-        // Maps the part to the elements as the mapping commands store it.
-        void Map(PartInfoViewModel part, params Element[] elements)
-        {
-            InTransaction(() =>
-            {
-                DocumentInstancemappingData data = new DocumentInstancemappingData(host.Doc);
-                PnIdRevitMappingRow row = data.getOrCreateSelectedMappingRow(part);
-                foreach (Element e in elements)
-                    row.ElementIds.Add(e.Id);
-                data.saveData();
-            });
-        }
-
-        static Connector End(Element e, int index)
-        {
-            ConnectorManager cm = e is MEPCurve ? ((MEPCurve)e).ConnectorManager : ((FamilyInstance)e).MEPModel.ConnectorManager;
-            return cm.Connectors.Cast<Connector>().ElementAt(index);
         }
 
         // Joins the elements end to end in the given order.
         static void Chain(params Element[] elements)
         {
             for (int i = 0; i + 1 < elements.Length; i++)
-                End(elements[i], 1).ConnectTo(End(elements[i + 1], 0));
+                TestHost.Connectors(elements[i])[1].ConnectTo(TestHost.Connectors(elements[i + 1])[0]);
         }
 
         [Fact]
         public void UnmappedPipePartCountsAsPlacedWhenPipesJoinItsNeighbours()
         {
             Pipe pipe = host.Doc.AddPipe(steel, 2.0 / 12);
-            Map(host.Part("1001"), pump);
-            Map(valvePart, valve);
+            host.Map(host.Part("1001"), pump);
+            host.Map(valvePart, valve);
             Assert.Equal(PartStatus.eNotPlaced, app.GetPartStatus(pipePart));
 
             Chain(pump, pipe, valve);
             Assert.Equal(PartStatus.ePlacedAndMapped, app.GetPartStatus(pipePart));
 
-            End(pipe, 1).DisconnectFrom(End(valve, 0));
+            TestHost.Connectors(pipe)[1].DisconnectFrom(TestHost.Connectors(valve)[0]);
             Assert.Equal(PartStatus.eNotPlaced, app.GetPartStatus(pipePart));
         }
 
@@ -112,7 +78,7 @@ namespace RevitModelingHost.Tests
         {
             Assert.Equal(PartStatus.eNotPlaced, app.GetPartStatus(valvePart));
 
-            Map(valvePart, valve);
+            host.Map(valvePart, valve);
             Assert.Equal(PartStatus.ePlacedAndMapped, app.GetPartStatus(valvePart));
 
             valveType.Name = "3\"";
@@ -128,11 +94,11 @@ namespace RevitModelingHost.Tests
         {
             Pipe pipe = host.Doc.AddPipe(steel, 2.0 / 12);
             Chain(pump, pipe);
-            Map(host.Part("1001"), pump);
-            Map(valvePart, valve);
+            host.Map(host.Part("1001"), pump);
+            host.Map(valvePart, valve);
             Assert.True(app.IsPartConnected(pipePart));
 
-            Map(pipePart, pipe);
+            host.Map(pipePart, pipe);
             Assert.False(app.IsPartConnected(pipePart));
 
             Chain(pipe, valve);
@@ -144,7 +110,7 @@ namespace RevitModelingHost.Tests
         {
             FamilyInstance other = host.Doc.AddFamilyInstance(valveType);
             valve.SetParameterValue(TagParam, "V-999");
-            Map(valvePart, valve, other);
+            host.Map(valvePart, valve, other);
 
             List<PnIdRevitPropertyMapping> rows = app.GetPartMatchStatus(valvePart);
 
@@ -157,7 +123,7 @@ namespace RevitModelingHost.Tests
         public void PipePartMatchComparesSizeInDocumentUnitsAndPipeType()
         {
             Pipe pipe = host.Doc.AddPipe(steel, 1.0 / 12);
-            Map(pipePart, pipe);
+            host.Map(pipePart, pipe);
 
             List<PnIdRevitPropertyMapping> rows = app.GetPartMatchStatus(pipePart);
 
@@ -174,8 +140,8 @@ namespace RevitModelingHost.Tests
             Pipe first = host.Doc.AddPipe(steel, 2.0 / 12);
             Pipe second = host.Doc.AddPipe(steel, 2.0 / 12);
             Chain(pump, first, strainer, second, valve);
-            Map(host.Part("1001"), pump);
-            Map(valvePart, valve);
+            host.Map(host.Part("1001"), pump);
+            host.Map(valvePart, valve);
 
             List<string> names;
             Assert.True(app.DoesPipePartContainAdditionalParts(pipePart, 0, out names));
@@ -185,7 +151,7 @@ namespace RevitModelingHost.Tests
         [Fact]
         public void QueriesWithoutAnActiveDocumentAnswerEmpty()
         {
-            Map(pipePart, host.Doc.AddPipe(steel, 2.0 / 12));
+            host.Map(pipePart, host.Doc.AddPipe(steel, 2.0 / 12));
             host.UIApp.SetActiveDocument(null);
 
             Assert.Equal(PartStatus.eNotPlaced, app.GetPartStatus(pipePart));

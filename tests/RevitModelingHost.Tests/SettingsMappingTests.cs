@@ -19,16 +19,6 @@ namespace RevitModelingHost.Tests
     {
         static readonly MappingType[] s_types = { MappingType.ePipe, MappingType.ePipeAccessory, MappingType.eMechanical };
 
-        static void InTransaction(Document doc, Action work)
-        {
-            using (Transaction t = new Transaction(doc, "Save Settings"))
-            {
-                t.Start();
-                work();
-                t.Commit();
-            }
-        }
-
         [Fact]
         public void PipingSystemMappingRoundTripsThroughTheSettingsStorage()
         {
@@ -44,7 +34,7 @@ namespace RevitModelingHost.Tests
             Assert.Equal(new[] { "Domestic Water", "Hydronic Supply" }, vm.CurrentSystemMapping[0].RevitSystemTypes.Values);
 
             vm.CurrentSystemMapping[0].RevitSystemTypeID = water.Id;
-            InTransaction(host.Doc, () => PnIDDataStorageUtils.SetSystemMappingData(host.Doc, vm.getSystemMappingData()));
+            TestHost.Commit(host.Doc, () => PnIDDataStorageUtils.SetSystemMappingData(host.Doc, vm.getSystemMappingData()));
 
             // The placement reads the rows back; the unmapped service is not stored.
             SystemMapping stored = Assert.Single(SettingsDialogViewModel.getSystemMappingData(host.Doc));
@@ -76,7 +66,7 @@ namespace RevitModelingHost.Tests
             vm.PipeAccessoryOMVM.CurrentObjectMapping.Add(new ObjectMapping(valves.Id, "BallValve", "Ball Valve", "", MappingType.ePipeAccessory, false));
             vm.PipeAccessoryOMVM.CurrentObjectMapping.Add(new ObjectMapping(valves.Id, "GateValve", "Gate Valve", "", MappingType.ePipeAccessory, false));
             vm.EquipmentOMVM.CurrentObjectMapping.Add(new ObjectMapping(pumps.Id, "CentrifugalPump", "", "", MappingType.eMechanical, false));
-            InTransaction(host.Doc, () =>
+            TestHost.Commit(host.Doc, () =>
             {
                 foreach (MappingType type in s_types)
                     PnIDDataStorageUtils.SetObjectMappingData(host.Doc, type, vm.getObjectMappingData(type));
@@ -122,7 +112,7 @@ namespace RevitModelingHost.Tests
                 { (int)MappingType.eMechanical, JsonConvert.SerializeObject(new[] { new PropertyMappingForJson(equipmentTag.GuidValue, "Tag"), new PropertyMappingForJson(service.GuidValue, "Service") }) },
                 { (int)MappingType.ePipeAccessory, JsonConvert.SerializeObject(new[] { new PropertyMappingForJson(valveTag.GuidValue, "Tag") }) },
             };
-            InTransaction(host.Doc, () => PnIDDataStorageUtils.SetPropertyMappingData(host.Doc, stored));
+            TestHost.Commit(host.Doc, () => PnIDDataStorageUtils.SetPropertyMappingData(host.Doc, stored));
 
             List<PropertyMapping> rows = SettingsDialogViewModel.getPropertyMappingData(host.Doc).ToList();
             Assert.Equal(new[] { "eMechanical Tag Equipment Tag", "eMechanical Service Service", "ePipeAccessory Tag Valve Tag" },
@@ -159,7 +149,7 @@ namespace RevitModelingHost.Tests
             Document target = host.UIApp.Application.CreateDocument("Target.rvt", "/models/Target.rvt", false);
 
             // As the transfer worker: storages, copy, save, in one transaction of the target.
-            InTransaction(target, () =>
+            TestHost.Commit(target, () =>
             {
                 PnIDDataStorageUtils.SetupDataStoragesOnDocumentOpened(target);
                 PnIDDataStorageUtils.SetObjectMappingData(target, MappingType.ePipe, source.PipeOMVM.Transfer(host.Doc, target).getMappingData());

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Autodesk.ProcessPower.ProjectManagerUI;
 using Autodesk.Revit.DB;
+using Newtonsoft.Json;
 using Autodesk.Revit.UI;
 using PnIDModeler;
 using PnIDModeler.Models;
@@ -11,6 +12,7 @@ using PnIDModeler.ViewModels;
 using PnIDModeler.Web;
 using RevitModelingHost;
 using RevitModelingHost.RevitHelpers;
+using RevitModelingHost.ViewModels;
 using Xunit;
 
 // The add-in and the stand-ins keep process-wide state, as in the host: tests run one at a time.
@@ -89,6 +91,48 @@ namespace RevitModelingHost.Tests
                 }
             }
             PnIDDataStorageUtils.SetupDataStorages4InstanceMapping(Doc, lines, lineEnds);
+        }
+
+        /// <summary>
+        /// Runs a change to the document in a committed transaction.
+        /// </summary>
+        public static void Commit(Document doc, Action change)
+        {
+            using (Transaction t = new Transaction(doc, "Test"))
+            {
+                t.Start();
+                change();
+                t.Commit();
+            }
+        }
+
+        /// <summary>
+        /// An object mapping's stored value for one class, as the settings dialog saves it.
+        /// </summary>
+        public static string ClassJson(string pnidClass)
+        {
+            return JsonConvert.SerializeObject(new[] { new ObjectMappingPnIdInfo(pnidClass, pnidClass) });
+        }
+
+        /// <summary>
+        /// Maps the part to the elements and stores it, as the mapping commands do.
+        /// </summary>
+        public void Map(PartInfoViewModel part, params Element[] elements)
+        {
+            Commit(Doc, () =>
+            {
+                DocumentInstancemappingData data = new DocumentInstancemappingData(Doc);
+                PnIdRevitMappingRow row = data.getOrCreateSelectedMappingRow(part);
+                foreach (Element e in elements)
+                    row.ElementIds.Add(e.Id);
+                data.saveData();
+            });
+        }
+
+        public static List<Connector> Connectors(Element e)
+        {
+            ConnectorManager cm = e is MEPCurve ? ((MEPCurve)e).ConnectorManager : ((FamilyInstance)e).MEPModel.ConnectorManager;
+            return cm.Connectors.Cast<Connector>().ToList();
         }
 
         /// <summary>
