@@ -36,7 +36,6 @@ namespace PnIDModeler
     /// <summary>The library's application state.</summary>
     public static class ClientApp
     {
-        private static int s_invalidateViewCount;
 
         public static IHostApp HostApp { get; set; }
 
@@ -50,13 +49,9 @@ namespace PnIDModeler
 
         public static P360OpenProjectDialogViewModel ProjectSelectionViewModel { get; set; }
 
-        /// <summary>How many times InvalidateView was called.</summary>
-        internal static int InvalidateViewCount => s_invalidateViewCount;
-
         /// <summary>Asks the panel to redraw: cheap, and harmless when there is no panel.</summary>
         public static void InvalidateView()
         {
-            Interlocked.Increment(ref s_invalidateViewCount);
             ModelingViewModel model = ModelerViewModel;
             if (model != null)
             {
@@ -196,12 +191,6 @@ namespace PnIDModeler
         public static string getSearchText()
         {
             return s_text;
-        }
-
-        /// <summary>What typing in the search box does.</summary>
-        public static void setSearchText(string text)
-        {
-            s_text = text;
         }
     }
 

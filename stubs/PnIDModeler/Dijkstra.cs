@@ -38,11 +38,11 @@ namespace RevitModelingHost.Utilities
                 Node = node;
             }
 
-            public TWeight Weight { get; private set; }
+            internal TWeight Weight { get; private set; }
 
-            public TLabel Label { get; private set; }
+            internal TLabel Label { get; private set; }
 
-            public Node<TWeight, TLabel> Node { get; private set; }
+            internal Node<TWeight, TLabel> Node { get; private set; }
         }
 
         public static class DijkstrasAlgorithm

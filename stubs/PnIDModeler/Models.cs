@@ -565,12 +565,6 @@ namespace PnIDModeler.Models
 
         private static readonly List<mgMLState> s_collected = new List<mgMLState>();
 
-        /// <summary>The states collected so far, oldest first (a copy).</summary>
-        internal static List<mgMLState> Collected
-        {
-            get { lock (s_collected) return new List<mgMLState>(s_collected); }
-        }
-
         /// <summary>Records the state; null is ignored.</summary>
         public static void collectADPData(mgMLState state)
         {

@@ -17,8 +17,6 @@ namespace MC3DotNetWrapper
 
         internal string Name { get; private set; }
 
-        internal IReadOnlyList<mgMLAttribute> Attributes => m_attributes;
-
         public void AddAttribute(mgMLAttribute attribute)
         {
             if (attribute != null)
@@ -51,12 +49,6 @@ namespace MC3DotNetWrapper
     public static class mgMLFacade
     {
         private static readonly List<string> s_registered = new List<string>();
-
-        /// <summary>The config paths registered so far; an add-in's id is its position plus one.</summary>
-        internal static IReadOnlyList<string> Registered
-        {
-            get { lock (s_registered) return s_registered.ToArray(); }
-        }
 
         /// <summary>Registers the add-in described by the config file; returns its id (positive).</summary>
         public static int RegisterAddIn(string upiConfigPath)

@@ -41,7 +41,7 @@ namespace PnIDModeler.Web
     /// </summary>
     public static class ProjectServer
     {
-        public const string RootVariable = "PNID_PROJECT_SERVER_ROOT";
+        internal const string RootVariable = "PNID_PROJECT_SERVER_ROOT";
 
         private static string s_root;
 

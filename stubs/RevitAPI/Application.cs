@@ -81,43 +81,40 @@ namespace Autodesk.Revit.DB.Collaborate.Interface
 
 namespace Autodesk.Revit.Attributes
 {
-    public enum TransactionMode { Manual, ReadOnly }
+    public enum TransactionMode { ReadOnly }
     public enum RegenerationOption { Manual }
-    public enum JournalingMode { UsingCommandData, NoCommandData }
+    public enum JournalingMode { UsingCommandData }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class TransactionAttribute : Attribute
     {
-        public TransactionAttribute(TransactionMode mode) { Mode = mode; }
-        public TransactionMode Mode { get; private set; }
+        public TransactionAttribute(TransactionMode mode) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class RegenerationAttribute : Attribute
     {
-        public RegenerationAttribute(RegenerationOption option) { Option = option; }
-        public RegenerationOption Option { get; private set; }
+        public RegenerationAttribute(RegenerationOption option) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class JournalingAttribute : Attribute
     {
-        public JournalingAttribute(JournalingMode mode) { Mode = mode; }
-        public JournalingMode Mode { get; private set; }
+        public JournalingAttribute(JournalingMode mode) { }
     }
 }
 
 namespace Autodesk.Revit.ApplicationServices
 {
-    public enum ProductType { Unknown, Revit, MEP, OMP }
+    public enum ProductType { MEP, OMP }
 
     /// <summary>The session: open documents, journal, family files the host can load.</summary>
     public class Application
     {
         private readonly Dictionary<string, FamilyFile> m_familyFiles = new Dictionary<string, FamilyFile>(StringComparer.OrdinalIgnoreCase);
 
-        // Host's part: a new session. Normally made by `new UI.UIApplication()`.
-        public Application()
+        // A new session, made by `new UI.UIApplication()`.
+        internal Application()
         {
             ControlledApplication = new ControlledApplication(this);
             Documents = new DocumentSet();
@@ -200,8 +197,6 @@ namespace Autodesk.Revit.ApplicationServices
 
         internal void OnApplicationInitialized(object sender, ApplicationInitializedEventArgs e) { var h = ApplicationInitialized; if (h != null) h(sender, e); }
         internal void OnDocumentChanged(DocumentChangedEventArgs e) { var h = DocumentChanged; if (h != null) h(Application, e); }
-        internal void OnDocumentClosed(DocumentClosedEventArgs e) { var h = DocumentClosed; if (h != null) h(Application, e); }
-        internal void OnDocumentClosing(DocumentClosingEventArgs e) { var h = DocumentClosing; if (h != null) h(Application, e); }
         internal void OnDocumentCreated(DocumentCreatedEventArgs e) { var h = DocumentCreated; if (h != null) h(Application, e); }
         internal void OnDocumentOpened(DocumentOpenedEventArgs e) { var h = DocumentOpened; if (h != null) h(Application, e); }
         internal void OnSynchronized(DocumentSynchronizedWithCentralEventArgs e) { var h = DocumentSynchronizedWithCentral; if (h != null) h(Application, e); }
@@ -220,7 +215,6 @@ namespace Autodesk.Revit.ApplicationServices
         public IEnumerator GetEnumerator() { return m_docs.ToArray().GetEnumerator(); }
 
         internal void Insert(Document doc) { if (!m_docs.Contains(doc)) m_docs.Add(doc); }
-        internal void Erase(Document doc) { m_docs.Remove(doc); }
         internal List<Document> ToList() { return new List<Document>(m_docs); }
     }
 }

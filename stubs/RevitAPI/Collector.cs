@@ -159,15 +159,14 @@ namespace Autodesk.Revit.DB
 
     // ---------------- units ----------------
 
-    public enum UnitType { UT_Undefined, UT_Length, UT_PipeSize }
+    public enum UnitType { UT_Length, UT_PipeSize }
 
     /// <summary>A document's display units: millimetres (metric), or inches for pipe sizes and feet-inches for lengths.</summary>
     public class Units
     {
         internal Units() { }
 
-        /// <summary>Host's part may set it.</summary>
-        public bool Metric { get; set; }
+        internal bool Metric { get; set; }
     }
 
     /// <summary>Text to internal units (feet) and back.</summary>

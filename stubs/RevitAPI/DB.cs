@@ -34,16 +34,16 @@ namespace Autodesk.Revit.DB
 
     public enum StorageType { None, Integer, Double, String, ElementId }
 
-    public enum ParameterType { Invalid, Text, Integer, Number, Length }
+    public enum ParameterType { Text, Integer, Number, Length }
 
     public enum PartType { Undefined, Normal, Elbow, Tee, Cross, Transition, Union, Cap, Coupling }
 
-    public enum Domain { Undefined, DomainHvac, DomainElectrical, DomainPiping, DomainCableTrayConduit }
+    public enum Domain { DomainPiping }
 
     [Flags]
     public enum ConnectorType
     {
-        Invalid = 0, End = 1, Curve = 2, Physical = 19, Logical = 4, Reference = 8,
+        End = 1, Physical = 19,
     }
 
     public enum MEPSystemClassification
@@ -54,8 +54,8 @@ namespace Autodesk.Revit.DB
 
     public enum ViewType
     {
-        Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, DrawingSheet, ProjectBrowser,
-        Legend, EngineeringPlan, AreaPlan, Section, Detail, Schedule,
+        FloorPlan, CeilingPlan, Elevation, ThreeD, ProjectBrowser,
+        EngineeringPlan, AreaPlan, Section, Detail,
     }
 
     /// <summary>An element id: value semantics by its integer.</summary>
@@ -63,8 +63,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly int m_value;
 
-        // Host's part (src makes ids only from built-in enums).
-        public ElementId(int id) { m_value = id; }
+        internal ElementId(int id) { m_value = id; }
         public ElementId(BuiltInCategory category) { m_value = (int)category; }
         public ElementId(BuiltInParameter parameter) { m_value = (int)parameter; }
 
@@ -293,7 +292,7 @@ namespace Autodesk.Revit.DB
 
         internal Element() { }
 
-        public Document Document { get; internal set; }
+        internal Document Document { get; set; }
         public ElementId Id { get; internal set; }
 
         /// <summary>Host's part may set it (tracked like any change).</summary>
@@ -373,8 +372,8 @@ namespace Autodesk.Revit.DB
 
         internal virtual ConnectorManager GetConnectorManager() { return null; }
 
-        // Host's part: gives the element a built-in parameter (replacing any), with a value or none (null).
-        public Parameter AddParameter(BuiltInParameter parameterId, string name, ParameterType type, object value, bool isReadOnly = false)
+        // Gives the element a built-in parameter (replacing any), with a value or none (null).
+        internal Parameter AddParameter(BuiltInParameter parameterId, string name, ParameterType type, object value, bool isReadOnly = false)
         {
             Document.BeforeChange(this, false);
             var def = new InternalDefinition(name, type, parameterId);
@@ -513,7 +512,7 @@ namespace Autodesk.Revit.DB
     public class MEPSystem : Element
     {
         internal MEPSystem() { }
-        internal List<ElementId> m_network = new List<ElementId>();
+        internal readonly List<ElementId> m_network = new List<ElementId>();
 
         public ElementSet Elements
         {
@@ -524,16 +523,6 @@ namespace Autodesk.Revit.DB
                 return set;
             }
         }
-
-        // Host's part: adds an element to the system's network.
-        public void AddToNetwork(Element element)
-        {
-            Document.BeforeChange(this, false);
-            m_network = new List<ElementId>(m_network) { element.Id };
-        }
-
-        internal override object[] Capture() { return base.Capture().Concat(new object[] { m_network }).ToArray(); }
-        internal override void Restore(object[] s) { base.Restore(s); m_network = (List<ElementId>)s[s.Length - 1]; }
     }
 
     public class MEPSystemType : ElementType
@@ -632,7 +621,7 @@ namespace Autodesk.Revit.DB
             for (int i = 0; i < count; i++) m_connectors.Add(new Connector(this, i, family));
         }
 
-        public Element Owner { get; private set; }
+        internal Element Owner { get; private set; }
         public ConnectorSet Connectors { get { return new ConnectorSet(m_connectors); } }
     }
 
@@ -661,8 +650,8 @@ namespace Autodesk.Revit.DB
         /// <summary>Host's part may set it.</summary>
         public XYZ Origin { get; set; }
 
-        /// <summary>Host's part: the system classification the family connector declares.</summary>
-        public MEPSystemClassification SystemClassification { get; set; }
+        /// <summary>The system classification the family connector declares.</summary>
+        internal MEPSystemClassification SystemClassification { get; set; }
 
         public bool IsConnected { get { return m_refs.Count > 0; } }
         public ConnectorSet AllRefs { get { return new ConnectorSet(m_refs); } }

@@ -9,9 +9,9 @@ using Autodesk.Revit.DB.Plumbing;
 
 namespace Autodesk.Revit.DB
 {
-    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error, Proceed }
+    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
 
-    public enum ModelUpdatesStatus { CurrentWithCentral, NotYetInCentral, UpdatedInCentral, DeletedInCentral }
+    public enum ModelUpdatesStatus { CurrentWithCentral, NotYetInCentral, DeletedInCentral }
 
     /// <summary>A document: its elements with ids assigned in order, its open transaction and change record.</summary>
     public class Document
@@ -23,8 +23,6 @@ namespace Autodesk.Revit.DB
         internal IUpdater m_runningUpdater;
 
         internal readonly Dictionary<int, ModelUpdatesStatus> m_centralStatus = new Dictionary<int, ModelUpdatesStatus>();
-        internal readonly HashSet<int> m_ownedByMe = new HashSet<int>();
-        internal readonly HashSet<int> m_ownedByOthers = new HashSet<int>();
 
         internal Document(Application app, string title, string pathName, bool isFamilyDocument)
         {
@@ -65,13 +63,13 @@ namespace Autodesk.Revit.DB
 
         // Host's part: states of the editor that BrowserUtility reports.
         public bool InSketchMode { get; set; }
-        public bool InEditMode { get; set; }
-        public bool InGroupEditMode { get; set; }
-        public bool InAssemblyEditMode { get; set; }
-        public bool InFailureMode { get; set; }
+        internal bool InEditMode { get; set; }
+        internal bool InGroupEditMode { get; set; }
+        internal bool InAssemblyEditMode { get; set; }
+        internal bool InFailureMode { get; set; }
 
-        /// <summary>Host's part: the warnings posted with PostFailure.</summary>
-        public List<FailureMessage> PostedFailures { get; private set; }
+        /// <summary>The warnings posted with PostFailure.</summary>
+        internal List<FailureMessage> PostedFailures { get; private set; }
 
         public Element GetElement(ElementId id)
         {
@@ -244,15 +242,6 @@ namespace Autodesk.Revit.DB
             return p;
         }
 
-        /// <summary>Host's part: a piping system of the type; fill it with MEPSystem.AddToNetwork.</summary>
-        public PipingSystem AddPipingSystem(PipingSystemType systemType, string name)
-        {
-            PipingSystem s = AddElement(new PipingSystem(), BuiltInCategory.OST_PipingSystem);
-            s.m_name = name;
-            s.m_systemType = systemType;
-            return s;
-        }
-
         /// <summary>Host's part: a shared parameter bound (instance or type binding) to the categories.</summary>
         public SharedParameterElement AddSharedParameter(Guid guid, string name, ParameterType type, bool instanceBinding, params BuiltInCategory[] categories)
         {
@@ -275,33 +264,11 @@ namespace Autodesk.Revit.DB
             return v;
         }
 
-        /// <summary>Host's part: a 3D view, perspective or not.</summary>
-        public View3D AddView3D(string name, bool isPerspective)
-        {
-            View3D v = (View3D)AddView(name, ViewType.ThreeD);
-            v.m_perspective = isPerspective;
-            return v;
-        }
-
-        /// <summary>Host's part (worksharing): the element is borrowed by another user, or no longer.</summary>
-        public void SetOwnedByOtherUser(ElementId id, bool owned)
-        {
-            if (owned) { m_ownedByOthers.Add(id.IntegerValue); m_ownedByMe.Remove(id.IntegerValue); }
-            else m_ownedByOthers.Remove(id.IntegerValue);
-        }
-
-        /// <summary>Host's part (worksharing): the element's state against the central model.</summary>
-        public void SetModelUpdatesStatus(ElementId id, ModelUpdatesStatus status) { m_centralStatus[id.IntegerValue] = status; }
-
-        /// <summary>Host's part (worksharing): the ids the user has checked out.</summary>
-        public ICollection<ElementId> GetCheckedOutElementIds() { return m_ownedByMe.Select(i => new ElementId(i)).ToList(); }
-
-        // Called after a synchronisation: everything local is now in central and released.
+        // Called after a synchronisation: everything local is now in central.
         internal void MarkSynchronized()
         {
             foreach (int k in m_centralStatus.Keys.ToList())
                 if (m_centralStatus[k] == ModelUpdatesStatus.NotYetInCentral) m_centralStatus[k] = ModelUpdatesStatus.CurrentWithCentral;
-            m_ownedByMe.Clear();
         }
 
         internal void RaiseDocumentChanged(ICollection<ElementId> added, ICollection<ElementId> modified, ICollection<ElementId> deleted, UndoOperation op)
@@ -427,12 +394,7 @@ namespace Autodesk.Revit.DB
 
     // ---------------- updaters ----------------
 
-    public enum ChangePriority
-    {
-        Annotations, Views, FloorsRoofsStructuralWalls, GridsLevelsReferencePlanes, DoorsWindowsOpenings,
-        InteriorWalls, FreeStandingComponents, MEPAccessoriesFittingsSegmentsWires, MEPFixtures, MEPSystems,
-        MassingAndSite, Rebar, RoomsSpacesZones, Structure,
-    }
+    public enum ChangePriority { MEPAccessoriesFittingsSegmentsWires }
 
     public class AddInId
     {
@@ -546,7 +508,7 @@ namespace Autodesk.Revit.DB
 
     // ---------------- failures ----------------
 
-    public enum FailureSeverity { None, Warning, Error, DocumentCorruption }
+    public enum FailureSeverity { Warning }
 
     public class FailureDefinitionId
     {
@@ -560,20 +522,13 @@ namespace Autodesk.Revit.DB
     {
         private static readonly Dictionary<Guid, FailureDefinition> s_registry = new Dictionary<Guid, FailureDefinition>();
 
-        private FailureDefinition(FailureDefinitionId id, FailureSeverity severity, string description)
-        {
-            Id = id; Severity = severity; Description = description;
-        }
-
-        internal FailureDefinitionId Id { get; private set; }
-        internal FailureSeverity Severity { get; private set; }
-        internal string Description { get; private set; }
+        private FailureDefinition() { }
 
         public static FailureDefinition CreateFailureDefinition(FailureDefinitionId id, FailureSeverity severity, string messageString)
         {
             if (s_registry.ContainsKey(id.Guid))
                 throw new ArgumentException("A failure definition with this id already exists.");
-            var d = new FailureDefinition(id, severity, messageString);
+            var d = new FailureDefinition();
             s_registry[id.Guid] = d;
             return d;
         }
@@ -587,19 +542,13 @@ namespace Autodesk.Revit.DB
 
     public class FailureMessage
     {
-        private readonly FailureDefinitionId m_id;
         internal Transaction m_transaction;
 
         public FailureMessage(FailureDefinitionId id)
         {
             if (FailureDefinition.Find(id) == null)
                 throw new ArgumentException("No failure definition is registered with this id.");
-            m_id = id;
         }
-
-        // Host's part: what was posted.
-        public FailureDefinitionId GetFailureDefinitionId() { return m_id; }
-        public string GetDescriptionText() { return FailureDefinition.Find(m_id).Description; }
     }
 
     public class FailureMessageKey
@@ -613,10 +562,8 @@ namespace Autodesk.Revit.DB
 
     public class DuplicateTypeNamesHandlerArgs
     {
-        internal DuplicateTypeNamesHandlerArgs(Document document, ICollection<ElementId> typeIds) { Document = document; m_ids = typeIds; }
-        private readonly ICollection<ElementId> m_ids;
+        internal DuplicateTypeNamesHandlerArgs(Document document) { Document = document; }
         internal Document Document { get; private set; }
-        internal ICollection<ElementId> GetTypeIds() { return new List<ElementId>(m_ids); }
     }
 
     public interface IDuplicateTypeNamesHandler
@@ -665,7 +612,7 @@ namespace Autodesk.Revit.DB
             if (duplicates.Count > 0)
             {
                 DuplicateTypeAction action = options != null && options.Handler != null
-                    ? options.Handler.OnDuplicateTypeNamesFound(new DuplicateTypeNamesHandlerArgs(destinationDocument, duplicates))
+                    ? options.Handler.OnDuplicateTypeNamesFound(new DuplicateTypeNamesHandlerArgs(destinationDocument))
                     : DuplicateTypeAction.UseDestinationTypes;
                 if (action == DuplicateTypeAction.Abort)
                     throw new OperationCanceledException("The copy was cancelled because of duplicate type names.");
@@ -764,7 +711,7 @@ namespace Autodesk.Revit.DB
     public static class WorksharingUtils
     {
         /// <summary>Checks the elements out to the user; returns those the user now owns.
-        /// Elements borrowed by others, updated or deleted in central cannot be checked out.</summary>
+        /// Elements deleted in central cannot be checked out.</summary>
         public static ICollection<ElementId> CheckoutElements(Document document, ICollection<ElementId> elementIds)
         {
             if (!document.IsWorkshared)
@@ -772,11 +719,9 @@ namespace Autodesk.Revit.DB
             var owned = new List<ElementId>();
             foreach (ElementId id in elementIds)
             {
-                int k = id.IntegerValue;
-                if (document.GetElement(id) == null || document.m_ownedByOthers.Contains(k)) continue;
+                if (document.GetElement(id) == null) continue;
                 ModelUpdatesStatus st = GetModelUpdatesStatus(document, id);
-                if (st == ModelUpdatesStatus.UpdatedInCentral || st == ModelUpdatesStatus.DeletedInCentral) continue;
-                document.m_ownedByMe.Add(k);
+                if (st == ModelUpdatesStatus.DeletedInCentral) continue;
                 owned.Add(id);
             }
             return owned;

@@ -5,7 +5,7 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.DB.Events
 {
-    public enum UndoOperation { TransactionCommitted, TransactionRolledBack, TransactionGroupRolledBack, TransactionUndone, TransactionRedone }
+    public enum UndoOperation { TransactionCommitted }
 
     public class ApplicationInitializedEventArgs : EventArgs
     {
@@ -121,8 +121,8 @@ namespace Autodesk.Revit.UI.Events
         internal TransferringProjectStandardsEventArgs(Document source, Document target) { SourceDocument = source; TargetDocument = target; }
         public Document SourceDocument { get; private set; }
         public Document TargetDocument { get; private set; }
-        // Host's part: the items set by add-ins.
-        public IDictionary<Guid, string> GetExternalItems() { return new Dictionary<Guid, string>(m_items); }
+        // The items set by add-ins.
+        internal IDictionary<Guid, string> GetExternalItems() { return new Dictionary<Guid, string>(m_items); }
         public void SetExternalItems(IDictionary<Guid, string> items) { m_items = new Dictionary<Guid, string>(items); }
     }
 

@@ -97,8 +97,8 @@ namespace Autodesk.Revit.UI
         /// <summary>Host's part: types passed to UIDocument.PostRequestForElementTypePlacement, in order.</summary>
         public List<ElementType> PlacementRequests { get; private set; }
 
-        /// <summary>Host's part: symbols passed to UIDocument.PromptForFamilyInstancePlacement, in order.</summary>
-        public List<FamilySymbol> PromptedPlacements { get; private set; }
+        /// <summary>Symbols passed to UIDocument.PromptForFamilyInstancePlacement, in order.</summary>
+        internal List<FamilySymbol> PromptedPlacements { get; private set; }
 
         /// <summary>Host's part: makes the document the active one (null: none), without an event.</summary>
         public void SetActiveDocument(Document doc) { m_active = doc; }
@@ -110,23 +110,6 @@ namespace Autodesk.Revit.UI
             m_active = doc;
             doc.ActiveView = view;
             UIControlledApplication.OnViewActivated(new ViewActivatedEventArgs(doc));
-        }
-
-        /// <summary>Host's part: runs an external command as Revit does; a ReadOnly command cannot start transactions.</summary>
-        public Result RunCommand(IExternalCommand command, ref string message)
-        {
-            var attr = command.GetType().GetCustomAttribute<TransactionAttribute>();
-            bool readOnly = attr != null && attr.Mode == TransactionMode.ReadOnly;
-            List<Document> docs = Application.Documents.ToList();
-            if (readOnly) foreach (Document d in docs) d.m_readOnlyDepth++;
-            try
-            {
-                return command.Execute(new ExternalCommandData(this), ref message, new ElementSet());
-            }
-            finally
-            {
-                if (readOnly) foreach (Document d in docs) d.m_readOnlyDepth--;
-            }
         }
 
         /// <summary>Host's part: the binding an add-in created for the command, or null.</summary>
@@ -146,23 +129,6 @@ namespace Autodesk.Revit.UI
         public void RaiseDocumentOpened(Document doc) { Application.Documents.Insert(doc); Application.ControlledApplication.OnDocumentOpened(new DocumentOpenedEventArgs(doc)); }
 
         public void RaiseDocumentCreated(Document doc) { Application.Documents.Insert(doc); Application.ControlledApplication.OnDocumentCreated(new DocumentCreatedEventArgs(doc)); }
-
-        /// <summary>Host's part: closes the document: DocumentClosing, then it leaves the session (another open document becomes active), then DocumentClosed.</summary>
-        public void CloseDocument(Document doc)
-        {
-            Application.ControlledApplication.OnDocumentClosing(new DocumentClosingEventArgs(doc));
-            Application.Documents.Erase(doc);
-            m_uiDocs.Remove(doc);
-            if (m_active == doc)
-                m_active = Application.Documents.ToList().LastOrDefault(d => !d.IsLinked);
-            Application.ControlledApplication.OnDocumentClosed(new DocumentClosedEventArgs());
-        }
-
-        /// <summary>Host's part: raises DocumentChanged as Revit does after an undo, a redo or a rollback.</summary>
-        public void RaiseDocumentChanged(Document doc, ICollection<ElementId> added, ICollection<ElementId> modified, ICollection<ElementId> deleted, UndoOperation operation)
-        {
-            doc.RaiseDocumentChanged(added ?? new List<ElementId>(), modified ?? new List<ElementId>(), deleted ?? new List<ElementId>(), operation);
-        }
 
         public void RaiseFamilyLoadingIntoDocument(Document doc, string familyName)
         {
@@ -302,8 +268,8 @@ namespace Autodesk.Revit.UI
         /// <summary>Host's part: each ShowElements call's ids, in order.</summary>
         public List<ICollection<ElementId>> ShownElements { get; private set; }
 
-        /// <summary>Host's part: how often BrowserUtility.StartArrowEditor ran for this document.</summary>
-        public int ArrowEditorStarts { get; internal set; }
+        /// <summary>How often BrowserUtility.StartArrowEditor ran for this document.</summary>
+        internal int ArrowEditorStarts { get; set; }
     }
 
     // ---------------- commands ----------------
@@ -316,8 +282,7 @@ namespace Autodesk.Revit.UI
 
         private RevitCommandId(string name) { Name = name; }
 
-        /// <summary>Host's part: the command's name.</summary>
-        public string Name { get; private set; }
+        internal string Name { get; private set; }
 
         public static RevitCommandId LookupCommandId(string name)
         {
@@ -364,7 +329,7 @@ namespace Autodesk.Revit.UI
 
     // ---------------- external events ----------------
 
-    public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
+    public enum ExternalEventRequest { Accepted, Pending, Denied }
 
     /// <summary>Raise() queues the handler; it runs at the host's next UIApplication.RaiseIdling().</summary>
     public class ExternalEvent : IDisposable
@@ -415,14 +380,14 @@ namespace Autodesk.Revit.UI
 
     // ---------------- task dialog ----------------
 
-    public enum TaskDialogResult { None, Ok, Cancel, Retry, Yes, No, Close, CommandLink1, CommandLink2, CommandLink3, CommandLink4 }
+    public enum TaskDialogResult { None, Cancel, CommandLink1, CommandLink2 }
 
-    public enum TaskDialogCommandLinkId { CommandLink1, CommandLink2, CommandLink3, CommandLink4 }
+    public enum TaskDialogCommandLinkId { CommandLink1, CommandLink2 }
 
     [Flags]
-    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
+    public enum TaskDialogCommonButtons { Cancel = 8, Close = 32 }
 
-    public enum TaskDialogIcon { TaskDialogIconNone, TaskDialogIconWarning, TaskDialogIconError, TaskDialogIconInformation, TaskDialogIconShield }
+    public enum TaskDialogIcon { TaskDialogIconWarning }
 
     /// <summary>A dialog: Show() records it and answers with the host part's next queued answer, else DefaultAnswer.</summary>
     public class TaskDialog : IDisposable
@@ -466,11 +431,11 @@ namespace Autodesk.Revit.UI
         /// <summary>Host's part: the command links added, with their texts.</summary>
         public IDictionary<TaskDialogCommandLinkId, string> CommandLinks { get; private set; }
 
-        /// <summary>Host's part: what Show() answered.</summary>
-        public TaskDialogResult Answer { get; private set; }
+        /// <summary>What Show() answered.</summary>
+        internal TaskDialogResult Answer { get; private set; }
 
-        /// <summary>Host's part: the answer when none is queued (at first Cancel).</summary>
-        public static TaskDialogResult DefaultAnswer { get; set; }
+        /// <summary>The answer when none is queued: Cancel.</summary>
+        internal static TaskDialogResult DefaultAnswer { get; set; }
 
         /// <summary>Host's part: the answer for the next dialog shown.</summary>
         public static void QueueAnswer(TaskDialogResult answer) { lock (s_answers) s_answers.Enqueue(answer); }
@@ -482,7 +447,7 @@ namespace Autodesk.Revit.UI
         public static void ResetRecord() { lock (s_answers) { s_answers.Clear(); s_shown.Clear(); } }
     }
 
-    public enum ContextualHelpType { Url, ContextId, ChmFile, Help }
+    public enum ContextualHelpType { Url, ContextId }
 
     public class ContextualHelp
     {
@@ -498,9 +463,9 @@ namespace Autodesk.Revit.UI
 
     // ---------------- dockable panes ----------------
 
-    public enum DockPosition { Top, Left, Right, Bottom, Floating, Tabbed }
+    public enum DockPosition { Right, Tabbed }
 
-    public enum EditorInteractionType { None, KeepAlive, Dismiss }
+    public enum EditorInteractionType { None }
 
     public class DockablePaneId
     {
@@ -545,7 +510,7 @@ namespace Autodesk.Revit.UI
     /// <summary>A registered pane: shown or hidden. Registration is for the whole session.</summary>
     public class DockablePane
     {
-        private class Record { public string Title; public bool Shown; public object Data; }
+        private class Record { public bool Shown; public object Data; }
         private static readonly Dictionary<Guid, Record> s_panes = new Dictionary<Guid, Record>();
         private readonly Guid m_guid;
 
@@ -553,8 +518,6 @@ namespace Autodesk.Revit.UI
 
         public static bool PaneIsRegistered(DockablePaneId id) { lock (s_panes) return s_panes.ContainsKey(id.Guid); }
 
-        // Host's part: the title the pane was registered with.
-        public string GetTitle() { return s_panes[m_guid].Title; }
         public bool IsShown() { return s_panes[m_guid].Shown; }
         public void Show() { s_panes[m_guid].Shown = true; }
         public void Hide() { s_panes[m_guid].Shown = false; }
@@ -565,7 +528,7 @@ namespace Autodesk.Revit.UI
             {
                 if (s_panes.ContainsKey(id.Guid))
                     throw new ArgumentException("A dockable pane with this id is already registered.");
-                s_panes[id.Guid] = new Record { Title = title };
+                s_panes[id.Guid] = new Record();
             }
             bool visible;
             s_panes[id.Guid].Data = DockablePaneSetup.Run(provider, out visible);
@@ -601,8 +564,7 @@ namespace Autodesk.Revit.UI
 
         public static void StartArrowEditor(UIDocument uiDoc) { uiDoc.ArrowEditorStarts++; }
 
-        /// <summary>Host's part may set it.</summary>
-        public static bool JournalReplaying { get; set; }
+        internal static bool JournalReplaying { get; set; }
     }
 
     public static class UIPlumbingUtils
@@ -623,8 +585,8 @@ namespace Autodesk.Revit.UI
         }
 
         /// <summary>Host's part: what the last PrepareDataForPipeEditor call set.</summary>
-        public static Document PreparedDocument { get; private set; }
-        public static ElementId PreparedPipeTypeId { get; private set; }
+        internal static Document PreparedDocument { get; private set; }
+        internal static ElementId PreparedPipeTypeId { get; private set; }
         public static ElementId PreparedSystemTypeId { get; private set; }
         public static double PreparedDiameter { get; private set; }
     }
@@ -632,7 +594,7 @@ namespace Autodesk.Revit.UI
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public enum ObjectType { Nothing, Element, PointOnElement, Edge, Face }
+    public enum ObjectType { Element }
 
     public interface ISelectionFilter
     {
