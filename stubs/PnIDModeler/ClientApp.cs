@@ -192,6 +192,12 @@ namespace PnIDModeler
         {
             return s_text;
         }
+
+        /// <summary>What typing in the search box does.</summary>
+        public static void setSearchText(string text)
+        {
+            s_text = text;
+        }
     }
 
     /// <summary>The drawing selection's background work (thumbnail loading).</summary>

@@ -197,6 +197,8 @@ namespace Autodesk.Revit.ApplicationServices
 
         internal void OnApplicationInitialized(object sender, ApplicationInitializedEventArgs e) { var h = ApplicationInitialized; if (h != null) h(sender, e); }
         internal void OnDocumentChanged(DocumentChangedEventArgs e) { var h = DocumentChanged; if (h != null) h(Application, e); }
+        internal void OnDocumentClosed(DocumentClosedEventArgs e) { var h = DocumentClosed; if (h != null) h(Application, e); }
+        internal void OnDocumentClosing(DocumentClosingEventArgs e) { var h = DocumentClosing; if (h != null) h(Application, e); }
         internal void OnDocumentCreated(DocumentCreatedEventArgs e) { var h = DocumentCreated; if (h != null) h(Application, e); }
         internal void OnDocumentOpened(DocumentOpenedEventArgs e) { var h = DocumentOpened; if (h != null) h(Application, e); }
         internal void OnSynchronized(DocumentSynchronizedWithCentralEventArgs e) { var h = DocumentSynchronizedWithCentral; if (h != null) h(Application, e); }
@@ -215,6 +217,7 @@ namespace Autodesk.Revit.ApplicationServices
         public IEnumerator GetEnumerator() { return m_docs.ToArray().GetEnumerator(); }
 
         internal void Insert(Document doc) { if (!m_docs.Contains(doc)) m_docs.Add(doc); }
+        internal void Erase(Document doc) { m_docs.Remove(doc); }
         internal List<Document> ToList() { return new List<Document>(m_docs); }
     }
 }

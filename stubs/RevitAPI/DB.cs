@@ -512,7 +512,17 @@ namespace Autodesk.Revit.DB
     public class MEPSystem : Element
     {
         internal MEPSystem() { }
-        internal readonly List<ElementId> m_network = new List<ElementId>();
+        internal List<ElementId> m_network = new List<ElementId>();
+
+        // Host's part: adds an element to the system's network.
+        public void AddToNetwork(Element element)
+        {
+            Document.BeforeChange(this, false);
+            m_network = new List<ElementId>(m_network) { element.Id };
+        }
+
+        internal override object[] Capture() { return base.Capture().Concat(new object[] { m_network }).ToArray(); }
+        internal override void Restore(object[] s) { base.Restore(s); m_network = (List<ElementId>)s[s.Length - 1]; }
 
         public ElementSet Elements
         {

@@ -63,10 +63,10 @@ namespace Autodesk.Revit.DB
 
         // Host's part: states of the editor that BrowserUtility reports.
         public bool InSketchMode { get; set; }
-        internal bool InEditMode { get; set; }
-        internal bool InGroupEditMode { get; set; }
-        internal bool InAssemblyEditMode { get; set; }
-        internal bool InFailureMode { get; set; }
+        public bool InEditMode { get; set; }
+        public bool InGroupEditMode { get; set; }
+        public bool InAssemblyEditMode { get; set; }
+        public bool InFailureMode { get; set; }
 
         /// <summary>The warnings posted with PostFailure.</summary>
         internal List<FailureMessage> PostedFailures { get; private set; }
@@ -261,6 +261,23 @@ namespace Autodesk.Revit.DB
             View v = AddElement(viewType == ViewType.ThreeD ? new View3D() : new View(), null);
             v.m_name = name;
             v.m_viewType = viewType;
+            return v;
+        }
+
+        /// <summary>Host's part: a piping system of the type; fill it with MEPSystem.AddToNetwork.</summary>
+        public PipingSystem AddPipingSystem(PipingSystemType systemType, string name)
+        {
+            PipingSystem s = AddElement(new PipingSystem(), BuiltInCategory.OST_PipingSystem);
+            s.m_name = name;
+            s.m_systemType = systemType;
+            return s;
+        }
+
+        /// <summary>Host's part: a 3D view, perspective or not.</summary>
+        public View3D AddView3D(string name, bool isPerspective)
+        {
+            View3D v = (View3D)AddView(name, ViewType.ThreeD);
+            v.m_perspective = isPerspective;
             return v;
         }
 

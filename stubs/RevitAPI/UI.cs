@@ -130,6 +130,23 @@ namespace Autodesk.Revit.UI
 
         public void RaiseDocumentCreated(Document doc) { Application.Documents.Insert(doc); Application.ControlledApplication.OnDocumentCreated(new DocumentCreatedEventArgs(doc)); }
 
+        /// <summary>Host's part: closes the document: DocumentClosing, then it leaves the session (another open document becomes active), then DocumentClosed.</summary>
+        public void CloseDocument(Document doc)
+        {
+            Application.ControlledApplication.OnDocumentClosing(new DocumentClosingEventArgs(doc));
+            Application.Documents.Erase(doc);
+            m_uiDocs.Remove(doc);
+            if (m_active == doc)
+                m_active = Application.Documents.ToList().LastOrDefault(d => !d.IsLinked);
+            Application.ControlledApplication.OnDocumentClosed(new DocumentClosedEventArgs());
+        }
+
+        /// <summary>Host's part: raises DocumentChanged as Revit does after an undo, a redo or a rollback.</summary>
+        public void RaiseDocumentChanged(Document doc, ICollection<ElementId> added, ICollection<ElementId> modified, ICollection<ElementId> deleted, UndoOperation operation)
+        {
+            doc.RaiseDocumentChanged(added ?? new List<ElementId>(), modified ?? new List<ElementId>(), deleted ?? new List<ElementId>(), operation);
+        }
+
         public void RaiseFamilyLoadingIntoDocument(Document doc, string familyName)
         {
             Application.ControlledApplication.OnFamilyLoading(new FamilyLoadingIntoDocumentEventArgs(doc, familyName));
@@ -564,7 +581,7 @@ namespace Autodesk.Revit.UI
 
         public static void StartArrowEditor(UIDocument uiDoc) { uiDoc.ArrowEditorStarts++; }
 
-        internal static bool JournalReplaying { get; set; }
+        public static bool JournalReplaying { get; set; }
     }
 
     public static class UIPlumbingUtils
