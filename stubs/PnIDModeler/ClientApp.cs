@@ -31,6 +31,9 @@ namespace PnIDModeler
         bool SwitchPnIDProject(string projectId, string projectName);
 
         bool HasEntitlement();
+
+        /// <summary>The hash of the host's active document (0 when none).</summary>
+        int getCurrentRevitDocHashCode();
     }
 
     /// <summary>The library's application state.</summary>
@@ -38,12 +41,6 @@ namespace PnIDModeler
     {
 
         public static IHostApp HostApp { get; set; }
-
-        /// <summary>
-        /// Gives the hash of the host's active document (0 when none). The host part sets it;
-        /// PnIdModelerContext.getPnIdModelerContext() returns null while it is unset.
-        /// </summary>
-        public static Func<int> ActiveDocHash { get; set; }
 
         public static ModelingViewModel ModelerViewModel { get; set; }
 

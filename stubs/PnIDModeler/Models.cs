@@ -161,13 +161,13 @@ namespace PnIDModeler.Models
                 s_contexts.Remove(docHash);
         }
 
-        /// <summary>The context of the active document (ClientApp.ActiveDocHash), or null.</summary>
+        /// <summary>The context of the host's active document, or null.</summary>
         public static PnIdModelerContext getPnIdModelerContext()
         {
-            Func<int> activeDocHash = ClientApp.ActiveDocHash;
-            if (activeDocHash == null)
+            IHostApp host = ClientApp.HostApp;
+            if (host == null)
                 return null;
-            return getPnIDModelerContext(activeDocHash());
+            return getPnIDModelerContext(host.getCurrentRevitDocHashCode());
         }
 
         /// <summary>The parts of one line: start part, inline parts in order, end part.</summary>

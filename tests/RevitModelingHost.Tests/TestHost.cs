@@ -48,7 +48,6 @@ namespace RevitModelingHost.Tests
                 AccessoryAndEquipmentPropertyUpdater.RegisterAccessoryAndEquipmentPropertyUpdater(UIApp.UIControlledApplication);
                 s_started = true;
             }
-            ClientApp.ActiveDocHash = () => ((RevitHostApp)ClientApp.HostApp).getCurrentRevitDocHashCode();
             GlobalInfo.s_UIApplication = UIApp;
             PnIdPlacingEventHandler.s_eHandler = null;
             TaskDialog.ResetRecord();
