@@ -14,8 +14,8 @@ using Autodesk.ProcessPower.ProjectManagerUI;
 using PnIDModeler.ViewModels;
 using PnIDModeler.Web;
 
-// The tests read what the stand-ins recorded (InvalidateView calls, usage data, browser settings)
-// through internal members.
+// The tests read how often a part's status was cleared (StatusClearCount) and make ProjectInfo
+// values through internal members.
 [assembly: InternalsVisibleTo("RevitModelingHost.Tests")]
 
 namespace PnIDModeler
@@ -175,25 +175,17 @@ namespace PnIDModeler
 
         private static ProjectItemInfo MakeItem(ItemData item)
         {
-            return new ProjectItemInfo(item.Id, item.Sequence, item.Type, item.Name, item.Content);
+            return new ProjectItemInfo(item.Id, item.Sequence, item.Name, item.Content);
         }
     }
 
-    /// <summary>The drawing search box of the panel.</summary>
+    /// <summary>The drawing search box of the panel, which the stand-in does not draw.</summary>
     public static class SearchText
     {
-        private static string s_text;
-
-        /// <summary>The current search text; null or empty when none.</summary>
+        /// <summary>The current search text; null when none.</summary>
         public static string getSearchText()
         {
-            return s_text;
-        }
-
-        /// <summary>What typing in the search box does.</summary>
-        public static void setSearchText(string text)
-        {
-            s_text = text;
+            return null;
         }
     }
 

@@ -563,15 +563,9 @@ namespace PnIDModeler.Models
         public static string att_clearMappingCommand => "clearMappingCommand";
         public static string att_ignorePartCommand => "ignorePartCommand";
 
-        private static readonly List<mgMLState> s_collected = new List<mgMLState>();
-
-        /// <summary>Records the state; null is ignored.</summary>
+        /// <summary>Hands the state to the usage-data service, which the stand-in does not have.</summary>
         public static void collectADPData(mgMLState state)
         {
-            if (state == null)
-                return;
-            lock (s_collected)
-                s_collected.Add(state);
         }
 
         /// <summary>"tag,category" for a part, e.g. "V-101,PipeAccessory".</summary>

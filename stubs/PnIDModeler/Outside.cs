@@ -1,6 +1,7 @@
 // Stand-ins for two small outside libraries the add-in uses: the usage-data recorder
 // (MC3DotNetWrapper: mgMLState, mgMLAttribute, mgMLFacade) and the embedded browser's start-up
-// (CefSharp: Cef, CefSettings, LogSeverity). Both only keep what they are given in memory.
+// (CefSharp: Cef, CefSettings, LogSeverity). Neither sends or starts anything: the recorder
+// drops its records and the browser keeps only whether it is started.
 using System.Collections.Generic;
 
 namespace MC3DotNetWrapper
@@ -8,41 +9,17 @@ namespace MC3DotNetWrapper
     /// <summary>A usage-data record: a state name with attributes.</summary>
     public class mgMLState
     {
-        private readonly List<mgMLAttribute> m_attributes = new List<mgMLAttribute>();
+        public mgMLState(string stateName) { }
 
-        public mgMLState(string stateName)
-        {
-            Name = stateName;
-        }
-
-        internal string Name { get; private set; }
-
-        public void AddAttribute(mgMLAttribute attribute)
-        {
-            if (attribute != null)
-                m_attributes.Add(attribute);
-        }
+        public void AddAttribute(mgMLAttribute attribute) { }
     }
 
     /// <summary>One named value of a usage-data record.</summary>
     public class mgMLAttribute
     {
-        public mgMLAttribute(string name, string value)
-        {
-            Name = name;
-            Value = value;
-        }
+        public mgMLAttribute(string name, string value) { }
 
-        public mgMLAttribute(string name, int value)
-        {
-            Name = name;
-            Value = value;
-        }
-
-        internal string Name { get; private set; }
-
-        /// <summary>A string or an int, as given.</summary>
-        internal object Value { get; private set; }
+        public mgMLAttribute(string name, int value) { }
     }
 
     /// <summary>Registers add-ins with the usage-data service.</summary>
@@ -89,15 +66,11 @@ namespace CefSharp
     {
         public static bool IsInitialized { get; private set; }
 
-        /// <summary>The settings of the last Initialize.</summary>
-        internal static CefSettings Settings { get; private set; }
-
         /// <summary>Starts the browser once per process: false when it is already started.</summary>
         public static bool Initialize(CefSettings settings)
         {
             if (IsInitialized)
                 return false;
-            Settings = settings;
             IsInitialized = true;
             return true;
         }

@@ -25,11 +25,10 @@ namespace Autodesk.ProcessPower.P360.Data
     /// </summary>
     public class ProjectItemInfo
     {
-        internal ProjectItemInfo(string id, long sequence, string itemType, string name, string content)
+        internal ProjectItemInfo(string id, long sequence, string name, string content)
         {
             Id = id;
             Sequence = sequence;
-            ItemType = itemType;
             Name = name;
             Content = content;
         }
@@ -37,8 +36,6 @@ namespace Autodesk.ProcessPower.P360.Data
         public string Id { get; private set; }
 
         public long Sequence { get; private set; }
-
-        internal string ItemType { get; private set; }
 
         internal string Name { get; private set; }
 

@@ -108,11 +108,9 @@ namespace Autodesk.Revit.ApplicationServices
 {
     public enum ProductType { MEP, OMP }
 
-    /// <summary>The session: open documents, journal, family files the host can load.</summary>
+    /// <summary>The session: open documents and journal.</summary>
     public class Application
     {
-        private readonly Dictionary<string, FamilyFile> m_familyFiles = new Dictionary<string, FamilyFile>(StringComparer.OrdinalIgnoreCase);
-
         // A new session, made by `new UI.UIApplication()`.
         internal Application()
         {
@@ -152,26 +150,6 @@ namespace Autodesk.Revit.ApplicationServices
             Documents.Insert(doc);
             return doc;
         }
-
-        /// <summary>Host's part: a family file on disk that Document.LoadFamily(path) can load.</summary>
-        public void AddFamilyFile(string path, string familyName, BuiltInCategory category, int partType, params string[] typeNames)
-        {
-            m_familyFiles[path] = new FamilyFile { Name = familyName, Category = category, PartType = partType, TypeNames = typeNames };
-        }
-
-        internal FamilyFile FindFamilyFile(string path)
-        {
-            FamilyFile f;
-            return path != null && m_familyFiles.TryGetValue(path, out f) ? f : null;
-        }
-
-        internal class FamilyFile
-        {
-            public string Name;
-            public BuiltInCategory Category;
-            public int PartType;
-            public string[] TypeNames;
-        }
     }
 
     /// <summary>The application as seen during start-up; the document events are raised here.</summary>
@@ -197,8 +175,6 @@ namespace Autodesk.Revit.ApplicationServices
 
         internal void OnApplicationInitialized(object sender, ApplicationInitializedEventArgs e) { var h = ApplicationInitialized; if (h != null) h(sender, e); }
         internal void OnDocumentChanged(DocumentChangedEventArgs e) { var h = DocumentChanged; if (h != null) h(Application, e); }
-        internal void OnDocumentClosed(DocumentClosedEventArgs e) { var h = DocumentClosed; if (h != null) h(Application, e); }
-        internal void OnDocumentClosing(DocumentClosingEventArgs e) { var h = DocumentClosing; if (h != null) h(Application, e); }
         internal void OnDocumentCreated(DocumentCreatedEventArgs e) { var h = DocumentCreated; if (h != null) h(Application, e); }
         internal void OnDocumentOpened(DocumentOpenedEventArgs e) { var h = DocumentOpened; if (h != null) h(Application, e); }
         internal void OnSynchronized(DocumentSynchronizedWithCentralEventArgs e) { var h = DocumentSynchronizedWithCentral; if (h != null) h(Application, e); }
@@ -217,7 +193,5 @@ namespace Autodesk.Revit.ApplicationServices
         public IEnumerator GetEnumerator() { return m_docs.ToArray().GetEnumerator(); }
 
         internal void Insert(Document doc) { if (!m_docs.Contains(doc)) m_docs.Add(doc); }
-        internal void Erase(Document doc) { m_docs.Remove(doc); }
-        internal List<Document> ToList() { return new List<Document>(m_docs); }
     }
 }

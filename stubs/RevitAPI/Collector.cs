@@ -161,12 +161,10 @@ namespace Autodesk.Revit.DB
 
     public enum UnitType { UT_Length, UT_PipeSize }
 
-    /// <summary>A document's display units: millimetres (metric), or inches for pipe sizes and feet-inches for lengths.</summary>
+    /// <summary>A document's display units: inches for pipe sizes, feet for lengths.</summary>
     public class Units
     {
         internal Units() { }
-
-        internal bool Metric { get; set; }
     }
 
     /// <summary>Text to internal units (feet) and back.</summary>
@@ -183,17 +181,6 @@ namespace Autodesk.Revit.DB
             string s = stringToParse.Trim().Replace("\u00A0", " ");
             if (s.Length == 0) return false;
 
-            // feet and inches: 1' 6", 1'-6", 2'
-            Match fi = Regex.Match(s, @"^(?<ft>[^'""]+)'\s*-?\s*((?<in>[^'""]+)""?)?$");
-            if (fi.Success)
-            {
-                double ft, inch = 0;
-                if (!TryNumber(fi.Groups["ft"].Value, out ft)) return false;
-                if (fi.Groups["in"].Success && fi.Groups["in"].Value.Trim().Length > 0 && !TryNumber(fi.Groups["in"].Value, out inch)) return false;
-                value = ft + inch / 12.0;
-                return true;
-            }
-
             string[,] suffixes = {
                 { "\"", "in" }, { "inches", "in" }, { "inch", "in" }, { "in", "in" },
                 { "mm", "mm" }, { "cm", "cm" }, { "m", "m" }, { "feet", "ft" }, { "ft", "ft" } };
@@ -208,7 +195,7 @@ namespace Autodesk.Revit.DB
                 }
             }
             if (unit == null)
-                unit = units.Metric ? "mm" : (unitType == UnitType.UT_PipeSize ? "in" : "ft");
+                unit = unitType == UnitType.UT_PipeSize ? "in" : "ft";
 
             double n;
             if (!TryNumber(s, out n)) return false;
@@ -240,32 +227,16 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
+        // Inches as a whole number and a reduced fraction, rounded to 1/256 (1/16 when not maxAccuracy).
         public static string Format(Units units, UnitType unitType, double value, bool maxAccuracy, bool forEditing)
         {
-            if (units.Metric)
-            {
-                double mm = value * MmPerFoot;
-                return mm.ToString(maxAccuracy ? "0.###" : "0", CultureInfo.InvariantCulture) + " mm";
-            }
-            if (unitType == UnitType.UT_PipeSize)
-                return Inches(value * 12.0, maxAccuracy ? 256 : 16) + "\"";
-            bool negative = value < 0;
-            double totalInches = Math.Abs(value) * 12.0;
-            int feet = (int)Math.Floor(totalInches / 12.0 + 1e-9);
-            string inches = Inches(totalInches - feet * 12.0, maxAccuracy ? 256 : 16);
-            return (negative ? "-" : "") + feet + "' - " + inches + "\"";
-        }
-
-        // Inches as a whole number and a reduced fraction, rounded to 1/denominator.
-        private static string Inches(double inches, int denominator)
-        {
-            bool negative = inches < 0;
-            long ticks = (long)Math.Round(Math.Abs(inches) * denominator);
+            int denominator = maxAccuracy ? 256 : 16;
+            long ticks = (long)Math.Round(value * 12.0 * denominator);
             long whole = ticks / denominator, num = ticks % denominator, den = denominator;
-            while (num > 0 && num % 2 == 0 && den % 2 == 0) { num /= 2; den /= 2; }
+            while (num > 0 && num % 2 == 0) { num /= 2; den /= 2; }
             string s = num == 0 ? whole.ToString(CultureInfo.InvariantCulture)
                 : (whole == 0 ? "" : whole + " ") + num + "/" + den;
-            return (negative ? "-" : "") + s;
+            return s + "\"";
         }
     }
 }

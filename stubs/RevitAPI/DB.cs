@@ -36,7 +36,7 @@ namespace Autodesk.Revit.DB
 
     public enum ParameterType { Text, Integer, Number, Length }
 
-    public enum PartType { Undefined, Normal, Elbow, Tee, Cross, Transition, Union, Cap, Coupling }
+    public enum PartType { Undefined, Elbow, Tee }
 
     public enum Domain { DomainPiping }
 
@@ -46,11 +46,7 @@ namespace Autodesk.Revit.DB
         End = 1, Physical = 19,
     }
 
-    public enum MEPSystemClassification
-    {
-        UndefinedSystemClassification, SupplyHydronic, ReturnHydronic, DomesticHotWater,
-        DomesticColdWater, Sanitary, Vent, OtherPipe, FireProtectWet,
-    }
+    public enum MEPSystemClassification { OtherPipe }
 
     public enum ViewType
     {
@@ -209,7 +205,6 @@ namespace Autodesk.Revit.DB
         public StorageType StorageType { get; private set; }
         public bool IsReadOnly { get; private set; }
         internal Element Element { get; private set; }
-        internal Guid SharedGuid { get; set; }
 
         internal object Value { get { return m_computed != null ? m_computed() : (m_hasValue ? m_value : null); } }
 
@@ -325,7 +320,7 @@ namespace Autodesk.Revit.DB
             if (binding == null || !binding.Categories.Contains(m_category)) return null;
             if ((binding is InstanceBinding) == (this is ElementType)) return null;
             InternalDefinition def = spe.GetDefinition();
-            p = new Parameter(this, def, def.StorageType, false) { SharedGuid = guid };
+            p = new Parameter(this, def, def.StorageType, false);
             m_shared[guid] = p;
             return p;
         }
@@ -512,27 +507,9 @@ namespace Autodesk.Revit.DB
     public class MEPSystem : Element
     {
         internal MEPSystem() { }
-        internal List<ElementId> m_network = new List<ElementId>();
 
-        // Host's part: adds an element to the system's network.
-        public void AddToNetwork(Element element)
-        {
-            Document.BeforeChange(this, false);
-            m_network = new List<ElementId>(m_network) { element.Id };
-        }
-
-        internal override object[] Capture() { return base.Capture().Concat(new object[] { m_network }).ToArray(); }
-        internal override void Restore(object[] s) { base.Restore(s); m_network = (List<ElementId>)s[s.Length - 1]; }
-
-        public ElementSet Elements
-        {
-            get
-            {
-                var set = new ElementSet();
-                foreach (ElementId id in m_network) { Element e = Document.GetElement(id); if (e != null) set.Insert(e); }
-                return set;
-            }
-        }
+        // The stand-in's host makes no piping systems: a system holds no elements.
+        public ElementSet Elements { get { return new ElementSet(); } }
     }
 
     public class MEPSystemType : ElementType
@@ -553,8 +530,8 @@ namespace Autodesk.Revit.DB
     public class View3D : View
     {
         internal View3D() { }
-        internal bool m_perspective;
-        public bool IsPerspective { get { return m_perspective; } }
+        // The stand-in makes no perspective views.
+        public bool IsPerspective { get { return false; } }
     }
 
     /// <summary>A shared parameter known to the document, by its GUID.</summary>
@@ -660,13 +637,10 @@ namespace Autodesk.Revit.DB
         /// <summary>Host's part may set it.</summary>
         public XYZ Origin { get; set; }
 
-        /// <summary>The system classification the family connector declares.</summary>
-        internal MEPSystemClassification SystemClassification { get; set; }
-
         public bool IsConnected { get { return m_refs.Count > 0; } }
         public ConnectorSet AllRefs { get { return new ConnectorSet(m_refs); } }
 
-        public MEPConnectorInfo GetMEPConnectorInfo() { return m_family ? new MEPFamilyConnectorInfo(this) : null; }
+        public MEPConnectorInfo GetMEPConnectorInfo() { return m_family ? new MEPFamilyConnectorInfo() : null; }
 
         // Host's part: joins two connectors (tracked like any change when a transaction is open).
         public void ConnectTo(Connector other)
@@ -696,15 +670,10 @@ namespace Autodesk.Revit.DB
 
     public class MEPFamilyConnectorInfo : MEPConnectorInfo
     {
-        private readonly Connector m_connector;
-        internal MEPFamilyConnectorInfo(Connector connector) { m_connector = connector; }
+        internal MEPFamilyConnectorInfo() { }
 
-        public ParameterValue GetConnectorParameterValue(ElementId parameterId)
-        {
-            if (parameterId == new ElementId(BuiltInParameter.RBS_PIPE_CONNECTOR_SYSTEM_CLASSIFICATION_PARAM))
-                return new IntegerParameterValue((int)m_connector.SystemClassification);
-            return null;
-        }
+        // The stand-in's family connectors declare no parameter values.
+        public ParameterValue GetConnectorParameterValue(ElementId parameterId) { return null; }
     }
 
     public class ParameterValue
@@ -714,7 +683,7 @@ namespace Autodesk.Revit.DB
 
     public class IntegerParameterValue : ParameterValue
     {
-        internal IntegerParameterValue(int value) { Value = value; }
+        internal IntegerParameterValue() { }
         public int Value { get; private set; }
     }
 }

@@ -11,7 +11,7 @@ namespace Autodesk.Revit.DB
 {
     public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
 
-    public enum ModelUpdatesStatus { CurrentWithCentral, NotYetInCentral, DeletedInCentral }
+    public enum ModelUpdatesStatus { CurrentWithCentral, NotYetInCentral }
 
     /// <summary>A document: its elements with ids assigned in order, its open transaction and change record.</summary>
     public class Document
@@ -33,7 +33,6 @@ namespace Autodesk.Revit.DB
             Settings = new Settings();
             ParameterBindings = new BindingMap();
             m_units = new Units();
-            PostedFailures = new List<FailureMessage>();
             PipeSettings ps = new PipeSettings();
             AddElement(ps, null);
         }
@@ -63,13 +62,7 @@ namespace Autodesk.Revit.DB
 
         // Host's part: states of the editor that BrowserUtility reports.
         public bool InSketchMode { get; set; }
-        public bool InEditMode { get; set; }
-        public bool InGroupEditMode { get; set; }
-        public bool InAssemblyEditMode { get; set; }
         public bool InFailureMode { get; set; }
-
-        /// <summary>The warnings posted with PostFailure.</summary>
-        internal List<FailureMessage> PostedFailures { get; private set; }
 
         public Element GetElement(ElementId id)
         {
@@ -114,25 +107,15 @@ namespace Autodesk.Revit.DB
         public FailureMessageKey PostFailure(FailureMessage message)
         {
             RequireModifiable();
-            message.m_transaction = m_transaction;
-            PostedFailures.Add(message);
             return new FailureMessageKey();
         }
 
-        /// <summary>Loads a family file the host part made known through Application.AddFamilyFile.</summary>
+        /// <summary>The stand-in has no family files on disk: nothing is loaded.</summary>
         public bool LoadFamily(string filename, out Family family)
         {
             family = null;
             RequireModifiable();
-            Application.FamilyFile file = Application.FindFamilyFile(filename);
-            if (file == null || AllElements().OfType<Family>().Any(f => f.Name == file.Name))
-                return false;
-            var cApp = Application.ControlledApplication;
-            cApp.OnFamilyLoading(new FamilyLoadingIntoDocumentEventArgs(this, file.Name));
-            family = AddFamily(file.Name, file.Category, file.PartType);
-            foreach (string t in file.TypeNames) AddFamilySymbol(family, t);
-            cApp.OnFamilyLoaded(new FamilyLoadedIntoDocumentEventArgs(this, file.Name, ElementId.InvalidElementId, family.Id));
-            return true;
+            return false;
         }
 
         // ---------------- adding and removing elements ----------------
@@ -264,23 +247,6 @@ namespace Autodesk.Revit.DB
             return v;
         }
 
-        /// <summary>Host's part: a piping system of the type; fill it with MEPSystem.AddToNetwork.</summary>
-        public PipingSystem AddPipingSystem(PipingSystemType systemType, string name)
-        {
-            PipingSystem s = AddElement(new PipingSystem(), BuiltInCategory.OST_PipingSystem);
-            s.m_name = name;
-            s.m_systemType = systemType;
-            return s;
-        }
-
-        /// <summary>Host's part: a 3D view, perspective or not.</summary>
-        public View3D AddView3D(string name, bool isPerspective)
-        {
-            View3D v = (View3D)AddView(name, ViewType.ThreeD);
-            v.m_perspective = isPerspective;
-            return v;
-        }
-
         // Called after a synchronisation: everything local is now in central.
         internal void MarkSynchronized()
         {
@@ -368,7 +334,6 @@ namespace Autodesk.Revit.DB
             foreach (Element e in m_deleted) m_doc.PutBack(e);
             foreach (int id in m_added) { Element e = m_doc.GetElement(new ElementId(id)); if (e != null) m_doc.TakeOut(e); m_doc.m_centralStatus.Remove(id); }
             foreach (var kv in m_before) { Element e = m_doc.GetElement(new ElementId(kv.Key)); if (e != null) e.Restore(kv.Value); }
-            m_doc.PostedFailures.RemoveAll(f => f.m_transaction == this);
             m_doc.m_transaction = null;
             m_status = TransactionStatus.RolledBack;
             return m_status;
@@ -438,12 +403,12 @@ namespace Autodesk.Revit.DB
         string GetUpdaterName();
     }
 
-    /// <summary>What one updater is told: the document and the added/modified elements matching its triggers.</summary>
+    /// <summary>What one updater is told: the document and the added elements matching its triggers.</summary>
     public class UpdaterData
     {
         private readonly Document m_doc;
-        private readonly List<ElementId> m_added, m_modified;
-        internal UpdaterData(Document doc, List<ElementId> added, List<ElementId> modified) { m_doc = doc; m_added = added; m_modified = modified; }
+        private readonly List<ElementId> m_added;
+        internal UpdaterData(Document doc, List<ElementId> added) { m_doc = doc; m_added = added; }
         public Document GetDocument() { return m_doc; }
         public ICollection<ElementId> GetAddedElementIds() { return new List<ElementId>(m_added); }
     }
@@ -483,42 +448,30 @@ namespace Autodesk.Revit.DB
             entry.Triggers.Add(Tuple.Create(filter, change));
         }
 
-        // Runs in priority order; an updater sees the changes made since it last ran, except its own,
-        // so one updater's changes can trigger another. Stops when a round triggers nothing.
+        // Runs each updater once, in priority order; it sees the changes made so far, except its own.
         internal static void RunUpdaters(Document doc, Transaction t)
         {
-            var entries = s_entries.OrderBy(e => (int)e.Updater.GetChangePriority()).ToList();
-            var seen = entries.ToDictionary(e => e, e => 0);
-            for (int round = 0; round < 10; round++)
+            foreach (Entry entry in s_entries.OrderBy(e => (int)e.Updater.GetChangePriority()).ToList())
             {
-                bool ran = false;
-                foreach (Entry entry in entries)
+                var added = new List<ElementId>();
+                bool triggered = false;
+                foreach (var change in t.m_log.ToList())
                 {
-                    int end = t.m_log.Count;
-                    var added = new List<ElementId>();
-                    var modified = new List<ElementId>();
-                    for (int i = seen[entry]; i < end; i++)
+                    if (change.Item3 == entry.Updater) continue;
+                    Element e = doc.GetElement(new ElementId(change.Item1));
+                    if (e == null) continue;
+                    bool isAdded = t.WasAdded(change.Item1);
+                    foreach (var trig in entry.Triggers)
                     {
-                        var change = t.m_log[i];
-                        if (change.Item3 == entry.Updater) continue;
-                        Element e = doc.GetElement(new ElementId(change.Item1));
-                        if (e == null) continue;
-                        bool isAdded = t.WasAdded(change.Item1);
-                        foreach (var trig in entry.Triggers)
-                        {
-                            if (trig.Item2.Addition != isAdded || !trig.Item1.Passes(e)) continue;
-                            var list = isAdded ? added : modified;
-                            if (!list.Contains(e.Id)) list.Add(e.Id);
-                        }
+                        if (trig.Item2.Addition != isAdded || !trig.Item1.Passes(e)) continue;
+                        triggered = true;
+                        if (isAdded && !added.Contains(e.Id)) added.Add(e.Id);
                     }
-                    seen[entry] = end;
-                    if (added.Count + modified.Count == 0) continue;
-                    ran = true;
-                    doc.m_runningUpdater = entry.Updater;
-                    try { entry.Updater.Execute(new UpdaterData(doc, added, modified)); }
-                    finally { doc.m_runningUpdater = null; }
                 }
-                if (!ran) break;
+                if (!triggered) continue;
+                doc.m_runningUpdater = entry.Updater;
+                try { entry.Updater.Execute(new UpdaterData(doc, added)); }
+                finally { doc.m_runningUpdater = null; }
             }
         }
     }
@@ -559,8 +512,6 @@ namespace Autodesk.Revit.DB
 
     public class FailureMessage
     {
-        internal Transaction m_transaction;
-
         public FailureMessage(FailureDefinitionId id)
         {
             if (FailureDefinition.Find(id) == null)
@@ -652,7 +603,6 @@ namespace Autodesk.Revit.DB
             if (e is FamilySymbol && ((FamilySymbol)e).m_family != null) AddWithDependencies(((FamilySymbol)e).m_family, order);
             if (e is FamilyInstance && ((FamilyInstance)e).m_symbol != null) AddWithDependencies(((FamilyInstance)e).m_symbol, order);
             if (e is Pipe && ((Pipe)e).m_pipeType != null) AddWithDependencies(((Pipe)e).m_pipeType, order);
-            if (e is PipingSystem && ((PipingSystem)e).m_systemType != null) AddWithDependencies(((PipingSystem)e).m_systemType, order);
             order.Add(e);
         }
 
@@ -702,9 +652,7 @@ namespace Autodesk.Revit.DB
             }
             if (e is Pipe) { ((Pipe)c).m_pipeType = (PipeType)mapped(((Pipe)e).m_pipeType); ((Pipe)c).m_connectorManager = new ConnectorManager(c, 2, false); }
             if (e is MEPSystemType) ((MEPSystemType)c).m_classification = ((MEPSystemType)e).m_classification;
-            if (e is PipingSystem) ((PipingSystem)c).m_systemType = (PipingSystemType)mapped(((PipingSystem)e).m_systemType);
             if (e is View) ((View)c).m_viewType = ((View)e).m_viewType;
-            if (e is View3D) ((View3D)c).m_perspective = ((View3D)e).m_perspective;
             if (e is SharedParameterElement)
             {
                 var s = (SharedParameterElement)e;
@@ -727,8 +675,7 @@ namespace Autodesk.Revit.DB
 
     public static class WorksharingUtils
     {
-        /// <summary>Checks the elements out to the user; returns those the user now owns.
-        /// Elements deleted in central cannot be checked out.</summary>
+        /// <summary>Checks the elements out to the user; returns those the user now owns.</summary>
         public static ICollection<ElementId> CheckoutElements(Document document, ICollection<ElementId> elementIds)
         {
             if (!document.IsWorkshared)
@@ -736,10 +683,7 @@ namespace Autodesk.Revit.DB
             var owned = new List<ElementId>();
             foreach (ElementId id in elementIds)
             {
-                if (document.GetElement(id) == null) continue;
-                ModelUpdatesStatus st = GetModelUpdatesStatus(document, id);
-                if (st == ModelUpdatesStatus.DeletedInCentral) continue;
-                owned.Add(id);
+                if (document.GetElement(id) != null) owned.Add(id);
             }
             return owned;
         }
@@ -750,7 +694,7 @@ namespace Autodesk.Revit.DB
                 throw new ArgumentException("The document is not workshared.");
             ModelUpdatesStatus st;
             if (document.m_centralStatus.TryGetValue(elementId.IntegerValue, out st)) return st;
-            return document.GetElement(elementId) == null ? ModelUpdatesStatus.DeletedInCentral : ModelUpdatesStatus.CurrentWithCentral;
+            return ModelUpdatesStatus.CurrentWithCentral;
         }
     }
 }

@@ -64,8 +64,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
     public class FieldBuilder
     {
-        internal FieldBuilder(Field field) { m_field = field; }
-        private readonly Field m_field;
+        internal FieldBuilder() { }
     }
 
     /// <summary>A schema, registered for the whole session by SchemaBuilder.Finish.</summary>
@@ -77,11 +76,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         internal Schema(Guid guid) { GUID = guid; }
 
         public Guid GUID { get; private set; }
-        internal string SchemaName { get; set; }
-        internal string VendorId { get; set; }
-        internal string Documentation { get; set; }
-        internal AccessLevel ReadAccessLevel { get; set; }
-        internal AccessLevel WriteAccessLevel { get; set; }
 
         public Field GetField(string name) { return m_fields.FirstOrDefault(f => f.FieldName == name); }
 
@@ -112,11 +106,12 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public SchemaBuilder(Guid guid) { m_schema = new Schema(guid); }
 
-        public void SetReadAccessLevel(AccessLevel level) { m_schema.ReadAccessLevel = level; }
-        public void SetWriteAccessLevel(AccessLevel level) { m_schema.WriteAccessLevel = level; }
-        public void SetVendorId(string vendorId) { m_schema.VendorId = vendorId; }
-        public void SetDocumentation(string documentation) { m_schema.Documentation = documentation; }
-        public void SetSchemaName(string name) { m_schema.SchemaName = name; }
+        // The stand-in keeps no access levels, vendor, documentation or name.
+        public void SetReadAccessLevel(AccessLevel level) { }
+        public void SetWriteAccessLevel(AccessLevel level) { }
+        public void SetVendorId(string vendorId) { }
+        public void SetDocumentation(string documentation) { }
+        public void SetSchemaName(string name) { }
 
         public FieldBuilder AddSimpleField(string name, Type fieldType) { return Add(name, FieldKind.Simple, null, fieldType); }
         public FieldBuilder AddArrayField(string name, Type fieldType) { return Add(name, FieldKind.Array, null, fieldType); }
@@ -129,7 +124,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
                 throw new ArgumentException("The field name is empty or already used.");
             var f = new Field(m_schema, name, kind, keyType, valueType);
             m_schema.m_fields.Add(f);
-            return new FieldBuilder(f);
+            return new FieldBuilder();
         }
 
         public Schema Finish()

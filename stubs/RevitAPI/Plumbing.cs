@@ -27,7 +27,6 @@ namespace Autodesk.Revit.DB.Plumbing
     public class PipingSystem : MEPSystem
     {
         internal PipingSystem() { }
-        internal PipingSystemType m_systemType;
 
         public ElementSet PipingNetwork { get { return Elements; } }
     }

@@ -59,7 +59,6 @@ namespace Autodesk.Revit.UI
             UIControlledApplication = new UIControlledApplication(this);
             PostedCommands = new List<RevitCommandId>();
             PlacementRequests = new List<ElementType>();
-            PromptedPlacements = new List<FamilySymbol>();
         }
 
         public Application Application { get; private set; }
@@ -97,9 +96,6 @@ namespace Autodesk.Revit.UI
         /// <summary>Host's part: types passed to UIDocument.PostRequestForElementTypePlacement, in order.</summary>
         public List<ElementType> PlacementRequests { get; private set; }
 
-        /// <summary>Symbols passed to UIDocument.PromptForFamilyInstancePlacement, in order.</summary>
-        internal List<FamilySymbol> PromptedPlacements { get; private set; }
-
         /// <summary>Host's part: makes the document the active one (null: none), without an event.</summary>
         public void SetActiveDocument(Document doc) { m_active = doc; }
 
@@ -129,23 +125,6 @@ namespace Autodesk.Revit.UI
         public void RaiseDocumentOpened(Document doc) { Application.Documents.Insert(doc); Application.ControlledApplication.OnDocumentOpened(new DocumentOpenedEventArgs(doc)); }
 
         public void RaiseDocumentCreated(Document doc) { Application.Documents.Insert(doc); Application.ControlledApplication.OnDocumentCreated(new DocumentCreatedEventArgs(doc)); }
-
-        /// <summary>Host's part: closes the document: DocumentClosing, then it leaves the session (another open document becomes active), then DocumentClosed.</summary>
-        public void CloseDocument(Document doc)
-        {
-            Application.ControlledApplication.OnDocumentClosing(new DocumentClosingEventArgs(doc));
-            Application.Documents.Erase(doc);
-            m_uiDocs.Remove(doc);
-            if (m_active == doc)
-                m_active = Application.Documents.ToList().LastOrDefault(d => !d.IsLinked);
-            Application.ControlledApplication.OnDocumentClosed(new DocumentClosedEventArgs());
-        }
-
-        /// <summary>Host's part: raises DocumentChanged as Revit does after an undo, a redo or a rollback.</summary>
-        public void RaiseDocumentChanged(Document doc, ICollection<ElementId> added, ICollection<ElementId> modified, ICollection<ElementId> deleted, UndoOperation operation)
-        {
-            doc.RaiseDocumentChanged(added ?? new List<ElementId>(), modified ?? new List<ElementId>(), deleted ?? new List<ElementId>(), operation);
-        }
 
         public void RaiseFamilyLoadingIntoDocument(Document doc, string familyName)
         {
@@ -279,14 +258,10 @@ namespace Autodesk.Revit.UI
         {
             if (!CanPlaceElementType(familySymbol))
                 throw new ArgumentException("The family symbol cannot be placed in this document.");
-            Application.PromptedPlacements.Add(familySymbol);
         }
 
         /// <summary>Host's part: each ShowElements call's ids, in order.</summary>
         public List<ICollection<ElementId>> ShownElements { get; private set; }
-
-        /// <summary>How often BrowserUtility.StartArrowEditor ran for this document.</summary>
-        internal int ArrowEditorStarts { get; set; }
     }
 
     // ---------------- commands ----------------
@@ -406,13 +381,11 @@ namespace Autodesk.Revit.UI
 
     public enum TaskDialogIcon { TaskDialogIconWarning }
 
-    /// <summary>A dialog: Show() records it and answers with the host part's next queued answer, else DefaultAnswer.</summary>
+    /// <summary>A dialog: Show() records it and answers with the host part's next queued answer, else Cancel.</summary>
     public class TaskDialog : IDisposable
     {
         private static readonly Queue<TaskDialogResult> s_answers = new Queue<TaskDialogResult>();
         private static readonly List<TaskDialog> s_shown = new List<TaskDialog>();
-
-        static TaskDialog() { DefaultAnswer = TaskDialogResult.Cancel; }
 
         public TaskDialog(string title)
         {
@@ -438,8 +411,7 @@ namespace Autodesk.Revit.UI
             lock (s_answers)
             {
                 s_shown.Add(this);
-                Answer = s_answers.Count > 0 ? s_answers.Dequeue() : DefaultAnswer;
-                return Answer;
+                return s_answers.Count > 0 ? s_answers.Dequeue() : TaskDialogResult.Cancel;
             }
         }
 
@@ -447,12 +419,6 @@ namespace Autodesk.Revit.UI
 
         /// <summary>Host's part: the command links added, with their texts.</summary>
         public IDictionary<TaskDialogCommandLinkId, string> CommandLinks { get; private set; }
-
-        /// <summary>What Show() answered.</summary>
-        internal TaskDialogResult Answer { get; private set; }
-
-        /// <summary>The answer when none is queued: Cancel.</summary>
-        internal static TaskDialogResult DefaultAnswer { get; set; }
 
         /// <summary>Host's part: the answer for the next dialog shown.</summary>
         public static void QueueAnswer(TaskDialogResult answer) { lock (s_answers) s_answers.Enqueue(answer); }
@@ -469,8 +435,7 @@ namespace Autodesk.Revit.UI
     public class ContextualHelp
     {
         private static readonly List<string> s_launched = new List<string>();
-        public ContextualHelp(ContextualHelpType helpType, string helpPath) { HelpType = helpType; HelpPath = helpPath; }
-        internal ContextualHelpType HelpType { get; private set; }
+        public ContextualHelp(ContextualHelpType helpType, string helpPath) { HelpPath = helpPath; }
         internal string HelpPath { get; private set; }
         public void Launch() { lock (s_launched) s_launched.Add(HelpPath); }
 
@@ -572,14 +537,15 @@ namespace Autodesk.Revit.UI
     {
         public static bool DocumentAllowChange(Document doc) { return doc != null && !doc.IsReadOnly && !doc.IsLinked && !doc.InFailureMode; }
         public static bool IsInSketchMode(Document doc) { return doc != null && doc.InSketchMode; }
-        public static bool IsInEditMode(Document doc) { return doc != null && doc.InEditMode; }
-        public static bool IsInGroupEditMode(Document doc) { return doc != null && doc.InGroupEditMode; }
-        public static bool IsInAssemblyEditMode(Document doc) { return doc != null && doc.InAssemblyEditMode; }
+        // The stand-in has no edit, group edit or assembly edit mode.
+        public static bool IsInEditMode(Document doc) { return false; }
+        public static bool IsInGroupEditMode(Document doc) { return false; }
+        public static bool IsInAssemblyEditMode(Document doc) { return false; }
         public static bool IsInFailureMode(Document doc) { return doc != null && doc.InFailureMode; }
 
         public static bool IsJournalReplaying() { return JournalReplaying; }
 
-        public static void StartArrowEditor(UIDocument uiDoc) { uiDoc.ArrowEditorStarts++; }
+        public static void StartArrowEditor(UIDocument uiDoc) { }
 
         public static bool JournalReplaying { get; set; }
     }
@@ -595,15 +561,11 @@ namespace Autodesk.Revit.UI
                 throw new ArgumentException("systemTypeId is not a piping system type of the document.");
             if (diameter <= 0)
                 throw new ArgumentException("The diameter must be positive.");
-            PreparedDocument = document;
-            PreparedPipeTypeId = pipeTypeId;
             PreparedSystemTypeId = systemTypeId;
             PreparedDiameter = diameter;
         }
 
         /// <summary>Host's part: what the last PrepareDataForPipeEditor call set.</summary>
-        internal static Document PreparedDocument { get; private set; }
-        internal static ElementId PreparedPipeTypeId { get; private set; }
         public static ElementId PreparedSystemTypeId { get; private set; }
         public static double PreparedDiameter { get; private set; }
     }
