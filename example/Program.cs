@@ -51,7 +51,7 @@ namespace RevitModelingHost.Example
             }
             catch (Exception e)
             {
-                // As the host does with a failing add-in: report it and go on without it.
+                // As the host does with a failing add-in: report it; here the program then ends.
                 Console.WriteLine("The add-in failed: " + e.GetType().Name + ": " + e.GetBaseException().Message);
                 return 1;
             }
