@@ -543,11 +543,10 @@ namespace Autodesk.Revit.UI
         public static bool IsInAssemblyEditMode(Document doc) { return false; }
         public static bool IsInFailureMode(Document doc) { return doc != null && doc.InFailureMode; }
 
-        public static bool IsJournalReplaying() { return JournalReplaying; }
+        // The stand-in replays no journal.
+        public static bool IsJournalReplaying() { return false; }
 
         public static void StartArrowEditor(UIDocument uiDoc) { }
-
-        public static bool JournalReplaying { get; set; }
     }
 
     public static class UIPlumbingUtils

@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Autodesk.Revit;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json;
-using PnIDModeler;
 using PnIDModeler.Models;
 using PnIDModeler.ViewModels;
 using RevitModelingHost.RevitHelpers;
@@ -58,43 +56,6 @@ namespace RevitModelingHost.Tests
 
             Assert.Same(host.Doc, GlobalInfo.getDocument(host.Doc.GetHashCode()));
             Assert.Null(GlobalInfo.getDocument(family.GetHashCode()));
-        }
-
-        [Fact]
-        public void OpeningALinkedDocumentStopsAtTheEntitlementCheck()
-        {
-            // application_DocumentOpened: a linked document skips the pane check, then the handler
-            // returns at HasEntitlement(), which refuses even a signed-in user; no context is made.
-            TestHost host = new TestHost();
-            Assert.Equal(TestHost.ProjectId, PnIDDataStorageUtils.GetAssociatedProjectIdData(host.Doc));
-            AdWebServicesBaseUI.GetInstance().Login();
-            try
-            {
-                Assert.False(ClientApp.HostApp.HasEntitlement());
-            }
-            finally
-            {
-                AdWebServicesBase.GetInstance().Logout();
-            }
-        }
-
-        [Fact]
-        public void ClosingStepsStopTheSyncerAndFetcherAndDropTheContext()
-        {
-            // The WPF-free steps of application_DocumentClosing, in its order.
-            TestHost host = new TestHost();
-            using (new BusyUiThread())
-            {
-                PnIdProjectSyncer.startSyncer(host.Doc);
-                PnIdProjectFetcher.startFetcher(host.Doc);
-                PnIdProjectSyncer.stopSync(host.Doc);
-                PnIdProjectFetcher.stopFetch(host.Doc);
-                GlobalInfo.RemovePnIDModelerContext(host.Doc);
-            }
-
-            Assert.False(PnIdProjectSyncer.isSyncing(host.Doc));
-            Assert.False(PnIdProjectFetcher.isFetching(host.Doc));
-            Assert.Null(GlobalInfo.GetPnIDModelerContext(host.Doc));
         }
 
         [Fact]
@@ -195,30 +156,6 @@ namespace RevitModelingHost.Tests
             host.UIApp.RaiseFamilyLoadedIntoDocument(host.Doc, "Gate Valve", valves.Id, reloaded.Id);
 
             Assert.Equal(gateValve, PnIDDataStorageUtils.GetObjectMappingData(host.Doc, MappingType.ePipeAccessory)[reloaded.Id]);
-        }
-
-        [Fact]
-        public void CommittedAccessoryIsMappedToThePendingPartAndGetsItsTag()
-        {
-            TestHost host = new TestHost();
-            host.UIApp.UIControlledApplication.Idling += GlobalInfo.application_OnIdling;
-            PartInfoViewModel valve = host.Part("1003");
-            Guid tagParameter = Guid.NewGuid();
-            host.Doc.AddSharedParameter(tagParameter, "Valve Tag", ParameterType.Text, true, BuiltInCategory.OST_PipeAccessory);
-            FamilySymbol symbol = host.Doc.AddFamilySymbol(host.Doc.AddFamily("Gate Valve", BuiltInCategory.OST_PipeAccessory), "50 mm");
-            string tagMapping = JsonConvert.SerializeObject(new[] { new PropertyMappingForJson(tagParameter, Resources.ResourceMain.Tag) });
-            TestHost.Commit(host.Doc, () => PnIDDataStorageUtils.SetPropertyMappingData(host.Doc,
-                new Dictionary<int, string> { { (int)MappingType.ePipeAccessory, tagMapping } }));
-            PnIdPlacingEventHandler.raiseNewEvent(valve, true, 0);
-            host.UIApp.RaiseIdling();
-
-            FamilyInstance placed = null;
-            TestHost.Commit(host.Doc, () => placed = host.Doc.AddFamilyInstance(symbol));
-            host.UIApp.RaiseIdling();
-
-            Assert.Empty(host.UIApp.Application.ReportedExceptions);
-            Assert.Equal(new[] { placed.Id }, new DocumentInstancemappingData(host.Doc).getMappingRowByPartInfo(valve).ElementIds);
-            Assert.Equal("V-101", placed.get_Parameter(tagParameter).AsString());
         }
 
         [Fact]

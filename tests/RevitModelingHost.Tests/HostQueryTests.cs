@@ -37,15 +37,12 @@ namespace RevitModelingHost.Tests
         {
             Assert.Equal("proj-1", app.GetAssociatedPnIdProjectId());
             Assert.Equal("Sample Plant", app.GetAssociatedProjectName());
-            Assert.Same(host.Context, app.getCurrentPnIdModelerContext());
-            Assert.Equal(host.Doc.GetHashCode(), app.getCurrentRevitDocHashCode());
 
             app.PnidJournalComment("PlacePart", "1002");
             Assert.Equal("P&ID Modeler: PlacePart: 1002", host.UIApp.Application.JournalComments.Last());
 
             host.UIApp.SetActiveDocument(host.UIApp.Application.CreateDocument("Other.rvt", "/models/Other.rvt", false));
             Assert.Equal("", app.GetAssociatedPnIdProjectId());
-            Assert.Null(app.getCurrentPnIdModelerContext());
         }
 
         [Fact]

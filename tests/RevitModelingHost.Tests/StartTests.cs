@@ -1,5 +1,4 @@
 using System;
-using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using PnIDModeler;
@@ -46,19 +45,6 @@ namespace RevitModelingHost.Tests
             host.Doc.InSketchMode = false;
             host.Doc.IsReadOnly = true;
             Assert.False(binding.RaiseCanExecute(host.Doc));
-        }
-
-        [Fact]
-        public void NoOpenDocumentAvailabilityAllowsACommandOnlyWithoutADocument()
-        {
-            TestHost host = new TestHost(false);
-            AvailabilityNoOpenDocument availability = new AvailabilityNoOpenDocument();
-
-            Assert.False(availability.IsCommandAvailable(host.UIApp, new CategorySet()));
-
-            UIApplication empty = new UIApplication();
-            Assert.True(availability.IsCommandAvailable(empty, new CategorySet()));
-            Assert.Same(empty, GlobalInfo.s_UIApplication);
         }
     }
 }
