@@ -9,7 +9,7 @@ namespace RevitModelingHost
   class ShowAdditionalPartsEventHandler : IExternalEventWorker
   {
     /// <summary>
-    /// Reset when the event runs; it is not set anywhere in this class.
+    /// Set by RevitHostApp.ShowAdditionalPartsOfPipePart; reset when the event runs or cannot be raised.
     /// </summary>
     public static bool s_showAdditional = false;
     public PartInfoViewModel PartInfo { get; set; }
@@ -44,7 +44,8 @@ namespace RevitModelingHost
       ShowAdditionalPartsEventHandler handler = new ShowAdditionalPartsEventHandler();
       handler.PartInfo = partRow;
       handler.Index = index;
-      PnIDExternalEventHandlerManager.Instance.RaiseEvent(handler);
+      if (!PnIDExternalEventHandlerManager.Instance.RaiseEvent(handler))
+        s_showAdditional = false;
     }
   }
   class ShowEndsOfDisconnectedPartEventHandler : IExternalEventWorker

@@ -912,9 +912,9 @@ namespace RevitModelingHost
                     if (propMap.MappingType == eMappingType)
                     {
                         string pnidTabTag = string.Empty;
-                        if (tempPartRow.Properties.ContainsKey("Tag") && tempPartRow.Properties["Tag"] != null)
+                        if (tempPartRow.Properties.ContainsKey(propMap.PnIDPropertyName) && tempPartRow.Properties[propMap.PnIDPropertyName] != null)
                         {
-                            pnidTabTag = tempPartRow.Properties["Tag"] as string;
+                            pnidTabTag = tempPartRow.Properties[propMap.PnIDPropertyName] as string;
                         }
                         PnIdRevitPropertyMapping pipeAccessoryMap = new PnIdRevitPropertyMapping(propMap.RevitPropertyID.ToString(), propMap.PnIDPropertyName,
                                                                                                 new List<string>() { pnidTabTag }, pnidTabTag, CompareType.eConvertRevitToStrings);

@@ -71,9 +71,8 @@ namespace RevitModelingHost
 
       // Builds the key this part row would map under, so a mapping of the element to the same key
       // is not treated as a conflict.
-      PnIDKey pledgedKey = new PnIDKey();
-      pledgedKey.PartId = PartRow.Id;
-      pledgedKey = PnIdModelerContext.getPnIdModelerContext().compositPartListKey(pledgedKey);
+      PnIDKey pledgedKey = PnIDKey.NewPartIdKey(PartRow.Id, PnIdModelerContext.getPnIdModelerContext());
+      pledgedKey.LineId = PartInfo.LineId;
       if (existMapping != null && existMapping.PnIDKey != pledgedKey)
       {
         string title = Resources.ResourceMain.InstanceMappingWarningTitle;

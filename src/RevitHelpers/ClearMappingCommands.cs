@@ -46,7 +46,7 @@ namespace RevitModelingHost.RevitHelpers
                 return;
             }
 
-            PnIdRevitMappingRow row = mappingTable.GetRow(PartRow.PartRow.Id);
+            PnIdRevitMappingRow row = mappingData.getMappingRowByPartInfo(PartRow);
             // Only a mapped row needs a transaction. Otherwise only the part's displayed status is
             // reset and the view redrawn.
             if (row != null && row.isMapped() == true)

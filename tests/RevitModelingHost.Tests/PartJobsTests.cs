@@ -203,7 +203,6 @@ namespace RevitModelingHost.Tests
             host.Map(valve, gate);
             gate.SetParameterValue(TagParam, "V-101");
 
-            // The worker finds the row through GetRow(part id), completed by compositPartListKey.
             Browser.ClearMap(valve);
             Browser.ClearMap(unmapped);
             host.UIApp.RaiseIdling();
@@ -211,6 +210,35 @@ namespace RevitModelingHost.Tests
             Assert.Null(Stored(host, valve));
             Assert.Equal("", gate.get_Parameter(TagParam).AsString());
             Assert.Equal(1, unmapped.StatusClearCount);
+        }
+
+        [Fact]
+        public void ClearingTheStartRowOfATankThatEndsAnotherLineClearsOnlyThatRow()
+        {
+            TestHost host = new TestHost();
+            PartInfoViewModel end101 = host.Context.getEndPart("1007").Single(), start102 = host.Context.getStartPart("1007").Single();
+            host.Map(end101, AddInstance(host.Doc, "Tank", BuiltInCategory.OST_MechanicalEquipment));
+            host.Map(start102, AddInstance(host.Doc, "Vessel", BuiltInCategory.OST_MechanicalEquipment));
+
+            Browser.ClearMap(start102);
+            host.UIApp.RaiseIdling();
+
+            Assert.NotNull(Stored(host, end101));
+            Assert.Null(Stored(host, start102));
+        }
+
+        [Fact]
+        public void MappingByPickAsksBeforeTakingAnElementFromTheSamePartOnAnotherLine()
+        {
+            TestHost host = new TestHost();
+            FamilyInstance tank = AddInstance(host.Doc, "Tank", BuiltInCategory.OST_MechanicalEquipment);
+            host.Map(host.Context.getEndPart("1007").Single(), tank);
+
+            host.UIApp.ActiveUIDocument.Selection.QueuePick(tank.Id);
+            Browser.MapPart(host.Context.getStartPart("1007").Single());
+            host.UIApp.RaiseIdling();
+
+            Assert.Equal(Resources.ResourceMain.InstanceMappingWarningTitle, TaskDialog.ShownDialogs.Single().Title);
         }
 
         [Fact]
@@ -259,6 +287,21 @@ namespace RevitModelingHost.Tests
             ElementId[] ends = { run[4].Id, run[0].Id };
             Assert.Equal(ends, uidoc.ShownElements.Last());
             Assert.Equal(ends, uidoc.Selection.GetElementIds());
+        }
+
+        [Fact]
+        public void AShowThatCouldNotBeQueuedDoesNotBlockPlacing()
+        {
+            TestHost host = new TestHost();
+            host.Doc.AddPipeType("Standard");
+            host.Doc.InFailureMode = true;
+            Browser.ShowAdditionalPartsOfPipePart(host.Part("1002"), 0);
+            host.Doc.InFailureMode = false;
+
+            Browser.PlacePart(host.Part("1002"), 0);
+            host.UIApp.RaiseIdling();
+
+            Assert.Single(host.UIApp.PostedCommands);
         }
 
         [Fact]

@@ -120,6 +120,19 @@ namespace RevitModelingHost.Tests
         }
 
         [Fact]
+        public void MatchStatusComparesEachMappedPropertyWithItsOwnPnIDValue()
+        {
+            Guid sizeParam = new Guid("9e3f2a61-5c7d-4b8e-a1f0-2d6c4b8e9f13");
+            host.Doc.AddSharedParameter(sizeParam, "PnID Size", ParameterType.Text, true, BuiltInCategory.OST_PipeAccessory);
+            valve.SetParameterValue(sizeParam, "2\"");
+            TestHost.Commit(host.Doc, () => PnIDDataStorageUtils.SetPropertyMappingData(host.Doc, new Dictionary<int, string> {
+                { (int)MappingType.ePipeAccessory, JsonConvert.SerializeObject(new[] { new PropertyMappingForJson(TagParam, "Tag"), new PropertyMappingForJson(sizeParam, "Size") }) } }));
+            host.Map(valvePart, valve);
+
+            Assert.Equal(PartStatus.ePlacedAndMapped, app.GetPartStatus(valvePart));
+        }
+
+        [Fact]
         public void PipePartMatchComparesSizeInDocumentUnitsAndPipeType()
         {
             Pipe pipe = host.Doc.AddPipe(steel, 1.0 / 12);
