@@ -35,15 +35,6 @@ namespace RevitModelingHost.Tests
             public void Dispose() { SetSynchronizationContext(m_previous); }
         }
 
-        // A pipe accessory family mapped to the gate valve class, as the settings dialog stores it.
-        static Family MapGateValveFamily(Document doc, out string storedClass)
-        {
-            Family family = doc.AddFamily("Gate Valve", BuiltInCategory.OST_PipeAccessory);
-            string json = storedClass = JsonConvert.SerializeObject(new[] { new ObjectMappingPnIdInfo("GateValve", "Gate Valve") });
-            TestHost.Commit(doc, () => PnIDDataStorageUtils.SetObjectMappingData(doc, MappingType.ePipeAccessory, new Dictionary<ElementId, string> { { family.Id, json } }));
-            return family;
-        }
-
         [Fact]
         public void CreatedProjectDocumentIsTrackedByHashAndAFamilyDocumentIsLeftQuietly()
         {
@@ -146,7 +137,8 @@ namespace RevitModelingHost.Tests
         public void ReloadedFamilyKeepsItsClassUnderTheNewId()
         {
             TestHost host = new TestHost();
-            Family valves = MapGateValveFamily(host.Doc, out string gateValve);
+            Family valves = host.Doc.AddFamily("Gate Valve", BuiltInCategory.OST_PipeAccessory);
+            TestHost.Commit(host.Doc, () => TestHost.MapClass(host.Doc, MappingType.ePipeAccessory, valves, "GateValve"));
             RevitPnIDIteropRibbonPanel addIn = new RevitPnIDIteropRibbonPanel();
             host.UIApp.UIControlledApplication.ControlledApplication.FamilyLoadingIntoDocument += addIn.AppFamilyLoadingIntoDocument;
             host.UIApp.UIControlledApplication.ControlledApplication.FamilyLoadedIntoDocument += addIn.AppFamilyLoadedIntoDocument;
@@ -155,7 +147,7 @@ namespace RevitModelingHost.Tests
             host.UIApp.RaiseFamilyLoadingIntoDocument(host.Doc, "Gate Valve");
             host.UIApp.RaiseFamilyLoadedIntoDocument(host.Doc, "Gate Valve", valves.Id, reloaded.Id);
 
-            Assert.Equal(gateValve, PnIDDataStorageUtils.GetObjectMappingData(host.Doc, MappingType.ePipeAccessory)[reloaded.Id]);
+            Assert.Equal(TestHost.ClassJson("GateValve"), PnIDDataStorageUtils.GetObjectMappingData(host.Doc, MappingType.ePipeAccessory)[reloaded.Id]);
         }
 
         [Fact]
@@ -170,7 +162,8 @@ namespace RevitModelingHost.Tests
 
             Assert.Empty(host.UIApp.RaiseTransferringProjectStandards(host.Doc, target));
 
-            MapGateValveFamily(host.Doc, out _);
+            Family valves = host.Doc.AddFamily("Gate Valve", BuiltInCategory.OST_PipeAccessory);
+            TestHost.Commit(host.Doc, () => TestHost.MapClass(host.Doc, MappingType.ePipeAccessory, valves, "GateValve"));
             IDictionary<Guid, string> offered = host.UIApp.RaiseTransferringProjectStandards(host.Doc, target);
             Assert.Equal(new Guid("08259E9F-24E2-4F18-842D-394408E7D8A7"), offered.Keys.Single());
 

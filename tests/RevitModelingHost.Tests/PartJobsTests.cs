@@ -20,8 +20,6 @@ namespace RevitModelingHost.Tests
     /// </summary>
     public class PartJobsTests
     {
-        static readonly Guid TagParam = new Guid("6A1D1A7C-3D0B-4E55-9E0C-0C5B4F0B7A11");
-
         // What the browser calls (the session's host app).
         static RevitHostApp Browser { get { return (RevitHostApp)ClientApp.HostApp; } }
 
@@ -36,7 +34,7 @@ namespace RevitModelingHost.Tests
             PipingSystemType water = doc.AddPipingSystemType("Domestic Cold Water");
             TestHost.Commit(doc, () =>
             {
-                MapClass(doc, MappingType.ePipe, copper, "Pipe");
+                TestHost.MapClass(doc, MappingType.ePipe, copper, "Pipe");
                 PnIDDataStorageUtils.SetSystemMappingData(doc, new Dictionary<ElementId, string> { { water.Id, "Process Water" } });
             });
             PartInfoViewModel pipePart = host.Part("1002");
@@ -76,7 +74,7 @@ namespace RevitModelingHost.Tests
             FamilySymbol gate2 = doc.AddFamilySymbol(gate, "2\" Gate");
             doc.AddFamilySymbol(doc.AddFamily("Ball Valve", BuiltInCategory.OST_PipeAccessory), "2\" Ball");
             // GateValve itself is not mapped: its base class Valve is.
-            TestHost.Commit(doc, () => { MapClass(doc, MappingType.ePipeAccessory, gate, "Valve"); MapTag(doc); });
+            TestHost.Commit(doc, () => { TestHost.MapClass(doc, MappingType.ePipeAccessory, gate, "Valve"); TestHost.MapTag(doc); });
             PartInfoViewModel valve = host.Part("1003");
 
             Browser.PlacePart(valve);
@@ -88,7 +86,7 @@ namespace RevitModelingHost.Tests
             host.UIApp.RaiseIdling();
 
             Assert.Equal(new[] { drawn.Id }, Stored(host, valve).ElementIds);
-            Assert.Equal("V-101", drawn.get_Parameter(TagParam).AsString());
+            Assert.Equal("V-101", drawn.get_Parameter(TestHost.TagParam).AsString());
             Assert.Null(PnIdPlacingEventHandler.s_eHandler.PartViewModel);
         }
 
@@ -101,7 +99,7 @@ namespace RevitModelingHost.Tests
             doc.AddFamilySymbol(gauge, "1/2\" Gauge");
             doc.AddFamilySymbol(doc.AddFamily("Elbow", BuiltInCategory.OST_PipeFitting, (int)PartType.Elbow), "Elbow");
             FamilySymbol tee = doc.AddFamilySymbol(doc.AddFamily("Tee", BuiltInCategory.OST_PipeFitting, (int)PartType.Tee), "Tee");
-            TestHost.Commit(doc, () => MapClass(doc, MappingType.ePipeAccessory, gauge, "Instrument"));
+            TestHost.Commit(doc, () => TestHost.MapClass(doc, MappingType.ePipeAccessory, gauge, "Instrument"));
 
             Browser.PlacePart(host.Part("1010"));
             host.UIApp.RaiseIdling();
@@ -152,8 +150,8 @@ namespace RevitModelingHost.Tests
             TestHost host = new TestHost();
             Document doc = host.Doc;
             Pipe pipe = doc.AddPipe(doc.AddPipeType("Standard"), 2.0 / 12);
-            FamilyInstance gate = AddInstance(doc, "Gate Valve", BuiltInCategory.OST_PipeAccessory);
-            TestHost.Commit(doc, () => MapTag(doc));
+            FamilyInstance gate = TestHost.AddInstance(doc, "Gate Valve", BuiltInCategory.OST_PipeAccessory);
+            TestHost.Commit(doc, () => TestHost.MapTag(doc));
             PartInfoViewModel valve = host.Part("1003");
 
             // The pipe does not pass the valve row's filter; the user's click on it is not taken.
@@ -163,7 +161,7 @@ namespace RevitModelingHost.Tests
             host.UIApp.RaiseIdling();
 
             Assert.Equal(new[] { gate.Id }, Stored(host, valve).ElementIds);
-            Assert.Equal("V-101", gate.get_Parameter(TagParam).AsString());
+            Assert.Equal("V-101", gate.get_Parameter(TestHost.TagParam).AsString());
         }
 
         [Fact]
@@ -171,13 +169,10 @@ namespace RevitModelingHost.Tests
         {
             TestHost host = new TestHost();
             Document doc = host.Doc;
-            FamilyInstance first = AddInstance(doc, "Gate Valve", BuiltInCategory.OST_PipeAccessory);
-            FamilyInstance other = AddInstance(doc, "Ball Valve", BuiltInCategory.OST_PipeAccessory);
-            TestHost.Commit(doc, () => MapTag(doc));
+            FamilyInstance first = host.MapTaggedValve();
+            FamilyInstance other = TestHost.AddInstance(doc, "Ball Valve", BuiltInCategory.OST_PipeAccessory);
             PartInfoViewModel valve = host.Part("1003"), otherValve = host.Part("1009");
-            host.Map(valve, first);
             host.Map(otherValve, other);
-            first.SetParameterValue(TagParam, "V-101");
 
             TaskDialog.QueueAnswer(TaskDialogResult.CommandLink1);
             TaskDialog.QueueAnswer(TaskDialogResult.CommandLink1);
@@ -188,8 +183,8 @@ namespace RevitModelingHost.Tests
             Assert.Equal(2, TaskDialog.ShownDialogs.Count);
             Assert.Equal(new[] { other.Id }, Stored(host, valve).ElementIds);
             Assert.Null(Stored(host, otherValve));
-            Assert.Equal("", first.get_Parameter(TagParam).AsString());
-            Assert.Equal("V-101", other.get_Parameter(TagParam).AsString());
+            Assert.Equal("", first.get_Parameter(TestHost.TagParam).AsString());
+            Assert.Equal("V-101", other.get_Parameter(TestHost.TagParam).AsString());
         }
 
         [Fact]
@@ -197,18 +192,15 @@ namespace RevitModelingHost.Tests
         {
             TestHost host = new TestHost();
             Document doc = host.Doc;
-            FamilyInstance gate = AddInstance(doc, "Gate Valve", BuiltInCategory.OST_PipeAccessory);
-            TestHost.Commit(doc, () => MapTag(doc));
+            FamilyInstance gate = host.MapTaggedValve();
             PartInfoViewModel valve = host.Part("1003"), unmapped = host.Part("1009");
-            host.Map(valve, gate);
-            gate.SetParameterValue(TagParam, "V-101");
 
             Browser.ClearMap(valve);
             Browser.ClearMap(unmapped);
             host.UIApp.RaiseIdling();
 
             Assert.Null(Stored(host, valve));
-            Assert.Equal("", gate.get_Parameter(TagParam).AsString());
+            Assert.Equal("", gate.get_Parameter(TestHost.TagParam).AsString());
             Assert.Equal(1, unmapped.StatusClearCount);
         }
 
@@ -217,8 +209,8 @@ namespace RevitModelingHost.Tests
         {
             TestHost host = new TestHost();
             PartInfoViewModel end101 = host.Context.getEndPart("1007").Single(), start102 = host.Context.getStartPart("1007").Single();
-            host.Map(end101, AddInstance(host.Doc, "Tank", BuiltInCategory.OST_MechanicalEquipment));
-            host.Map(start102, AddInstance(host.Doc, "Vessel", BuiltInCategory.OST_MechanicalEquipment));
+            host.Map(end101, TestHost.AddInstance(host.Doc, "Tank", BuiltInCategory.OST_MechanicalEquipment));
+            host.Map(start102, TestHost.AddInstance(host.Doc, "Vessel", BuiltInCategory.OST_MechanicalEquipment));
 
             Browser.ClearMap(start102);
             host.UIApp.RaiseIdling();
@@ -231,7 +223,7 @@ namespace RevitModelingHost.Tests
         public void MappingByPickAsksBeforeTakingAnElementFromTheSamePartOnAnotherLine()
         {
             TestHost host = new TestHost();
-            FamilyInstance tank = AddInstance(host.Doc, "Tank", BuiltInCategory.OST_MechanicalEquipment);
+            FamilyInstance tank = TestHost.AddInstance(host.Doc, "Tank", BuiltInCategory.OST_MechanicalEquipment);
             host.Map(host.Context.getEndPart("1007").Single(), tank);
 
             host.UIApp.ActiveUIDocument.Selection.QueuePick(tank.Id);
@@ -246,17 +238,14 @@ namespace RevitModelingHost.Tests
         {
             TestHost host = new TestHost();
             Document doc = host.Doc;
-            FamilyInstance gate = AddInstance(doc, "Gate Valve", BuiltInCategory.OST_PipeAccessory);
-            TestHost.Commit(doc, () => MapTag(doc));
+            FamilyInstance gate = host.MapTaggedValve();
             PartInfoViewModel valve = host.Part("1003");
-            host.Map(valve, gate);
-            gate.SetParameterValue(TagParam, "V-101");
 
             Browser.IgnorePart(valve, true);
             host.UIApp.RaiseIdling();
             Assert.True(Stored(host, valve).IsIgnored);
             Assert.Empty(Stored(host, valve).ElementIds);
-            Assert.Equal("", gate.get_Parameter(TagParam).AsString());
+            Assert.Equal("", gate.get_Parameter(TestHost.TagParam).AsString());
 
             Browser.PlacePart(valve);
             host.UIApp.RaiseIdling();
@@ -321,24 +310,6 @@ namespace RevitModelingHost.Tests
 
         // ---- set-up: what the user did before, in the settings dialog and the model ----
 
-        static void MapClass(Document doc, MappingType type, Element revit, string pnidClass)
-        {
-            PnIDDataStorageUtils.SetObjectMappingData(doc, type, new Dictionary<ElementId, string> { { revit.Id, TestHost.ClassJson(pnidClass) } });
-        }
-
-        // The Tag property mapped to a shared text parameter of pipe accessories.
-        static void MapTag(Document doc)
-        {
-            doc.AddSharedParameter(TagParam, "P&ID Tag", ParameterType.Text, true, BuiltInCategory.OST_PipeAccessory);
-            string json = JsonConvert.SerializeObject(new[] { new PropertyMappingForJson(TagParam, "Tag") });
-            PnIDDataStorageUtils.SetPropertyMappingData(doc, new Dictionary<int, string> { { (int)MappingType.ePipeAccessory, json } });
-        }
-
-        static FamilyInstance AddInstance(Document doc, string family, BuiltInCategory category)
-        {
-            return doc.AddFamilyInstance(doc.AddFamilySymbol(doc.AddFamily(family, category), family));
-        }
-
         // The part's row as stored in the document.
         static PnIdRevitMappingRow Stored(TestHost host, PartInfoViewModel part)
         {
@@ -354,9 +325,9 @@ namespace RevitModelingHost.Tests
             PipeType type = doc.AddPipeType("Standard");
             Element[] run =
             {
-                AddInstance(doc, "Pump", BuiltInCategory.OST_MechanicalEquipment), doc.AddPipe(type, 2.0 / 12),
-                AddInstance(doc, "Strainer", BuiltInCategory.OST_PipeAccessory), doc.AddPipe(type, 2.0 / 12),
-                AddInstance(doc, "Gate Valve", BuiltInCategory.OST_PipeAccessory),
+                TestHost.AddInstance(doc, "Pump", BuiltInCategory.OST_MechanicalEquipment), doc.AddPipe(type, 2.0 / 12),
+                TestHost.AddInstance(doc, "Strainer", BuiltInCategory.OST_PipeAccessory), doc.AddPipe(type, 2.0 / 12),
+                TestHost.AddInstance(doc, "Gate Valve", BuiltInCategory.OST_PipeAccessory),
             };
             for (int i = 0; i + 1 < run.Length; i++)
                 TestHost.Connectors(run[i])[1].ConnectTo(TestHost.Connectors(run[i + 1])[0]);

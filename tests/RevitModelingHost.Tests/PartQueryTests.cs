@@ -20,8 +20,6 @@ namespace RevitModelingHost.Tests
     /// </summary>
     public class PartQueryTests
     {
-        static readonly Guid TagParam = new Guid("4b0d6c52-1f7e-4c1a-9a43-0c8e5f3b2a11");
-
         readonly TestHost host = new TestHost();
         readonly RevitHostApp app = (RevitHostApp)ClientApp.HostApp;
         readonly PartInfoViewModel pipePart, valvePart;
@@ -39,16 +37,14 @@ namespace RevitModelingHost.Tests
             valveType = doc.AddFamilySymbol(gate, "2\"");
             valve = doc.AddFamilyInstance(valveType);
             steel = doc.AddPipeType("Steel");
-            doc.AddSharedParameter(TagParam, "PnID Tag", ParameterType.Text, true, BuiltInCategory.OST_PipeAccessory);
-            valve.SetParameterValue(TagParam, "V-101");
             // The settings the dialog stores: classes to family and pipe type, Tag to a parameter.
             TestHost.Commit(host.Doc, () =>
             {
-                PnIDDataStorageUtils.SetObjectMappingData(doc, MappingType.ePipeAccessory, new Dictionary<ElementId, string> { { gate.Id, TestHost.ClassJson("GateValve") } });
-                PnIDDataStorageUtils.SetObjectMappingData(doc, MappingType.ePipe, new Dictionary<ElementId, string> { { steel.Id, TestHost.ClassJson("Pipe") } });
-                PnIDDataStorageUtils.SetPropertyMappingData(doc, new Dictionary<int, string> {
-                    { (int)MappingType.ePipeAccessory, JsonConvert.SerializeObject(new[] { new PropertyMappingForJson(TagParam, "Tag") }) } });
+                TestHost.MapClass(doc, MappingType.ePipeAccessory, gate, "GateValve");
+                TestHost.MapClass(doc, MappingType.ePipe, steel, "Pipe");
+                TestHost.MapTag(doc);
             });
+            valve.SetParameterValue(TestHost.TagParam, "V-101");
         }
 
         // Joins the elements end to end in the given order.
@@ -109,12 +105,12 @@ namespace RevitModelingHost.Tests
         public void MatchStatusComparesEachMappedPropertyWithTheFirstElement()
         {
             FamilyInstance other = host.Doc.AddFamilyInstance(valveType);
-            valve.SetParameterValue(TagParam, "V-999");
+            valve.SetParameterValue(TestHost.TagParam, "V-999");
             host.Map(valvePart, valve, other);
 
             List<PnIdRevitPropertyMapping> rows = app.GetPartMatchStatus(valvePart);
 
-            Assert.Equal(new[] { "Family Name", "Type Name", "PnID Tag" }, rows.Select(r => r.RevitBuiltInParamId));
+            Assert.Equal(new[] { "Family Name", "Type Name", "P&ID Tag" }, rows.Select(r => r.RevitBuiltInParamId));
             Assert.Equal(new[] { "Gate Valve", "2\"", "V-999" }, rows.Select(r => r.RevitBuiltInParamActualValue));
             Assert.Equal(new[] { false, false, true }, rows.Select(r => r.PropertyMismatch));
         }
@@ -126,7 +122,7 @@ namespace RevitModelingHost.Tests
             host.Doc.AddSharedParameter(sizeParam, "PnID Size", ParameterType.Text, true, BuiltInCategory.OST_PipeAccessory);
             valve.SetParameterValue(sizeParam, "2\"");
             TestHost.Commit(host.Doc, () => PnIDDataStorageUtils.SetPropertyMappingData(host.Doc, new Dictionary<int, string> {
-                { (int)MappingType.ePipeAccessory, JsonConvert.SerializeObject(new[] { new PropertyMappingForJson(TagParam, "Tag"), new PropertyMappingForJson(sizeParam, "Size") }) } }));
+                { (int)MappingType.ePipeAccessory, JsonConvert.SerializeObject(new[] { new PropertyMappingForJson(TestHost.TagParam, "Tag"), new PropertyMappingForJson(sizeParam, "Size") }) } }));
             host.Map(valvePart, valve);
 
             Assert.Equal(PartStatus.ePlacedAndMapped, app.GetPartStatus(valvePart));

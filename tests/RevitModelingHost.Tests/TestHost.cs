@@ -14,6 +14,7 @@ using RevitModelingHost;
 using RevitModelingHost.RevitHelpers;
 using RevitModelingHost.ViewModels;
 using Xunit;
+using MappingType = RevitModelingHost.ViewModels.TabbedObjectMappingViewModel.MappingType;
 
 // The add-in and the stand-ins keep process-wide state, as in the host: tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -28,6 +29,8 @@ namespace RevitModelingHost.Tests
     internal sealed class TestHost
     {
         public const string ProjectId = "proj-1";
+        /// <summary>The shared text parameter that MapTag maps the Tag property to.</summary>
+        public static readonly Guid TagParam = new Guid("6A1D1A7C-3D0B-4E55-9E0C-0C5B4F0B7A11");
         static bool s_started;
 
         public UIApplication UIApp { get; private set; }
@@ -111,6 +114,44 @@ namespace RevitModelingHost.Tests
         public static string ClassJson(string pnidClass)
         {
             return JsonConvert.SerializeObject(new[] { new ObjectMappingPnIdInfo(pnidClass, pnidClass) });
+        }
+
+        /// <summary>
+        /// Maps a P&amp;ID class to a Revit family or type, as the settings dialog stores it.
+        /// </summary>
+        public static void MapClass(Document doc, MappingType type, Element revit, string pnidClass)
+        {
+            PnIDDataStorageUtils.SetObjectMappingData(doc, type, new Dictionary<ElementId, string> { { revit.Id, ClassJson(pnidClass) } });
+        }
+
+        /// <summary>
+        /// The Tag property mapped to a shared text parameter of pipe accessories.
+        /// </summary>
+        public static void MapTag(Document doc)
+        {
+            doc.AddSharedParameter(TagParam, "P&ID Tag", ParameterType.Text, true, BuiltInCategory.OST_PipeAccessory);
+            string json = JsonConvert.SerializeObject(new[] { new PropertyMappingForJson(TagParam, "Tag") });
+            PnIDDataStorageUtils.SetPropertyMappingData(doc, new Dictionary<int, string> { { (int)MappingType.ePipeAccessory, json } });
+        }
+
+        /// <summary>
+        /// An instance of a new family of the category, with one type of the family's name.
+        /// </summary>
+        public static FamilyInstance AddInstance(Document doc, string family, BuiltInCategory category)
+        {
+            return doc.AddFamilyInstance(doc.AddFamilySymbol(doc.AddFamily(family, category), family));
+        }
+
+        /// <summary>
+        /// A gate valve in the model, mapped to valve V-101 (part 1003) and tagged, with Tag mapped.
+        /// </summary>
+        public FamilyInstance MapTaggedValve()
+        {
+            FamilyInstance gate = AddInstance(Doc, "Gate Valve", BuiltInCategory.OST_PipeAccessory);
+            Commit(Doc, () => MapTag(Doc));
+            Map(Part("1003"), gate);
+            gate.SetParameterValue(TagParam, "V-101");
+            return gate;
         }
 
         /// <summary>
