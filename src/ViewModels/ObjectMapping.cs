@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
 using Autodesk.Revit.DB;
 
 namespace RevitModelingHost.ViewModels
@@ -16,6 +18,7 @@ namespace RevitModelingHost.ViewModels
 		public const char _ObjectMappingSeprator = '|';
 
 		ElementId _RevitFamilyID;
+		string _PnIDClassName;
 
 		public ObjectMapping(ElementId revitFamilyId, ObjectMappingPnIdInfo info, TabbedObjectMappingViewModel.MappingType mappingType, bool isAutoFill)
 			: this(revitFamilyId, info.PnIDTableId, info.PnIDDisplayName, info.PnIDClassImage, mappingType, isAutoFill)
@@ -25,7 +28,7 @@ namespace RevitModelingHost.ViewModels
 		public ObjectMapping(ElementId revitFamilyId, string pnIDClassName, string pnIDDisplayName, string pnIDClassImage, TabbedObjectMappingViewModel.MappingType mappingType, bool isAutoFill)
 		{
 			_RevitFamilyID = revitFamilyId;
-			PnIDClassName = pnIDClassName;
+			_PnIDClassName = pnIDClassName;
 			PnIDDisplayName = pnIDDisplayName;
 			PnIDClassImage = pnIDClassImage;
 			MappingType = mappingType;
@@ -65,7 +68,36 @@ namespace RevitModelingHost.ViewModels
 			get { return ObjectMappingViewModel.getRevitFamilies(MappingType); }
 		}
 
-		public string PnIDClassName { get; private set; }
+		/// <summary>
+		/// The diagram classes (table id, display name) of the active document's project that the
+		/// grid offers.
+		/// </summary>
+		public ObservableCollection<KeyValuePair<string, string>> PnIDClasses
+		{
+			get
+			{
+				var pnidModelerContext = PnIDModeler.Models.PnIdModelerContext.getPnIdModelerContext();
+				if (pnidModelerContext != null)
+					return pnidModelerContext.AvailablePnIDClasses;
+				return null;
+			}
+		}
+
+		/// <summary>
+		/// Chosen in the grid by table id; the display name becomes the chosen class's.
+		/// </summary>
+		public string PnIDClassName
+		{
+			get { return this._PnIDClassName; }
+			set
+			{
+				this._PnIDClassName = value;
+				this.PnIDDisplayName = PnIDClasses.FirstOrDefault(c => c.Key == value).Value;
+				this.RaisePropertyChanged("PnIDClassName");
+				this.RaisePropertyChanged("PnIDDisplayName");
+			}
+		}
+
 		public string PnIDDisplayName { get; private set; }
 		public string PnIDClassImage { get; private set; }
 		public TabbedObjectMappingViewModel.MappingType MappingType { get; private set; }

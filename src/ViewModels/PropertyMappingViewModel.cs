@@ -248,7 +248,8 @@ namespace RevitModelingHost.ViewModels
 		}
 
 		/// <summary>
-		/// The rows of the matching type are replaced by one row per deserialised entry.
+		/// The rows of the matching type are replaced by one row per deserialised entry; an empty
+		/// list leaves them as they are.
 		/// </summary>
 		internal void InitializeFromPropertyMappingData(int nMappingType, string propertyData)
 		{
@@ -258,6 +259,8 @@ namespace RevitModelingHost.ViewModels
 			// 2 is mechanism
 			// 1 is pipe accessory
 			var recVM = JsonConvert.DeserializeObject<List<PropertyMappingForJson>>(propertyData);
+			if (recVM.Count == 0)
+				return;
 			foreach (var mapping in CurrentPropertyMapping.Where(m => (int)m.MappingType == nMappingType).ToList())
 			{
 				CurrentPropertyMapping.Remove(mapping);

@@ -229,6 +229,9 @@ namespace PnIDModeler.Models
         /// <summary>Every property name of the cached parts, sorted; the same instance throughout.</summary>
         public ObservableCollection<string> AvailablePnIDPropertyNames { get; } = new ObservableCollection<string>();
 
+        /// <summary>The class tables of the project (table id, display name), read with its drawings; the same instance throughout.</summary>
+        public ObservableCollection<KeyValuePair<string, string>> AvailablePnIDClasses { get; } = new ObservableCollection<KeyValuePair<string, string>>();
+
         /// <summary>Drops all server data (drawings, lines, parts, class tables); the selections stay.</summary>
         public void reset()
         {
@@ -239,6 +242,7 @@ namespace PnIDModeler.Models
                 m_parts.Clear();
                 m_tables = null;
                 AvailablePnIDPropertyNames.Clear();
+                AvailablePnIDClasses.Clear();
             }
         }
 
@@ -273,7 +277,12 @@ namespace PnIDModeler.Models
             var list = new ObservableCollection<DrawingInfoViewModel>(
                 project.Drawings.Select(d => new DrawingInfoViewModel(d.Id, d.Name, d.Thumbnail)));
             lock (m_lock)
+            {
                 m_drawings[ProjectKey(projectKey)] = list;
+                AvailablePnIDClasses.Clear();
+                foreach (ClassData c in project.Classes)
+                    AvailablePnIDClasses.Add(new KeyValuePair<string, string>(c.Id, c.DisplayName));
+            }
             return list;
         }
 

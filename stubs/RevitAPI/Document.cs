@@ -602,7 +602,8 @@ namespace Autodesk.Revit.DB
         /// with their parameters and entities. Types, families and shared parameters that the destination
         /// already has by name (by GUID for shared parameters) are handed to the duplicate-type handler:
         /// UseDestinationTypes keeps the destination's and copies no duplicate; Abort cancels the copy.
-        /// Returns the ids of the new elements in the destination.
+        /// Returns the ids in the destination of the copied elements: the new ones, and for those kept by
+        /// UseDestinationTypes the destination's own.
         /// </summary>
         public static ICollection<ElementId> CopyElements(Document sourceDocument, ICollection<ElementId> elementsToCopy,
             Document destinationDocument, Transform transform, CopyPasteOptions options)
@@ -638,10 +639,9 @@ namespace Autodesk.Revit.DB
             var result = new List<ElementId>();
             foreach (Element e in order)
             {
-                if (map.ContainsKey(e)) continue;
-                Element copy = CopyOne(e, destinationDocument, map);
-                map[e] = copy;
-                result.Add(copy.Id);
+                if (!map.ContainsKey(e))
+                    map[e] = CopyOne(e, destinationDocument, map);
+                result.Add(map[e].Id);
             }
             return result;
         }

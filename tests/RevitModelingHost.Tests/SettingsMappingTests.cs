@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
+using System.Runtime.Serialization;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Newtonsoft.Json;
@@ -82,6 +84,26 @@ namespace RevitModelingHost.Tests
             Assert.Equal(2, SettingsDialogViewModel.getObjectMappingData(host.Doc, MappingType.ePipeAccessory).Count);
         }
 
+        [Fact]
+        public void ARowAddedOnAFreshDocumentGetsItsClassAndIsFoundByThePlacement()
+        {
+            TestHost host = new TestHost();
+            Family valves = host.Doc.AddFamily("Valve Family", BuiltInCategory.OST_PipeAccessory);
+            ObjectMappingViewModel.UpdateObjectMappingList(host.Doc, MappingType.ePipeAccessory);
+            ObjectMappingViewModel vm = new ObjectMappingViewModel();
+            vm.PipeAccessoryOMVM.AddRowCommand.Execute(null);
+
+            // As the grid's combo boxes: the chosen item's key.
+            ObjectMapping row = vm.PipeAccessoryOMVM.CurrentObjectMapping.Single();
+            row.PnIDClassName = row.PnIDClasses.Single(c => c.Value == "Gate Valve").Key;
+            row.RevitFamilyID = row.RevitFamilies.Keys.Single();
+            TestHost.Commit(host.Doc, () => PnIDDataStorageUtils.SetObjectMappingData(host.Doc, MappingType.ePipeAccessory, vm.getObjectMappingData(MappingType.ePipeAccessory)));
+
+            MappingType type;
+            ObjectMapping found = Assert.Single(PnIdPlacingEventHandler.getObjectMappingByPnIdClassName(host.Doc, "GateValve", out type));
+            Assert.Equal(valves.Id + " Gate Valve", found.RevitFamilyID + " " + found.PnIDDisplayName);
+        }
+
         static string Row(ObjectMapping m)
         {
             return m.PnIDClassName + "|" + m.PnIDDisplayName + "|" + m.RevitFamilyName;
@@ -119,6 +141,20 @@ namespace RevitModelingHost.Tests
                 rows.Select(r => r.MappingType + " " + r.PnIDPropertyName + " " + r.RevitPropertyName));
             Assert.Equal(new[] { "Equipment Tag", "Service" }, rows[0].RevitPropertyNames.Values);
             Assert.Equal(new[] { "Service", "Valve Tag" }, rows[2].RevitPropertyNames.Values);
+        }
+
+        [Fact]
+        public void AnEmptyStoredListLeavesTheRowsOfItsType()
+        {
+            TestHost host = new TestHost();
+            // Its constructor builds a WPF view (ListCollectionView): the two default Tag rows it adds are set here.
+            PropertyMappingViewModel vm = (PropertyMappingViewModel)FormatterServices.GetUninitializedObject(typeof(PropertyMappingViewModel));
+            vm.CurrentPropertyMapping = new ObservableCollection<PropertyMapping> { new PropertyMapping(MappingType.eMechanical, "Tag", Guid.Empty), new PropertyMapping(MappingType.ePipeAccessory, "Tag", Guid.Empty) };
+            TestHost.Commit(host.Doc, () => PnIDDataStorageUtils.SetPropertyMappingData(host.Doc, vm.getPropertyMappingData()));
+
+            foreach (KeyValuePair<int, string> stored in PnIDDataStorageUtils.GetPropertyMappingData(host.Doc))
+                vm.InitializeFromPropertyMappingData(stored.Key, stored.Value);
+            Assert.Equal(new[] { "eMechanical Tag", "ePipeAccessory Tag" }, vm.CurrentPropertyMapping.Select(r => r.MappingType + " " + r.PnIDPropertyName));
         }
 
         [Fact]
@@ -164,6 +200,24 @@ namespace RevitModelingHost.Tests
             ObjectMapping pipe = Assert.Single(SettingsDialogViewModel.getObjectMappingData(target, MappingType.ePipe));
             Assert.Equal("Standard", target.GetElement(pipe.RevitFamilyID).Name);
             Assert.IsType<PipeType>(target.GetElement(pipe.RevitFamilyID));
+        }
+
+        [Fact]
+        public void ASecondTransferKeepsTheMappingsOnTheTargetsOwnSameNameFamily()
+        {
+            TestHost host = new TestHost();
+            Family valves = host.Doc.AddFamily("Valve Family", BuiltInCategory.OST_PipeAccessory);
+            host.Doc.AddFamilySymbol(valves, "DN50");
+            TabbedObjectMappingViewModel source = new ObjectMappingViewModel().PipeAccessoryOMVM;
+            source.CurrentObjectMapping.Add(new ObjectMapping(valves.Id, "GateValve", "Gate Valve", "", MappingType.ePipeAccessory, false));
+            Document target = host.UIApp.Application.CreateDocument("Target.rvt", "/models/Target.rvt", false);
+            TestHost.Commit(target, () => PnIDDataStorageUtils.SetupDataStoragesOnDocumentOpened(target));
+
+            for (int i = 0; i < 2; i++)
+                TestHost.Commit(target, () => PnIDDataStorageUtils.SetObjectMappingData(target, MappingType.ePipeAccessory, source.Transfer(host.Doc, target).getMappingData()));
+
+            Family own = new FilteredElementCollector(target).OfClass(typeof(Family)).Cast<Family>().Single();
+            Assert.Equal(own.Id, Assert.Single(SettingsDialogViewModel.getObjectMappingData(target, MappingType.ePipeAccessory)).RevitFamilyID);
         }
     }
 }
