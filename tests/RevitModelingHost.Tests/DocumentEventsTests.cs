@@ -5,7 +5,6 @@ using System.Threading;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
-using Newtonsoft.Json;
 using PnIDModeler.Models;
 using PnIDModeler.ViewModels;
 using RevitModelingHost.RevitHelpers;

@@ -1,14 +1,11 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
-using Newtonsoft.Json;
 using PnIDModeler;
 using PnIDModeler.ViewModels;
 using RevitModelingHost.RevitHelpers;
-using RevitModelingHost.ViewModels;
 using Xunit;
 using MappingType = RevitModelingHost.ViewModels.TabbedObjectMappingViewModel.MappingType;
 
@@ -191,7 +188,6 @@ namespace RevitModelingHost.Tests
         public void ClearingAMappedPartRemovesItsStoredRowAndTagAndAnUnmappedPartOnlyHasItsStatusReset()
         {
             TestHost host = new TestHost();
-            Document doc = host.Doc;
             FamilyInstance gate = host.MapTaggedValve();
             PartInfoViewModel valve = host.Part("1003"), unmapped = host.Part("1009");
 

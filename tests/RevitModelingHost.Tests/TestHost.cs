@@ -10,7 +10,6 @@ using PnIDModeler;
 using PnIDModeler.Models;
 using PnIDModeler.ViewModels;
 using PnIDModeler.Web;
-using RevitModelingHost;
 using RevitModelingHost.RevitHelpers;
 using RevitModelingHost.ViewModels;
 using Xunit;
