@@ -122,8 +122,8 @@ namespace RevitModelingHost.ViewModels
 
 		/// <summary>
 		/// Transfer piping system settings to other model: each mapped piping system type is
-		/// copied into toDoc, unless toDoc has a type of the same name, which is kept, and the row
-		/// is rebuilt with the id in toDoc. Rows without a type are carried over as they are.
+		/// copied into toDoc, where a type of the same name is kept instead (UseDestinationTypes),
+		/// and the row is rebuilt with the id in toDoc. Rows without a type are carried over as they are.
 		/// </summary>
 		public void Transfer(Document fromDoc, Document toDoc, ref SettingsDialogViewModel toSettingsVM)
 		{
@@ -139,12 +139,9 @@ namespace RevitModelingHost.ViewModels
 					continue;
 				}
 
-				string typeName = fromDoc.GetElement(mapping.RevitSystemTypeID).Name;
-				Element existing = new FilteredElementCollector(toDoc).OfClass(typeof(PipingSystemType)).ToElements().FirstOrDefault(e => e.Name == typeName);
 				CopyPasteOptions options = new CopyPasteOptions();
 				options.SetDuplicateTypeNamesHandler(new DTHandler(DuplicateTypeAction.UseDestinationTypes));
-				ICollection<ElementId> copiedIds = existing != null ? new List<ElementId> { existing.Id }
-					: ElementTransformUtils.CopyElements(fromDoc, new List<ElementId> { mapping.RevitSystemTypeID }, toDoc, Transform.Identity, options);
+				ICollection<ElementId> copiedIds = ElementTransformUtils.CopyElements(fromDoc, new List<ElementId> { mapping.RevitSystemTypeID }, toDoc, Transform.Identity, options);
 				foreach (ElementId id in copiedIds)
 				{
 					if (toDoc.GetElement(id) is PipingSystemType)
