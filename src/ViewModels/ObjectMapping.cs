@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Linq;
 using Autodesk.Revit.DB;
 
 namespace RevitModelingHost.ViewModels
@@ -92,7 +91,7 @@ namespace RevitModelingHost.ViewModels
 			set
 			{
 				this._PnIDClassName = value;
-				this.PnIDDisplayName = PnIDClasses.FirstOrDefault(c => c.Key == value).Value;
+				this.PnIDDisplayName = PnIDModeler.Models.PnIdModelerContext.getPnIdModelerContext().GetDisplayNameByTableId(value);
 				this.RaisePropertyChanged("PnIDClassName");
 				this.RaisePropertyChanged("PnIDDisplayName");
 			}
