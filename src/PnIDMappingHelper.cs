@@ -1393,8 +1393,8 @@ namespace RevitModelingHost
                         {
                             if (partRow == pair.Key || partRow == PartInfo)
                             {
-                                //if the sucessor exists, we break out directly as we don't need the sucessors.
-                                if (sucessor.Count >= 1)
+                                //at the second of the two we break out directly as we don't need the sucessors.
+                                if (bback)
                                     break;
                                 else
                                     bback = true;

@@ -185,6 +185,37 @@ namespace RevitModelingHost.Tests
         }
 
         [Fact]
+        public void MappingABranchValveOntoTheRunOfThePipeBeforeItKeepsTheMappingOfTheValveAfterIt()
+        {
+            TestHost host = new TestHost();
+            Document doc = host.Doc;
+            // Line 201 in the model: boiler B-201, pipe 2002, a strainer, valve V-202, heat exchanger.
+            Element[] run =
+            {
+                TestHost.AddInstance(doc, "Boiler", BuiltInCategory.OST_MechanicalEquipment), doc.AddPipe(doc.AddPipeType("Standard"), 3.0 / 12),
+                TestHost.AddInstance(doc, "Strainer", BuiltInCategory.OST_PipeAccessory), TestHost.AddInstance(doc, "Gate Valve", BuiltInCategory.OST_PipeAccessory),
+                TestHost.AddInstance(doc, "Heat Exchanger", BuiltInCategory.OST_MechanicalEquipment),
+            };
+            for (int i = 0; i + 1 < run.Length; i++)
+                TestHost.Connectors(run[i])[1].ConnectTo(TestHost.Connectors(run[i + 1])[0]);
+            PartInfoViewModel branchValve = host.Part("2003"), nextValve = host.Part("2004");
+            host.Map(host.Part("2001"), run[0]);
+            host.Map(host.Part("2002"), run[1]);
+            host.Map(nextValve, run[3]);
+
+            // The branch valve V-201 is picked on the strainer, inside pipe 2002's run; the user
+            // goes on despite the wrong order.
+            TaskDialog.QueueAnswer(TaskDialogResult.CommandLink1);
+            host.UIApp.ActiveUIDocument.Selection.QueuePick(run[2].Id);
+            Browser.MapPart(branchValve);
+            host.UIApp.RaiseIdling();
+
+            Assert.Equal(Resources.ResourceMain.MappingConflict, TaskDialog.ShownDialogs.Single().Title);
+            Assert.Equal(new[] { run[2].Id }, Stored(host, branchValve).ElementIds);
+            Assert.Equal(new[] { run[3].Id }, Stored(host, nextValve).ElementIds);
+        }
+
+        [Fact]
         public void ClearingAMappedPartRemovesItsStoredRowAndTagAndAnUnmappedPartOnlyHasItsStatusReset()
         {
             TestHost host = new TestHost();
