@@ -281,7 +281,9 @@ namespace RevitModelingHost
                     }
                 }
             }
-            removeFetcher(DocHash);
+            // A fetcher started since for the same document keeps its entry.
+            if (isFetching(DocHash) && s_PnIdProjectFetchers[DocHash] == this)
+                removeFetcher(DocHash);
         }
 
         public void start()

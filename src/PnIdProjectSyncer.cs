@@ -248,7 +248,7 @@ namespace RevitModelingHost
                         ClientApp.ModelerViewModel.SetCurrentPageByIndex(0);
                     }
                 }
-                else if (PnIdProjectSyncer.isSyncing(DocHash))
+                else if (PnIdProjectSyncer.isSyncing(DocHash) && s_PnIdProjectSyncers[DocHash] == this)
                 {
                     // push model change event
                     SyncPnIDProjectEventHandler.raiseNewEvent(DocHash, AllLineIds, AllLineEndIds);
@@ -256,8 +256,10 @@ namespace RevitModelingHost
                 // more to load in background
                 PnIdProjectFetcher.startFetcher(GlobalInfo.getDocument(DocHash));
             }
-            // Reached on every path except the early return when the document's context is gone.
-            removeSyncer(DocHash);
+            // Reached on every path except the early return when the document's context is gone. A
+            // syncer started since for the same document keeps its entry.
+            if (PnIdProjectSyncer.isSyncing(DocHash) && s_PnIdProjectSyncers[DocHash] == this)
+                removeSyncer(DocHash);
         }
 
         public void start()

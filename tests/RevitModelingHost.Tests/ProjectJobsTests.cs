@@ -44,6 +44,17 @@ namespace RevitModelingHost.Tests
             public override void Post(SendOrPostCallback d, object state) { m_posted.Add(() => d(state)); }
             public void Dispose() { SetSynchronizationContext(m_previous); }
 
+            /// <summary>Waits until every worker started here has posted its completion, running none of it.</summary>
+            public void WaitForWorkers()
+            {
+                DateTime end = DateTime.Now.AddSeconds(30);
+                while (Volatile.Read(ref m_workers) > 0)
+                {
+                    Thread.Sleep(10);
+                    Assert.True(DateTime.Now < end, "the workers did not complete");
+                }
+            }
+
             /// <summary>Runs what the workers post until every worker started here (and by them) has completed.</summary>
             public void RunWorkers()
             {
@@ -169,6 +180,29 @@ namespace RevitModelingHost.Tests
             host.UIApp.RaiseIdling();
 
             Assert.Same(drawings, context.getDrawingInfoList(ProjectKey));
+        }
+
+        [Fact]
+        public void ASyncRestartedBeforeTheStoppedOneCompletesDeliversItsData()
+        {
+            TestHost host = Session(false);
+            string root = ProjectServer.Root;
+
+            using (UiThread ui = new UiThread())
+            {
+                // The first sync finds no server; the UI thread has not yet run its completion when
+                // the user stops it and starts again.
+                ProjectServer.Root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NoServer");
+                PnIdProjectSyncer.startSyncer(host.Doc);
+                ui.WaitForWorkers();
+                ProjectServer.Root = root;
+                PnIdProjectSyncer.stopSync(host.Doc);
+                PnIdProjectSyncer.startSyncer(host.Doc);
+                ui.RunWorkers();
+            }
+            host.UIApp.RaiseIdling();
+
+            Assert.Equal(new[] { "101", "102", "201" }, PnIDDataStorageUtils.GetDataStorageId2PnIdLineData(host.Doc).Keys.OrderBy(k => k));
         }
 
         [Fact]
