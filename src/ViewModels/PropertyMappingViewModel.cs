@@ -322,8 +322,10 @@ namespace RevitModelingHost.ViewModels
 		{
 			get
 			{
-				// This looks up the GUID in the active document on every read.
-				return SharedParameterElement.Lookup(GlobalInfo.getActiveDocument(), this._RevitPropertyID).Name;
+				// This looks up the GUID in the active document on every read; an empty or unknown
+				// GUID gives an empty name.
+				SharedParameterElement sharedParameter = SharedParameterElement.Lookup(GlobalInfo.getActiveDocument(), this._RevitPropertyID);
+				return sharedParameter == null ? string.Empty : sharedParameter.Name;
 			}
 		}
 

@@ -130,8 +130,9 @@ namespace RevitModelingHost.ViewModels
         }
         /// <summary>
         /// Writes all three mapping kinds to the project. Pass false for bStartTransaction when the
-        /// caller already holds an open transaction, as both transfer paths do. Any exception is
-        /// only written to debug output, and the caller is not told that the save failed.
+        /// caller already holds an open transaction, as both transfer paths do. An exception is
+        /// written to debug output and passed on to the caller; a transaction started here is then
+        /// rolled back.
         /// </summary>
         public void saveSettingsData(Document doc, bool bStartTransaction =true)
         {
@@ -169,6 +170,14 @@ namespace RevitModelingHost.ViewModels
             catch (Exception eX)
             {
                 Debug.WriteLine("Exception when Save settings: " + eX.ToString());
+                throw;
+            }
+            finally
+            {
+                if (transaction != null)
+                {
+                    transaction.Dispose();
+                }
             }
         }
 

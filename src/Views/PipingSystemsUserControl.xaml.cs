@@ -81,13 +81,15 @@ namespace RevitModelingHost.Views
 
                 if (d.PnIDServiceFullName.ToString().ToUpper().StartsWith(key))
                 {
-                    // Scrolling to the end and updating layout first realises the row containers,
-                    // so the target row's container can be found and focused.
+                    // Scrolling to the end first brings the target row to the top when it is
+                    // scrolled into view; updating layout after that realises its container, so
+                    // the target row's container can be found and focused.
                     MainDataGrid.ScrollIntoView(MainDataGrid.Items[MainDataGrid.Items.Count - 1]);
                     MainDataGrid.UpdateLayout();
 
                     MainDataGrid.SelectedItem = option;
                     MainDataGrid.ScrollIntoView(option);
+                    MainDataGrid.UpdateLayout();
                     ((DataGridRow)MainDataGrid.ItemContainerGenerator.ContainerFromItem(option)).MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
                     break;
                 }

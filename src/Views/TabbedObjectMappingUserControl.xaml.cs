@@ -156,7 +156,8 @@ namespace RevitModelingHost.Views
 
                 if (d.PnIDDisplayName.ToString().ToUpper().StartsWith(key))
                 {
-                    // Scrolling to the last row and updating layout first makes the target row's
+                    // Scrolling to the last row first brings the target row to the top when it is
+                    // scrolled into view; updating layout after that makes the target row's
                     // container exist, so ContainerFromItem below does not return null for a row
                     // that was off screen.
                     MainDataGrid.ScrollIntoView(MainDataGrid.Items[MainDataGrid.Items.Count - 1]);
@@ -164,6 +165,7 @@ namespace RevitModelingHost.Views
 
                     MainDataGrid.SelectedItem = option;
                     MainDataGrid.ScrollIntoView(option);
+                    MainDataGrid.UpdateLayout();
                     ((DataGridRow)MainDataGrid.ItemContainerGenerator.ContainerFromItem(option)).MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
                     break;
                 }

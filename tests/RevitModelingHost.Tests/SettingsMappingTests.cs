@@ -139,17 +139,22 @@ namespace RevitModelingHost.Tests
         }
 
         [Fact]
-        public void AnEmptyStoredListLeavesTheRowsOfItsType()
+        public void StoredPropertyMappingsReplaceTheRowsOfTheirTypeAndAnEmptyListLeavesThem()
         {
             TestHost host = new TestHost();
             // Its constructor builds a WPF view (ListCollectionView): the two default Tag rows it adds are set here.
             PropertyMappingViewModel vm = (PropertyMappingViewModel)FormatterServices.GetUninitializedObject(typeof(PropertyMappingViewModel));
             vm.CurrentPropertyMapping = new ObservableCollection<PropertyMapping> { new PropertyMapping(MappingType.eMechanical, "Tag", Guid.Empty), new PropertyMapping(MappingType.ePipeAccessory, "Tag", Guid.Empty) };
+            // A default row has no parameter yet: the page shows no parameter name.
+            Assert.Equal(new[] { "", "" }, vm.CurrentPropertyMapping.Select(r => r.RevitPropertyName));
             TestHost.Commit(host.Doc, () => PnIDDataStorageUtils.SetPropertyMappingData(host.Doc, vm.getPropertyMappingData()));
 
             foreach (KeyValuePair<int, string> stored in PnIDDataStorageUtils.GetPropertyMappingData(host.Doc))
                 vm.InitializeFromPropertyMappingData(stored.Key, stored.Value);
             Assert.Equal(new[] { "eMechanical Tag", "ePipeAccessory Tag" }, vm.CurrentPropertyMapping.Select(r => r.MappingType + " " + r.PnIDPropertyName));
+
+            vm.InitializeFromPropertyMappingData((int)MappingType.eMechanical, JsonConvert.SerializeObject(new[] { new PropertyMappingForJson(Guid.NewGuid(), "Tag"), new PropertyMappingForJson(Guid.NewGuid(), "Service") }));
+            Assert.Equal(new[] { "ePipeAccessory Tag", "eMechanical Tag", "eMechanical Service" }, vm.CurrentPropertyMapping.Select(r => r.MappingType + " " + r.PnIDPropertyName));
         }
 
         [Fact]
