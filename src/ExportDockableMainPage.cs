@@ -4,6 +4,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using System.Windows.Forms;
 using System.Collections.ObjectModel;
+using System.Xml;
 using System.Xml.Serialization;
 using PnIDModeler.ViewModels;
 using PnIDModeler;
@@ -80,16 +81,21 @@ namespace RevitModelingHost
 
                             // With no search text the full drawing list is written. With a search
                             // active, the filtered drawings and then the matching lines are
-                            // serialized one after the other into the same stream, so the file
-                            // then holds two XML documents back to back.
+                            // serialized one after the other under one root element, so the file
+                            // holds one XML document.
                             if (string.IsNullOrEmpty(SearchText.getSearchText()))
                             {
                                 ProjectInfoSerializer.Serialize(fileStream, ESW_DrawingSelectionPanel.DrawingsListExporter);
                             }
                             else
                             {
-                                ProjectInfoSerializer.Serialize(fileStream, ESW_DrawingSelectionPanel.DrawingCollectionExporter);
-                                LineInfoSerializer.Serialize(fileStream, ESW_DrawingSelectionPanel.LineCollectionExporter);
+                                using (XmlWriter writer = XmlWriter.Create(fileStream, new XmlWriterSettings { Indent = true }))
+                                {
+                                    writer.WriteStartElement("SearchResult");
+                                    ProjectInfoSerializer.Serialize(writer, ESW_DrawingSelectionPanel.DrawingCollectionExporter);
+                                    LineInfoSerializer.Serialize(writer, ESW_DrawingSelectionPanel.LineCollectionExporter);
+                                    writer.WriteEndElement();
+                                }
                             }
 
                             // The stream is closed only on this path; an exception from Serialize

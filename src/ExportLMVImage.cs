@@ -65,10 +65,11 @@ namespace RevitModelingHost
                     Each format is named arbitrarily Format + BitsPerPixel + BGR/RGB or bitmap-type. Some formats end with P or Pre. A format name that ends with P denotes a pixel format that has an alpha channel with premultiplied alpha. A format that does not end with P denotes a pixel format that either doesn't have an alpha channel, has an alpha channel that is not premultiplied, or is an indexed format. Format1bppIndexed is the only format that ends with Pre. The Pre suffix was not applied because the name would exceed the maximum 32 character limitation.
                 ************/
 
-                // Create a render bitmap and push the surface to it.
+                // Create a render bitmap of the element's size in device pixels and push the
+                // surface to it.
                 RenderTargetBitmap renderTarget =
-                    new RenderTargetBitmap(width,
-                                           height,
+                    new RenderTargetBitmap((int)(width * m.M11),
+                                           (int)(height * m.M22),
                                            dpiX,
                                            dpiY,
                                            PixelFormats.Pbgra32);

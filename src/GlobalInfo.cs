@@ -531,7 +531,7 @@ namespace RevitModelingHost
                 // statuses of the project are cleared instead of tracking single elements.
                 if (addedElemIds.Contains(data.Id) || modifedElemIds.Contains(data.Id) || deletedElemIds.Contains(data.Id))
                 {
-                    var allParts = context.getAllPartsByProject(PnIDKey.NewProjectIdKey(context.SelectedProject.Id));
+                    var allParts = context.SelectedProject != null ? context.getAllPartsByProject(PnIDKey.NewProjectIdKey(context.SelectedProject.Id)) : null;
                     if (allParts != null)
                     {
                         foreach (var part in allParts)

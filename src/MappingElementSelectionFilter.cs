@@ -30,7 +30,7 @@
     /// </summary>
     public bool AllowElement(Element elem)
     {
-      if (PartInfo != null && elem != null)
+      if (PartInfo != null && elem != null && elem.Category != null)
       {
         // Filled once and shared by all filter instances.
         if(s_rowTypeAndCategory==null)

@@ -526,9 +526,10 @@ namespace RevitModelingHost
 
                 PnIDDataStorageUtils.SetInstanceMappingData(doc, mappingData);
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                e.ToString();
+                // The caller's transaction and cache must not take an unsaved mapping as stored.
+                throw;
             }
         }
 

@@ -310,13 +310,14 @@ namespace RevitModelingHost
 
                     return Result.Succeeded;
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    PnIdMappingHelper.invokeWarningTaskDialog(Resources.ResourceMain.Error, ex.Message, string.Empty, TaskDialogCommonButtons.Close);
                 }
             }
 
-            // Reached on cancel or when the association change throws; the context captured before
-            // the dialog is restored.
+            // Reached on cancel or when the association change throws (the user is told); the
+            // context captured before the dialog is restored.
             PnIdModelerContext.setPnIDModelerContext(doc.GetHashCode(), modelContext);
 
             return Result.Succeeded;

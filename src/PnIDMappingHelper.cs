@@ -962,7 +962,7 @@ namespace RevitModelingHost
                         {
                             if (pipeAccessory.Symbol != null)
                             {
-                                propFromRevit = pipeAccessory.Symbol.get_Parameter(builtInParam);
+                                propFromRevit = builtInParamID != Guid.Empty ? pipeAccessory.Symbol.get_Parameter(builtInParamID) : pipeAccessory.Symbol.get_Parameter(builtInParam);
                             }
                         }
                         if (propFromRevit != null)

@@ -350,12 +350,11 @@ namespace RevitModelingHost
           }
         }
       }
-      catch(Exception ex)
+      catch(Autodesk.Revit.Exceptions.OperationCanceledException)
       {
-        ex.ToString();
       }
       // Saving runs after the try block, so mappings made before a cancelled pick are still
-      // stored.
+      // stored. Any other error goes to the caller, and nothing is saved.
       if (bRemapped&& doc!=null)
       {
         using (Transaction transaction = new Transaction(doc, Resources.ResourceMain.MapToExisting))

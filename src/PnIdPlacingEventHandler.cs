@@ -173,8 +173,15 @@ namespace RevitModelingHost
                 PnIDWaypoint.collectADPData(newState);
 
                 PnIdManualMappingHelper mm = new PnIdManualMappingHelper(PartViewModel);
-                mm.mapPartByPick(app, dim);
-                PartViewModel = null;
+                try
+                {
+                    mm.mapPartByPick(app, dim);
+                }
+                finally
+                {
+                    // Cleared even when the mapping fails, so no part is left pending for the updaters.
+                    PartViewModel = null;
+                }
                 return;
             }
             else
@@ -246,8 +253,8 @@ namespace RevitModelingHost
                         if (PartViewModel.EndType != PartInfoViewModel.PartEndType.None)
                             mapKey = PnIDKey.NewPartIdKey(PartViewModel.PartId);
 
-                        // A missing storage throws, and the catch below only clears the part row
-                        // data; nothing is placed.
+                        // A missing storage throws, and the catch below reports it and clears the
+                        // part row data; nothing is placed.
                         if (!entMap.ContainsKey(mapKey))
                         {
                             throw new MissingInstanceMappingStorage();
@@ -309,8 +316,9 @@ namespace RevitModelingHost
                     }
                     BrowserCommandRouter.push(new ClearPartRowDataCommand(this));
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    PnIdMappingHelper.invokeWarningTaskDialog(ResourceMain.Error, ex.Message, string.Empty, TaskDialogCommonButtons.Close);
                     BrowserCommandRouter.push(new ClearPartRowDataCommand(this));
                 }
             }             
@@ -651,9 +659,9 @@ namespace RevitModelingHost
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                PnIdMappingHelper.invokeWarningTaskDialog(ResourceMain.Error, ex.Message, string.Empty, TaskDialogCommonButtons.Close);
             }
         }
 
@@ -789,9 +797,8 @@ namespace RevitModelingHost
             RevitModelingHost.ViewModels.TabbedObjectMappingViewModel.MappingType mapT = RevitModelingHost.ViewModels.TabbedObjectMappingViewModel.MappingType.eInvalid;
             List<ObjectMapping> mapList = getObjectMappingByPnIdClassName(doc, pnIdClassName, out mapT);
 
-            // Only the first match's family name is used; if the document is a family document
-            // mapList is null here.
-            if (mapList.Count < 1)
+            // Only the first match's family name is used; a family document gives no list.
+            if (mapList == null || mapList.Count < 1)
                 return null;
 
             string mapName = mapList[0].RevitFamilyName;

@@ -43,7 +43,11 @@ namespace RevitModelingHost
             foreach (KeyValuePair<ElementId, string> elementIdAndInfo in mappingData)
             {
                 // Each value is parsed again here for every key, so building the table costs about
-                // rows times entries.
+                // rows times entries. Null or empty values are skipped, as by the constructor.
+                if (string.IsNullOrEmpty(elementIdAndInfo.Value))
+                {
+                    continue;
+                }
                 InstanceMappingInfo pnIDMappingInfo = JsonConvert.DeserializeObject<InstanceMappingInfo>(elementIdAndInfo.Value);
                 if (pnIDMappingInfo != null)
                 {
@@ -120,11 +124,14 @@ namespace RevitModelingHost
             foreach (string ignoredPnIDPartStr in ignoredPnIDParts)
             {
                 InstanceMappingInfo pnIDMappingInfo = JsonConvert.DeserializeObject<InstanceMappingInfo>(ignoredPnIDPartStr);
+                // An empty string parses to null and is skipped.
+                if (pnIDMappingInfo == null)
+                {
+                    continue;
+                }
                 bool exist = false;
                 foreach (var mappingRow in this.m_PnIDRevitMappingIds)
                 {
-                    // This loop assumes every ignored string parses to a non-null object; a null
-                    // result would throw here.
                     if (mappingRow.PnIDKey == pnIDMappingInfo.PnIdKey)
                     {
                         mappingRow.IsIgnored = true;

@@ -70,7 +70,6 @@ namespace RevitModelingHost
 
           // register PnId specific events
           application.ControlledApplication.DocumentOpened += GlobalInfo.application_DocumentOpened;
-          // DocumentClosing is subscribed here but never unsubscribed in OnShutdown.
           application.ControlledApplication.DocumentChanged += GlobalInfo.application_DocumentChanged;
           application.ControlledApplication.DocumentClosing += GlobalInfo.application_DocumentClosing;
           application.ControlledApplication.DocumentClosed += GlobalInfo.application_DocumentClosed;
@@ -218,6 +217,7 @@ namespace RevitModelingHost
 
           application.ControlledApplication.DocumentOpened -= GlobalInfo.application_DocumentOpened;
           application.ControlledApplication.DocumentChanged -= GlobalInfo.application_DocumentChanged;
+          application.ControlledApplication.DocumentClosing -= GlobalInfo.application_DocumentClosing;
           application.ControlledApplication.DocumentClosed -= GlobalInfo.application_DocumentClosed;
           application.ControlledApplication.DocumentCreated -= GlobalInfo.application_DocumentCreated;
           application.ControlledApplication.FamilyLoadingIntoDocument -= AppFamilyLoadingIntoDocument;

@@ -99,16 +99,20 @@ namespace RevitModelingHost.RevitHelpers
                 {
                     Worker.Execute(app);
                 }
-
-                if (s_iPendingExternalEventCount == 0)
-                {
-                    // reset the flag if no external event is pending/in use
-                    s_alreadySaveMappingData = false;
-                }
             }
             catch(Exception eX)
             {
                 Debug.WriteLine("PnIdManualMappingException: " + eX.ToString());
+                // The cached mapping may hold the worker's unsaved edits, so it is read again from
+                // the document, and the user is told.
+                if (app.ActiveUIDocument != null)
+                    DocumentInstancemappingData.inValidateCache(app.ActiveUIDocument.Document);
+                PnIdMappingHelper.invokeWarningTaskDialog(ResourceMain.Error, eX.Message, string.Empty, TaskDialogCommonButtons.Close);
+            }
+            if (s_iPendingExternalEventCount == 0)
+            {
+                // reset the flag if no external event is pending/in use
+                s_alreadySaveMappingData = false;
             }
             // Cleared even after an exception so the slot becomes usable again.
             Worker = null;

@@ -1210,12 +1210,9 @@ namespace RevitModelingHost.RevitHelpers
 						entity = current.GetEntity(pnIdSettingsSchema);
 						if (entity != null)
 						{
-							// The instance-mapping schema has no property-mapping field, so on
-							// these storages only the ignored list is cleared and the instance
-							// table is kept.
-							if (pnIdSettingsSchema.GetField("PnIdRevitPropertyMappingPair") != null)
+							if (pnIdSettingsSchema.GetField("PnIdRevitInstanceMappingTablePair") != null)
 							{
-								entity.Clear("PnIdRevitPropertyMappingPair");
+								entity.Clear("PnIdRevitInstanceMappingTablePair");
 							}
 							if (pnIdSettingsSchema.GetField("PnIdRevitInstanceMappingIgnoredPart") != null)
 							{

@@ -1,4 +1,4 @@
-// Stand-in for the Revit host API (Autodesk.Revit.UI and .UI.Selection): the UI application, documents, events raised by the host, dialogs.
+// Stand-in for the Revit host API (Autodesk.Revit.UI, .UI.Selection and .Exceptions): the UI application, documents, events raised by the host, dialogs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -604,7 +604,7 @@ namespace Autodesk.Revit.UI.Selection
                 ElementId id;
                 lock (m_picks) id = m_picks.Count > 0 ? m_picks.Dequeue() : null;
                 if (id == null)
-                    throw new OperationCanceledException("The user cancelled the pick.");
+                    throw new Autodesk.Revit.Exceptions.OperationCanceledException("The user cancelled the pick.");
                 Element e = m_doc.GetElement(id);
                 if (e == null) continue;
                 if (selectionFilter != null && !selectionFilter.AllowElement(e)) continue;
@@ -614,5 +614,14 @@ namespace Autodesk.Revit.UI.Selection
 
         /// <summary>Host's part: the user's next pick (null: the user cancels).</summary>
         public void QueuePick(ElementId elementId) { lock (m_picks) m_picks.Enqueue(elementId); }
+    }
+}
+
+namespace Autodesk.Revit.Exceptions
+{
+    /// <summary>The user cancelled the operation, such as a pick.</summary>
+    public class OperationCanceledException : Exception
+    {
+        public OperationCanceledException(string message) : base(message) { }
     }
 }

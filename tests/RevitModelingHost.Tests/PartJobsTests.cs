@@ -3,7 +3,9 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
+using Newtonsoft.Json;
 using PnIDModeler;
+using PnIDModeler.Models;
 using PnIDModeler.ViewModels;
 using RevitModelingHost.RevitHelpers;
 using Xunit;
@@ -213,6 +215,35 @@ namespace RevitModelingHost.Tests
             Assert.Equal(Resources.ResourceMain.MappingConflict, TaskDialog.ShownDialogs.Single().Title);
             Assert.Equal(new[] { run[2].Id }, Stored(host, branchValve).ElementIds);
             Assert.Equal(new[] { run[3].Id }, Stored(host, nextValve).ElementIds);
+        }
+
+        [Fact]
+        public void StoredMappingEntriesThatReadAsNothingAreSkipped()
+        {
+            TestHost host = new TestHost();
+            FamilyInstance gate = TestHost.AddInstance(host.Doc, "Gate Valve", BuiltInCategory.OST_PipeAccessory);
+            FamilyInstance ball = TestHost.AddInstance(host.Doc, "Ball Valve", BuiltInCategory.OST_PipeAccessory);
+            PnIDKey key = new PnIDKey(TestHost.ProjectId, "dwg-1", "101", "1003", null);
+            string info = JsonConvert.SerializeObject(new InstanceMappingInfo(key, "V-101", PartInfoViewModel.PartEndType.None));
+
+            PnIdRevitMappingTable table = new PnIdRevitMappingTable(
+                new Dictionary<ElementId, string> { { gate.Id, info }, { ball.Id, null } }, new List<string> { "" });
+
+            Assert.Equal(new[] { gate.Id }, table.GetAllRows().Single().ElementIds);
+        }
+
+        [Fact]
+        public void IgnoringAPartWhoseLineLostItsMappingStorageReportsTheFailure()
+        {
+            TestHost host = new TestHost();
+            PartInfoViewModel valve = host.Part("1003");
+            TestHost.Commit(host.Doc, () => host.Doc.Delete(new[] { PnIDDataStorageUtils.GetDataStorageId2PnIdLineData(host.Doc)["101"] }));
+
+            Browser.IgnorePart(valve, true);
+            host.UIApp.RaiseIdling();
+
+            Assert.Equal(Resources.ResourceMain.Error, TaskDialog.ShownDialogs.Single().Title);
+            Assert.Null(Stored(host, valve));
         }
 
         [Fact]
