@@ -217,6 +217,9 @@ namespace RevitModelingHost
             if (PnIdModelerContext.getPnIDModelerContext(DocHash) == null)
                 return;
 
+            // False once the sync was stopped or a syncer started since for the same document.
+            bool bOwnEntry = PnIdProjectSyncer.isSyncing(DocHash) && s_PnIdProjectSyncers[DocHash] == this;
+
             if (e.Error != null)
             {
                 mgMLState _mgMLState = new mgMLState(PnIDWaypoint.state_Generic);
@@ -248,7 +251,7 @@ namespace RevitModelingHost
                         ClientApp.ModelerViewModel.SetCurrentPageByIndex(0);
                     }
                 }
-                else if (PnIdProjectSyncer.isSyncing(DocHash) && s_PnIdProjectSyncers[DocHash] == this)
+                else if (bOwnEntry)
                 {
                     // push model change event
                     SyncPnIDProjectEventHandler.raiseNewEvent(DocHash, AllLineIds, AllLineEndIds);
@@ -256,9 +259,8 @@ namespace RevitModelingHost
                 // more to load in background
                 PnIdProjectFetcher.startFetcher(GlobalInfo.getDocument(DocHash));
             }
-            // Reached on every path except the early return when the document's context is gone. A
-            // syncer started since for the same document keeps its entry.
-            if (PnIdProjectSyncer.isSyncing(DocHash) && s_PnIdProjectSyncers[DocHash] == this)
+            // Reached on every path except the early return when the document's context is gone.
+            if (bOwnEntry)
                 removeSyncer(DocHash);
         }
 
