@@ -163,7 +163,7 @@ namespace RevitModelingHost
                 AllLineEndIds = new HashSet<string>();
                 // HashSet drops ids shared by several line ends. Ends without a ConnectedPart or
                 // PipeLineGroup value are skipped for that set.
-                foreach (LindorEndItem ei in JsonConvert.DeserializeObject<IList<LindorEndItem>>(sResult))
+                foreach (LineEndItem ei in JsonConvert.DeserializeObject<IList<LineEndItem>>(sResult))
                 {
                     if (ei.Properties["ConnectedPart"].HasValue)
                     {

@@ -5,7 +5,7 @@ namespace RevitModelingHost
     /// <summary>
     /// Plain data holder for an id and its nullable integer properties.
     /// </summary>
-    public class LindorEndItem
+    public class LineEndItem
     {
         public string Id { get; set; }
 
