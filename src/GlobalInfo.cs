@@ -270,7 +270,7 @@ namespace RevitModelingHost
             return openProjectInfo;
         }
 
-        public static Autodesk.Revit.UI.Result loginSever()
+        public static Autodesk.Revit.UI.Result loginServer()
         {
             var adWebServicesBase = Autodesk.Revit.AdWebServicesBase.GetInstance();
             var adWebServicesBaseUI = Autodesk.Revit.AdWebServicesBaseUI.GetInstance();
@@ -353,16 +353,16 @@ namespace RevitModelingHost
 
             // The item key is fixed, so the selection matches only if this add-in's entry was
             // ticked.
-            IDictionary<Guid, string> transferedItems = e.GetSelectedExternalItems();
+            IDictionary<Guid, string> transferredItems = e.GetSelectedExternalItems();
 
-            if (transferedItems == null)
+            if (transferredItems == null)
                 return;
 
-            if (transferedItems.Count < 1)
+            if (transferredItems.Count < 1)
                 return;
 
             bool bTransfer = false;
-            foreach (var item in transferedItems)
+            foreach (var item in transferredItems)
             {
                 // Contains on a key/value pair requires both the Guid and the display name to
                 // match.
@@ -451,7 +451,7 @@ namespace RevitModelingHost
 
         public static IDictionary<Guid, string> s_transferItems = null;
     
-        private static Dictionary<int, String> s_accociatedPnIdProject = new Dictionary<int, string>();
+        private static Dictionary<int, String> s_associatedPnIdProject = new Dictionary<int, string>();
 
         public static void application_DocumentSyncingWithCenter(object sender, DocumentSynchronizingWithCentralEventArgs e)
         {
@@ -474,7 +474,7 @@ namespace RevitModelingHost
             } 
             String oldPnIdProjectId = PnIDDataStorageUtils.GetAssociatedProjectIdData(document);
             // Records the project id linked before the sync, per document hash.
-            s_accociatedPnIdProject[document.GetHashCode()] = oldPnIdProjectId;
+            s_associatedPnIdProject[document.GetHashCode()] = oldPnIdProjectId;
         }
 
         public static void application_DocumentSyncedWithCenter(object sender, DocumentSynchronizedWithCentralEventArgs e)
@@ -499,7 +499,7 @@ namespace RevitModelingHost
             DocumentInstancemappingData docData = new DocumentInstancemappingData(document);
             PnIdMappingHelper mapHelper = new PnIdMappingHelper(document, docData);
             ICollection<ElementId> addedElemIds = e.GetAddedElementIds();
-            ICollection<ElementId> modifedElemIds = e.GetModifiedElementIds();
+            ICollection<ElementId> modifiedElemIds = e.GetModifiedElementIds();
             ICollection<ElementId> deletedElemIds = e.GetDeletedElementIds();
             UndoOperation undoOP = e.Operation;
             String oldPnIdProjectId = PnIDDataStorageUtils.GetAssociatedProjectIdData(document);
@@ -529,7 +529,7 @@ namespace RevitModelingHost
             {
                 // Any change to the settings storage may change every mapping rule, so all part
                 // statuses of the project are cleared instead of tracking single elements.
-                if (addedElemIds.Contains(data.Id) || modifedElemIds.Contains(data.Id) || deletedElemIds.Contains(data.Id))
+                if (addedElemIds.Contains(data.Id) || modifiedElemIds.Contains(data.Id) || deletedElemIds.Contains(data.Id))
                 {
                     var allParts = context.SelectedProject != null ? context.getAllPartsByProject(PnIDKey.NewProjectIdKey(context.SelectedProject.Id)) : null;
                     if (allParts != null)
@@ -548,11 +548,11 @@ namespace RevitModelingHost
             // users' storages may be involved.
             bool bHaveInstanceMapping = document.IsWorkshared; // if not have mapping info, also should check
 
-            List<ElementId> instList = new List<ElementId>(PnIDDataStorageUtils.getAllIntanceMappingDataStorages(document).Values);
+            List<ElementId> instList = new List<ElementId>(PnIDDataStorageUtils.getAllInstanceMappingDataStorages(document).Values);
             ICollection<ElementId> affectMappingStorageIds = new List<ElementId>();
             foreach (var id in instList)
             {
-                if(addedElemIds.Contains(id) || modifedElemIds.Contains(id) || deletedElemIds.Contains(id))
+                if(addedElemIds.Contains(id) || modifiedElemIds.Contains(id) || deletedElemIds.Contains(id))
                 {
                     affectMappingStorageIds.Add(id);
                     bHaveInstanceMapping = true;
@@ -583,9 +583,9 @@ namespace RevitModelingHost
                         mapHelper.clearPartsStatus(document, addedElemIds);
                     }
 
-                    if (modifedElemIds.Count > 0)
+                    if (modifiedElemIds.Count > 0)
                     {
-                        mapHelper.clearPartsStatus(document, modifedElemIds);
+                        mapHelper.clearPartsStatus(document, modifiedElemIds);
                     }
 
                 }
@@ -605,12 +605,12 @@ namespace RevitModelingHost
                     mapHelper.clearPartsStatusByDataStorage(document, affectMappingStorageIds);
                 }
 
-                if (modifedElemIds.Count > 0)
+                if (modifiedElemIds.Count > 0)
                 {
                     // Ids are kept unique; a modified piping system adds every element of its
                     // network, since a system change affects all its runs.
                     ICollection<ElementId> affectedIds = new List<ElementId>();
-                    foreach (var id in modifedElemIds)
+                    foreach (var id in modifiedElemIds)
                     {
                         if (! affectedIds.Contains(id))
                             affectedIds.Add(id);
@@ -668,14 +668,14 @@ namespace RevitModelingHost
                 }
                 else
                 {
-                    int pannelIndex = (context == null || context.SelectedDrawing == null) ? 0 : 1;
-                    int lthPanelIndex = (context == null || context.SelectedLineInfo == null) ? 0 : 1;
-                    PnIDModeler.ClientApp.ModelerViewModel.SetCurrentPageByIndex(pannelIndex);
+                    int pageIndex = (context == null || context.SelectedDrawing == null) ? 0 : 1;
+                    int panelIndex = (context == null || context.SelectedLineInfo == null) ? 0 : 1;
+                    PnIDModeler.ClientApp.ModelerViewModel.SetCurrentPageByIndex(pageIndex);
 
                     ViewerPanelViewModel viewerModel = PnIDModeler.ClientApp.ModelerViewModel.CurrentPage as ViewerPanelViewModel;
                     if (viewerModel != null)
                     {
-                        viewerModel.SetCurrentPanelByIndex(lthPanelIndex);
+                        viewerModel.SetCurrentPanelByIndex(panelIndex);
                     }
                     DockableMainWindow.DockableMainPage.DataContext = PnIDModeler.ClientApp.ModelerViewModel;
                 }

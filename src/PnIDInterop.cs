@@ -44,19 +44,19 @@ namespace RevitModelingHost
         /// The command is offered only for a project document, in a supported view, when the
         /// document allows changes and is not in sketch mode.
         /// </summary>
-        public static void CanPnIdModelerCommandExecute(object obj, CanExecuteEventArgs avgs)
+        public static void CanPnIdModelerCommandExecute(object obj, CanExecuteEventArgs args)
         {
-            Document doc = avgs.ActiveDocument;
+            Document doc = args.ActiveDocument;
 
-            if (doc == null || doc.IsFamilyDocument || !IsViewEnabledForBrowser(avgs.ActiveDocument.ActiveView) ||
+            if (doc == null || doc.IsFamilyDocument || !IsViewEnabledForBrowser(args.ActiveDocument.ActiveView) ||
                                     !BrowserUtility.DocumentAllowChange(doc) ||
                                     BrowserUtility.IsInSketchMode(doc))
             {
-                avgs.CanExecute = false;
+                args.CanExecute = false;
             }
             else
             {
-                avgs.CanExecute = true;
+                args.CanExecute = true;
             }
         }
 
@@ -104,7 +104,7 @@ namespace RevitModelingHost
         /// <summary>
         /// Rethrowing with "throw e" resets the exception's stack trace to this method.
         /// </summary>
-        public static void PnIdModelerCommandExecute(object obj, ExecutedEventArgs avgs)
+        public static void PnIdModelerCommandExecute(object obj, ExecutedEventArgs args)
         {
             try
             {

@@ -35,27 +35,27 @@ namespace RevitModelingHost
         /// Unlike the main command this ignores the view type; it needs only an editable project
         /// document outside sketch mode.
         /// </summary>
-        public static void CanPnIdSettingsCommandExecute(object obj, CanExecuteEventArgs avgs)
+        public static void CanPnIdSettingsCommandExecute(object obj, CanExecuteEventArgs args)
         {
-            Document doc = avgs.ActiveDocument;
+            Document doc = args.ActiveDocument;
 
             if (doc == null || doc.IsFamilyDocument ||
                                     !BrowserUtility.DocumentAllowChange(doc) ||
                                     BrowserUtility.IsInSketchMode(doc))
             {
-                avgs.CanExecute = false;
+                args.CanExecute = false;
             }
             else
             {
-                avgs.CanExecute = true;
+                args.CanExecute = true;
             }
         }
 
-        public static void PnIdSettingsCommandExecute(object obj, ExecutedEventArgs avgs)
+        public static void PnIdSettingsCommandExecute(object obj, ExecutedEventArgs args)
         {
             try
             {
-                invokePnIdSettingsDialog(avgs.ActiveDocument);
+                invokePnIdSettingsDialog(args.ActiveDocument);
             }
             catch (Exception e)
             {
@@ -78,7 +78,7 @@ namespace RevitModelingHost
 
             SettingsDialogViewModel viewModel = new SettingsDialogViewModel(doc);
 
-            if (viewModel.initalize())
+            if (viewModel.initialize())
             {
                 RevitHostApp.SettingsViewModel = viewModel;
 

@@ -206,7 +206,7 @@ namespace RevitModelingHost
         /// Returns the ids mapped to inline non-pipe parts of the line; the out set receives every
         /// id mapped in the whole table, used to price edges in the path search.
         /// </summary>
-        private HashSet<ElementId> getAllMappedInlineELementIds(PartInfoViewModel currentPart, out HashSet<ElementId> allMappedElementIds)
+        private HashSet<ElementId> getAllMappedInlineElementIds(PartInfoViewModel currentPart, out HashSet<ElementId> allMappedElementIds)
         {
             HashSet<ElementId> hashsetInlineElementIds = new HashSet<ElementId>();
             allMappedElementIds = new HashSet<ElementId>();
@@ -580,7 +580,7 @@ namespace RevitModelingHost
 
             HashSet<ElementId> allMappedElementIds = null;
 
-            HashSet<ElementId> hashsetInlineElementIds = getAllMappedInlineELementIds(currentPartRow, out allMappedElementIds);
+            HashSet<ElementId> hashsetInlineElementIds = getAllMappedInlineElementIds(currentPartRow, out allMappedElementIds);
 
             connIds.Clear();
             if (areTwoElementConnected(doc, arrayListMappedIds1, arrayListMappedIds2, selectedMappingRow.ElementIds, hashsetInlineElementIds, allMappedElementIds, out connIds))
@@ -625,13 +625,13 @@ namespace RevitModelingHost
         /// <param name="elemIds1">Collection of mapped ids of the first element.</param>
         /// <param name="elemIds2">Collection of mapped ids of the second element.</param>
         /// <param name="mappedElementIds">List of all element ids of the current part.</param>
-        /// <param name="mappedInlineELementIds">List of element ids of all parts between the two (needed to have connnection go through inline parts).</param>
+        /// <param name="mappedInlineElementIds">List of element ids of all parts between the two (needed to have connnection go through inline parts).</param>
         /// <param name="connectedIds">The connection path.</param>
         /// <returns>
         /// True or false, depending on whether the two elements are connected.
         /// Also, out argument 'connIds' contains the element ids that build the connection between them (inclusive the initial ids) on true.
         /// </returns>
-        public static bool areTwoElementConnected(Document doc, List<ElementId> elemIds1, List<ElementId> elemIds2, HashSet<ElementId> mappedElementIds, HashSet<ElementId> mappedInlineELementIds, HashSet<ElementId> allMappedElementIds, out List<ElementId> connectedIds)
+        public static bool areTwoElementConnected(Document doc, List<ElementId> elemIds1, List<ElementId> elemIds2, HashSet<ElementId> mappedElementIds, HashSet<ElementId> mappedInlineElementIds, HashSet<ElementId> allMappedElementIds, out List<ElementId> connectedIds)
         {
             connectedIds = new List<ElementId>();
             if (doc == null || elemIds1 == null || elemIds2 == null)
@@ -656,7 +656,7 @@ namespace RevitModelingHost
                 if (!arrayListQuery.Contains(id))
                     arrayListQuery.Push(id);
             }
-            foreach (ElementId id in mappedInlineELementIds)
+            foreach (ElementId id in mappedInlineElementIds)
             {
                 if (!arrayListQuery.Contains(id))
                     arrayListQuery.Push(id);
@@ -717,7 +717,7 @@ namespace RevitModelingHost
                                             // records its neighbours but does not push them, so
                                             // the search stops at the ends.
                                             bool bInlineElemId = false;
-                                            if (mappedInlineELementIds.Contains(nowelemId))
+                                            if (mappedInlineElementIds.Contains(nowelemId))
                                             {
                                                 bInlineElemId = true;
                                             }
@@ -752,7 +752,7 @@ namespace RevitModelingHost
                     // passes through an element of the current part or an inline part wins, so
                     // ordering of elemIds1 and elemIds2 decides which path is reported.
                     List<ElementId> path = Dijkstra.DijkstrasAlgorithm.Run<int, ElementId>(
-                            new MEPCompNode(pathStart1, pathEnd2, mappedElementIds, mappedInlineELementIds, allMappedElementIds, connInfo),
+                            new MEPCompNode(pathStart1, pathEnd2, mappedElementIds, mappedInlineElementIds, allMappedElementIds, connInfo),
                             0,
                             (dist, edgeValue) => dist + edgeValue,
                             out cost
@@ -771,7 +771,7 @@ namespace RevitModelingHost
 
                         foreach (ElementId id in connectedIds)
                         {
-                            if (mappedElementIds.Contains(id) || mappedInlineELementIds.Contains(id))
+                            if (mappedElementIds.Contains(id) || mappedInlineElementIds.Contains(id))
                             {
                                 bRealConnect = true;
                                 break;
@@ -1387,13 +1387,13 @@ namespace RevitModelingHost
                         // For the group that holds the selected element, collects non-pipe parts
                         // from the first of pair.Key or PartInfo up to the other one and clears
                         // their mappings, leaving PartInfo itself.
-                        List<PartInfoViewModel> sucessor = new List<PartInfoViewModel>();
+                        List<PartInfoViewModel> successors = new List<PartInfoViewModel>();
                         bool bback = false;
                         foreach (PartInfoViewModel partRow in arrayListPartRows)
                         {
                             if (partRow == pair.Key || partRow == PartInfo)
                             {
-                                //at the second of the two we break out directly as we don't need the sucessors.
+                                //at the second of the two we break out directly as we don't need the successors.
                                 if (bback)
                                     break;
                                 else
@@ -1403,10 +1403,10 @@ namespace RevitModelingHost
                             {
                                 PartRowType rowType = partRow.RowType;
                                 if (rowType != PartRowType.eMultiPipeType && rowType != PartRowType.eNoneType)
-                                    sucessor.Add(partRow);
+                                    successors.Add(partRow);
                             }
                         }
-                        foreach (PartInfoViewModel partrow in sucessor)
+                        foreach (PartInfoViewModel partrow in successors)
                         {
                             if (partrow != PartInfo)
                             {
@@ -1537,7 +1537,7 @@ namespace RevitModelingHost
         public void clearPartsStatusByDataStorage(Document doc, ICollection<ElementId> datastorageIds)
         {
             //Get <pnidkey, datastorageId> mapping
-            IDictionary<PnIDKey, ElementId> mapping = PnIDDataStorageUtils.getAllIntanceMappingDataStorages(doc);
+            IDictionary<PnIDKey, ElementId> mapping = PnIDDataStorageUtils.getAllInstanceMappingDataStorages(doc);
             foreach (ElementId eId in datastorageIds)
             {
                 foreach (KeyValuePair<PnIDKey, ElementId> pair in mapping)

@@ -187,12 +187,12 @@ namespace RevitModelingHost
             else
             {
                 PartRowType rtype = PartViewModel.RowType;
-                PnIdMappingHelper pnIdMappaingPlacementHelper = new PnIdMappingHelper(rvDoc, dim);
+                PnIdMappingHelper pnIdMappingPlacementHelper = new PnIdMappingHelper(rvDoc, dim);
                 // check if the part is already mapped
                 // if so then show the Element and highlight
                 if (rtype != PartRowType.Pipe)
                 {
-                    if (pnIdMappaingPlacementHelper.isMapped(PartViewModel))
+                    if (pnIdMappingPlacementHelper.isMapped(PartViewModel))
                     {
                         showPart(uidoc, PartViewModel);
                         selectPart(uidoc, PartViewModel);
@@ -211,7 +211,7 @@ namespace RevitModelingHost
                     // For pipes, Index chooses the end being checked; if that end is already
                     // connected, the connected elements are shown and selected and no placement
                     // starts.
-                    if (pnIdMappaingPlacementHelper.isPartConnected(PartViewModel, Index, out elementIdsToShow))
+                    if (pnIdMappingPlacementHelper.isPartConnected(PartViewModel, Index, out elementIdsToShow))
                     {
                         uidoc.ShowElements(elementIdsToShow);
                         uidoc.Selection.SetElementIds(elementIdsToShow);
@@ -220,12 +220,12 @@ namespace RevitModelingHost
                     }
                     else
                     {
-                        if (pnIdMappaingPlacementHelper.isMapped(PartViewModel))
+                        if (pnIdMappingPlacementHelper.isMapped(PartViewModel))
                         {
                             // A mapped pipe whose ends are all connected is only shown. If it
                             // still has an open connector it is shown and placement goes on, so
                             // the new pipe can be drawn from that open end.
-                            if (!pnIdMappaingPlacementHelper.doesPartContainOpenConnector(PartViewModel, Index))
+                            if (!pnIdMappingPlacementHelper.doesPartContainOpenConnector(PartViewModel, Index))
                             {
                                 showPart(uidoc, PartViewModel);
                                 selectPart(uidoc, PartViewModel);
@@ -245,7 +245,7 @@ namespace RevitModelingHost
                     //For worksharing check out elements.
                     if (rvDoc.IsWorkshared)
                     {
-                        var entMap = PnIDDataStorageUtils.getAllIntanceMappingDataStorages(rvDoc);
+                        var entMap = PnIDDataStorageUtils.getAllInstanceMappingDataStorages(rvDoc);
                         // A part that is no line end is keyed by its line id, and a line end by its
                         // part id; this must match how the instance mapping storages were keyed
                         // when they were saved.
@@ -479,7 +479,7 @@ namespace RevitModelingHost
                                 LineInfoViewModel lineInfo = modelerContext.getLineInfo(s_eHandler.PartViewModel);
                                 if (lineInfo != null)
                                 {
-                                    string linieServiceVal = lineInfo.Service;
+                                    string lineServiceVal = lineInfo.Service;
 
                                     ObservableCollection<RevitModelingHost.ViewModels.SystemMapping> systemMappings 
                                         = SettingsDialogViewModel.getSystemMappingData(doc);
@@ -492,7 +492,7 @@ namespace RevitModelingHost
                                             // the line's service wins; if none matches, the type
                                             // stays invalid and the pipe editor gets no system
                                             // type.
-                                            if (sysMap.PnIDServiceName == linieServiceVal)
+                                            if (sysMap.PnIDServiceName == lineServiceVal)
                                             {
                                                 sysType = sysMap.RevitSystemTypeID;
                                                 break;

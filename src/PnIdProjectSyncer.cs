@@ -28,7 +28,7 @@ namespace RevitModelingHost
         /// </summary>
         private static Dictionary<int, PnIdProjectSyncer> s_PnIdProjectSyncers = new Dictionary<int,PnIdProjectSyncer>();
         
-        private readonly BackgroundWorker ProjectSyncWrorker = new BackgroundWorker();
+        private readonly BackgroundWorker ProjectSyncWorker = new BackgroundWorker();
 
         private int DocHash;
         private int Progress;
@@ -83,13 +83,13 @@ namespace RevitModelingHost
         private PnIdProjectSyncer(Autodesk.Revit.DB.Document doc)
         {
             DocHash = doc.GetHashCode();
-            ProjectSyncWrorker.WorkerReportsProgress = true;
-            ProjectSyncWrorker.WorkerSupportsCancellation = true;
-            ProjectSyncWrorker.DoWork += 
+            ProjectSyncWorker.WorkerReportsProgress = true;
+            ProjectSyncWorker.WorkerSupportsCancellation = true;
+            ProjectSyncWorker.DoWork += 
                 new DoWorkEventHandler(ProjectSync_DoWork);
-            ProjectSyncWrorker.RunWorkerCompleted += 
+            ProjectSyncWorker.RunWorkerCompleted += 
                 new RunWorkerCompletedEventHandler(ProjectSync_RunWorkerCompleted);
-            ProjectSyncWrorker.ProgressChanged +=
+            ProjectSyncWorker.ProgressChanged +=
                 new ProgressChangedEventHandler(ProjectSync_ProgressChanged);
         }
 
@@ -114,21 +114,21 @@ namespace RevitModelingHost
         /// </summary>
         private void ProjectSync_DoWork(object sender, DoWorkEventArgs e)
         {
-            if (ProjectSyncWrorker.CancellationPending)
+            if (ProjectSyncWorker.CancellationPending)
             {
                 e.Cancel = true;
                 return;
             }
             // Progress moves in fixed steps of 5, 20, 30 and 90. It does not track the actual
             // download size.
-            ProjectSyncWrorker.ReportProgress(5);
+            ProjectSyncWorker.ReportProgress(5);
 
             // Kept in a field so RunWorkerCompleted can pick the page without another cloud call.
             IsSyncedWithHead = isSyncedWithHead();
             // Returning here skips the download. Completion still starts the fetcher.
             if (IsSyncedWithHead)
                 return;
-            ProjectSyncWrorker.ReportProgress(20);
+            ProjectSyncWorker.ReportProgress(20);
 
             PnIdModelerContext context = PnIdModelerContext.getPnIDModelerContext(DocHash);
             if (context == null)
@@ -146,12 +146,12 @@ namespace RevitModelingHost
 
             PnIDKey pnidKey = PnIDKey.NewProjectIdKey(context.SelectedProject.Id, null);
 
-            if (ProjectSyncWrorker.CancellationPending)
+            if (ProjectSyncWorker.CancellationPending)
             {
                 e.Cancel = true;
                 return;
             }
-            ProjectSyncWrorker.ReportProgress(30);
+            ProjectSyncWorker.ReportProgress(30);
 
             GetAllLineGroupsAndEndPartsResponse response = new GetAllLineGroupsAndEndPartsRequest(pnidKey.ProjectId).GetResponse() as GetAllLineGroupsAndEndPartsResponse;
             if (response != null)
@@ -175,7 +175,7 @@ namespace RevitModelingHost
                     }
                 }
             }
-            ProjectSyncWrorker.ReportProgress(90);
+            ProjectSyncWorker.ReportProgress(90);
 
             mgMLAttribute _mgMLAttributeEnd = new mgMLAttribute(PnIDWaypoint.att_downloadPnidDataEndTS,
                 DateTime.UtcNow.GetDateTimeFormats('s')[0].ToString());
@@ -266,12 +266,12 @@ namespace RevitModelingHost
 
         public void start()
         {
-            ProjectSyncWrorker.RunWorkerAsync();
+            ProjectSyncWorker.RunWorkerAsync();
         }
 
         public void cancel()
         {
-            ProjectSyncWrorker.CancelAsync();
+            ProjectSyncWorker.CancelAsync();
         }
 
         #endregion

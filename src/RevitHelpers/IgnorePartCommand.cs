@@ -99,10 +99,10 @@ namespace RevitModelingHost.RevitHelpers
     }
     class IgnorePartCommand : BrowserCommand
     {
-        public IgnorePartCommand(PartInfoViewModel partRow, bool bIngore)
+        public IgnorePartCommand(PartInfoViewModel partRow, bool bIgnore)
         {
             PartRow = partRow;
-            IsIgnore = bIngore;
+            IsIgnore = bIgnore;
         }
         public PartInfoViewModel PartRow { get; set; }
         public bool IsIgnore { get; set; }

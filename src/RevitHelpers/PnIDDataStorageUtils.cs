@@ -52,7 +52,7 @@ namespace RevitModelingHost.RevitHelpers
 
 		private const string PnIdRevitInstanceMappingIgnoredPart = "PnIdRevitInstanceMappingIgnoredPart";
 
-		public const string PnIdRevitSimpleStringFeild = "PnIdRevitSimpleStringFeild";
+		public const string PnIdRevitSimpleStringField = "PnIdRevitSimpleStringFeild";
 
 		static PnIDDataStorageUtils()
 		{
@@ -745,12 +745,12 @@ namespace RevitModelingHost.RevitHelpers
 			return null;
 		}
 
-		internal static DataStorage getIntanceMappingDataStorage(PnIDModeler.Models.PnIDKey pnid, Document doc)
+		internal static DataStorage getInstanceMappingDataStorage(PnIDModeler.Models.PnIDKey pnid, Document doc)
 		{
-			IDictionary<PnIDModeler.Models.PnIDKey, ElementId> allIntanceMappingDataStorages = PnIDDataStorageUtils.getAllIntanceMappingDataStorages(doc);
-			if (allIntanceMappingDataStorages.ContainsKey(pnid))
+			IDictionary<PnIDModeler.Models.PnIDKey, ElementId> allInstanceMappingDataStorages = PnIDDataStorageUtils.getAllInstanceMappingDataStorages(doc);
+			if (allInstanceMappingDataStorages.ContainsKey(pnid))
 			{
-				return doc.GetElement(allIntanceMappingDataStorages[pnid]) as DataStorage;
+				return doc.GetElement(allInstanceMappingDataStorages[pnid]) as DataStorage;
 			}
 			return null;
 		}
@@ -759,7 +759,7 @@ namespace RevitModelingHost.RevitHelpers
 		/// Line ids and part ids become separate kinds of key, so the same string used as both a
 		/// line id and a part id maps to two different storages.
 		/// </summary>
-		internal static IDictionary<PnIDModeler.Models.PnIDKey, ElementId> getAllIntanceMappingDataStorages(Document doc)
+		internal static IDictionary<PnIDModeler.Models.PnIDKey, ElementId> getAllInstanceMappingDataStorages(Document doc)
 		{
 			var pnidKeyDataStorageIdMapping = new Dictionary<PnIDKey, ElementId>();
 
@@ -845,7 +845,7 @@ namespace RevitModelingHost.RevitHelpers
 			IDictionary<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>> pnIDKeys = new Dictionary<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>>();
 			IDictionary<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>> pnIDKeys1 = new Dictionary<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>>();
 			// Rows are grouped by line key, or by part key when the row has a part end. Grouping
-			// here has to match getAllIntanceMappingDataStorages, which keys line storages by line
+			// here has to match getAllInstanceMappingDataStorages, which keys line storages by line
 			// id and equipment storages by part id.
 			foreach (PnIdRevitMappingRow allRow in pnIdRevitMappingTable.GetAllRows())
 			{
@@ -874,19 +874,19 @@ namespace RevitModelingHost.RevitHelpers
 				pnIDKeys1[pnIDKey1].Add(pnIdRevitMappingRow);
 			}
 			Schema revitInstanceMappingSchema = PnIDDataStorageUtils.GetPnIdInstanceMappingSchema();
-			IDictionary<PnIDModeler.Models.PnIDKey, ElementId> allIntanceMappingDataStorages = PnIDDataStorageUtils.getAllIntanceMappingDataStorages(doc);
+			IDictionary<PnIDModeler.Models.PnIDKey, ElementId> allInstanceMappingDataStorages = PnIDDataStorageUtils.getAllInstanceMappingDataStorages(doc);
 			HashSet<ElementId> elementIds = new HashSet<ElementId>();
 			foreach (KeyValuePair<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>> pnIDKeys1Pair in pnIDKeys1)
 			{
 				PnIDModeler.Models.PnIDKey key = pnIDKeys1Pair.Key;
-				if (!allIntanceMappingDataStorages.ContainsKey(key))
+				if (!allInstanceMappingDataStorages.ContainsKey(key))
 				{
 					// A key present in the new rows must already have a DataStorage registered in
 					// the line or equipment map; SetupDataStorages4InstanceMapping creates those,
 					// so it has to run first or this throws.
 					throw new MissingInstanceMappingStorage();
 				}
-				DataStorage dataStorage = doc.GetElement(allIntanceMappingDataStorages[key]) as DataStorage;
+				DataStorage dataStorage = doc.GetElement(allInstanceMappingDataStorages[key]) as DataStorage;
 				if (dataStorage == null)
 				{
 					throw new MissingInstanceMappingStorage();
@@ -958,7 +958,7 @@ namespace RevitModelingHost.RevitHelpers
 				// The indexer is used without a ContainsKey check; a key that was read from a
 				// storage but is not registered in the line or equipment map throws
 				// KeyNotFoundException here and not MissingInstanceMappingStorage.
-				DataStorage dataStorage = doc.GetElement(allIntanceMappingDataStorages[pnIDKeys1Pair.Key]) as DataStorage;
+				DataStorage dataStorage = doc.GetElement(allInstanceMappingDataStorages[pnIDKeys1Pair.Key]) as DataStorage;
 				if (dataStorage == null)
 				{
 					throw new MissingInstanceMappingStorage();
@@ -1069,15 +1069,15 @@ namespace RevitModelingHost.RevitHelpers
 				pnIDKeys1[pnIDKey1].Add(pnIdRevitMappingRow);
 			}
 			Schema revitInstanceMappingSchema = PnIDDataStorageUtils.GetPnIdInstanceMappingSchema();
-			IDictionary<PnIDModeler.Models.PnIDKey, ElementId> allIntanceMappingDataStorages = PnIDDataStorageUtils.getAllIntanceMappingDataStorages(doc);
+			IDictionary<PnIDModeler.Models.PnIDKey, ElementId> allInstanceMappingDataStorages = PnIDDataStorageUtils.getAllInstanceMappingDataStorages(doc);
 			foreach (KeyValuePair<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>> pnIDKeys1Pair in pnIDKeys1)
 			{
 				PnIDModeler.Models.PnIDKey key = pnIDKeys1Pair.Key;
-				if (!allIntanceMappingDataStorages.ContainsKey(key))
+				if (!allInstanceMappingDataStorages.ContainsKey(key))
 				{
 					throw new MissingInstanceMappingStorage();
 				}
-				DataStorage dataStorage = doc.GetElement(allIntanceMappingDataStorages[key]) as DataStorage;
+				DataStorage dataStorage = doc.GetElement(allInstanceMappingDataStorages[key]) as DataStorage;
 				if (dataStorage == null)
 				{
 					throw new MissingInstanceMappingStorage();
@@ -1135,7 +1135,7 @@ namespace RevitModelingHost.RevitHelpers
 				{
 					continue;
 				}
-				DataStorage dataStorage = doc.GetElement(allIntanceMappingDataStorages[pnIDKeys1Pair.Key]) as DataStorage;
+				DataStorage dataStorage = doc.GetElement(allInstanceMappingDataStorages[pnIDKeys1Pair.Key]) as DataStorage;
 				if (dataStorage == null)
 				{
 					throw new MissingInstanceMappingStorage();
@@ -1342,7 +1342,7 @@ namespace RevitModelingHost.RevitHelpers
 			{
 				return null;
 			}
-			String json = entity.Get<string>(simpleStringSchema.GetField(PnIdRevitSimpleStringFeild));
+			String json = entity.Get<string>(simpleStringSchema.GetField(PnIdRevitSimpleStringField));
 			return JsonConvert.DeserializeObject<Dictionary<string, long>>(json);
 		}
 		/// <summary>
@@ -1363,7 +1363,7 @@ namespace RevitModelingHost.RevitHelpers
 				entity = new Entity(simpleStringSchema);
 			}
 			string jsonStr = JsonConvert.SerializeObject(syncstatus);
-			entity.Set(simpleStringSchema.GetField(PnIdRevitSimpleStringFeild), jsonStr);
+			entity.Set(simpleStringSchema.GetField(PnIdRevitSimpleStringField), jsonStr);
 			dataStorage.SetEntity(entity);
 		}
 	}

@@ -14,7 +14,7 @@ namespace RevitModelingHost.ViewModels
 		/// <summary>
 		/// Separates the parts of a stored "id&lt;sep&gt;name" pair.
 		/// </summary>
-		public const char _ObjectMappingSeprator = '|';
+		public const char _ObjectMappingSeparator = '|';
 
 		ElementId _RevitFamilyID;
 		string _PnIDClassName;

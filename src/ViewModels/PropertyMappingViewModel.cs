@@ -353,7 +353,7 @@ namespace RevitModelingHost.ViewModels
 			string res = "";
 			// Blank or unassigned rows give an empty string, so callers can skip them.
 			if (this.RevitPropertyID != Guid.Empty && !string.IsNullOrEmpty(this.PnIDPropertyName))
-				res = this.RevitPropertyID.ToString() + ObjectMapping._ObjectMappingSeprator + this.PnIDPropertyName;
+				res = this.RevitPropertyID.ToString() + ObjectMapping._ObjectMappingSeparator + this.PnIDPropertyName;
 			return res;
 		}
 
@@ -401,15 +401,15 @@ namespace RevitModelingHost.ViewModels
 			foreach (SharedParameterElement e in sharedElement)
 			{
 				var paramSet = e.Parameters;
-				var defintion = e.GetDefinition();
+				var definition = e.GetDefinition();
 				// Type bindings are not InstanceBinding, so the as-cast gives null and those
 				// parameters are skipped.
-				var binding = GlobalInfo.getActiveDocument().ParameterBindings[defintion] as InstanceBinding;
+				var binding = GlobalInfo.getActiveDocument().ParameterBindings[definition] as InstanceBinding;
 				if (binding == null)
 					continue;
 
 				var category = GlobalInfo.getActiveDocument().Settings.Categories[categoryId];
-				if (binding.Categories.Contains(category) && defintion.ParameterType == ParameterType.Text)
+				if (binding.Categories.Contains(category) && definition.ParameterType == ParameterType.Text)
 					allNames[e.GuidValue] = e.Name;
 			}
 
@@ -431,7 +431,7 @@ namespace RevitModelingHost.ViewModels
 			if (pairStr == null || string.IsNullOrEmpty(pairStr))
 				return;
 
-			var obj = pairStr.Split(ObjectMapping._ObjectMappingSeprator);
+			var obj = pairStr.Split(ObjectMapping._ObjectMappingSeparator);
 
 			if (obj == null || obj.Count() < 2)
 				return;

@@ -404,7 +404,7 @@ namespace RevitModelingHost.ViewModels
         /// Opens the dialog on the piping systems page. If an AggregateException escapes, it
         /// reports a server connection error and returns false; other exceptions propagate.
         /// </summary>
-        public bool initalize()
+        public bool initialize()
         {
             try
             {

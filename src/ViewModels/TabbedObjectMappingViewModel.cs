@@ -99,18 +99,18 @@ namespace RevitModelingHost.ViewModels
 			}
 		}
 
-		public FilterType FiteringType { get; set; } = FilterType.NoFilter;
+		public FilterType FilteringType { get; set; } = FilterType.NoFilter;
 
-		public bool IsFilteringNotMapped => FiteringType == FilterType.NotMapped;
-		public bool IsFilteringVolve => FiteringType == FilterType.Volve;
-		public bool IsFilteringFittingReducer => FiteringType == FilterType.FittingReducer;
+		public bool IsFilteringNotMapped => FilteringType == FilterType.NotMapped;
+		public bool IsFilteringVolve => FilteringType == FilterType.Volve;
+		public bool IsFilteringFittingReducer => FilteringType == FilterType.FittingReducer;
 
-		public bool IsFilteringSpecialItem => FiteringType == FilterType.SpecialItem;
+		public bool IsFilteringSpecialItem => FilteringType == FilterType.SpecialItem;
 
 		/// <summary>
 		/// The filter controls are shown only on the pipe accessory tab.
 		/// </summary>
-		public System.Windows.Visibility FiteringVisiblity
+		public System.Windows.Visibility FilteringVisibility
 		{
 			get
 			{
@@ -329,7 +329,7 @@ namespace RevitModelingHost.ViewModels
 			// after construction.
 			this.CurrentObjectMapping = BrowseAndGetPartFamilies(path);
 
-			this.FiteringType = FilterType.NoFilter;
+			this.FilteringType = FilterType.NoFilter;
 		}
 
 		void AddNewObjectMapping(object obj)

@@ -72,7 +72,7 @@ namespace RevitModelingHost.Views
         /// Clears or sets the maximize and minimize bits in the Win32 window style; WPF has no
         /// property that hides only these buttons.
         /// </summary>
-        private void DisableMaxmizebox(bool isDisable)
+        private void DisableMaximizeBox(bool isDisable)
         {
             int iOldStyle;     
             // SWP_NOMOVE and SWP_NOSIZE keep position and size, so the zero coordinates below are
@@ -109,7 +109,7 @@ namespace RevitModelingHost.Views
         /// </summary>
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            DisableMaxmizebox(true);
+            DisableMaximizeBox(true);
         }
 
         private void OKButton_Click(object sender, RoutedEventArgs e)

@@ -99,9 +99,9 @@ namespace RevitModelingHost.Views
             // gives null here and the next line throws.
             TabbedObjectMappingViewModel vm = this.DataContext as TabbedObjectMappingViewModel;
             if (vm.IsFilteringNotMapped)
-                vm.FiteringType = TabbedObjectMappingViewModel.FilterType.NoFilter;
+                vm.FilteringType = TabbedObjectMappingViewModel.FilterType.NoFilter;
             else
-                vm.FiteringType = TabbedObjectMappingViewModel.FilterType.NotMapped;
+                vm.FilteringType = TabbedObjectMappingViewModel.FilterType.NotMapped;
 
             refreshFilterButtons(vm);
         }
@@ -110,9 +110,9 @@ namespace RevitModelingHost.Views
         {
             TabbedObjectMappingViewModel vm = this.DataContext as TabbedObjectMappingViewModel;
             if (vm.IsFilteringVolve)
-                vm.FiteringType = TabbedObjectMappingViewModel.FilterType.NoFilter;
+                vm.FilteringType = TabbedObjectMappingViewModel.FilterType.NoFilter;
             else
-                vm.FiteringType = TabbedObjectMappingViewModel.FilterType.Volve;
+                vm.FilteringType = TabbedObjectMappingViewModel.FilterType.Volve;
             refreshFilterButtons(vm);
         }
 
@@ -120,9 +120,9 @@ namespace RevitModelingHost.Views
         {
             TabbedObjectMappingViewModel vm = this.DataContext as TabbedObjectMappingViewModel;
             if (vm.IsFilteringFittingReducer)
-                vm.FiteringType = TabbedObjectMappingViewModel.FilterType.NoFilter;
+                vm.FilteringType = TabbedObjectMappingViewModel.FilterType.NoFilter;
             else
-                vm.FiteringType = TabbedObjectMappingViewModel.FilterType.FittingReducer;
+                vm.FilteringType = TabbedObjectMappingViewModel.FilterType.FittingReducer;
             refreshFilterButtons(vm);
         }
 
@@ -130,9 +130,9 @@ namespace RevitModelingHost.Views
         {
             TabbedObjectMappingViewModel vm = this.DataContext as TabbedObjectMappingViewModel;
             if (vm.IsFilteringSpecialItem)
-                vm.FiteringType = TabbedObjectMappingViewModel.FilterType.NoFilter;
+                vm.FilteringType = TabbedObjectMappingViewModel.FilterType.NoFilter;
             else
-                vm.FiteringType = TabbedObjectMappingViewModel.FilterType.SpecialItem;
+                vm.FilteringType = TabbedObjectMappingViewModel.FilterType.SpecialItem;
             refreshFilterButtons(vm);
         }
 

@@ -89,7 +89,7 @@ namespace RevitModelingHost.Tests
             Assert.Equal(1, host.Part("1002").StatusClearCount);
             Assert.Equal(0, host.Part("1006").StatusClearCount);
 
-            ElementId lineStorage = PnIDDataStorageUtils.getAllIntanceMappingDataStorages(host.Doc)[PnIDKey.NewLineIdKey("101")];
+            ElementId lineStorage = PnIDDataStorageUtils.getAllInstanceMappingDataStorages(host.Doc)[PnIDKey.NewLineIdKey("101")];
             helper.clearPartsStatusByDataStorage(host.Doc, new[] { lineStorage });
             Assert.Equal(1, host.Part("1006").StatusClearCount);
             Assert.Equal(0, host.Part("1008").StatusClearCount);
