@@ -69,7 +69,7 @@ namespace RevitModelingHost.RevitHelpers
 			schemaBuilder.SetReadAccessLevel(AccessLevel.Public);
 			schemaBuilder.SetWriteAccessLevel(AccessLevel.Public);
 			schemaBuilder.SetVendorId("ADSK");
-			schemaBuilder.SetDocumentation(string.Concat("Version", version.ToString()));
+			schemaBuilder.SetDocumentation("Version" + version);
 			schemaBuilder.SetSchemaName("PnIdRevitSimpleString");
 			schemaBuilder.AddSimpleField("PnIdRevitSimpleStringFeild", typeof(string));
 			return schemaBuilder.Finish();
@@ -81,7 +81,7 @@ namespace RevitModelingHost.RevitHelpers
 			schemaBuilder.SetReadAccessLevel(AccessLevel.Public);
 			schemaBuilder.SetWriteAccessLevel(AccessLevel.Public);
 			schemaBuilder.SetVendorId("ADSK");
-			schemaBuilder.SetDocumentation(string.Concat("Version", version.ToString()));
+			schemaBuilder.SetDocumentation("Version" + version);
 			schemaBuilder.SetSchemaName("PnIdRevitMappingSettingsData");
 			schemaBuilder.AddMapField("PnIdRevitPipeObjectMappingPair", typeof(ElementId), typeof(string));
 			schemaBuilder.AddMapField("PnIdRevitAccessoryObjectMappingPair", typeof(ElementId), typeof(string));
@@ -97,7 +97,7 @@ namespace RevitModelingHost.RevitHelpers
 			schemaBuilder.SetReadAccessLevel(AccessLevel.Public);
 			schemaBuilder.SetWriteAccessLevel(AccessLevel.Public);
 			schemaBuilder.SetVendorId("ADSK");
-			schemaBuilder.SetDocumentation(string.Concat("Version", version.ToString()));
+			schemaBuilder.SetDocumentation("Version" + version);
 			schemaBuilder.SetSchemaName("PnIdInstanceMapping");
 			schemaBuilder.AddMapField("PnIdRevitInstanceMappingTablePair", typeof(ElementId), typeof(string));
 			schemaBuilder.AddArrayField("PnIdRevitInstanceMappingIgnoredPart", typeof(string));
@@ -110,7 +110,7 @@ namespace RevitModelingHost.RevitHelpers
 			schemaBuilder.SetReadAccessLevel(AccessLevel.Public);
 			schemaBuilder.SetWriteAccessLevel(AccessLevel.Public);
 			schemaBuilder.SetVendorId("ADSK");
-			schemaBuilder.SetDocumentation(string.Concat("Version", version.ToString()));
+			schemaBuilder.SetDocumentation("Version" + version);
 			schemaBuilder.SetSchemaName("PnIdRevitAssociatedProjectInfo");
 			schemaBuilder.AddSimpleField("PnIdAssociatedProjectId", typeof(string));
 			schemaBuilder.AddSimpleField("PnIdAssociatedProjectName", typeof(string));
@@ -124,7 +124,7 @@ namespace RevitModelingHost.RevitHelpers
 			schemaBuilder.SetReadAccessLevel(AccessLevel.Public);
 			schemaBuilder.SetWriteAccessLevel(AccessLevel.Public);
 			schemaBuilder.SetVendorId("ADSK");
-			schemaBuilder.SetDocumentation(string.Concat("Version", version.ToString()));
+			schemaBuilder.SetDocumentation("Version" + version);
 			schemaBuilder.SetSchemaName("PnIdRevitInstanceMapping");
 			schemaBuilder.AddMapField("PnIdDataStorageId2PnIdLineField", typeof(string), typeof(ElementId));
 			schemaBuilder.AddMapField("PnIdDataStorageId2PnIdEquipsField", typeof(string), typeof(ElementId));
@@ -170,34 +170,34 @@ namespace RevitModelingHost.RevitHelpers
 		/// </summary>
 		internal static void ClearDataStoragesOnPnIdProjectChanged(Document doc, bool bKeepSettingData)
         {
-            HashSet<ElementId> hashSet = new HashSet<ElementId>();
+            HashSet<ElementId> storageIdsToDelete = new HashSet<ElementId>();
             if (!bKeepSettingData)
             {
-                DataStorage dataStorage = PnIDDataStorageUtils.LookupDataStorage(doc, PnIDDataStorageUtils.GetPnIdSettingsSchema());
+                DataStorage settingsDataStorage = PnIDDataStorageUtils.LookupDataStorage(doc, PnIDDataStorageUtils.GetPnIdSettingsSchema());
                 // The result of this lookup is discarded, so the project-info storage is never
                 // added to the set and survives a project change.
                 PnIDDataStorageUtils.LookupDataStorage(doc, PnIDDataStorageUtils.GetAssociatedProjectInfoSchema());
-                if (dataStorage != null)
+                if (settingsDataStorage != null)
                 {
-                    hashSet.Add(dataStorage.Id);
+                    storageIdsToDelete.Add(settingsDataStorage.Id);
                 }
             }
 
             foreach (KeyValuePair<string, ElementId> lineDataPair in PnIDDataStorageUtils.GetDataStorageId2PnIdLineData(doc))
             {
-                hashSet.Add(lineDataPair.Value);
+                storageIdsToDelete.Add(lineDataPair.Value);
             }
             foreach (KeyValuePair<string, ElementId> equipmentDataPair in PnIDDataStorageUtils.GetDataStorageId2PnIdEquipmentData(doc))
             {
-                hashSet.Add(equipmentDataPair.Value);
+                storageIdsToDelete.Add(equipmentDataPair.Value);
             }
             DataStorage id2PnIdDataStorage = PnIDDataStorageUtils.LookupDataStorage(doc, PnIDDataStorageUtils.GetDataStorageId2PnIdSchema());
             if (id2PnIdDataStorage != null)
             {
-                hashSet.Add(id2PnIdDataStorage.Id);
+                storageIdsToDelete.Add(id2PnIdDataStorage.Id);
             }
 
-            doc.Delete(hashSet);
+            doc.Delete(storageIdsToDelete);
         }
 
 		/// <summary>
@@ -299,20 +299,19 @@ namespace RevitModelingHost.RevitHelpers
 
 		internal static IDictionary<string, ElementId> GetDataStorageId2PnIdLineData(Document doc)
 		{
-			IDictionary<string, ElementId> strs = new Dictionary<string, ElementId>();
+			IDictionary<string, ElementId> lineStorageIds = new Dictionary<string, ElementId>();
 			Schema dataStorageId2PnIdSchema = PnIDDataStorageUtils.GetDataStorageId2PnIdSchema();
 			DataStorage dataStorage = PnIDDataStorageUtils.LookupDataStorage(doc, dataStorageId2PnIdSchema);
 			if (dataStorage == null)
 			{
-				return strs;
+				return lineStorageIds;
 			}
 			Entity entity = dataStorage.GetEntity(dataStorageId2PnIdSchema);
 			if (entity == null)
 			{
-				return strs;
+				return lineStorageIds;
 			}
-			strs = entity.Get<IDictionary<string, ElementId>>(dataStorageId2PnIdSchema.GetField("PnIdDataStorageId2PnIdLineField"));
-			return strs;
+			return entity.Get<IDictionary<string, ElementId>>(dataStorageId2PnIdSchema.GetField("PnIdDataStorageId2PnIdLineField"));
 		}
 
 		internal static void SetDataStorageId2PnIdLineData(Document doc, IDictionary<string, ElementId> mappingData)
@@ -339,20 +338,19 @@ namespace RevitModelingHost.RevitHelpers
 
 		internal static IDictionary<string, ElementId> GetDataStorageId2PnIdEquipmentData(Document doc)
 		{
-			IDictionary<string, ElementId> strs = new Dictionary<string, ElementId>();
+			IDictionary<string, ElementId> equipmentStorageIds = new Dictionary<string, ElementId>();
 			Schema dataStorageId2PnIdSchema = PnIDDataStorageUtils.GetDataStorageId2PnIdSchema();
 			DataStorage dataStorage = PnIDDataStorageUtils.LookupDataStorage(doc, dataStorageId2PnIdSchema);
 			if (dataStorage == null)
 			{
-				return strs;
+				return equipmentStorageIds;
 			}
 			Entity entity = dataStorage.GetEntity(dataStorageId2PnIdSchema);
 			if (entity == null)
 			{
-				return strs;
+				return equipmentStorageIds;
 			}
-			strs = entity.Get<IDictionary<string, ElementId>>(dataStorageId2PnIdSchema.GetField("PnIdDataStorageId2PnIdEquipsField"));
-			return strs;
+			return entity.Get<IDictionary<string, ElementId>>(dataStorageId2PnIdSchema.GetField("PnIdDataStorageId2PnIdEquipsField"));
 		}
 
 		internal static void SetDataStorageId2PnIdEquipmentData(Document doc, IDictionary<string, ElementId> mappingData)
@@ -400,23 +398,23 @@ namespace RevitModelingHost.RevitHelpers
 			{
 				return;
 			}
-			bool flag = false;
+			bool isChanged = false;
 			if (PnIDDataStorageUtils.GetAssociatedProjectIdData(doc) != projectId)
 			{
 				entity.Set<string>(associatedProjectInfoSchema.GetField("PnIdAssociatedProjectId"), projectId);
-				flag = true;
+				isChanged = true;
 			}
 			if (!string.IsNullOrEmpty(projectName) && PnIDDataStorageUtils.GetAssociatedProjectNameData(doc) != projectName)
 			{
 				entity.Set<string>(associatedProjectInfoSchema.GetField("PnIdAssociatedProjectName"), projectName);
-				flag = true;
+				isChanged = true;
 			}
 			if (!string.IsNullOrEmpty(projectImage) && PnIDDataStorageUtils.GetAssociatedProjectImageData(doc) != projectImage)
 			{
 				entity.Set<string>(associatedProjectInfoSchema.GetField("PnIdAssociatedProjectImage"), projectImage);
-				flag = true;
+				isChanged = true;
 			}
-			if (flag)
+			if (isChanged)
 			{
 				dataStorage.SetEntity(entity);
 			}
@@ -424,20 +422,19 @@ namespace RevitModelingHost.RevitHelpers
 
 		internal static string GetAssociatedProjectIdData(Document doc)
 		{
-			string str = string.Empty;
+			string projectId = string.Empty;
 			Schema associatedProjectInfoSchema = PnIDDataStorageUtils.GetAssociatedProjectInfoSchema();
 			DataStorage dataStorage = PnIDDataStorageUtils.LookupDataStorage(doc, associatedProjectInfoSchema);
 			if (dataStorage == null)
 			{
-				return str;
+				return projectId;
 			}
 			Entity entity = dataStorage.GetEntity(associatedProjectInfoSchema);
 			if (entity == null)
 			{
-				return str;
+				return projectId;
 			}
-			str = entity.Get<string>(associatedProjectInfoSchema.GetField("PnIdAssociatedProjectId"));
-			return str;
+			return entity.Get<string>(associatedProjectInfoSchema.GetField("PnIdAssociatedProjectId"));
 		}
 
 		internal static void SetAssociatedProjectIdData(Document doc, string projectId)
@@ -467,20 +464,19 @@ namespace RevitModelingHost.RevitHelpers
 
 		internal static string GetAssociatedProjectNameData(Document doc)
 		{
-			string str = string.Empty;
+			string projectName = string.Empty;
 			Schema associatedProjectInfoSchema = PnIDDataStorageUtils.GetAssociatedProjectInfoSchema();
 			DataStorage dataStorage = PnIDDataStorageUtils.LookupDataStorage(doc, associatedProjectInfoSchema);
 			if (dataStorage == null)
 			{
-				return str;
+				return projectName;
 			}
 			Entity entity = dataStorage.GetEntity(associatedProjectInfoSchema);
 			if (entity == null)
 			{
-				return str;
+				return projectName;
 			}
-			str = entity.Get<string>(associatedProjectInfoSchema.GetField("PnIdAssociatedProjectName"));
-			return str;
+			return entity.Get<string>(associatedProjectInfoSchema.GetField("PnIdAssociatedProjectName"));
 		}
 
 		/// <summary>
@@ -513,20 +509,19 @@ namespace RevitModelingHost.RevitHelpers
 
 		internal static string GetAssociatedProjectImageData(Document doc)
 		{
-			string str = string.Empty;
+			string projectImage = string.Empty;
 			Schema associatedProjectInfoSchema = PnIDDataStorageUtils.GetAssociatedProjectInfoSchema();
 			DataStorage dataStorage = PnIDDataStorageUtils.LookupDataStorage(doc, associatedProjectInfoSchema);
 			if (dataStorage == null)
 			{
-				return str;
+				return projectImage;
 			}
 			Entity entity = dataStorage.GetEntity(associatedProjectInfoSchema);
 			if (entity == null)
 			{
-				return str;
+				return projectImage;
 			}
-			str = entity.Get<string>(associatedProjectInfoSchema.GetField("PnIdAssociatedProjectImage"));
-			return str;
+			return entity.Get<string>(associatedProjectInfoSchema.GetField("PnIdAssociatedProjectImage"));
 		}
 
 		internal static void SetAssociatedProjectImageData(Document doc, string projectImage)
@@ -572,31 +567,31 @@ namespace RevitModelingHost.RevitHelpers
 		/// </summary>
 		internal static IDictionary<ElementId, string> GetObjectMappingData(Document doc, TabbedObjectMappingViewModel.MappingType eMappingType)
 		{
-			IDictionary<ElementId, string> elementIds = new Dictionary<ElementId, string>();
+			IDictionary<ElementId, string> mappingData = new Dictionary<ElementId, string>();
 			Schema pnIdSettingsSchema = PnIDDataStorageUtils.GetPnIdSettingsSchema();
 			DataStorage dataStorage = PnIDDataStorageUtils.LookupDataStorage(doc, pnIdSettingsSchema);
 			if (dataStorage == null)
 			{
-				return elementIds;
+				return mappingData;
 			}
 			Entity entity = dataStorage.GetEntity(pnIdSettingsSchema);
 			if (entity == null)
 			{
-				return elementIds;
+				return mappingData;
 			}
 			if (eMappingType == TabbedObjectMappingViewModel.MappingType.ePipe)
 			{
-				elementIds = entity.Get<IDictionary<ElementId, string>>(pnIdSettingsSchema.GetField("PnIdRevitPipeObjectMappingPair"));
+				mappingData = entity.Get<IDictionary<ElementId, string>>(pnIdSettingsSchema.GetField("PnIdRevitPipeObjectMappingPair"));
 			}
 			else if (eMappingType == TabbedObjectMappingViewModel.MappingType.ePipeAccessory)
 			{
-				elementIds = entity.Get<IDictionary<ElementId, string>>(pnIdSettingsSchema.GetField("PnIdRevitAccessoryObjectMappingPair"));
+				mappingData = entity.Get<IDictionary<ElementId, string>>(pnIdSettingsSchema.GetField("PnIdRevitAccessoryObjectMappingPair"));
 			}
 			else if (eMappingType == TabbedObjectMappingViewModel.MappingType.eMechanical)
 			{
-				elementIds = entity.Get<IDictionary<ElementId, string>>(pnIdSettingsSchema.GetField("PnIdRevitEquipmentObjectMappingPair"));
+				mappingData = entity.Get<IDictionary<ElementId, string>>(pnIdSettingsSchema.GetField("PnIdRevitEquipmentObjectMappingPair"));
 			}
-			return elementIds;
+			return mappingData;
 		}
 
 		internal static void SetObjectMappingData(Document doc, TabbedObjectMappingViewModel.MappingType eMappingType, IDictionary<ElementId, string> mappingData)
@@ -634,17 +629,17 @@ namespace RevitModelingHost.RevitHelpers
 
 		internal static IDictionary<ElementId, string> GetSystemMappingData(Document doc)
 		{
-			IDictionary<ElementId, string> elementIds = new Dictionary<ElementId, string>();
+			IDictionary<ElementId, string> mappingData = new Dictionary<ElementId, string>();
 			Schema pnIdSettingsSchema = PnIDDataStorageUtils.GetPnIdSettingsSchema();
 			DataStorage dataStorage = PnIDDataStorageUtils.LookupDataStorage(doc, pnIdSettingsSchema);
 			if (dataStorage == null)
 			{
-				return elementIds;
+				return mappingData;
 			}
 			Entity entity = dataStorage.GetEntity(pnIdSettingsSchema);
 			if (entity == null)
 			{
-				return elementIds;
+				return mappingData;
 			}
 			return entity.Get<IDictionary<ElementId, string>>(pnIdSettingsSchema.GetField("PnIdRevitSystemPathPair"));
 		}
@@ -673,17 +668,17 @@ namespace RevitModelingHost.RevitHelpers
 
 		internal static IDictionary<int, string> GetPropertyMappingData(Document doc)
 		{
-			IDictionary<int, string> nums = new Dictionary<int, string>();
+			IDictionary<int, string> mappingData = new Dictionary<int, string>();
 			Schema pnIdSettingsSchema = PnIDDataStorageUtils.GetPnIdSettingsSchema();
 			DataStorage dataStorage = PnIDDataStorageUtils.LookupDataStorage(doc, pnIdSettingsSchema);
 			if (dataStorage == null)
 			{
-				return nums;
+				return mappingData;
 			}
 			Entity entity = dataStorage.GetEntity(pnIdSettingsSchema);
 			if (entity == null)
 			{
-				return nums;
+				return mappingData;
 			}
 			return entity.Get<IDictionary<int, string>>(pnIdSettingsSchema.GetField("PnIdRevitPropertyMappingPair"));
 		}
@@ -717,7 +712,7 @@ namespace RevitModelingHost.RevitHelpers
 		/// </summary>
 		internal static IDictionary<ElementId, string> GetInstanceMappingData(Document doc)
 		{
-			IDictionary<ElementId, string> elementIds = new Dictionary<ElementId, string>();
+			IDictionary<ElementId, string> mappingData = new Dictionary<ElementId, string>();
 			Schema pnIdInstanceMappingSchema = PnIDDataStorageUtils.GetPnIdInstanceMappingSchema();
 			if (doc != null && pnIdInstanceMappingSchema != null)
 			{
@@ -730,17 +725,17 @@ namespace RevitModelingHost.RevitHelpers
 					Entity entity = elementIterator.Current.GetEntity(pnIdInstanceMappingSchema);
 					if (entity != null)
 					{
-						IDictionary<ElementId, string> elementIds2 = entity.Get<IDictionary<ElementId, string>>(pnIdInstanceMappingSchema.GetField("PnIdRevitInstanceMappingTablePair"));
-						if (elementIds2 != null)
+						IDictionary<ElementId, string> storedTable = entity.Get<IDictionary<ElementId, string>>(pnIdInstanceMappingSchema.GetField("PnIdRevitInstanceMappingTablePair"));
+						if (storedTable != null)
 						{
-							foreach (KeyValuePair<ElementId, string> elementId2 in elementIds2)
+							foreach (KeyValuePair<ElementId, string> entry in storedTable)
 							{
-								elementIds[elementId2.Key] = elementId2.Value;
+								mappingData[entry.Key] = entry.Value;
 							}
 						}
 					}
 				}
-				return elementIds;
+				return mappingData;
 			}
 			return null;
 		}
@@ -783,35 +778,35 @@ namespace RevitModelingHost.RevitHelpers
 		/// element, so adding or dropping empty rows alone never triggers a rewrite. The rows are
 		/// sorted by the key string and compared pairwise with Equals.
 		/// </summary>
-		private static bool isSameMappingRows(HashSet<PnIdRevitMappingRow> row1, HashSet<PnIdRevitMappingRow> row2)
+		private static bool isSameMappingRows(HashSet<PnIdRevitMappingRow> rows1, HashSet<PnIdRevitMappingRow> rows2)
 		{
-			List<PnIdRevitMappingRow> pnIdRevitMappingRows = new List<PnIdRevitMappingRow>();
-			List<PnIdRevitMappingRow> pnIdRevitMappingRows1 = new List<PnIdRevitMappingRow>();
-			foreach (PnIdRevitMappingRow pnIdRevitMappingRow in row1)
+			List<PnIdRevitMappingRow> relevantRows1 = new List<PnIdRevitMappingRow>();
+			List<PnIdRevitMappingRow> relevantRows2 = new List<PnIdRevitMappingRow>();
+			foreach (PnIdRevitMappingRow row in rows1)
 			{
-				if (!pnIdRevitMappingRow.IsIgnored && pnIdRevitMappingRow.ElementIds.Count == 0)
+				if (!row.IsIgnored && row.ElementIds.Count == 0)
 				{
 					continue;
 				}
-				pnIdRevitMappingRows.Add(pnIdRevitMappingRow);
+				relevantRows1.Add(row);
 			}
-			foreach (PnIdRevitMappingRow pnIdRevitMappingRow1 in row2)
+			foreach (PnIdRevitMappingRow row in rows2)
 			{
-				if (!pnIdRevitMappingRow1.IsIgnored && pnIdRevitMappingRow1.ElementIds.Count == 0)
+				if (!row.IsIgnored && row.ElementIds.Count == 0)
 				{
 					continue;
 				}
-				pnIdRevitMappingRows1.Add(pnIdRevitMappingRow1);
+				relevantRows2.Add(row);
 			}
-			if (pnIdRevitMappingRows.Count != pnIdRevitMappingRows1.Count)
+			if (relevantRows1.Count != relevantRows2.Count)
 			{
 				return false;
 			}
-			pnIdRevitMappingRows = pnIdRevitMappingRows.OrderBy<PnIdRevitMappingRow, string>((PnIdRevitMappingRow tt) => tt.PnIDKey.ToString()).ToList<PnIdRevitMappingRow>();
-			pnIdRevitMappingRows1 = pnIdRevitMappingRows1.OrderBy<PnIdRevitMappingRow, string>((PnIdRevitMappingRow tt) => tt.PnIDKey.ToString()).ToList<PnIdRevitMappingRow>();
-			for (int i = 0; i < pnIdRevitMappingRows.Count; i++)
+			relevantRows1 = relevantRows1.OrderBy((tt) => tt.PnIDKey.ToString()).ToList();
+			relevantRows2 = relevantRows2.OrderBy((tt) => tt.PnIDKey.ToString()).ToList();
+			for (int i = 0; i < relevantRows1.Count; i++)
 			{
-				if (!pnIdRevitMappingRows[i].Equals(pnIdRevitMappingRows1[i]))
+				if (!relevantRows1[i].Equals(relevantRows2[i]))
 				{
 					return false;
 				}
@@ -840,45 +835,45 @@ namespace RevitModelingHost.RevitHelpers
 				}
 				mappingData.Remove(elementId);
 			}
-			PnIdRevitMappingTable pnIdRevitMappingTable = new PnIdRevitMappingTable(PnIDDataStorageUtils.GetInstanceMappingData(doc), new List<string>());
-			PnIdRevitMappingTable pnIdRevitMappingTable1 = new PnIdRevitMappingTable(mappingData, new List<string>());
-			IDictionary<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>> pnIDKeys = new Dictionary<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>>();
-			IDictionary<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>> pnIDKeys1 = new Dictionary<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>>();
+			PnIdRevitMappingTable storedTable = new PnIdRevitMappingTable(PnIDDataStorageUtils.GetInstanceMappingData(doc), new List<string>());
+			PnIdRevitMappingTable newTable = new PnIdRevitMappingTable(mappingData, new List<string>());
+			IDictionary<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>> storedRowsByKey = new Dictionary<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>>();
+			IDictionary<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>> newRowsByKey = new Dictionary<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>>();
 			// Rows are grouped by line key, or by part key when the row has a part end. Grouping
 			// here has to match getAllInstanceMappingDataStorages, which keys line storages by line
 			// id and equipment storages by part id.
-			foreach (PnIdRevitMappingRow allRow in pnIdRevitMappingTable.GetAllRows())
+			foreach (PnIdRevitMappingRow storedRow in storedTable.GetAllRows())
 			{
-				PnIDModeler.Models.PnIDKey pnIDKey = PnIDModeler.Models.PnIDKey.NewLineIdKey(allRow.PnIDKey.LineId);
-				if (allRow.PartEndType != PnIDModeler.ViewModels.PartInfoViewModel.PartEndType.None)
+				PnIDModeler.Models.PnIDKey storageKey = PnIDModeler.Models.PnIDKey.NewLineIdKey(storedRow.PnIDKey.LineId);
+				if (storedRow.PartEndType != PnIDModeler.ViewModels.PartInfoViewModel.PartEndType.None)
 				{
-					pnIDKey = PnIDModeler.Models.PnIDKey.NewPartIdKey(allRow.PnIDKey.PartId);
+					storageKey = PnIDModeler.Models.PnIDKey.NewPartIdKey(storedRow.PnIDKey.PartId);
 				}
-				if (!pnIDKeys.ContainsKey(pnIDKey))
+				if (!storedRowsByKey.ContainsKey(storageKey))
 				{
-					pnIDKeys[pnIDKey] = new HashSet<PnIdRevitMappingRow>();
+					storedRowsByKey[storageKey] = new HashSet<PnIdRevitMappingRow>();
 				}
-				pnIDKeys[pnIDKey].Add(allRow);
+				storedRowsByKey[storageKey].Add(storedRow);
 			}
-			foreach (PnIdRevitMappingRow pnIdRevitMappingRow in pnIdRevitMappingTable1.GetAllRows())
+			foreach (PnIdRevitMappingRow newRow in newTable.GetAllRows())
 			{
-				PnIDModeler.Models.PnIDKey pnIDKey1 = PnIDModeler.Models.PnIDKey.NewLineIdKey(pnIdRevitMappingRow.PnIDKey.LineId);
-				if (pnIdRevitMappingRow.PartEndType != PnIDModeler.ViewModels.PartInfoViewModel.PartEndType.None)
+				PnIDModeler.Models.PnIDKey storageKey = PnIDModeler.Models.PnIDKey.NewLineIdKey(newRow.PnIDKey.LineId);
+				if (newRow.PartEndType != PnIDModeler.ViewModels.PartInfoViewModel.PartEndType.None)
 				{
-					pnIDKey1 = PnIDModeler.Models.PnIDKey.NewPartIdKey(pnIdRevitMappingRow.PnIDKey.PartId);
+					storageKey = PnIDModeler.Models.PnIDKey.NewPartIdKey(newRow.PnIDKey.PartId);
 				}
-				if (!pnIDKeys1.ContainsKey(pnIDKey1))
+				if (!newRowsByKey.ContainsKey(storageKey))
 				{
-					pnIDKeys1[pnIDKey1] = new HashSet<PnIdRevitMappingRow>();
+					newRowsByKey[storageKey] = new HashSet<PnIdRevitMappingRow>();
 				}
-				pnIDKeys1[pnIDKey1].Add(pnIdRevitMappingRow);
+				newRowsByKey[storageKey].Add(newRow);
 			}
 			Schema revitInstanceMappingSchema = PnIDDataStorageUtils.GetPnIdInstanceMappingSchema();
 			IDictionary<PnIDModeler.Models.PnIDKey, ElementId> allInstanceMappingDataStorages = PnIDDataStorageUtils.getAllInstanceMappingDataStorages(doc);
-			HashSet<ElementId> elementIds = new HashSet<ElementId>();
-			foreach (KeyValuePair<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>> pnIDKeys1Pair in pnIDKeys1)
+			HashSet<ElementId> newlyMappedElementIds = new HashSet<ElementId>();
+			foreach (KeyValuePair<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>> newRowsPair in newRowsByKey)
 			{
-				PnIDModeler.Models.PnIDKey key = pnIDKeys1Pair.Key;
+				PnIDModeler.Models.PnIDKey key = newRowsPair.Key;
 				if (!allInstanceMappingDataStorages.ContainsKey(key))
 				{
 					// A key present in the new rows must already have a DataStorage registered in
@@ -898,67 +893,67 @@ namespace RevitModelingHost.RevitHelpers
 				}
 				// This key had no stored rows, so every element of the new rows is new and all of
 				// them are collected for the refresh step below.
-				if (!pnIDKeys.ContainsKey(key))
+				if (!storedRowsByKey.ContainsKey(key))
 				{
-					IDictionary<ElementId, string> elementIds1 = new Dictionary<ElementId, string>();
-					foreach (PnIdRevitMappingRow value in pnIDKeys1Pair.Value)
+					IDictionary<ElementId, string> mappingTable = new Dictionary<ElementId, string>();
+					foreach (PnIdRevitMappingRow row in newRowsPair.Value)
 					{
-						string str = JsonConvert.SerializeObject(new InstanceMappingInfo(value.PnIDKey, value.PnIDTag, value.PartEndType));
-						foreach (ElementId value1 in value.ElementIds)
+						string mappingInfoJson = JsonConvert.SerializeObject(new InstanceMappingInfo(row.PnIDKey, row.PnIDTag, row.PartEndType));
+						foreach (ElementId elementId in row.ElementIds)
 						{
 
-							elementIds1[value1] = str;
-							elementIds.Add(value1);
+							mappingTable[elementId] = mappingInfoJson;
+							newlyMappedElementIds.Add(elementId);
 						}
 					}
-					entity.Set<IDictionary<ElementId, string>>(revitInstanceMappingSchema.GetField("PnIdRevitInstanceMappingTablePair"), elementIds1);
+					entity.Set<IDictionary<ElementId, string>>(revitInstanceMappingSchema.GetField("PnIdRevitInstanceMappingTablePair"), mappingTable);
 					dataStorage.SetEntity(entity);
 				}
 				else
 				{
-					HashSet<PnIdRevitMappingRow> row1 = pnIDKeys[key];
-					HashSet<PnIdRevitMappingRow> row2 = pnIDKeys1Pair.Value;
-					if (!PnIDDataStorageUtils.isSameMappingRows(row1, row2))
+					HashSet<PnIdRevitMappingRow> storedRows = storedRowsByKey[key];
+					HashSet<PnIdRevitMappingRow> newRows = newRowsPair.Value;
+					if (!PnIDDataStorageUtils.isSameMappingRows(storedRows, newRows))
 					{
 						// Only elements absent from the old rows of this key stay in this set. For
 						// example, old {A, B} and new {B, C} leave {C}, so only C is refreshed.
-						HashSet<ElementId> elementIds2 = new HashSet<ElementId>();
-						IDictionary<ElementId, string> elementIds3 = new Dictionary<ElementId, string>();
-						foreach (PnIdRevitMappingRow pnIdRevitMappingRow in pnIDKeys1Pair.Value)
+						HashSet<ElementId> addedElementIds = new HashSet<ElementId>();
+						IDictionary<ElementId, string> mappingTable = new Dictionary<ElementId, string>();
+						foreach (PnIdRevitMappingRow newRow in newRowsPair.Value)
 						{
-							string str1 = JsonConvert.SerializeObject(new InstanceMappingInfo(pnIdRevitMappingRow.PnIDKey, pnIdRevitMappingRow.PnIDTag, pnIdRevitMappingRow.PartEndType));
-							foreach (ElementId elementId1 in pnIdRevitMappingRow.ElementIds)
+							string mappingInfoJson = JsonConvert.SerializeObject(new InstanceMappingInfo(newRow.PnIDKey, newRow.PnIDTag, newRow.PartEndType));
+							foreach (ElementId elementId in newRow.ElementIds)
 							{
-								elementIds3[elementId1] = str1;
-								elementIds2.Add(elementId1);
+								mappingTable[elementId] = mappingInfoJson;
+								addedElementIds.Add(elementId);
 							}
 						}
-						entity.Set<IDictionary<ElementId, string>>(revitInstanceMappingSchema.GetField("PnIdRevitInstanceMappingTablePair"), elementIds3);
+						entity.Set<IDictionary<ElementId, string>>(revitInstanceMappingSchema.GetField("PnIdRevitInstanceMappingTablePair"), mappingTable);
 						dataStorage.SetEntity(entity);
-						foreach (PnIdRevitMappingRow pnIdRevitMappingRow1 in row1)
+						foreach (PnIdRevitMappingRow storedRow in storedRows)
 						{
-							foreach (ElementId elementId2 in pnIdRevitMappingRow1.ElementIds)
+							foreach (ElementId storedElementId in storedRow.ElementIds)
 							{
-								elementIds2.Remove(elementId2);
+								addedElementIds.Remove(storedElementId);
 							}
 						}
-						elementIds.UnionWith(elementIds2);
+						newlyMappedElementIds.UnionWith(addedElementIds);
 					}
 				}
 			}
 			// A key that was stored before but is missing from the new data gets an empty table
 			// rather than a deleted storage, so its DataStorage id stays valid in the
 			// id-to-storage maps.
-			foreach (KeyValuePair<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>> pnIDKeys1Pair in pnIDKeys)
+			foreach (KeyValuePair<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>> storedRowsPair in storedRowsByKey)
 			{
-				if (pnIDKeys1.ContainsKey(pnIDKeys1Pair.Key))
+				if (newRowsByKey.ContainsKey(storedRowsPair.Key))
 				{
 					continue;
 				}
 				// The indexer is used without a ContainsKey check; a key that was read from a
 				// storage but is not registered in the line or equipment map throws
 				// KeyNotFoundException here and not MissingInstanceMappingStorage.
-				DataStorage dataStorage = doc.GetElement(allInstanceMappingDataStorages[pnIDKeys1Pair.Key]) as DataStorage;
+				DataStorage dataStorage = doc.GetElement(allInstanceMappingDataStorages[storedRowsPair.Key]) as DataStorage;
 				if (dataStorage == null)
 				{
 					throw new MissingInstanceMappingStorage();
@@ -968,37 +963,35 @@ namespace RevitModelingHost.RevitHelpers
 				{
 					entity = new Entity(revitInstanceMappingSchema);
 				}
-				IDictionary<ElementId, string> elementIds1 = new Dictionary<ElementId, string>();
-				entity.Set<IDictionary<ElementId, string>>(revitInstanceMappingSchema.GetField("PnIdRevitInstanceMappingTablePair"), elementIds1);
+				entity.Set<IDictionary<ElementId, string>>(revitInstanceMappingSchema.GetField("PnIdRevitInstanceMappingTablePair"), new Dictionary<ElementId, string>());
 				dataStorage.SetEntity(entity);
 			}
 			// A fresh Guid goes into the simple-string field of each newly mapped element, so
 			// every such element is changed in the document even though its geometry stays the
 			// same.
-			foreach (ElementId elementId4 in elementIds)
+			foreach (ElementId elementId in newlyMappedElementIds)
 			{
-				Element element = doc.GetElement(elementId4);
+				Element element = doc.GetElement(elementId);
 				if (element == null)
 				{
 					continue;
 				}
-				Entity entity1 = element.GetEntity(PnIDDataStorageUtils.GetSimpleStringSchema());
-				if (entity1 == null || !entity1.IsValid())
+				Entity simpleStringEntity = element.GetEntity(PnIDDataStorageUtils.GetSimpleStringSchema());
+				if (simpleStringEntity == null || !simpleStringEntity.IsValid())
 				{
-					Entity entity2 = new Entity(PnIDDataStorageUtils.GetSimpleStringSchema());
-					element.SetEntity(entity2);
+					element.SetEntity(new Entity(PnIDDataStorageUtils.GetSimpleStringSchema()));
 				}
 				else
 				{
-					entity1.Set<string>("PnIdRevitSimpleStringFeild", Guid.NewGuid().ToString());
-					element.SetEntity(entity1);
+					simpleStringEntity.Set<string>("PnIdRevitSimpleStringFeild", Guid.NewGuid().ToString());
+					element.SetEntity(simpleStringEntity);
 				}
 			}
 		}
 
 		internal static IList<string> GetIgnoredStatus(Document doc)
 		{
-			IList<string> strs = new List<string>();
+			IList<string> ignoredParts = new List<string>();
 			Schema pnIdInstanceMappingSchema = PnIDDataStorageUtils.GetPnIdInstanceMappingSchema();
 			if (doc != null && pnIdInstanceMappingSchema != null)
 			{
@@ -1011,17 +1004,17 @@ namespace RevitModelingHost.RevitHelpers
 					Entity entity = elementIterator.Current.GetEntity(pnIdInstanceMappingSchema);
 					if (entity != null)
 					{
-						IList<string> strs1 = entity.Get<IList<string>>(pnIdInstanceMappingSchema.GetField("PnIdRevitInstanceMappingIgnoredPart"));
-						if (strs1 != null)
+						IList<string> storedIgnoredParts = entity.Get<IList<string>>(pnIdInstanceMappingSchema.GetField("PnIdRevitInstanceMappingIgnoredPart"));
+						if (storedIgnoredParts != null)
 						{
-							foreach (string str in strs1)
+							foreach (string ignoredPart in storedIgnoredParts)
 							{
-								strs.Add(str);
+								ignoredParts.Add(ignoredPart);
 							}
 						}
 					}
 				}
-				return strs;
+				return ignoredParts;
 			}
 			return null;
 		}
@@ -1038,41 +1031,41 @@ namespace RevitModelingHost.RevitHelpers
 				return;
 			}
 			IList<string> ignoredStatus = PnIDDataStorageUtils.GetIgnoredStatus(doc);
-			PnIdRevitMappingTable pnIdRevitMappingTable = new PnIdRevitMappingTable(new Dictionary<ElementId, string>(), ignoredStatus);
-			PnIdRevitMappingTable pnIdRevitMappingTable1 = new PnIdRevitMappingTable(new Dictionary<ElementId, string>(), mappingData);
-			IDictionary<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>> pnIDKeys = new Dictionary<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>>();
-			IDictionary<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>> pnIDKeys1 = new Dictionary<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>>();
-			foreach (PnIdRevitMappingRow allRow in pnIdRevitMappingTable.GetAllRows())
+			PnIdRevitMappingTable storedTable = new PnIdRevitMappingTable(new Dictionary<ElementId, string>(), ignoredStatus);
+			PnIdRevitMappingTable newTable = new PnIdRevitMappingTable(new Dictionary<ElementId, string>(), mappingData);
+			IDictionary<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>> storedRowsByKey = new Dictionary<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>>();
+			IDictionary<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>> newRowsByKey = new Dictionary<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>>();
+			foreach (PnIdRevitMappingRow storedRow in storedTable.GetAllRows())
 			{
-				PnIDModeler.Models.PnIDKey pnIDKey = PnIDModeler.Models.PnIDKey.NewLineIdKey(allRow.PnIDKey.LineId);
-				if (allRow.PartEndType != PnIDModeler.ViewModels.PartInfoViewModel.PartEndType.None)
+				PnIDModeler.Models.PnIDKey storageKey = PnIDModeler.Models.PnIDKey.NewLineIdKey(storedRow.PnIDKey.LineId);
+				if (storedRow.PartEndType != PnIDModeler.ViewModels.PartInfoViewModel.PartEndType.None)
 				{
-					pnIDKey = PnIDModeler.Models.PnIDKey.NewPartIdKey(allRow.PnIDKey.PartId);
+					storageKey = PnIDModeler.Models.PnIDKey.NewPartIdKey(storedRow.PnIDKey.PartId);
 				}
-				if (!pnIDKeys.ContainsKey(pnIDKey))
+				if (!storedRowsByKey.ContainsKey(storageKey))
 				{
-					pnIDKeys[pnIDKey] = new HashSet<PnIdRevitMappingRow>();
+					storedRowsByKey[storageKey] = new HashSet<PnIdRevitMappingRow>();
 				}
-				pnIDKeys[pnIDKey].Add(allRow);
+				storedRowsByKey[storageKey].Add(storedRow);
 			}
-			foreach (PnIdRevitMappingRow pnIdRevitMappingRow in pnIdRevitMappingTable1.GetAllRows())
+			foreach (PnIdRevitMappingRow newRow in newTable.GetAllRows())
 			{
-				PnIDModeler.Models.PnIDKey pnIDKey1 = PnIDModeler.Models.PnIDKey.NewLineIdKey(pnIdRevitMappingRow.PnIDKey.LineId);
-				if (pnIdRevitMappingRow.PartEndType != PnIDModeler.ViewModels.PartInfoViewModel.PartEndType.None)
+				PnIDModeler.Models.PnIDKey storageKey = PnIDModeler.Models.PnIDKey.NewLineIdKey(newRow.PnIDKey.LineId);
+				if (newRow.PartEndType != PnIDModeler.ViewModels.PartInfoViewModel.PartEndType.None)
 				{
-					pnIDKey1 = PnIDModeler.Models.PnIDKey.NewPartIdKey(pnIdRevitMappingRow.PnIDKey.PartId);
+					storageKey = PnIDModeler.Models.PnIDKey.NewPartIdKey(newRow.PnIDKey.PartId);
 				}
-				if (!pnIDKeys1.ContainsKey(pnIDKey1))
+				if (!newRowsByKey.ContainsKey(storageKey))
 				{
-					pnIDKeys1[pnIDKey1] = new HashSet<PnIdRevitMappingRow>();
+					newRowsByKey[storageKey] = new HashSet<PnIdRevitMappingRow>();
 				}
-				pnIDKeys1[pnIDKey1].Add(pnIdRevitMappingRow);
+				newRowsByKey[storageKey].Add(newRow);
 			}
 			Schema revitInstanceMappingSchema = PnIDDataStorageUtils.GetPnIdInstanceMappingSchema();
 			IDictionary<PnIDModeler.Models.PnIDKey, ElementId> allInstanceMappingDataStorages = PnIDDataStorageUtils.getAllInstanceMappingDataStorages(doc);
-			foreach (KeyValuePair<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>> pnIDKeys1Pair in pnIDKeys1)
+			foreach (KeyValuePair<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>> newRowsPair in newRowsByKey)
 			{
-				PnIDModeler.Models.PnIDKey key = pnIDKeys1Pair.Key;
+				PnIDModeler.Models.PnIDKey key = newRowsPair.Key;
 				if (!allInstanceMappingDataStorages.ContainsKey(key))
 				{
 					throw new MissingInstanceMappingStorage();
@@ -1089,53 +1082,53 @@ namespace RevitModelingHost.RevitHelpers
 				}
 				// With no stored ignored rows for this key the list is written without a
 				// comparison. It can be empty when none of the new rows are ignored.
-				if (!pnIDKeys.ContainsKey(key))
+				if (!storedRowsByKey.ContainsKey(key))
 				{
-					IList<string> strs = new List<string>();
-					foreach (PnIdRevitMappingRow value in pnIDKeys1Pair.Value)
+					IList<string> ignoredParts = new List<string>();
+					foreach (PnIdRevitMappingRow row in newRowsPair.Value)
 					{
-						if (!value.IsIgnored)
+						if (!row.IsIgnored)
 						{
 							continue;
 						}
-						string str = JsonConvert.SerializeObject(new InstanceMappingInfo(value.PnIDKey, value.PnIDTag, value.PartEndType));
-						strs.Add(str);
+						string mappingInfoJson = JsonConvert.SerializeObject(new InstanceMappingInfo(row.PnIDKey, row.PnIDTag, row.PartEndType));
+						ignoredParts.Add(mappingInfoJson);
 					}
 
-					entity.Set<IList<string>>(revitInstanceMappingSchema.GetField("PnIdRevitInstanceMappingIgnoredPart"), strs);
+					entity.Set<IList<string>>(revitInstanceMappingSchema.GetField("PnIdRevitInstanceMappingIgnoredPart"), ignoredParts);
 					dataStorage.SetEntity(entity);
 				}
 				else
 				{
-					HashSet<PnIdRevitMappingRow> row1 = pnIDKeys[key];
-					HashSet<PnIdRevitMappingRow> row2 = pnIDKeys1Pair.Value;
-					if (!PnIDDataStorageUtils.isSameMappingRows(row1, row2))
+					HashSet<PnIdRevitMappingRow> storedRows = storedRowsByKey[key];
+					HashSet<PnIdRevitMappingRow> newRows = newRowsPair.Value;
+					if (!PnIDDataStorageUtils.isSameMappingRows(storedRows, newRows))
 					{
-						IList<string> strs1 = new List<string>();
-						foreach (PnIdRevitMappingRow pnIdRevitMappingRow in pnIDKeys1Pair.Value)
+						IList<string> ignoredParts = new List<string>();
+						foreach (PnIdRevitMappingRow newRow in newRowsPair.Value)
 						{
-							if (!pnIdRevitMappingRow.IsIgnored)
+							if (!newRow.IsIgnored)
 							{
 								continue;
 							}
-							string str1 = JsonConvert.SerializeObject(new InstanceMappingInfo(pnIdRevitMappingRow.PnIDKey, pnIdRevitMappingRow.PnIDTag, pnIdRevitMappingRow.PartEndType));
-							strs1.Add(str1);
+							string mappingInfoJson = JsonConvert.SerializeObject(new InstanceMappingInfo(newRow.PnIDKey, newRow.PnIDTag, newRow.PartEndType));
+							ignoredParts.Add(mappingInfoJson);
 						}
 
-						entity.Set<IList<string>>(revitInstanceMappingSchema.GetField("PnIdRevitInstanceMappingIgnoredPart"), strs1);
+						entity.Set<IList<string>>(revitInstanceMappingSchema.GetField("PnIdRevitInstanceMappingIgnoredPart"), ignoredParts);
 						dataStorage.SetEntity(entity);
 					}
 				}
 			}
 			// Keys that dropped out of the new data have their ignored list set to empty. The same
 			// unchecked indexer is used here as in SetInstanceMappingData.
-			foreach (KeyValuePair<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>> pnIDKeys1Pair in pnIDKeys)
+			foreach (KeyValuePair<PnIDModeler.Models.PnIDKey, HashSet<PnIdRevitMappingRow>> storedRowsPair in storedRowsByKey)
 			{
-				if (pnIDKeys1.ContainsKey(pnIDKeys1Pair.Key))
+				if (newRowsByKey.ContainsKey(storedRowsPair.Key))
 				{
 					continue;
 				}
-				DataStorage dataStorage = doc.GetElement(allInstanceMappingDataStorages[pnIDKeys1Pair.Key]) as DataStorage;
+				DataStorage dataStorage = doc.GetElement(allInstanceMappingDataStorages[storedRowsPair.Key]) as DataStorage;
 				if (dataStorage == null)
 				{
 					throw new MissingInstanceMappingStorage();
@@ -1145,8 +1138,7 @@ namespace RevitModelingHost.RevitHelpers
 				{
 					entity = new Entity(revitInstanceMappingSchema);
 				}
-				IList<string> strs2 = new List<string>();
-				entity.Set<IList<string>>(revitInstanceMappingSchema.GetField("PnIdRevitInstanceMappingIgnoredPart"), strs2);
+				entity.Set<IList<string>>(revitInstanceMappingSchema.GetField("PnIdRevitInstanceMappingIgnoredPart"), new List<string>());
 				dataStorage.SetEntity(entity);
 			}
 		}
@@ -1163,80 +1155,80 @@ namespace RevitModelingHost.RevitHelpers
 			{
 				return;
 			}
-			Schema pnIdSettingsSchema = PnIDDataStorageUtils.GetPnIdSettingsSchema();
-			DataStorage dataStorage = PnIDDataStorageUtils.LookupDataStorage(doc, pnIdSettingsSchema);
+			Schema schema = PnIDDataStorageUtils.GetPnIdSettingsSchema();
+			DataStorage dataStorage = PnIDDataStorageUtils.LookupDataStorage(doc, schema);
 			if (dataStorage != null)
 			{
-				Entity entity = dataStorage.GetEntity(pnIdSettingsSchema);
+				Entity entity = dataStorage.GetEntity(schema);
 				if (entity != null)
 				{
-					if (pnIdSettingsSchema.GetField("PnIdRevitInstanceMappingTablePair") != null)
+					if (schema.GetField("PnIdRevitInstanceMappingTablePair") != null)
 					{
 						entity.Clear("PnIdRevitInstanceMappingTablePair");
 					}
-					if (pnIdSettingsSchema.GetField("PnIdRevitPipeObjectMappingPair") != null)
+					if (schema.GetField("PnIdRevitPipeObjectMappingPair") != null)
 					{
 						entity.Clear("PnIdRevitPipeObjectMappingPair");
 					}
-					if (pnIdSettingsSchema.GetField("PnIdRevitAccessoryObjectMappingPair") != null)
+					if (schema.GetField("PnIdRevitAccessoryObjectMappingPair") != null)
 					{
 						entity.Clear("PnIdRevitAccessoryObjectMappingPair");
 					}
-					if (pnIdSettingsSchema.GetField("PnIdRevitEquipmentObjectMappingPair") != null)
+					if (schema.GetField("PnIdRevitEquipmentObjectMappingPair") != null)
 					{
 						entity.Clear("PnIdRevitEquipmentObjectMappingPair");
 					}
-					if (pnIdSettingsSchema.GetField("PnIdRevitSystemPathPair") != null)
+					if (schema.GetField("PnIdRevitSystemPathPair") != null)
 					{
 						entity.Clear("PnIdRevitSystemPathPair");
 					}
-					if (pnIdSettingsSchema.GetField("PnIdRevitPropertyMappingPair") != null)
+					if (schema.GetField("PnIdRevitPropertyMappingPair") != null)
 					{
 						entity.Clear("PnIdRevitPropertyMappingPair");
 					}
-					if (pnIdSettingsSchema.GetField("PnIdRevitInstanceMappingIgnoredPart") != null)
+					if (schema.GetField("PnIdRevitInstanceMappingIgnoredPart") != null)
 					{
 						entity.Clear("PnIdRevitInstanceMappingIgnoredPart");
 					}
 					dataStorage.SetEntity(entity);
-					pnIdSettingsSchema = PnIDDataStorageUtils.GetPnIdInstanceMappingSchema();
+					schema = PnIDDataStorageUtils.GetPnIdInstanceMappingSchema();
 					FilteredElementCollector filteredElementCollector = new FilteredElementCollector(doc);
-					filteredElementCollector.WherePasses(new ExtensibleStorageFilter(pnIdSettingsSchema.GUID));
+					filteredElementCollector.WherePasses(new ExtensibleStorageFilter(schema.GUID));
 					FilteredElementIterator elementIterator = filteredElementCollector.GetElementIterator();
 					elementIterator.Reset();
 					while (elementIterator.MoveNext())
 					{
 						Element current = elementIterator.Current;
-						entity = current.GetEntity(pnIdSettingsSchema);
+						entity = current.GetEntity(schema);
 						if (entity != null)
 						{
-							if (pnIdSettingsSchema.GetField("PnIdRevitInstanceMappingTablePair") != null)
+							if (schema.GetField("PnIdRevitInstanceMappingTablePair") != null)
 							{
 								entity.Clear("PnIdRevitInstanceMappingTablePair");
 							}
-							if (pnIdSettingsSchema.GetField("PnIdRevitInstanceMappingIgnoredPart") != null)
+							if (schema.GetField("PnIdRevitInstanceMappingIgnoredPart") != null)
 							{
 								entity.Clear("PnIdRevitInstanceMappingIgnoredPart");
 							}
 							current.SetEntity(entity);
 						}
 					}
-					pnIdSettingsSchema = PnIDDataStorageUtils.GetAssociatedProjectInfoSchema();
-					dataStorage = PnIDDataStorageUtils.LookupDataStorage(doc, pnIdSettingsSchema);
+					schema = PnIDDataStorageUtils.GetAssociatedProjectInfoSchema();
+					dataStorage = PnIDDataStorageUtils.LookupDataStorage(doc, schema);
 					if (dataStorage != null)
 					{
-						entity = dataStorage.GetEntity(pnIdSettingsSchema);
+						entity = dataStorage.GetEntity(schema);
 						if (entity != null)
 						{
-							if (pnIdSettingsSchema.GetField("PnIdAssociatedProjectId") != null)
+							if (schema.GetField("PnIdAssociatedProjectId") != null)
 							{
 								entity.Clear("PnIdAssociatedProjectId");
 							}
-							if (pnIdSettingsSchema.GetField("PnIdAssociatedProjectName") != null)
+							if (schema.GetField("PnIdAssociatedProjectName") != null)
 							{
 								entity.Clear("PnIdAssociatedProjectName");
 							}
-							if (pnIdSettingsSchema.GetField("PnIdAssociatedProjectImage") != null)
+							if (schema.GetField("PnIdAssociatedProjectImage") != null)
 							{
 								entity.Clear("PnIdAssociatedProjectImage");
 							}
@@ -1266,9 +1258,7 @@ namespace RevitModelingHost.RevitHelpers
 			{
 				return false;
 			}
-			HashSet<string> strs = allLines;
-			HashSet<string> strs1 = allLineEnds;
-			if (strs1.Count == 0 && strs.Count == 0)
+			if (allLineEnds.Count == 0 && allLines.Count == 0)
 			{
 				return true;
 			}
@@ -1277,32 +1267,30 @@ namespace RevitModelingHost.RevitHelpers
 			using (Transaction transaction = new Transaction(doc, ResourceMain.SyncPNIDProject))
 			{
 				transaction.Start();
-				bool flag = false;
-				foreach (string str in strs)
+				bool hasNewStorage = false;
+				foreach (string lineId in allLines)
 				{
-					if (dataStorageId2PnIdLineData.ContainsKey(str))
+					if (dataStorageId2PnIdLineData.ContainsKey(lineId))
 					{
 						continue;
 					}
-					flag = true;
-					DataStorage dataStorage = DataStorage.Create(doc);
-					dataStorageId2PnIdLineData[str] = dataStorage.Id;
+					hasNewStorage = true;
+					dataStorageId2PnIdLineData[lineId] = DataStorage.Create(doc).Id;
 
 				}
-				foreach (string str1 in strs1)
+				foreach (string lineEndId in allLineEnds)
 				{
-					if (dataStorageId2PnIdEquipmentData.ContainsKey(str1))
+					if (dataStorageId2PnIdEquipmentData.ContainsKey(lineEndId))
 					{
 						continue;
 					}
-					flag = true;
-					DataStorage dataStorage1 = DataStorage.Create(doc);
-					dataStorageId2PnIdEquipmentData[str1] = dataStorage1.Id;
+					hasNewStorage = true;
+					dataStorageId2PnIdEquipmentData[lineEndId] = DataStorage.Create(doc).Id;
 				}
 				// Nothing new was created, so the method returns inside the using block; the
 				// transaction is disposed without a commit and rolls back, which leaves the
 				// document unchanged because nothing was written.
-				if (!flag)
+				if (!hasNewStorage)
 				{
 					return true;
 				}
@@ -1311,12 +1299,12 @@ namespace RevitModelingHost.RevitHelpers
 				SetDataStorageId2PnIdEquipmentData(doc, dataStorageId2PnIdEquipmentData);
 				if (pnIDModelerContext.ProjectInfos != null)
 				{
-					Dictionary<string, long> strs2 = new Dictionary<string, long>();
+					Dictionary<string, long> projectSequences = new Dictionary<string, long>();
 					foreach (Autodesk.ProcessPower.P360.Data.ProjectItemInfo projectInfo in pnIDModelerContext.ProjectInfos)
 					{
-						strs2[projectInfo.Id] = projectInfo.Sequence;
+						projectSequences[projectInfo.Id] = projectInfo.Sequence;
 					}
-					PnIDDataStorageUtils.setSyncStatus(doc, strs2);
+					PnIDDataStorageUtils.setSyncStatus(doc, projectSequences);
 				}
 				// The result is true only when the commit succeeds; a failed commit leaves the new
 				// storages and map entries out of the document.
