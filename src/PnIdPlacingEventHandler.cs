@@ -286,7 +286,7 @@ namespace RevitModelingHost
                                         // A new GUID is written so that the stored value always
                                         // changes and the commit is a real edit, even if the
                                         // element already had the entity.
-                                        existingEntity.Set<string>("PnIdRevitSimpleStringFeild", System.Guid.NewGuid().ToString()); 
+                                        existingEntity.Set<string>(PnIDDataStorageUtils.PnIdRevitSimpleStringField, System.Guid.NewGuid().ToString()); 
                                         e.SetEntity(existingEntity);
                                     }
                                     TransactionStatus ts = trans.Commit();

@@ -71,7 +71,7 @@ namespace RevitModelingHost.RevitHelpers
 			schemaBuilder.SetVendorId("ADSK");
 			schemaBuilder.SetDocumentation("Version" + version);
 			schemaBuilder.SetSchemaName("PnIdRevitSimpleString");
-			schemaBuilder.AddSimpleField("PnIdRevitSimpleStringFeild", typeof(string));
+			schemaBuilder.AddSimpleField(PnIdRevitSimpleStringField, typeof(string));
 			return schemaBuilder.Finish();
 		}
 
@@ -83,11 +83,11 @@ namespace RevitModelingHost.RevitHelpers
 			schemaBuilder.SetVendorId("ADSK");
 			schemaBuilder.SetDocumentation("Version" + version);
 			schemaBuilder.SetSchemaName("PnIdRevitMappingSettingsData");
-			schemaBuilder.AddMapField("PnIdRevitPipeObjectMappingPair", typeof(ElementId), typeof(string));
-			schemaBuilder.AddMapField("PnIdRevitAccessoryObjectMappingPair", typeof(ElementId), typeof(string));
-			schemaBuilder.AddMapField("PnIdRevitEquipmentObjectMappingPair", typeof(ElementId), typeof(string));
-			schemaBuilder.AddMapField("PnIdRevitSystemPathPair", typeof(ElementId), typeof(string));
-			schemaBuilder.AddMapField("PnIdRevitPropertyMappingPair", typeof(int), typeof(string));
+			schemaBuilder.AddMapField(PnIdRevitPipeObjectMappingDataName, typeof(ElementId), typeof(string));
+			schemaBuilder.AddMapField(PnIdRevitAccessoryObjectMappingDataName, typeof(ElementId), typeof(string));
+			schemaBuilder.AddMapField(PnIdRevitEquipmentObjectMappingDataName, typeof(ElementId), typeof(string));
+			schemaBuilder.AddMapField(PnIdRevitSystemDataName, typeof(ElementId), typeof(string));
+			schemaBuilder.AddMapField(PnIdRevitPropertyMappingDataName, typeof(int), typeof(string));
 			return schemaBuilder.Finish();
 		}
 
@@ -99,8 +99,8 @@ namespace RevitModelingHost.RevitHelpers
 			schemaBuilder.SetVendorId("ADSK");
 			schemaBuilder.SetDocumentation("Version" + version);
 			schemaBuilder.SetSchemaName("PnIdInstanceMapping");
-			schemaBuilder.AddMapField("PnIdRevitInstanceMappingTablePair", typeof(ElementId), typeof(string));
-			schemaBuilder.AddArrayField("PnIdRevitInstanceMappingIgnoredPart", typeof(string));
+			schemaBuilder.AddMapField(PnIdRevitInstanceMappingDataName, typeof(ElementId), typeof(string));
+			schemaBuilder.AddArrayField(PnIdRevitInstanceMappingIgnoredPart, typeof(string));
 			return schemaBuilder.Finish();
 		}
 
@@ -112,9 +112,9 @@ namespace RevitModelingHost.RevitHelpers
 			schemaBuilder.SetVendorId("ADSK");
 			schemaBuilder.SetDocumentation("Version" + version);
 			schemaBuilder.SetSchemaName("PnIdRevitAssociatedProjectInfo");
-			schemaBuilder.AddSimpleField("PnIdAssociatedProjectId", typeof(string));
-			schemaBuilder.AddSimpleField("PnIdAssociatedProjectName", typeof(string));
-			schemaBuilder.AddSimpleField("PnIdAssociatedProjectImage", typeof(string));
+			schemaBuilder.AddSimpleField(PnIdAssociatedProjectIdDataName, typeof(string));
+			schemaBuilder.AddSimpleField(PnIdAssociatedProjectNameDataName, typeof(string));
+			schemaBuilder.AddSimpleField(PnIdAssociatedProjectImageDataName, typeof(string));
 			return schemaBuilder.Finish();
 		}
 
@@ -126,8 +126,8 @@ namespace RevitModelingHost.RevitHelpers
 			schemaBuilder.SetVendorId("ADSK");
 			schemaBuilder.SetDocumentation("Version" + version);
 			schemaBuilder.SetSchemaName("PnIdRevitInstanceMapping");
-			schemaBuilder.AddMapField("PnIdDataStorageId2PnIdLineField", typeof(string), typeof(ElementId));
-			schemaBuilder.AddMapField("PnIdDataStorageId2PnIdEquipsField", typeof(string), typeof(ElementId));
+			schemaBuilder.AddMapField(PnIdDataStorageId2PnIdLineField, typeof(string), typeof(ElementId));
+			schemaBuilder.AddMapField(PnIdDataStorageId2PnIdEquipsField, typeof(string), typeof(ElementId));
 			return schemaBuilder.Finish();
 		}
 
@@ -225,7 +225,7 @@ namespace RevitModelingHost.RevitHelpers
 			}
 			else
 			{
-				entity.Set<string>("PnIdRevitSimpleStringFeild", Guid.NewGuid().ToString());
+				entity.Set<string>(PnIdRevitSimpleStringField, Guid.NewGuid().ToString());
 				pipeSettings.SetEntity(entity);
 			}
 			if (settingsDataStorage == null)
@@ -311,7 +311,7 @@ namespace RevitModelingHost.RevitHelpers
 			{
 				return lineStorageIds;
 			}
-			return entity.Get<IDictionary<string, ElementId>>(dataStorageId2PnIdSchema.GetField("PnIdDataStorageId2PnIdLineField"));
+			return entity.Get<IDictionary<string, ElementId>>(dataStorageId2PnIdSchema.GetField(PnIdDataStorageId2PnIdLineField));
 		}
 
 		internal static void SetDataStorageId2PnIdLineData(Document doc, IDictionary<string, ElementId> mappingData)
@@ -332,7 +332,7 @@ namespace RevitModelingHost.RevitHelpers
 			{
 				return;
 			}
-			entity.Set<IDictionary<string, ElementId>>(dataStorageId2PnIdSchema.GetField("PnIdDataStorageId2PnIdLineField"), mappingData);
+			entity.Set<IDictionary<string, ElementId>>(dataStorageId2PnIdSchema.GetField(PnIdDataStorageId2PnIdLineField), mappingData);
 			dataStorage.SetEntity(entity);
 		}
 
@@ -350,7 +350,7 @@ namespace RevitModelingHost.RevitHelpers
 			{
 				return equipmentStorageIds;
 			}
-			return entity.Get<IDictionary<string, ElementId>>(dataStorageId2PnIdSchema.GetField("PnIdDataStorageId2PnIdEquipsField"));
+			return entity.Get<IDictionary<string, ElementId>>(dataStorageId2PnIdSchema.GetField(PnIdDataStorageId2PnIdEquipsField));
 		}
 
 		internal static void SetDataStorageId2PnIdEquipmentData(Document doc, IDictionary<string, ElementId> mappingData)
@@ -371,7 +371,7 @@ namespace RevitModelingHost.RevitHelpers
 			{
 				return;
 			}
-			entity.Set<IDictionary<string, ElementId>>(dataStorageId2PnIdSchema.GetField("PnIdDataStorageId2PnIdEquipsField"), mappingData);
+			entity.Set<IDictionary<string, ElementId>>(dataStorageId2PnIdSchema.GetField(PnIdDataStorageId2PnIdEquipsField), mappingData);
 			dataStorage.SetEntity(entity);
 		}
 
@@ -401,17 +401,17 @@ namespace RevitModelingHost.RevitHelpers
 			bool isChanged = false;
 			if (PnIDDataStorageUtils.GetAssociatedProjectIdData(doc) != projectId)
 			{
-				entity.Set<string>(associatedProjectInfoSchema.GetField("PnIdAssociatedProjectId"), projectId);
+				entity.Set<string>(associatedProjectInfoSchema.GetField(PnIdAssociatedProjectIdDataName), projectId);
 				isChanged = true;
 			}
 			if (!string.IsNullOrEmpty(projectName) && PnIDDataStorageUtils.GetAssociatedProjectNameData(doc) != projectName)
 			{
-				entity.Set<string>(associatedProjectInfoSchema.GetField("PnIdAssociatedProjectName"), projectName);
+				entity.Set<string>(associatedProjectInfoSchema.GetField(PnIdAssociatedProjectNameDataName), projectName);
 				isChanged = true;
 			}
 			if (!string.IsNullOrEmpty(projectImage) && PnIDDataStorageUtils.GetAssociatedProjectImageData(doc) != projectImage)
 			{
-				entity.Set<string>(associatedProjectInfoSchema.GetField("PnIdAssociatedProjectImage"), projectImage);
+				entity.Set<string>(associatedProjectInfoSchema.GetField(PnIdAssociatedProjectImageDataName), projectImage);
 				isChanged = true;
 			}
 			if (isChanged)
@@ -434,7 +434,7 @@ namespace RevitModelingHost.RevitHelpers
 			{
 				return projectId;
 			}
-			return entity.Get<string>(associatedProjectInfoSchema.GetField("PnIdAssociatedProjectId"));
+			return entity.Get<string>(associatedProjectInfoSchema.GetField(PnIdAssociatedProjectIdDataName));
 		}
 
 		internal static void SetAssociatedProjectIdData(Document doc, string projectId)
@@ -457,7 +457,7 @@ namespace RevitModelingHost.RevitHelpers
 			}
 			if (PnIDDataStorageUtils.GetAssociatedProjectIdData(doc) != projectId)
 			{
-				entity.Set<string>(associatedProjectInfoSchema.GetField("PnIdAssociatedProjectId"), projectId);
+				entity.Set<string>(associatedProjectInfoSchema.GetField(PnIdAssociatedProjectIdDataName), projectId);
 				dataStorage.SetEntity(entity);
 			}
 		}
@@ -476,7 +476,7 @@ namespace RevitModelingHost.RevitHelpers
 			{
 				return projectName;
 			}
-			return entity.Get<string>(associatedProjectInfoSchema.GetField("PnIdAssociatedProjectName"));
+			return entity.Get<string>(associatedProjectInfoSchema.GetField(PnIdAssociatedProjectNameDataName));
 		}
 
 		/// <summary>
@@ -502,7 +502,7 @@ namespace RevitModelingHost.RevitHelpers
 			}
 			if (!string.IsNullOrEmpty(projectName) && PnIDDataStorageUtils.GetAssociatedProjectNameData(doc) != projectName)
 			{
-				entity.Set<string>(associatedProjectInfoSchema.GetField("PnIdAssociatedProjectName"), projectName);
+				entity.Set<string>(associatedProjectInfoSchema.GetField(PnIdAssociatedProjectNameDataName), projectName);
 				dataStorage.SetEntity(entity);
 			}
 		}
@@ -521,7 +521,7 @@ namespace RevitModelingHost.RevitHelpers
 			{
 				return projectImage;
 			}
-			return entity.Get<string>(associatedProjectInfoSchema.GetField("PnIdAssociatedProjectImage"));
+			return entity.Get<string>(associatedProjectInfoSchema.GetField(PnIdAssociatedProjectImageDataName));
 		}
 
 		internal static void SetAssociatedProjectImageData(Document doc, string projectImage)
@@ -543,7 +543,7 @@ namespace RevitModelingHost.RevitHelpers
 			}
 			if (!string.IsNullOrEmpty(projectImage) && PnIDDataStorageUtils.GetAssociatedProjectImageData(doc) != projectImage)
 			{
-				entity.Set<string>(associatedProjectInfoSchema.GetField("PnIdAssociatedProjectImage"), projectImage);
+				entity.Set<string>(associatedProjectInfoSchema.GetField(PnIdAssociatedProjectImageDataName), projectImage);
 				dataStorage.SetEntity(entity);
 			}
 		}
@@ -581,15 +581,15 @@ namespace RevitModelingHost.RevitHelpers
 			}
 			if (eMappingType == TabbedObjectMappingViewModel.MappingType.ePipe)
 			{
-				mappingData = entity.Get<IDictionary<ElementId, string>>(pnIdSettingsSchema.GetField("PnIdRevitPipeObjectMappingPair"));
+				mappingData = entity.Get<IDictionary<ElementId, string>>(pnIdSettingsSchema.GetField(PnIdRevitPipeObjectMappingDataName));
 			}
 			else if (eMappingType == TabbedObjectMappingViewModel.MappingType.ePipeAccessory)
 			{
-				mappingData = entity.Get<IDictionary<ElementId, string>>(pnIdSettingsSchema.GetField("PnIdRevitAccessoryObjectMappingPair"));
+				mappingData = entity.Get<IDictionary<ElementId, string>>(pnIdSettingsSchema.GetField(PnIdRevitAccessoryObjectMappingDataName));
 			}
 			else if (eMappingType == TabbedObjectMappingViewModel.MappingType.eMechanical)
 			{
-				mappingData = entity.Get<IDictionary<ElementId, string>>(pnIdSettingsSchema.GetField("PnIdRevitEquipmentObjectMappingPair"));
+				mappingData = entity.Get<IDictionary<ElementId, string>>(pnIdSettingsSchema.GetField(PnIdRevitEquipmentObjectMappingDataName));
 			}
 			return mappingData;
 		}
@@ -614,15 +614,15 @@ namespace RevitModelingHost.RevitHelpers
 			}
 			if (eMappingType == TabbedObjectMappingViewModel.MappingType.ePipe)
 			{
-				entity.Set<IDictionary<ElementId, string>>(pnIdSettingsSchema.GetField("PnIdRevitPipeObjectMappingPair"), mappingData);
+				entity.Set<IDictionary<ElementId, string>>(pnIdSettingsSchema.GetField(PnIdRevitPipeObjectMappingDataName), mappingData);
 			}
 			else if (eMappingType == TabbedObjectMappingViewModel.MappingType.ePipeAccessory)
 			{
-				entity.Set<IDictionary<ElementId, string>>(pnIdSettingsSchema.GetField("PnIdRevitAccessoryObjectMappingPair"), mappingData);
+				entity.Set<IDictionary<ElementId, string>>(pnIdSettingsSchema.GetField(PnIdRevitAccessoryObjectMappingDataName), mappingData);
 			}
 			else if (eMappingType == TabbedObjectMappingViewModel.MappingType.eMechanical)
 			{
-				entity.Set<IDictionary<ElementId, string>>(pnIdSettingsSchema.GetField("PnIdRevitEquipmentObjectMappingPair"), mappingData);
+				entity.Set<IDictionary<ElementId, string>>(pnIdSettingsSchema.GetField(PnIdRevitEquipmentObjectMappingDataName), mappingData);
 			}
 			dataStorage.SetEntity(entity);
 		}
@@ -641,7 +641,7 @@ namespace RevitModelingHost.RevitHelpers
 			{
 				return mappingData;
 			}
-			return entity.Get<IDictionary<ElementId, string>>(pnIdSettingsSchema.GetField("PnIdRevitSystemPathPair"));
+			return entity.Get<IDictionary<ElementId, string>>(pnIdSettingsSchema.GetField(PnIdRevitSystemDataName));
 		}
 
 		internal static void SetSystemMappingData(Document doc, IDictionary<ElementId, string> mappingData)
@@ -662,7 +662,7 @@ namespace RevitModelingHost.RevitHelpers
 			{
 				return;
 			}
-			entity.Set<IDictionary<ElementId, string>>(pnIdSettingsSchema.GetField("PnIdRevitSystemPathPair"), mappingData);
+			entity.Set<IDictionary<ElementId, string>>(pnIdSettingsSchema.GetField(PnIdRevitSystemDataName), mappingData);
 			dataStorage.SetEntity(entity);
 		}
 
@@ -680,7 +680,7 @@ namespace RevitModelingHost.RevitHelpers
 			{
 				return mappingData;
 			}
-			return entity.Get<IDictionary<int, string>>(pnIdSettingsSchema.GetField("PnIdRevitPropertyMappingPair"));
+			return entity.Get<IDictionary<int, string>>(pnIdSettingsSchema.GetField(PnIdRevitPropertyMappingDataName));
 		}
 
 		internal static void SetPropertyMappingData(Document doc, IDictionary<int, string> mappingData)
@@ -701,7 +701,7 @@ namespace RevitModelingHost.RevitHelpers
 			{
 				return;
 			}
-			entity.Set<IDictionary<int, string>>(pnIdSettingsSchema.GetField("PnIdRevitPropertyMappingPair"), mappingData);
+			entity.Set<IDictionary<int, string>>(pnIdSettingsSchema.GetField(PnIdRevitPropertyMappingDataName), mappingData);
 			dataStorage.SetEntity(entity);
 		}
 
@@ -725,7 +725,7 @@ namespace RevitModelingHost.RevitHelpers
 					Entity entity = elementIterator.Current.GetEntity(pnIdInstanceMappingSchema);
 					if (entity != null)
 					{
-						IDictionary<ElementId, string> storedTable = entity.Get<IDictionary<ElementId, string>>(pnIdInstanceMappingSchema.GetField("PnIdRevitInstanceMappingTablePair"));
+						IDictionary<ElementId, string> storedTable = entity.Get<IDictionary<ElementId, string>>(pnIdInstanceMappingSchema.GetField(PnIdRevitInstanceMappingDataName));
 						if (storedTable != null)
 						{
 							foreach (KeyValuePair<ElementId, string> entry in storedTable)
@@ -906,7 +906,7 @@ namespace RevitModelingHost.RevitHelpers
 							newlyMappedElementIds.Add(elementId);
 						}
 					}
-					entity.Set<IDictionary<ElementId, string>>(revitInstanceMappingSchema.GetField("PnIdRevitInstanceMappingTablePair"), mappingTable);
+					entity.Set<IDictionary<ElementId, string>>(revitInstanceMappingSchema.GetField(PnIdRevitInstanceMappingDataName), mappingTable);
 					dataStorage.SetEntity(entity);
 				}
 				else
@@ -928,7 +928,7 @@ namespace RevitModelingHost.RevitHelpers
 								addedElementIds.Add(elementId);
 							}
 						}
-						entity.Set<IDictionary<ElementId, string>>(revitInstanceMappingSchema.GetField("PnIdRevitInstanceMappingTablePair"), mappingTable);
+						entity.Set<IDictionary<ElementId, string>>(revitInstanceMappingSchema.GetField(PnIdRevitInstanceMappingDataName), mappingTable);
 						dataStorage.SetEntity(entity);
 						foreach (PnIdRevitMappingRow storedRow in storedRows)
 						{
@@ -963,7 +963,7 @@ namespace RevitModelingHost.RevitHelpers
 				{
 					entity = new Entity(revitInstanceMappingSchema);
 				}
-				entity.Set<IDictionary<ElementId, string>>(revitInstanceMappingSchema.GetField("PnIdRevitInstanceMappingTablePair"), new Dictionary<ElementId, string>());
+				entity.Set<IDictionary<ElementId, string>>(revitInstanceMappingSchema.GetField(PnIdRevitInstanceMappingDataName), new Dictionary<ElementId, string>());
 				dataStorage.SetEntity(entity);
 			}
 			// A fresh Guid goes into the simple-string field of each newly mapped element, so
@@ -983,7 +983,7 @@ namespace RevitModelingHost.RevitHelpers
 				}
 				else
 				{
-					simpleStringEntity.Set<string>("PnIdRevitSimpleStringFeild", Guid.NewGuid().ToString());
+					simpleStringEntity.Set<string>(PnIdRevitSimpleStringField, Guid.NewGuid().ToString());
 					element.SetEntity(simpleStringEntity);
 				}
 			}
@@ -1004,7 +1004,7 @@ namespace RevitModelingHost.RevitHelpers
 					Entity entity = elementIterator.Current.GetEntity(pnIdInstanceMappingSchema);
 					if (entity != null)
 					{
-						IList<string> storedIgnoredParts = entity.Get<IList<string>>(pnIdInstanceMappingSchema.GetField("PnIdRevitInstanceMappingIgnoredPart"));
+						IList<string> storedIgnoredParts = entity.Get<IList<string>>(pnIdInstanceMappingSchema.GetField(PnIdRevitInstanceMappingIgnoredPart));
 						if (storedIgnoredParts != null)
 						{
 							foreach (string ignoredPart in storedIgnoredParts)
@@ -1095,7 +1095,7 @@ namespace RevitModelingHost.RevitHelpers
 						ignoredParts.Add(mappingInfoJson);
 					}
 
-					entity.Set<IList<string>>(revitInstanceMappingSchema.GetField("PnIdRevitInstanceMappingIgnoredPart"), ignoredParts);
+					entity.Set<IList<string>>(revitInstanceMappingSchema.GetField(PnIdRevitInstanceMappingIgnoredPart), ignoredParts);
 					dataStorage.SetEntity(entity);
 				}
 				else
@@ -1115,7 +1115,7 @@ namespace RevitModelingHost.RevitHelpers
 							ignoredParts.Add(mappingInfoJson);
 						}
 
-						entity.Set<IList<string>>(revitInstanceMappingSchema.GetField("PnIdRevitInstanceMappingIgnoredPart"), ignoredParts);
+						entity.Set<IList<string>>(revitInstanceMappingSchema.GetField(PnIdRevitInstanceMappingIgnoredPart), ignoredParts);
 						dataStorage.SetEntity(entity);
 					}
 				}
@@ -1138,7 +1138,7 @@ namespace RevitModelingHost.RevitHelpers
 				{
 					entity = new Entity(revitInstanceMappingSchema);
 				}
-				entity.Set<IList<string>>(revitInstanceMappingSchema.GetField("PnIdRevitInstanceMappingIgnoredPart"), new List<string>());
+				entity.Set<IList<string>>(revitInstanceMappingSchema.GetField(PnIdRevitInstanceMappingIgnoredPart), new List<string>());
 				dataStorage.SetEntity(entity);
 			}
 		}
@@ -1162,33 +1162,33 @@ namespace RevitModelingHost.RevitHelpers
 				Entity entity = dataStorage.GetEntity(schema);
 				if (entity != null)
 				{
-					if (schema.GetField("PnIdRevitInstanceMappingTablePair") != null)
+					if (schema.GetField(PnIdRevitInstanceMappingDataName) != null)
 					{
-						entity.Clear("PnIdRevitInstanceMappingTablePair");
+						entity.Clear(PnIdRevitInstanceMappingDataName);
 					}
-					if (schema.GetField("PnIdRevitPipeObjectMappingPair") != null)
+					if (schema.GetField(PnIdRevitPipeObjectMappingDataName) != null)
 					{
-						entity.Clear("PnIdRevitPipeObjectMappingPair");
+						entity.Clear(PnIdRevitPipeObjectMappingDataName);
 					}
-					if (schema.GetField("PnIdRevitAccessoryObjectMappingPair") != null)
+					if (schema.GetField(PnIdRevitAccessoryObjectMappingDataName) != null)
 					{
-						entity.Clear("PnIdRevitAccessoryObjectMappingPair");
+						entity.Clear(PnIdRevitAccessoryObjectMappingDataName);
 					}
-					if (schema.GetField("PnIdRevitEquipmentObjectMappingPair") != null)
+					if (schema.GetField(PnIdRevitEquipmentObjectMappingDataName) != null)
 					{
-						entity.Clear("PnIdRevitEquipmentObjectMappingPair");
+						entity.Clear(PnIdRevitEquipmentObjectMappingDataName);
 					}
-					if (schema.GetField("PnIdRevitSystemPathPair") != null)
+					if (schema.GetField(PnIdRevitSystemDataName) != null)
 					{
-						entity.Clear("PnIdRevitSystemPathPair");
+						entity.Clear(PnIdRevitSystemDataName);
 					}
-					if (schema.GetField("PnIdRevitPropertyMappingPair") != null)
+					if (schema.GetField(PnIdRevitPropertyMappingDataName) != null)
 					{
-						entity.Clear("PnIdRevitPropertyMappingPair");
+						entity.Clear(PnIdRevitPropertyMappingDataName);
 					}
-					if (schema.GetField("PnIdRevitInstanceMappingIgnoredPart") != null)
+					if (schema.GetField(PnIdRevitInstanceMappingIgnoredPart) != null)
 					{
-						entity.Clear("PnIdRevitInstanceMappingIgnoredPart");
+						entity.Clear(PnIdRevitInstanceMappingIgnoredPart);
 					}
 					dataStorage.SetEntity(entity);
 					schema = PnIDDataStorageUtils.GetPnIdInstanceMappingSchema();
@@ -1202,13 +1202,13 @@ namespace RevitModelingHost.RevitHelpers
 						entity = current.GetEntity(schema);
 						if (entity != null)
 						{
-							if (schema.GetField("PnIdRevitInstanceMappingTablePair") != null)
+							if (schema.GetField(PnIdRevitInstanceMappingDataName) != null)
 							{
-								entity.Clear("PnIdRevitInstanceMappingTablePair");
+								entity.Clear(PnIdRevitInstanceMappingDataName);
 							}
-							if (schema.GetField("PnIdRevitInstanceMappingIgnoredPart") != null)
+							if (schema.GetField(PnIdRevitInstanceMappingIgnoredPart) != null)
 							{
-								entity.Clear("PnIdRevitInstanceMappingIgnoredPart");
+								entity.Clear(PnIdRevitInstanceMappingIgnoredPart);
 							}
 							current.SetEntity(entity);
 						}
@@ -1220,17 +1220,17 @@ namespace RevitModelingHost.RevitHelpers
 						entity = dataStorage.GetEntity(schema);
 						if (entity != null)
 						{
-							if (schema.GetField("PnIdAssociatedProjectId") != null)
+							if (schema.GetField(PnIdAssociatedProjectIdDataName) != null)
 							{
-								entity.Clear("PnIdAssociatedProjectId");
+								entity.Clear(PnIdAssociatedProjectIdDataName);
 							}
-							if (schema.GetField("PnIdAssociatedProjectName") != null)
+							if (schema.GetField(PnIdAssociatedProjectNameDataName) != null)
 							{
-								entity.Clear("PnIdAssociatedProjectName");
+								entity.Clear(PnIdAssociatedProjectNameDataName);
 							}
-							if (schema.GetField("PnIdAssociatedProjectImage") != null)
+							if (schema.GetField(PnIdAssociatedProjectImageDataName) != null)
 							{
-								entity.Clear("PnIdAssociatedProjectImage");
+								entity.Clear(PnIdAssociatedProjectImageDataName);
 							}
 							dataStorage.SetEntity(entity);
 						}
