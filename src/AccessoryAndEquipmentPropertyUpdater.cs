@@ -46,12 +46,12 @@ namespace RevitModelingHost
                 if (fInst == null)
                     continue;
 
-                // These category ids select the two supported categories; the second one maps as a
-                // pipe accessory, anything else in this branch as mechanical.
-                if (fInst.Category.Id.IntegerValue == ( -2001140) || fInst.Category.Id.IntegerValue == ( -2008055))
+                // Only mechanical equipment and pipe accessories are supported; a pipe accessory maps
+                // as one, anything else in this branch as mechanical.
+                if (fInst.Category.Id.IntegerValue == (int)BuiltInCategory.OST_MechanicalEquipment || fInst.Category.Id.IntegerValue == (int)BuiltInCategory.OST_PipeAccessory)
                 {
                     TabbedObjectMappingViewModel.MappingType mapType = TabbedObjectMappingViewModel.MappingType.eMechanical;
-                    if (fInst.Category.Id.IntegerValue == ( -2008055))
+                    if (fInst.Category.Id.IntegerValue == (int)BuiltInCategory.OST_PipeAccessory)
                         mapType = TabbedObjectMappingViewModel.MappingType.ePipeAccessory;
 
                     if (PnIdPlacingEventHandler.s_eHandler.PartViewModel.PartRow.Properties.ContainsKey("Tag"))
@@ -66,12 +66,12 @@ namespace RevitModelingHost
                                 // if it is text; parameters of other types are skipped.
                                 if (pm.PnIDPropertyName == Resources.ResourceMain.Tag && pm.MappingType == mapType)
                                 {
-                                    Parameter para2 = fInst.get_Parameter(pm.RevitPropertyID);
-                                    if (para2 != null)
+                                    Parameter para = fInst.get_Parameter(pm.RevitPropertyID);
+                                    if (para != null)
                                     {
-                                        ParameterType type = para2.Definition.ParameterType;
+                                        ParameterType type = para.Definition.ParameterType;
                                         if (type == ParameterType.Text)
-                                            para2.Set(tagValue);
+                                            para.Set(tagValue);
                                     }
                                 }
                             }
@@ -109,10 +109,10 @@ namespace RevitModelingHost
             s_updater = new AccessoryAndEquipmentPropertyUpdater(application.ActiveAddInId);
             UpdaterRegistry.RegisterUpdater(s_updater);
 
-            ElementClassFilter pipeclassFilter = new ElementClassFilter(typeof(FamilyInstance));
+            ElementClassFilter familyInstanceFilter = new ElementClassFilter(typeof(FamilyInstance));
             // Only additions trigger this updater, so edits to existing instances never overwrite
             // their tags.
-            UpdaterRegistry.AddTrigger(s_updater.GetUpdaterId(), pipeclassFilter, Element.GetChangeTypeElementAddition());
+            UpdaterRegistry.AddTrigger(s_updater.GetUpdaterId(), familyInstanceFilter, Element.GetChangeTypeElementAddition());
         }
 
         public static void UnRegisterAccessoryAndEquipmentPropertyUpdater(Autodesk.Revit.UI.UIControlledApplication application)

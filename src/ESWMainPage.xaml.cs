@@ -19,7 +19,7 @@ namespace RevitModelingHost
         {
             // The page itself is the pane content. The pane docks right and stays hidden until
             // shown.
-            data.FrameworkElement = this as System.Windows.FrameworkElement;
+            data.FrameworkElement = this;
             data.InitialState = new DockablePaneState();
             data.InitialState.DockPosition = DockPosition.Right;
             data.EditorInteraction.InteractionType = EditorInteractionType.None;

@@ -71,7 +71,7 @@ namespace RevitModelingHost
                         {
                             fileName = saveFileDialog.FileName;
 
-                            XmlSerializer ProjectInfoSerializer = new XmlSerializer(typeof(ObservableCollection<DrawingInfoViewModelExporter>));
+                            XmlSerializer DrawingInfoSerializer = new XmlSerializer(typeof(ObservableCollection<DrawingInfoViewModelExporter>));
                             XmlSerializer LineInfoSerializer = new XmlSerializer(typeof(ObservableCollection<LineInfoViewModelExporter>));
 
                             // FileMode.Create truncates an existing file of the same name rather
@@ -85,14 +85,14 @@ namespace RevitModelingHost
                             // holds one XML document.
                             if (string.IsNullOrEmpty(SearchText.getSearchText()))
                             {
-                                ProjectInfoSerializer.Serialize(fileStream, ESW_DrawingSelectionPanel.DrawingsListExporter);
+                                DrawingInfoSerializer.Serialize(fileStream, ESW_DrawingSelectionPanel.DrawingsListExporter);
                             }
                             else
                             {
                                 using (XmlWriter writer = XmlWriter.Create(fileStream, new XmlWriterSettings { Indent = true }))
                                 {
                                     writer.WriteStartElement("SearchResult");
-                                    ProjectInfoSerializer.Serialize(writer, ESW_DrawingSelectionPanel.DrawingCollectionExporter);
+                                    DrawingInfoSerializer.Serialize(writer, ESW_DrawingSelectionPanel.DrawingCollectionExporter);
                                     LineInfoSerializer.Serialize(writer, ESW_DrawingSelectionPanel.LineCollectionExporter);
                                     writer.WriteEndElement();
                                 }

@@ -376,8 +376,6 @@ namespace RevitModelingHost
             if(bTransfer == false)
                 return;
 
-            Autodesk.Revit.ApplicationServices.Application app = doc.Application;
-
             Document docSource = e.SourceDocument;
             if (docSource == null)
                 return;

@@ -170,8 +170,8 @@ namespace RevitModelingHost
             {
                 // Per-document state is keyed by the document's hash code, which every lookup
                 // below also uses.
-                var var = PnIdModelerContext.getPnIDModelerContext(doc.GetHashCode());
-                if(var == null || var.SelectedProject == null)
+                var context = PnIdModelerContext.getPnIDModelerContext(doc.GetHashCode());
+                if(context == null || context.SelectedProject == null)
                 {
                     // A stale context with no selected project is discarded before the reopen
                     // attempt.

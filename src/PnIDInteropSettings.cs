@@ -92,7 +92,7 @@ namespace RevitModelingHost
                 mgMLState adp = new mgMLState(PnIDWaypoint.state_Generic);
                 // The open and close timestamps use the sortable 's' format in UTC, giving values
                 // such as 2000-01-02T03:04:05.
-                adp.AddAttribute(new mgMLAttribute(PnIDWaypoint.att_settingDialogOpenTS, DateTime.UtcNow.GetDateTimeFormats('s')[0].ToString()));
+                adp.AddAttribute(new mgMLAttribute(PnIDWaypoint.att_settingDialogOpenTS, DateTime.UtcNow.GetDateTimeFormats('s')[0]));
 
                 bool? result = dlg.ShowDialog();
 
@@ -109,7 +109,7 @@ namespace RevitModelingHost
                 // Cleared whether the dialog was accepted or cancelled.
                 RevitHostApp.SettingsViewModel = null;
                 //ADP data collection
-                adp.AddAttribute(new mgMLAttribute(PnIDWaypoint.att_settingDialogCloseTS, DateTime.UtcNow.GetDateTimeFormats('s')[0].ToString()));
+                adp.AddAttribute(new mgMLAttribute(PnIDWaypoint.att_settingDialogCloseTS, DateTime.UtcNow.GetDateTimeFormats('s')[0]));
                 //collect data
                 PnIDWaypoint.collectADPData(adp);
             }

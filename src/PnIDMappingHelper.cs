@@ -215,11 +215,11 @@ namespace RevitModelingHost
             if (doc == null)
                 return hashsetInlineElementIds;
 
-            DocumentInstancemappingData datalist = m_instanceMappingData;
-            if (doc == null || datalist == null)
+            DocumentInstancemappingData instanceMappingData = m_instanceMappingData;
+            if (doc == null || instanceMappingData == null)
                 return hashsetInlineElementIds;
 
-            foreach (PnIdRevitMappingRow mappingRow in datalist.getData().GetAllRows())
+            foreach (PnIdRevitMappingRow mappingRow in instanceMappingData.getData().GetAllRows())
             {
                 foreach (ElementId id in mappingRow.ElementIds)
                     allMappedElementIds.Add(id);
@@ -236,7 +236,7 @@ namespace RevitModelingHost
                     PartRowType rowType = partRow.RowType;
                     if (rowType != PartRowType.eNoneType && rowType != PartRowType.eMultiPipeType)
                     {
-                        PnIdRevitMappingRow selectedMappingRow = datalist.getOrCreateSelectedMappingRow(partRow);
+                        PnIdRevitMappingRow selectedMappingRow = instanceMappingData.getOrCreateSelectedMappingRow(partRow);
                         if (selectedMappingRow != null)
                         {
                             foreach (ElementId id in selectedMappingRow.ElementIds)
@@ -371,7 +371,6 @@ namespace RevitModelingHost
         /// </summary>
         public void getPreAndNextPart(PartInfoViewModel partRow, int nIndex, out PartInfoViewModel pre, out PartInfoViewModel next, out bool isAtEnd)
         {
-            Document doc = m_doc;
             pre = null;
             next = null;
 
@@ -481,8 +480,7 @@ namespace RevitModelingHost
             if (isAtEnd)
                 return true;
 
-            bool bConnected = areTwoPartsConnected(partRow, prePartRow, nextPartRow, out connectedIds, recursionDepth, valIfNoEnd);
-            return bConnected;
+            return areTwoPartsConnected(partRow, prePartRow, nextPartRow, out connectedIds, recursionDepth, valIfNoEnd);
         }
 
         public List<ElementId> getMappedElements(PartInfoViewModel partRow, int recursionDepth)
@@ -637,10 +635,10 @@ namespace RevitModelingHost
             if (doc == null || elemIds1 == null || elemIds2 == null)
                 return false;
 
-            List<ElementId> tempflangarrayList = new List<ElementId>();
-            tempflangarrayList.Add(new ElementId(BuiltInCategory.OST_PipeCurves));
-            tempflangarrayList.Add(new ElementId(BuiltInCategory.OST_PipeFitting));
-            tempflangarrayList.Add(new ElementId(BuiltInCategory.OST_PipeAccessory));
+            List<ElementId> pipingCategoryIds = new List<ElementId>();
+            pipingCategoryIds.Add(new ElementId(BuiltInCategory.OST_PipeCurves));
+            pipingCategoryIds.Add(new ElementId(BuiltInCategory.OST_PipeFitting));
+            pipingCategoryIds.Add(new ElementId(BuiltInCategory.OST_PipeAccessory));
 
             Dictionary<ElementId, List<ElementId>> connInfo = new Dictionary<ElementId, List<ElementId>>();
 
@@ -722,7 +720,7 @@ namespace RevitModelingHost
                                                 bInlineElemId = true;
                                             }
 
-                                            else if (tempflangarrayList.Contains(elem.Category.Id) && (!elemIds1.Contains(nowelemId) && !elemIds2.Contains(nowelemId)))
+                                            else if (pipingCategoryIds.Contains(elem.Category.Id) && (!elemIds1.Contains(nowelemId) && !elemIds2.Contains(nowelemId)))
                                             {
                                                 bInlineElemId = true;
                                             }
@@ -878,15 +876,15 @@ namespace RevitModelingHost
             }
 
             TabbedObjectMappingViewModel.MappingType eMappingType = TabbedObjectMappingViewModel.MappingType.eInvalid;
-            List<ObjectMapping> arrayListMappedPipeAccessoryFamilyNames = PnIdPlacingEventHandler.getObjectMappingByPnIdClassName(doc, pnpClassName, out eMappingType);
+            List<ObjectMapping> objectMappings = PnIdPlacingEventHandler.getObjectMappingByPnIdClassName(doc, pnpClassName, out eMappingType);
 
-            if (arrayListMappedPipeAccessoryFamilyNames.Count < 1)
+            if (objectMappings.Count < 1)
                 return propertyMapping;
 
             if (eMappingType == TabbedObjectMappingViewModel.MappingType.ePipeAccessory || eMappingType == TabbedObjectMappingViewModel.MappingType.eMechanical)
             {
                 List<string> mappedRevitFamilyNames = new List<string>();
-                foreach (ObjectMapping objMapping in arrayListMappedPipeAccessoryFamilyNames)
+                foreach (ObjectMapping objMapping in objectMappings)
                 {
                     if(!string.IsNullOrEmpty(objMapping.RevitFamilyName))
                         mappedRevitFamilyNames.Add(objMapping.RevitFamilyName);
@@ -926,7 +924,7 @@ namespace RevitModelingHost
 
             PnIdRevitMappingRow mappingRow = instanceMappingData.getOrCreateSelectedMappingRow(partInfo);
 
-            int nElemMeetProperty = 0;
+            int nMismatchCount = 0;
             if (rowType != PartRowType.eMultiPipeType)
             {
                 if (mappingRow == null || mappingRow.ElementIds.Count < 1)
@@ -1005,7 +1003,7 @@ namespace RevitModelingHost
                                     }
                                 }
                                 propertyCompareInfo.PropertyMismatch = true;
-                                nElemMeetProperty++;
+                                nMismatchCount++;
                             }
                         }
                     }
@@ -1015,7 +1013,7 @@ namespace RevitModelingHost
             {
                 double dblPipeSize = -1;
                 List<string> mappedRevitFamilyTypes = new List<string>();
-                foreach (ObjectMapping objMapping in arrayListMappedPipeAccessoryFamilyNames)
+                foreach (ObjectMapping objMapping in objectMappings)
                 {
                     if (objMapping != null && !string.IsNullOrEmpty(objMapping.RevitFamilyName))
                     {
@@ -1129,12 +1127,8 @@ namespace RevitModelingHost
             if (rowType == PartRowType.eNoneType || rowType != PartRowType.eMultiPipeType)
                 return false;
 
-            List<ElementId> tempflangarrayList = new List<ElementId>();
-            tempflangarrayList.Add(new ElementId(BuiltInCategory.OST_PipeCurves));
-            tempflangarrayList.Add(new ElementId(BuiltInCategory.OST_PipeFitting));
-
             List<ElementId> connectionIds = new List<ElementId>();
-            List<ElementId> arrayListConnectionFixitureIds = new List<ElementId>();
+            List<ElementId> uniqueConnectionIds = new List<ElementId>();
             // bCheckConnectedIds is false here, so all mapped ids and their connected elements
             // feed the search.
             if (!isPartConnected(PartRow, Index, out connectionIds, false, 0, false))
@@ -1142,11 +1136,11 @@ namespace RevitModelingHost
 
             foreach (ElementId id in connectionIds)
             {
-                if (!arrayListConnectionFixitureIds.Contains(id))
-                    arrayListConnectionFixitureIds.Add(id);
+                if (!uniqueConnectionIds.Contains(id))
+                    uniqueConnectionIds.Add(id);
             }
 
-            foreach (ElementId id in arrayListConnectionFixitureIds)
+            foreach (ElementId id in uniqueConnectionIds)
             {
                 if (!additionalPartIds.Contains(id))
                 {
@@ -1169,16 +1163,16 @@ namespace RevitModelingHost
         {
             additionalPartNames = new List<string>();
 
-            List<ElementId> connectionFixitureIds = new List<ElementId>();
+            List<ElementId> additionalPartIds = new List<ElementId>();
 
             Document doc = m_doc;
             DocumentInstancemappingData instanceMappingData = m_instanceMappingData;
             if (doc == null || instanceMappingData == null || instanceMappingData.getData() == null)
                 return false;
 
-            if (getPipePartAdditionalPartIds(PartRow, Index, out connectionFixitureIds))
+            if (getPipePartAdditionalPartIds(PartRow, Index, out additionalPartIds))
             {
-                foreach (ElementId id in connectionFixitureIds)
+                foreach (ElementId id in additionalPartIds)
                 {
                     Element elem = doc.GetElement(id);
                     if (elem != null && elem.Category != null && elem.Category.Id == new ElementId(BuiltInCategory.OST_PipeAccessory))
@@ -1253,8 +1247,8 @@ namespace RevitModelingHost
                 return false;
 
             Document doc = m_doc;
-            DocumentInstancemappingData datalist = m_instanceMappingData;
-            if (doc == null || datalist == null)
+            DocumentInstancemappingData instanceMappingData = m_instanceMappingData;
+            if (doc == null || instanceMappingData == null)
                 return false;
 
             //Only inline parts
@@ -1281,8 +1275,8 @@ namespace RevitModelingHost
                 return false;
 
             Document doc = m_doc;
-            DocumentInstancemappingData datalist = m_instanceMappingData;
-            if (doc == null || datalist == null)
+            DocumentInstancemappingData instanceMappingData = m_instanceMappingData;
+            if (doc == null || instanceMappingData == null)
                 return false;
 
             //Only inline parts
@@ -1351,13 +1345,13 @@ namespace RevitModelingHost
             {
                 string strTitle = ResourceMain.MappingConflict;
                 string mainInstruction = ResourceMain.WrongOrderInstruction + "\n" + ResourceMain.WhatToDo;
-                string strMain1 = ResourceMain.WrongOrderMain1;
-                string strMain2 = ResourceMain.WrongOrderSupporting1;
+                string strCommandLink1Main = ResourceMain.WrongOrderMain1;
+                string strCommandLink1Supporting = ResourceMain.WrongOrderSupporting1;
 
-                string strMain3 = ResourceMain.WrongOrderMain2;
-                string strMain4 = ResourceMain.WrongOrderSupporting2;
+                string strCommandLink2Main = ResourceMain.WrongOrderMain2;
+                string strCommandLink2Supporting = ResourceMain.WrongOrderSupporting2;
 
-                if (invokeCustomizedWarningTaskDialog(strTitle, mainInstruction, strMain1, strMain2, strMain3, strMain4, true) == TaskDialogResult.CommandLink1)
+                if (invokeCustomizedWarningTaskDialog(strTitle, mainInstruction, strCommandLink1Main, strCommandLink1Supporting, strCommandLink2Main, strCommandLink2Supporting, true) == TaskDialogResult.CommandLink1)
                 {
                     PnIdRevitMappingTable mappingRows = m_instanceMappingData.getData();
 
@@ -1388,18 +1382,18 @@ namespace RevitModelingHost
                         // from the first of pair.Key or PartInfo up to the other one and clears
                         // their mappings, leaving PartInfo itself.
                         List<PartInfoViewModel> successors = new List<PartInfoViewModel>();
-                        bool bback = false;
+                        bool bInRange = false;
                         foreach (PartInfoViewModel partRow in arrayListPartRows)
                         {
                             if (partRow == pair.Key || partRow == PartInfo)
                             {
                                 //at the second of the two we break out directly as we don't need the successors.
-                                if (bback)
+                                if (bInRange)
                                     break;
                                 else
-                                    bback = true;
+                                    bInRange = true;
                             }
-                            if (bback)
+                            if (bInRange)
                             {
                                 PartRowType rowType = partRow.RowType;
                                 if (rowType != PartRowType.eMultiPipeType && rowType != PartRowType.eNoneType)

@@ -82,11 +82,11 @@ namespace RevitModelingHost
         string notRemapTitle = Resources.ResourceMain.NotRemap;
         string keepMapping = Resources.ResourceMain.KeepMapping;
 
-        int userDecision = (int)PnIdMappingHelper.invokeCustomizedWarningTaskDialog(title, mainInstruction, remapTitle, removeMapTitle, notRemapTitle, keepMapping);
+        TaskDialogResult userDecision = PnIdMappingHelper.invokeCustomizedWarningTaskDialog(title, mainInstruction, remapTitle, removeMapTitle, notRemapTitle, keepMapping);
 
         // The first command link moves the element; any other choice leaves the old mapping in
         // place and returns false.
-        if (userDecision == (int)TaskDialogResult.CommandLink1)
+        if (userDecision == TaskDialogResult.CommandLink1)
         {
           HashSet<ElementId> elementIds = new HashSet<ElementId>() {id};
           tempMapHelper.clearPartsStatus(doc, elementIds);
@@ -268,8 +268,8 @@ namespace RevitModelingHost
 
         // The Remap and picking captions are passed in swapped order here, so CommandLink1 is the
         // clear-and-pick choice.
-        int userDecision = (int)PnIdMappingHelper.invokeCustomizedWarningTaskDialog(title, mainInstruction, removeMapTitle, remapTitle, notRemapTitle, keepMapping);
-        if (userDecision == (int)TaskDialogResult.CommandLink1)
+        TaskDialogResult userDecision = PnIdMappingHelper.invokeCustomizedWarningTaskDialog(title, mainInstruction, removeMapTitle, remapTitle, notRemapTitle, keepMapping);
+        if (userDecision == TaskDialogResult.CommandLink1)
         {
           if (mapRow != null)
           {

@@ -35,9 +35,9 @@ namespace RevitModelingHost
         public static void startFetcher(Autodesk.Revit.DB.Document doc)
         {
             if (doc == null) return;
-            PnIdProjectFetcher PnIdProjectFetcher = new PnIdProjectFetcher(doc);
-            s_PnIdProjectFetchers[doc.GetHashCode()] = PnIdProjectFetcher;
-            PnIdProjectFetcher.start();
+            PnIdProjectFetcher pnIdProjectFetcher = new PnIdProjectFetcher(doc);
+            s_PnIdProjectFetchers[doc.GetHashCode()] = pnIdProjectFetcher;
+            pnIdProjectFetcher.start();
         }
 
         public static bool isFetching(Autodesk.Revit.DB.Document doc)
@@ -82,11 +82,10 @@ namespace RevitModelingHost
         }
 
 
-        #region Project Fetche Worker
+        #region Project Fetch Worker
         private void ProjectFetch_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             Progress = Math.Min(e.ProgressPercentage, 100);
-            PnIdModelerContext context = PnIdModelerContext.getPnIDModelerContext(DocHash);
         }
 
 
@@ -149,7 +148,7 @@ namespace RevitModelingHost
             bool createPart = false;
             foreach (DrawingInfoViewModel dvm in drawingInfoList)
             {
-                ProjectFetchWorker.ReportProgress(Convert.ToInt32((drawingIdx * 100) / drawingCount));
+                ProjectFetchWorker.ReportProgress((drawingIdx * 100) / drawingCount);
                 if (ProjectFetchWorker.CancellationPending)
                 {
                     e.Cancel = true; 
@@ -230,20 +229,13 @@ namespace RevitModelingHost
             if (revitProject == null) return;
 
             mgMLState _mgMLState = new mgMLState(PnIDWaypoint.state_Generic);
-            mgMLAttribute _mgMLAttribute1 = new mgMLAttribute(PnIDWaypoint.att_pnidProjectName, pmc.SelectedProject.Name);
-            mgMLAttribute _mgMLAttribute2 = new mgMLAttribute(PnIDWaypoint.att_revitProjectName, revitProject.PathName);
-            mgMLAttribute _mgMLAttribute3 = new mgMLAttribute(PnIDWaypoint.att_pnidDrawingCount, drawingInfoList.Count);
-            mgMLAttribute _mgMLAttribute4 = new mgMLAttribute(PnIDWaypoint.att_pnidLineGroupCount, lineCount);
-            mgMLAttribute _mgMLAttribute5 = new mgMLAttribute(PnIDWaypoint.att_pipeAccessoryCount, pipeAccessoryPartCount);
-            mgMLAttribute _mgMLAttribute6 = new mgMLAttribute(PnIDWaypoint.att_mechanicalEquipmentgCount, mechanicalPartCount);
-            mgMLAttribute _mgMLAttribute7 = new mgMLAttribute(PnIDWaypoint.att_reducerCount, reducerPartCount);
-            _mgMLState.AddAttribute(_mgMLAttribute1);
-            _mgMLState.AddAttribute(_mgMLAttribute2);
-            _mgMLState.AddAttribute(_mgMLAttribute3);
-            _mgMLState.AddAttribute(_mgMLAttribute4);
-            _mgMLState.AddAttribute(_mgMLAttribute5);
-            _mgMLState.AddAttribute(_mgMLAttribute6);
-            _mgMLState.AddAttribute(_mgMLAttribute7);
+            _mgMLState.AddAttribute(new mgMLAttribute(PnIDWaypoint.att_pnidProjectName, pmc.SelectedProject.Name));
+            _mgMLState.AddAttribute(new mgMLAttribute(PnIDWaypoint.att_revitProjectName, revitProject.PathName));
+            _mgMLState.AddAttribute(new mgMLAttribute(PnIDWaypoint.att_pnidDrawingCount, drawingInfoList.Count));
+            _mgMLState.AddAttribute(new mgMLAttribute(PnIDWaypoint.att_pnidLineGroupCount, lineCount));
+            _mgMLState.AddAttribute(new mgMLAttribute(PnIDWaypoint.att_pipeAccessoryCount, pipeAccessoryPartCount));
+            _mgMLState.AddAttribute(new mgMLAttribute(PnIDWaypoint.att_mechanicalEquipmentgCount, mechanicalPartCount));
+            _mgMLState.AddAttribute(new mgMLAttribute(PnIDWaypoint.att_reducerCount, reducerPartCount));
             PnIDWaypoint.collectADPData(_mgMLState);
         }
 
@@ -274,9 +266,9 @@ namespace RevitModelingHost
                     if (lsvm != null)
                     {
                         lsvm.RaiseDrawingProgressChanged();
-                        foreach (LineInfoViewModel drvm in lsvm.LinesList)
+                        foreach (LineInfoViewModel lvm in lsvm.LinesList)
                         {
-                            drvm.RaiseLineProgressChange();
+                            lvm.RaiseLineProgressChange();
                         }
                     }
                 }

@@ -141,7 +141,7 @@ namespace RevitModelingHost
             mgMLState _mgMLState = new mgMLState(PnIDWaypoint.state_Generic);
             // The 's' pattern has no zone suffix, even though the value comes from UtcNow.
             mgMLAttribute _mgMLAttributeStart = new mgMLAttribute(PnIDWaypoint.att_downloadPnidDataStartTS,
-                DateTime.UtcNow.GetDateTimeFormats('s')[0].ToString());
+                DateTime.UtcNow.GetDateTimeFormats('s')[0]);
             _mgMLState.AddAttribute(_mgMLAttributeStart);
 
             PnIDKey pnidKey = PnIDKey.NewProjectIdKey(context.SelectedProject.Id, null);
@@ -178,7 +178,7 @@ namespace RevitModelingHost
             ProjectSyncWorker.ReportProgress(90);
 
             mgMLAttribute _mgMLAttributeEnd = new mgMLAttribute(PnIDWaypoint.att_downloadPnidDataEndTS,
-                DateTime.UtcNow.GetDateTimeFormats('s')[0].ToString());
+                DateTime.UtcNow.GetDateTimeFormats('s')[0]);
             _mgMLState.AddAttribute(_mgMLAttributeEnd);
             PnIDWaypoint.collectADPData(_mgMLState);
         }
@@ -223,8 +223,8 @@ namespace RevitModelingHost
             if (e.Error != null)
             {
                 mgMLState _mgMLState = new mgMLState(PnIDWaypoint.state_Generic);
-                mgMLAttribute _mgMLAttributeEnd = new mgMLAttribute(PnIDWaypoint.att_downloadPnidError, "Download pnid error occurred");
-                _mgMLState.AddAttribute(_mgMLAttributeEnd);
+                mgMLAttribute _mgMLAttributeError = new mgMLAttribute(PnIDWaypoint.att_downloadPnidError, "Download pnid error occurred");
+                _mgMLState.AddAttribute(_mgMLAttributeError);
                 PnIDWaypoint.collectADPData(_mgMLState);
                 ClientApp.HostApp.ReportError(
                     RevitModelingHost.Resources.ResourceMain.ErrorHappendOnConnectingServer_Instruction,

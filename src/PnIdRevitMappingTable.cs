@@ -26,11 +26,11 @@ namespace RevitModelingHost
     /// </summary>
     public class PnIdRevitMappingTable
     {
-        private HashSet<PnIdRevitMappingRow> m_PnIDRevitMappingIds;
+        private HashSet<PnIdRevitMappingRow> m_PnIDRevitMappingRows;
 
         public PnIdRevitMappingTable()
         {
-            this.m_PnIDRevitMappingIds = new HashSet<PnIdRevitMappingRow>();
+            this.m_PnIDRevitMappingRows = new HashSet<PnIdRevitMappingRow>();
         }
 
         /// <summary>
@@ -67,7 +67,7 @@ namespace RevitModelingHost
         /// <param name="mappingData"></param>
         public PnIdRevitMappingTable(IDictionary<ElementId, string> mappingData, IList<string> ignoredPnIDParts)
         {
-            this.m_PnIDRevitMappingIds = new HashSet<PnIdRevitMappingRow>();
+            this.m_PnIDRevitMappingRows = new HashSet<PnIdRevitMappingRow>();
 
             // This is a Cache Table for Unique Value to InstanceMappingInfo
             ICollection<string> allMappingData = new Collection<string>();
@@ -96,9 +96,9 @@ namespace RevitModelingHost
                     // Rows are matched by PnIDKey, not by the row's own equality, so two JSON
                     // strings with the same key but a different tag or end type still give one
                     // row.
-                    foreach (PnIdRevitMappingRow factRow in this.m_PnIDRevitMappingIds)
+                    foreach (PnIdRevitMappingRow existingRow in this.m_PnIDRevitMappingRows)
                     {
-                        if (factRow.PnIDKey == pnIDMappingInfo.PnIdKey)
+                        if (existingRow.PnIDKey == pnIDMappingInfo.PnIdKey)
                         {
                             exists = true;
                             break;
@@ -111,9 +111,9 @@ namespace RevitModelingHost
                         // Rows read from mapping data start as not ignored; the ignored list below
                         // may flip them.
                         PnIdRevitMappingRow newMappingRow = new PnIdRevitMappingRow(pnIDMappingInfo.PnIdKey, pnIDMappingInfo.PnIDTag, curElementIds, isIgnored, pnIDMappingInfo.PartEndType);
-                        if (!this.m_PnIDRevitMappingIds.Contains(newMappingRow))
+                        if (!this.m_PnIDRevitMappingRows.Contains(newMappingRow))
                         {
-                            this.m_PnIDRevitMappingIds.Add(newMappingRow);
+                            this.m_PnIDRevitMappingRows.Add(newMappingRow);
                         }
                     }
                 }
@@ -130,7 +130,7 @@ namespace RevitModelingHost
                     continue;
                 }
                 bool exist = false;
-                foreach (var mappingRow in this.m_PnIDRevitMappingIds)
+                foreach (var mappingRow in this.m_PnIDRevitMappingRows)
                 {
                     if (mappingRow.PnIDKey == pnIDMappingInfo.PnIdKey)
                     {
@@ -144,9 +144,9 @@ namespace RevitModelingHost
                     // An ignored part with no elements still gets a row, so its ignored state
                     // survives the next save.
                     PnIdRevitMappingRow newMappingRow = new PnIdRevitMappingRow(pnIDMappingInfo.PnIdKey, pnIDMappingInfo.PnIDTag, new HashSet<ElementId>(), true, pnIDMappingInfo.PartEndType);
-                    if (!this.m_PnIDRevitMappingIds.Contains(newMappingRow))
+                    if (!this.m_PnIDRevitMappingRows.Contains(newMappingRow))
                     {
-                        this.m_PnIDRevitMappingIds.Add(newMappingRow);
+                        this.m_PnIDRevitMappingRows.Add(newMappingRow);
                     }
                 }
             }
@@ -167,7 +167,7 @@ namespace RevitModelingHost
             }
 
             // add a NEW one
-            this.m_PnIDRevitMappingIds.Add(mappingRow);
+            this.m_PnIDRevitMappingRows.Add(mappingRow);
         }
 
         /// <summary>
@@ -177,9 +177,9 @@ namespace RevitModelingHost
         /// <returns></returns>
         public bool RemoveRow(PnIdRevitMappingRow mappingRow)
         {
-            if (this.m_PnIDRevitMappingIds.Contains(mappingRow))
+            if (this.m_PnIDRevitMappingRows.Contains(mappingRow))
             {
-                this.m_PnIDRevitMappingIds.Remove(mappingRow);
+                this.m_PnIDRevitMappingRows.Remove(mappingRow);
                 return true;
             }
             return false;
@@ -192,13 +192,13 @@ namespace RevitModelingHost
         /// <returns></returns>
         public bool RemoveRowByPnIdKey(PnIDKey pnidKey)
         {
-            foreach (var row in m_PnIDRevitMappingIds)
+            foreach (var row in m_PnIDRevitMappingRows)
             {
                 if (row.PnIDKey == pnidKey)
                 {
                     // Returning right after Remove keeps the enumeration from continuing over a
                     // changed set; only the first matching row is removed.
-                    m_PnIDRevitMappingIds.Remove(row);
+                    m_PnIDRevitMappingRows.Remove(row);
                     return true;
                 }
             }
@@ -221,9 +221,9 @@ namespace RevitModelingHost
         /// </summary>
         public void ClearData()
         {
-            if (this.m_PnIDRevitMappingIds != null)
+            if (this.m_PnIDRevitMappingRows != null)
             {
-                this.m_PnIDRevitMappingIds.Clear();
+                this.m_PnIDRevitMappingRows.Clear();
             }
         }
 
@@ -234,7 +234,7 @@ namespace RevitModelingHost
         /// <returns></returns>
         public PnIdRevitMappingRow GetRow(PnIDKey pnidKey)
         {
-            foreach (PnIdRevitMappingRow mappingRow in m_PnIDRevitMappingIds)
+            foreach (PnIdRevitMappingRow mappingRow in m_PnIDRevitMappingRows)
             {
                 if (mappingRow.PnIDKey == pnidKey)
                 {
@@ -257,7 +257,7 @@ namespace RevitModelingHost
         {
             // The live set is returned, so callers that change it change the table and the cache
             // that holds it.
-            return this.m_PnIDRevitMappingIds;
+            return this.m_PnIDRevitMappingRows;
         }
     }
 }

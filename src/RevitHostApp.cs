@@ -265,8 +265,7 @@ namespace RevitModelingHost
             if (GlobalInfo.getActiveDocument() == null)
                 return null;
 
-            PnIdModelerContext context = GlobalInfo.GetPnIDModelerContext(GlobalInfo.getActiveDocument());
-            return context;
+            return GlobalInfo.GetPnIDModelerContext(GlobalInfo.getActiveDocument());
         }
 
         public string GetAssociatedPnIdProjectId()

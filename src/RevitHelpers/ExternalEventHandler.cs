@@ -11,7 +11,7 @@ using RevitModelingHost.Resources;
 namespace RevitModelingHost.RevitHelpers
 {
     /// <summary>
-    /// One pooled handler. It holds a worker from RaiseEvent until Execute finishes, and InUsing is
+    /// One pooled handler. It holds a worker from RaiseEvent until Execute finishes, and InUse is
     /// true for exactly that span.
     /// </summary>
     public class ExternalEventHandler : Autodesk.Revit.UI.IExternalEventHandler
@@ -24,7 +24,7 @@ namespace RevitModelingHost.RevitHelpers
             get;
             set;
         }
-        public bool InUsing
+        public bool InUse
         {
             get
             {
@@ -45,7 +45,7 @@ namespace RevitModelingHost.RevitHelpers
 
         public bool RaiseEvent(IExternalEventWorker theWorker)
         {
-            if (InUsing)
+            if (InUse)
             {
                 return false;
             }

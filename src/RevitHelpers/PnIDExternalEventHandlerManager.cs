@@ -75,7 +75,7 @@ namespace RevitModelingHost.RevitHelpers
         private ExternalEventHandler FindUsableHandler()
         {
             int index = (m_curIndex + 1) % HandlerPoolCount;
-            return m_pool[index].InUsing ? null : m_pool[index];
+            return m_pool[index].InUse ? null : m_pool[index];
         }
 
         public static PnIDExternalEventHandlerManager Instance

@@ -50,8 +50,8 @@ namespace RevitModelingHost.ViewModels
 			if (this.CurrentPropertyMapping == null)
 			{
 				this.CurrentPropertyMapping = new ObservableCollection<PropertyMapping>();
-				this.CurrentPropertyMapping.Add(new PropertyMapping(TabbedObjectMappingViewModel.MappingType.eMechanical, RevitModelingHost.Resources.ResourceMain.Tag, new Guid(Guid.Empty.ToString())));
-				this.CurrentPropertyMapping.Add(new PropertyMapping(TabbedObjectMappingViewModel.MappingType.ePipeAccessory, RevitModelingHost.Resources.ResourceMain.Tag, new Guid(Guid.Empty.ToString())));
+				this.CurrentPropertyMapping.Add(new PropertyMapping(TabbedObjectMappingViewModel.MappingType.eMechanical, RevitModelingHost.Resources.ResourceMain.Tag, Guid.Empty));
+				this.CurrentPropertyMapping.Add(new PropertyMapping(TabbedObjectMappingViewModel.MappingType.ePipeAccessory, RevitModelingHost.Resources.ResourceMain.Tag, Guid.Empty));
 			}
 
             // The grouped view wraps this exact collection instance; assigning a new collection to
@@ -103,7 +103,7 @@ namespace RevitModelingHost.ViewModels
 
 		void AddNewPropertyMapping(object obj)
 		{
-			var newRecord = new PropertyMapping(TabbedObjectMappingViewModel.MappingType.eInvalid, string.Empty, new Guid(Guid.Empty.ToString()));
+			var newRecord = new PropertyMapping(TabbedObjectMappingViewModel.MappingType.eInvalid, string.Empty, Guid.Empty);
 			// Equality is by type, name and GUID, so a second blank row is never added; the view
 			// scrolls to the existing blank row instead.
 			if (this.CurrentPropertyMapping.Contains(newRecord))
@@ -152,7 +152,7 @@ namespace RevitModelingHost.ViewModels
 					if (sharedParam != null)
 					{
 						IList<ElementId> ids = new List<ElementId>();
-						ICollection<ElementId> sourceIds = new List<ElementId>();
+						ICollection<ElementId> copiedIds = new List<ElementId>();
 
 						ids.Clear();
 						ids.Add(sharedParam.Id);
@@ -164,14 +164,14 @@ namespace RevitModelingHost.ViewModels
 							options.SetDuplicateTypeNamesHandler(new DTHandler(DuplicateTypeAction.UseDestinationTypes));
 							try
 							{
-								sourceIds = ElementTransformUtils.CopyElements(fromDoc, ids, toDoc, Transform.Identity, options);
+								copiedIds = ElementTransformUtils.CopyElements(fromDoc, ids, toDoc, Transform.Identity, options);
 							}
 							catch (Exception ex)
 							{
 								throw ex;
 							}
 
-							foreach (var id in sourceIds)
+							foreach (var id in copiedIds)
 							{
 								var copiedElement = toDoc.GetElement(id) as SharedParameterElement;
 								if (copiedElement != null)
@@ -206,9 +206,9 @@ namespace RevitModelingHost.ViewModels
 			IDictionary<int, string> dataToSave = new Dictionary<int, string>();
 			
 			string mechStr = "";
-			string pipeStr = "";
+			string pipeAccessoryStr = "";
 
-			List<PropertyMappingForJson> secList = new List<PropertyMappingForJson>();
+			List<PropertyMappingForJson> mechanicalList = new List<PropertyMappingForJson>();
 			List<PropertyMappingForJson> pipeAccessoryList = new List<PropertyMappingForJson>();
 
 			foreach (var mapping in CurrentPropertyMapping)
@@ -220,7 +220,7 @@ namespace RevitModelingHost.ViewModels
 
 				if (mapping.MappingType == TabbedObjectMappingViewModel.MappingType.eMechanical)
 				{
-					secList.Add(pp);
+					mechanicalList.Add(pp);
 				}
 				else if(mapping.MappingType == TabbedObjectMappingViewModel.MappingType.ePipeAccessory)
 				{
@@ -232,16 +232,16 @@ namespace RevitModelingHost.ViewModels
 
 			// An empty list serialises to "[]", which is not an empty string, so both keys are
 			// always present in the result.
-			mechStr = Newtonsoft.Json.JsonConvert.SerializeObject(secList);
+			mechStr = Newtonsoft.Json.JsonConvert.SerializeObject(mechanicalList);
 			if (string.IsNullOrEmpty(mechStr) == false)
 			{
 				dataToSave.Add((int)TabbedObjectMappingViewModel.MappingType.eMechanical, mechStr);
 			}
 
-			pipeStr = Newtonsoft.Json.JsonConvert.SerializeObject(pipeAccessoryList);
-			if (string.IsNullOrEmpty(pipeStr) == false)
+			pipeAccessoryStr = Newtonsoft.Json.JsonConvert.SerializeObject(pipeAccessoryList);
+			if (string.IsNullOrEmpty(pipeAccessoryStr) == false)
 			{
-				dataToSave.Add((int)TabbedObjectMappingViewModel.MappingType.ePipeAccessory, pipeStr);
+				dataToSave.Add((int)TabbedObjectMappingViewModel.MappingType.ePipeAccessory, pipeAccessoryStr);
 			}
 
 			return dataToSave;
@@ -258,16 +258,16 @@ namespace RevitModelingHost.ViewModels
 			
 			// 2 is mechanism
 			// 1 is pipe accessory
-			var recVM = JsonConvert.DeserializeObject<List<PropertyMappingForJson>>(propertyData);
-			if (recVM.Count == 0)
+			var storedRows = JsonConvert.DeserializeObject<List<PropertyMappingForJson>>(propertyData);
+			if (storedRows.Count == 0)
 				return;
 			foreach (var mapping in CurrentPropertyMapping.Where(m => (int)m.MappingType == nMappingType).ToList())
 			{
 				CurrentPropertyMapping.Remove(mapping);
 			}
-			foreach (var mappingEquip in recVM)
+			foreach (var storedRow in storedRows)
 			{
-				CurrentPropertyMapping.Add(new PropertyMapping((TabbedObjectMappingViewModel.MappingType)nMappingType, mappingEquip.PnIDPropertyName, mappingEquip.SharedParamGUID));
+				CurrentPropertyMapping.Add(new PropertyMapping((TabbedObjectMappingViewModel.MappingType)nMappingType, storedRow.PnIDPropertyName, storedRow.SharedParamGUID));
 			}
 
 		}
@@ -393,14 +393,13 @@ namespace RevitModelingHost.ViewModels
 
 		public Dictionary<Guid, string> getSharedParamByCategory(BuiltInCategory categoryId)
 		{
-			var dummy = new FilteredElementCollector(GlobalInfo.getActiveDocument());
-			dummy.OfClass(typeof(SharedParameterElement));
-			var sharedElement = dummy.Cast<SharedParameterElement>();
+			var collector = new FilteredElementCollector(GlobalInfo.getActiveDocument());
+			collector.OfClass(typeof(SharedParameterElement));
+			var sharedParameters = collector.Cast<SharedParameterElement>();
 
 			Dictionary<Guid, string> allNames = new Dictionary<Guid, string>();
-			foreach (SharedParameterElement e in sharedElement)
+			foreach (SharedParameterElement e in sharedParameters)
 			{
-				var paramSet = e.Parameters;
 				var definition = e.GetDefinition();
 				// Type bindings are not InstanceBinding, so the as-cast gives null and those
 				// parameters are skipped.
@@ -431,14 +430,14 @@ namespace RevitModelingHost.ViewModels
 			if (pairStr == null || string.IsNullOrEmpty(pairStr))
 				return;
 
-			var obj = pairStr.Split(ObjectMapping._ObjectMappingSeparator);
+			var parts = pairStr.Split(ObjectMapping._ObjectMappingSeparator);
 
-			if (obj == null || obj.Count() < 2)
+			if (parts == null || parts.Count() < 2)
 				return;
 
 			this._MappingType = mappingType;
-			this.RevitPropertyID = Guid.Parse(obj[0]);
-			this.PnIDPropertyName = obj[1];
+			this.RevitPropertyID = Guid.Parse(parts[0]);
+			this.PnIDPropertyName = parts[1];
 
 		}
 

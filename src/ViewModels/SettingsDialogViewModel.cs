@@ -235,14 +235,14 @@ namespace RevitModelingHost.ViewModels
             {
                 return;
             }
-            IDictionary<ElementId, string> mapping = PnIDDataStorageUtils.GetObjectMappingData(doc, MappingType.ePipe);
-            _ObjectMappingVM.InitializeFromObjectMappingData(MappingType.ePipe, mapping);
+            IDictionary<ElementId, string> pipeMapping = PnIDDataStorageUtils.GetObjectMappingData(doc, MappingType.ePipe);
+            _ObjectMappingVM.InitializeFromObjectMappingData(MappingType.ePipe, pipeMapping);
 
-            IDictionary<ElementId, string> mapping2 = PnIDDataStorageUtils.GetObjectMappingData(doc, MappingType.ePipeAccessory);
-            _ObjectMappingVM.InitializeFromObjectMappingData(MappingType.ePipeAccessory, mapping2);
+            IDictionary<ElementId, string> pipeAccessoryMapping = PnIDDataStorageUtils.GetObjectMappingData(doc, MappingType.ePipeAccessory);
+            _ObjectMappingVM.InitializeFromObjectMappingData(MappingType.ePipeAccessory, pipeAccessoryMapping);
 
-            IDictionary<ElementId, string> mapping3 = PnIDDataStorageUtils.GetObjectMappingData(doc, MappingType.eMechanical);
-            _ObjectMappingVM.InitializeFromObjectMappingData(MappingType.eMechanical, mapping3);
+            IDictionary<ElementId, string> mechanicalMapping = PnIDDataStorageUtils.GetObjectMappingData(doc, MappingType.eMechanical);
+            _ObjectMappingVM.InitializeFromObjectMappingData(MappingType.eMechanical, mechanicalMapping);
         }
 
         /// <summary>
@@ -305,8 +305,8 @@ namespace RevitModelingHost.ViewModels
             {
                 if (!string.IsNullOrEmpty(pair.Value))
                 {
-                    List<PropertyMappingForJson> propmFormap = JsonConvert.DeserializeObject<List<PropertyMappingForJson>>(pair.Value);
-                    foreach (PropertyMappingForJson propMapping in propmFormap)
+                    List<PropertyMappingForJson> storedRows = JsonConvert.DeserializeObject<List<PropertyMappingForJson>>(pair.Value);
+                    foreach (PropertyMappingForJson propMapping in storedRows)
                     {
                         PropertyMapping mapObj = new PropertyMapping((MappingType)pair.Key, propMapping.PnIDPropertyName, propMapping.SharedParamGUID);
                         returnMapping.Add(mapObj);

@@ -137,12 +137,12 @@ namespace RevitModelingHost.ViewModels
 					{
 						// The list is rebuilt and re-serialised only when the entry is new, so
 						// duplicate rows are stored once.
-						var recVM = JsonConvert.DeserializeObject<List<ObjectMappingPnIdInfo>>(dataToSave[mapping.RevitFamilyID]);
+						var infos = JsonConvert.DeserializeObject<List<ObjectMappingPnIdInfo>>(dataToSave[mapping.RevitFamilyID]);
 						var mapInfo = new ObjectMappingPnIdInfo(mapping.PnIDClassName, mapping.PnIDDisplayName, mapping.PnIDClassImage);
-						if (!recVM.Any(info => info.PnIDTableId == mapInfo.PnIDTableId))
+						if (!infos.Any(info => info.PnIDTableId == mapInfo.PnIDTableId))
 						{
-							recVM.Add(mapInfo);
-							dataToSave[mapping.RevitFamilyID] = JsonConvert.SerializeObject(recVM);
+							infos.Add(mapInfo);
+							dataToSave[mapping.RevitFamilyID] = JsonConvert.SerializeObject(infos);
 						}
 					}
 					else
@@ -163,7 +163,7 @@ namespace RevitModelingHost.ViewModels
 			// Existing rows are replaced, not merged.
 			this._CurrentObjectMapping.Clear();
 
-			var pnidModeler = PnIDModeler.Models.PnIdModelerContext.getPnIdModelerContext();
+			var pnidModelerContext = PnIDModeler.Models.PnIdModelerContext.getPnIdModelerContext();
 
 			ObservableCollection<ObjectMapping> tempVMs = new ObservableCollection<ObjectMapping>();
 			foreach (var kvp in mappingData)
@@ -171,21 +171,21 @@ namespace RevitModelingHost.ViewModels
 
 				if (kvp.Key != ElementId.InvalidElementId  && !string.IsNullOrEmpty(kvp.Value))
 				{
-					var pnidClassIds = JsonConvert.DeserializeObject<List<ObjectMappingPnIdInfo>>(kvp.Value);
-					foreach (var pnidClassId in pnidClassIds)
+					var infos = JsonConvert.DeserializeObject<List<ObjectMappingPnIdInfo>>(kvp.Value);
+					foreach (var info in infos)
 					{
-						if (pnidClassId != null)
+						if (info != null)
 						{
 							// If the modeler context can resolve a display name for the table id,
 							// it takes the place of the stored one.
-							if (pnidClassId.PnIDTableId != null && pnidModeler != null)
+							if (info.PnIDTableId != null && pnidModelerContext != null)
 							{
-								var val = pnidModeler.GetDisplayNameByTableId(pnidClassId.PnIDTableId);
+								var val = pnidModelerContext.GetDisplayNameByTableId(info.PnIDTableId);
 								if (!string.IsNullOrEmpty(val))
-									pnidClassId.PnIDDisplayName = val;
+									info.PnIDDisplayName = val;
 							}
 
-							var mapping = new ObjectMapping(kvp.Key, pnidClassId, this.CurrentMappingType, false);
+							var mapping = new ObjectMapping(kvp.Key, info, this.CurrentMappingType, false);
 							
 							tempVMs.Add(mapping);
 						}
@@ -218,7 +218,7 @@ namespace RevitModelingHost.ViewModels
 
 			// Building this view model clears nothing, because a new instance starts with an empty
 			// collection.
-			TabbedObjectMappingViewModel copiedSettingsVMs = new TabbedObjectMappingViewModel(this._CurrentMappingType, "");
+			TabbedObjectMappingViewModel copiedTab = new TabbedObjectMappingViewModel(this._CurrentMappingType, "");
 
 
 			foreach (var mapping in this._CurrentObjectMapping)
@@ -226,7 +226,7 @@ namespace RevitModelingHost.ViewModels
 				// Auto-filled rows are not transferred.
 				if (mapping.IsAutoFill == false)
 				{
-					ICollection<ElementId> sourceIds = new List<ElementId>();
+					ICollection<ElementId> copiedIds = new List<ElementId>();
 					ids.Clear();
 
 					if (copiedOnes.ContainsKey(mapping.RevitFamilyID) == false)
@@ -252,7 +252,7 @@ namespace RevitModelingHost.ViewModels
 						try
 						{
 
-							sourceIds = ElementTransformUtils.CopyElements(fromDoc, ids, toDoc, Transform.Identity, options);
+							copiedIds = ElementTransformUtils.CopyElements(fromDoc, ids, toDoc, Transform.Identity, options);
 						}
 						catch (Exception ex)
 						{
@@ -264,7 +264,7 @@ namespace RevitModelingHost.ViewModels
 						cats.Add(new ElementId(BuiltInCategory.OST_MechanicalEquipment));
 						cats.Add(new ElementId(BuiltInCategory.OST_PipeAccessory));
 
-						foreach (var id in sourceIds)
+						foreach (var id in copiedIds)
 						{
 							var copiedElement = toDoc.GetElement(id);
 							if (copiedElement != null)
@@ -286,7 +286,7 @@ namespace RevitModelingHost.ViewModels
 									copiedOnes.Add(mapping.RevitFamilyID, copiedElement.Id);
 									ObjectMapping tempMappingCopied = new ObjectMapping(copiedElement.Id, mapping.PnIDClassName, mapping.PnIDDisplayName, mapping.PnIDClassImage, this._CurrentMappingType, false);
 
-									copiedSettingsVMs.CurrentObjectMapping.Add(tempMappingCopied);
+									copiedTab.CurrentObjectMapping.Add(tempMappingCopied);
 									break;
 								}
 							}
@@ -296,13 +296,13 @@ namespace RevitModelingHost.ViewModels
 					{
 						var tempMappingCopied = new ObjectMapping(copiedOnes[mapping.RevitFamilyID], mapping.PnIDClassName, mapping.PnIDDisplayName, mapping.PnIDClassImage, this._CurrentMappingType, false);
 
-						copiedSettingsVMs.CurrentObjectMapping.Add(tempMappingCopied);
+						copiedTab.CurrentObjectMapping.Add(tempMappingCopied);
 					}
 
 				}
 			}
 
-			return copiedSettingsVMs;
+			return copiedTab;
 		}
 
 		public void UpdateMappingsFromDisk(string path, bool forceUpdate)

@@ -56,17 +56,17 @@ namespace RevitModelingHost.ViewModels
             }
             if (uiApp.Application.Documents.Size > 1)
             {
-                Document RevitDoc = null;
+                Document fromDoc = null;
                 foreach (Document doc in uiApp.Application.Documents)
                 {
                     if (doc.Title == fromDocName)
                     {
-                        RevitDoc = doc;
+                        fromDoc = doc;
                         break;
                     }
                 }
 
-                SettingsDialogViewModel fromSettingsVM = new SettingsDialogViewModel(RevitDoc);
+                SettingsDialogViewModel fromSettingsVM = new SettingsDialogViewModel(fromDoc);
 
                 using (Transaction trans = new Transaction(currentDoc, ResourceMain.TransferSettings))
                 {

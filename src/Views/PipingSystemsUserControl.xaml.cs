@@ -28,10 +28,10 @@ namespace RevitModelingHost.Views
             // scroll position as it was.
             try
             {
-                int rowCount = (int)DummyButtonForRouting.Tag;
+                int rowIndex = (int)DummyButtonForRouting.Tag;
                 if (MainDataGrid.Items.Count > 0)
                 {
-                    MainDataGrid.ScrollIntoView(MainDataGrid.Items[rowCount]);
+                    MainDataGrid.ScrollIntoView(MainDataGrid.Items[rowIndex]);
                 }
 
             } catch

@@ -77,7 +77,7 @@ namespace RevitModelingHost.Views
             int iOldStyle;     
             // SWP_NOMOVE and SWP_NOSIZE keep position and size, so the zero coordinates below are
             // ignored; FRAMECHANGED makes the frame redraw with the new style.
-            const uint ExStyles = SWP_NOMOVE | SWP_NOSIZE | SWP_FRAMECHANGED;
+            const uint SwpFlags = SWP_NOMOVE | SWP_NOSIZE | SWP_FRAMECHANGED;
 
             // Get the window handle from WPF
             IntPtr hWnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
@@ -101,7 +101,7 @@ namespace RevitModelingHost.Views
             SetWindowLong(hWnd, GWL_STYLE, iOldStyle);
 
             // Update the window non-client area to the new style
-            SetWindowPos(hWnd, IntPtr.Zero, 0, 0, 0, 0, ExStyles);
+            SetWindowPos(hWnd, IntPtr.Zero, 0, 0, 0, 0, SwpFlags);
         }
 
         /// <summary>

@@ -38,11 +38,11 @@ namespace RevitModelingHost.Views
             // the end of Items, throws and leaves the grid where it is.
             try
             {
-                int rowCount = (int)DummyButtonForRouting.Tag;
+                int rowIndex = (int)DummyButtonForRouting.Tag;
                 // An empty grid is skipped, so index 0 is never looked up in an empty Items list.
                 if (MainDataGrid.Items.Count > 0)
                 {
-                    MainDataGrid.ScrollIntoView(MainDataGrid.Items[rowCount]);
+                    MainDataGrid.ScrollIntoView(MainDataGrid.Items[rowIndex]);
                 }
 
             }
