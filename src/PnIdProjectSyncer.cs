@@ -157,8 +157,8 @@ namespace RevitModelingHost
             if (response != null)
             {
                 string sResult = response.JsonResult;
-                // Both sets are rebuilt only when a response arrives. Otherwise they keep their
-                // previous values, which are null if no download has happened yet.
+                // Both sets are built only when a response arrives. Otherwise they stay null and
+                // completion pushes no model change.
                 AllLineIds = new HashSet<string>();
                 AllLineEndIds = new HashSet<string>();
                 // HashSet drops ids shared by several line ends. Ends without a ConnectedPart or
@@ -251,7 +251,7 @@ namespace RevitModelingHost
                         ClientApp.ModelerViewModel.SetCurrentPageByIndex(0);
                     }
                 }
-                else if (bOwnEntry)
+                else if (bOwnEntry && AllLineIds != null)
                 {
                     // push model change event
                     SyncPnIDProjectEventHandler.raiseNewEvent(DocHash, AllLineIds, AllLineEndIds);

@@ -243,6 +243,24 @@ namespace RevitModelingHost.Tests
         }
 
         [Fact]
+        public void SyncWithoutAServerReportsItOnceAndLeavesTheStoragesAlone()
+        {
+            TestHost host = Session(false);
+            ProjectServer.Root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NoServer");
+
+            using (UiThread ui = new UiThread())
+            {
+                PnIdProjectSyncer.startSyncer(host.Doc);
+                ui.RunWorkers();
+            }
+            host.UIApp.RaiseIdling();
+
+            Assert.Equal(ResourceMain.ErrorHappendOnConnectingServer_Instruction, TaskDialog.ShownDialogs.Single().MainInstruction);
+            Assert.Empty(PnIDDataStorageUtils.GetDataStorageId2PnIdLineData(host.Doc));
+            Assert.Null(PnIDDataStorageUtils.getSyncStatus(host.Doc));
+        }
+
+        [Fact]
         public void ClosingStopsTheSyncAndTheFetch()
         {
             TestHost host = Session(false);
